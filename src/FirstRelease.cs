@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace AlviLin
+{
+  internal static class FirstRelease
+  {
+    public static readonly HashSet<string> Prefabs = new HashSet<string>
+    {
+      "renreren_celestial_arch_aurora", "renreren_celestial_arch_pulse", "renreren_celestial_arch_stars", "renreren_celestial_arch_veins",
+      "renreren_celestial_block_1x1_aurora", "renreren_celestial_block_1x1_pulse", "renreren_celestial_block_1x1_stars", "renreren_celestial_block_1x1_veins",
+      "renreren_celestial_block_2x1_aurora", "renreren_celestial_block_2x1_pulse", "renreren_celestial_block_2x1_stars", "renreren_celestial_block_2x1_veins",
+      "renreren_celestial_block_2x2_aurora", "renreren_celestial_block_2x2_pulse", "renreren_celestial_block_2x2_stars", "renreren_celestial_block_2x2_veins",
+      "renreren_celestial_column_aurora", "renreren_celestial_column_pulse", "renreren_celestial_column_stars", "renreren_celestial_column_veins",
+      "renreren_celestial_column_wide_aurora", "renreren_celestial_column_wide_pulse", "renreren_celestial_column_wide_stars", "renreren_celestial_column_wide_veins",
+      "renreren_celestial_cornice_aurora", "renreren_celestial_cornice_pulse", "renreren_celestial_cornice_stars", "renreren_celestial_cornice_veins",
+      "renreren_celestial_floor_8x8_aurora", "renreren_celestial_floor_8x8_pulse", "renreren_celestial_floor_8x8_stars", "renreren_celestial_floor_8x8_veins",
+      "renreren_celestial_floor_aurora", "renreren_celestial_floor_pulse", "renreren_celestial_floor_stars", "renreren_celestial_floor_veins",
+      "renreren_celestial_floor_tri_aurora", "renreren_celestial_floor_tri_pulse", "renreren_celestial_floor_tri_stars", "renreren_celestial_floor_tri_veins",
+      "renreren_celestial_plinth_aurora", "renreren_celestial_plinth_pulse", "renreren_celestial_plinth_stars", "renreren_celestial_plinth_veins",
+      "renreren_celestial_slope_aurora", "renreren_celestial_slope_pulse", "renreren_celestial_slope_stars", "renreren_celestial_slope_veins",
+      "renreren_celestial_stair_aurora", "renreren_celestial_stair_pulse", "renreren_celestial_stair_stars", "renreren_celestial_stair_veins",
+      "renreren_celestial_tile_1x1_aurora", "renreren_celestial_tile_1x1_pulse", "renreren_celestial_tile_1x1_stars", "renreren_celestial_tile_1x1_veins",
+      "renreren_celestial_wall_2x2_aurora", "renreren_celestial_wall_2x2_pulse", "renreren_celestial_wall_2x2_stars", "renreren_celestial_wall_2x2_veins",
+      "renreren_celestial_wall_2x4_aurora", "renreren_celestial_wall_2x4_pulse", "renreren_celestial_wall_2x4_stars", "renreren_celestial_wall_2x4_veins",
+      "alvilin_armillary", "alvilin_asteroid", "alvilin_aurora", "alvilin_beacon_azure", "alvilin_beacon_emerald",
+      "alvilin_beacon_gold", "alvilin_beacon_violet", "alvilin_belt", "alvilin_binary", "alvilin_blackhole",
+      "alvilin_blazar", "alvilin_canopy", "alvilin_chandelier", "alvilin_cluster", "alvilin_comet",
+      "alvilin_constellation_chart", "alvilin_constellation_chart_bigdipper", "alvilin_constellation_chart_cassiopeia",
+      "alvilin_constellation_chart_cygnus", "alvilin_constellation_chart_leo", "alvilin_constellation_chart_lyra",
+      "alvilin_constellation_chart_scorpius", "alvilin_constellation_chart_southerncross", "alvilin_constellations",
+      "alvilin_crystal_amethyst", "alvilin_crystal_frost", "alvilin_crystal_sunstone", "alvilin_einstein_cross",
+      "alvilin_einstein_ring", "alvilin_field_burning", "alvilin_field_drifting", "alvilin_field_frozen",
+      "alvilin_field_shattered", "alvilin_flora_galaxytree_aurora", "alvilin_flora_galaxytree_azure",
+      "alvilin_flora_galaxytree_violet", "alvilin_flora_mushrooms_aurora", "alvilin_flora_mushrooms_azure",
+      "alvilin_flora_mushrooms_violet", "alvilin_flora_orbweed_aurora", "alvilin_flora_orbweed_azure",
+      "alvilin_flora_orbweed_violet", "alvilin_flora_reeds_aurora", "alvilin_flora_reeds_azure",
+      "alvilin_flora_reeds_violet", "alvilin_flora_shrub_aurora", "alvilin_flora_shrub_azure",
+      "alvilin_flora_shrub_violet", "alvilin_flora_starbloom_aurora", "alvilin_flora_starbloom_azure",
+      "alvilin_flora_starbloom_violet", "alvilin_flora_vines_aurora", "alvilin_flora_vines_azure",
+      "alvilin_flora_vines_violet", "alvilin_flora_willow_aurora", "alvilin_flora_willow_azure",
+      "alvilin_flora_willow_violet", "alvilin_galaxy", "alvilin_galaxy_barred", "alvilin_galaxy_colliding",
+      "alvilin_galaxy_grand", "alvilin_galaxy_starburst", "alvilin_gravitywell_azure", "alvilin_gravitywell_emerald",
+      "alvilin_gravitywell_violet", "alvilin_lamp_desert", "alvilin_lamp_desert_x3", "alvilin_lamp_desert_x8",
+      "alvilin_lamp_ember", "alvilin_lamp_ember_x3", "alvilin_lamp_ember_x8", "alvilin_lamp_gasgiant",
+      "alvilin_lamp_gasgiant_x3", "alvilin_lamp_gasgiant_x8", "alvilin_lamp_ice", "alvilin_lamp_ice_x3",
+      "alvilin_lamp_ice_x8", "alvilin_lamp_moon", "alvilin_lamp_moon_x3", "alvilin_lamp_moon_x8", "alvilin_lamp_ocean",
+      "alvilin_lamp_ocean_x3", "alvilin_lamp_ocean_x8", "alvilin_lamp_terra", "alvilin_lamp_terra_x3", "alvilin_lamp_terra_x8",
+      "alvilin_lamp_toxic", "alvilin_lamp_toxic_x3", "alvilin_lamp_toxic_x8", "alvilin_lensing_arcs", "alvilin_living_constellation",
+      "alvilin_magnetar", "alvilin_meteor_fiery", "alvilin_meteor_fireball", "alvilin_meteor_green", "alvilin_meteor_ice",
+      "alvilin_meteor_shower", "alvilin_meteorite", "alvilin_milky_way", "alvilin_nebula_cloud", "alvilin_nebula_cloud_amber_gold",
+      "alvilin_nebula_cloud_crimson_orange", "alvilin_nebula_cloud_emerald_aqua", "alvilin_nebula_cloud_teal_blue",
+      "alvilin_nebula_nursery", "alvilin_nebula_nursery_amber_gold", "alvilin_nebula_nursery_crimson_orange",
+      "alvilin_nebula_nursery_emerald_aqua", "alvilin_nebula_nursery_teal_blue", "alvilin_nebula_pillars",
+      "alvilin_nebula_pillars_amber_gold", "alvilin_nebula_pillars_crimson_orange", "alvilin_nebula_pillars_emerald_aqua",
+      "alvilin_nebula_pillars_teal_blue", "alvilin_nebula_rift", "alvilin_nebula_ring", "alvilin_nebula_ring_amber_gold",
+      "alvilin_nebula_ring_crimson_orange", "alvilin_nebula_ring_emerald_aqua", "alvilin_nebula_ring_teal_blue",
+      "alvilin_nebula_veil", "alvilin_nebula_veil_amber_gold", "alvilin_nebula_veil_crimson_orange",
+      "alvilin_nebula_veil_emerald_aqua", "alvilin_nebula_veil_teal_blue", "alvilin_night_sky", "alvilin_observers_dais",
+      "alvilin_orrery", "alvilin_orrery_x4", "alvilin_planetarium", "alvilin_planetary_nebula", "alvilin_quasar",
+      "alvilin_showcase_garden", "alvilin_showcase_hall", "alvilin_star_binary", "alvilin_star_binary_emberred",
+      "alvilin_star_binary_emerald", "alvilin_star_binary_gold", "alvilin_star_binary_iceblue", "alvilin_star_binary_rose",
+      "alvilin_star_binary_violet", "alvilin_star_burst", "alvilin_star_burst_emberred", "alvilin_star_burst_emerald",
+      "alvilin_star_burst_gold", "alvilin_star_burst_iceblue", "alvilin_star_burst_rose", "alvilin_star_burst_violet",
+      "alvilin_star_eightpoint", "alvilin_star_eightpoint_emberred", "alvilin_star_eightpoint_emerald", "alvilin_star_eightpoint_gold",
+      "alvilin_star_eightpoint_iceblue", "alvilin_star_eightpoint_rose", "alvilin_star_eightpoint_violet", "alvilin_star_fourpoint",
+      "alvilin_star_fourpoint_emberred", "alvilin_star_fourpoint_emerald", "alvilin_star_fourpoint_gold", "alvilin_star_fourpoint_iceblue",
+      "alvilin_star_fourpoint_rose", "alvilin_star_fourpoint_violet", "alvilin_star_pillar", "alvilin_star_pulsar",
+      "alvilin_star_pulsar_emberred", "alvilin_star_pulsar_emerald", "alvilin_star_pulsar_gold", "alvilin_star_pulsar_iceblue",
+      "alvilin_star_pulsar_rose", "alvilin_star_pulsar_violet", "alvilin_star_shooting", "alvilin_star_shooting_emberred",
+      "alvilin_star_shooting_emerald", "alvilin_star_shooting_gold", "alvilin_star_shooting_iceblue", "alvilin_star_shooting_rose",
+      "alvilin_star_shooting_violet", "alvilin_star_tile", "alvilin_star_twinkling", "alvilin_star_twinkling_emberred",
+      "alvilin_star_twinkling_emerald", "alvilin_star_twinkling_gold", "alvilin_star_twinkling_iceblue",
+      "alvilin_star_twinkling_rose", "alvilin_star_twinkling_violet", "alvilin_starfall", "alvilin_starfall_aurora",
+      "alvilin_starfall_cascade", "alvilin_starfall_golden", "alvilin_starfall_spiral", "alvilin_starfall_tiered",
+      "alvilin_supernova", "alvilin_supernova_blue", "alvilin_supernova_crimson", "alvilin_tunnel_cyan",
+      "alvilin_tunnel_gold", "alvilin_tunnel_violet", "alvilin_worldmap",
+    };
+  }
+}
