@@ -6,7 +6,7 @@ namespace AlviLin.Procedural
     public static partial class Shapes
     {
         // ---------------------------------------------------------------- space scene sprites
-        public static Image AccretionDisk(int w, int h, int seed)
+        public static Image AccretionDisk(int w, int h, int seed, bool voidColors = false)
         {
             var img = new Image(w, h);
             for (var y = 0; y < h; y++)
@@ -20,8 +20,9 @@ namespace AlviLin.Procedural
                     float n = Noise.Fbm(new V3(M.Cos(warp) * 3f, M.Sin(warp) * 3f, r * 10f), seed, 5);
                     float intensity = M.Pow(1f - r, 1.6f) * (0.45f + 0.9f * n);
                     // temperature ramp across the disk: dark red edge -> orange -> gold -> cream inner lip
-                    var col = Col.Ramp(1f - r,
-                        Col.Hex("7A1A05"), Col.Hex("E0461A"), Col.Hex("FFB347"), Col.Hex("FFF1D0"));
+                    var col = voidColors // the void hole: violet edge -> magenta -> pink -> pale lilac lip
+                        ? Col.Ramp(1f - r, Col.Hex("2A0A5A"), Col.Hex("8A2ACF"), Col.Hex("FF7AE0"), Col.Hex("FFE8FA"))
+                        : Col.Ramp(1f - r, Col.Hex("7A1A05"), Col.Hex("E0461A"), Col.Hex("FFB347"), Col.Hex("FFF1D0"));
                     float a = M.Clamp01(intensity * 1.4f) * M.Smooth(0f, 0.04f, r) * M.Smooth(1f, 0.7f, r);
                     img[x, y] = (col * M.Clamp01(intensity * 1.6f)).WithA(a);
                 }
