@@ -176,7 +176,7 @@ namespace AlviLin
         private static Material _panoramaWait;
 
         // The painted sky panorama's size.
-        private const int PanoramaW = 3072, PanoramaH = 768;
+        internal const int PanoramaW = 3072, PanoramaH = 768;
 
         /// <summary>
         /// The bottom of each luminance layer fades away below this fraction of its height, so the layer

@@ -7,209 +7,6 @@ namespace AlviLin
 {
     internal static partial class CosmosBuild
     {
-        // Armillary: brass base and pole, a tilted spinning globe inside three counter-rotating
-        // brass rings.
-        public static void Armillary(GameObject root)
-        {
-            Render(Child(root.transform, "Base"), MeshBuilder.Cylinder(0.28f, 0.05f, 48), CosmosAssets.BrassMat);
-            Render(Child(root.transform, "Pole"), MeshBuilder.Cylinder(0.025f, 0.57f, 16), CosmosAssets.BrassMat);
-            Transform centre = Child(root.transform, "Center", new Vector3(0f, ArmillaryY, 0f));
-            Transform globe = Child(centre, "Globe", Vector3.zero, Quaternion.Euler(0f, 0f, 23f));
-            globe.localScale = Vector3.one * 0.12f;
-            Render(globe, CosmosAssets.Sphere, CosmosAssets.Look(PlanetSpec.Terra).Body);
-            Spinner spin = root.AddComponent<Spinner>();
-            spin.Add(globe, Vector3.up, 30f, 0f);
-            Render(Child(centre, "Horizon"), MeshBuilder.Torus(0.58f, 0.016f, 96, 10), CosmosAssets.BrassMat);
-
-            float[] radii = { 0.52f, 0.44f, 0.36f };
-            float[] tilts = { 90f, 62f, 28f };
-            float[] speeds = { 36f, 26f, 17f };
-            for (int i = 0; i < radii.Length; i++)
-            {
-                Transform pivot = Child(centre, "Pivot" + i, Vector3.zero, Quaternion.Euler(0f, i * 40f, 0f));
-                Render(Child(pivot, "Ring" + i, Vector3.zero, Quaternion.Euler(tilts[i], 0f, 0f)),
-                    MeshBuilder.Torus(radii[i], 0.013f, 96, 10), CosmosAssets.BrassMat);
-                spin.Add(pivot, i % 2 == 0 ? Vector3.up : Vector3.down, speeds[i], 0f);
-            }
-            AddLight(centre, Vector3.zero, new Color(0.7f, 0.85f, 1f), 4f, 0.6f);
-        }
-
-        // World map: a brass pedestal carrying the map disc, a rim and a "you are here" marker.
-        public static void WorldMap(GameObject root)
-        {
-            Render(Child(root.transform, "Pedestal"), MeshBuilder.Cylinder(0.18f, 0.88f, 32), CosmosAssets.BrassMat);
-            Transform disc = Child(root.transform, "Disc", new Vector3(0f, MapY, 0f));
-            Transform face = Child(disc, "Face");
-            face.localScale = new Vector3(1.1f, 1f, 1.1f);
-            Render(face, CosmosAssets.DiscMesh, CosmosAssets.MapMat);
-            Render(Child(disc, "Rim"), MeshBuilder.Torus(1.12f, 0.025f, 128, 10), CosmosAssets.BrassMat);
-            Transform marker = Child(disc, "YouAreHere", new Vector3(0f, 0.04f, 0f));
-            marker.localScale = Vector3.one * 0.035f;
-            Render(marker, CosmosAssets.Sphere, CosmosAssets.Look(PlanetSpec.Sun).Body);
-
-            WorldMapDisplay display = root.AddComponent<WorldMapDisplay>();
-            display.Renderer = face.GetComponent<MeshRenderer>();
-            display.Marker = marker;
-            display.Radius = 1.1f;
-            AddLight(root.transform, new Vector3(0f, 1.4f, 0f), new Color(0.75f, 0.85f, 1f), 5f, 0.6f);
-        }
-
-        // Constellations panel: the figures side by side with their connecting lines, over a
-        // scatter of faint background stars.
-        public static void Constellations(GameObject root)
-        {
-            Transform panel = Child(root.transform, "Panel", new Vector3(0f, 1.6f, 0f));
-            var stars = new List<Star>();
-            var lines = new List<KeyValuePair<Vector3, Vector3>>();
-            float[] centers = { -1.2f, 0f, 1.2f };
-            for (int k = 0; k < Shapes.Constellations.Length; k++)
-            {
-                Constellation con = Shapes.Constellations[k];
-                Func<V3, Vector3> place = p => new Vector3(centers[k] + (p.X - 0.5f) * 1f, (p.Y - 0.5f) * 1.5f, 0f);
-                foreach (V3 s in con.Stars)
-                {
-                    Vector3 at = place(s);
-                    stars.Add(new Star { P = new V3(at.x, at.y, at.z), C = new Col(0.92f, 0.95f, 1f, 1f), Size = 0.09f });
-                }
-                for (int n = 0; n < con.Lines.Length; n += 2)
-                {
-                    lines.Add(new KeyValuePair<Vector3, Vector3>(place(con.Stars[con.Lines[n]]), place(con.Stars[con.Lines[n + 1]])));
-                }
-            }
-
-            var rng = new System.Random(5);
-            for (int i = 0; i < 140; i++)
-            {
-                stars.Add(new Star
-                {
-                    P = new V3(((float)rng.NextDouble() - 0.5f) * 3.6f, ((float)rng.NextDouble() - 0.5f) * 2f, ((float)rng.NextDouble() - 0.5f) * 0.1f),
-                    C = Col.Lerp(new Col(0.7f, 0.8f, 1f, 0.7f), new Col(1f, 0.95f, 0.85f, 0.7f), (float)rng.NextDouble()),
-                    Size = 0.02f + 0.03f * (float)rng.NextDouble()
-                });
-            }
-            FixedSystem(panel, "Stars", CosmosAssets.StarMat, stars, 1f, 0.1f);
-            Render(Child(panel, "Lines"), MeshBuilder.Lines(lines, 0.014f), CosmosAssets.LineMat);
-        }
-
-        // Binary: two planets circling a common centre, each spinning and lit in its own colour.
-        public static void Binary(GameObject root)
-        {
-            Transform centre = Child(root.transform, "Center", new Vector3(0f, BinaryY, 0f));
-            Transform pivot = Child(centre, "Pivot");
-            Spinner spin = root.AddComponent<Spinner>();
-            spin.Add(pivot, Vector3.up, 22f, 0f);
-            foreach ((PlanetSpec spec, float offset, float size) in new[] { (PlanetSpec.Ice, -0.22f, 0.16f), (PlanetSpec.Desert, 0.38f, 0.11f) })
-            {
-                Transform holder = Child(pivot, spec.Id, new Vector3(offset, 0f, 0f), Quaternion.Euler(0f, 0f, spec.TiltDeg));
-                Transform body = Child(holder, "Body");
-                body.localScale = Vector3.one * size;
-                Render(body, CosmosAssets.Sphere, CosmosAssets.Look(spec).Body);
-                spin.Add(body, Vector3.up, spec.SpinSeconds / 8f, 0f);
-                AddLight(holder, Vector3.zero, ToColor(spec.LightColor), 4f, 0.7f);
-            }
-            Render(Child(centre, "Orbit"), MeshBuilder.Ring(0.375f, 0.383f, 96), CosmosAssets.OrbitMat);
-        }
-
-        private static FixedParticles FixedSystem(Transform parent, string name, Material mat,
-            List<Star> stars, float scale, float maxScreen)
-        {
-            var go = Child(parent, name).gameObject;
-            var ps = go.AddComponent<ParticleSystem>();
-            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-
-            ParticleSystem.MainModule main = ps.main;
-            main.loop = true;
-            main.prewarm = false;
-            main.startLifetime = 1e6f;
-            main.startSpeed = 0f;
-            main.maxParticles = stars.Count + 16;
-            main.simulationSpace = ParticleSystemSimulationSpace.Local;
-            main.scalingMode = ParticleSystemScalingMode.Hierarchy;
-            main.playOnAwake = true;
-
-            ParticleSystem.EmissionModule em = ps.emission;
-            em.enabled = false;
-            ParticleSystem.ShapeModule sh = ps.shape;
-            sh.enabled = false;
-
-            var pr = ps.GetComponent<ParticleSystemRenderer>();
-            pr.sharedMaterial = mat;
-            pr.renderMode = ParticleSystemRenderMode.Billboard;
-            pr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            pr.receiveShadows = false;
-            pr.maxParticleSize = maxScreen;
-
-            var fixedPs = go.AddComponent<FixedParticles>();
-            fixedPs.System = ps;
-            fixedPs.Positions = new Vector3[stars.Count];
-            fixedPs.Colors = new Color[stars.Count];
-            fixedPs.Sizes = new float[stars.Count];
-            for (int i = 0; i < stars.Count; i++)
-            {
-                fixedPs.Positions[i] = new Vector3(stars[i].P.X, stars[i].P.Y, stars[i].P.Z) * scale;
-                fixedPs.Colors[i] = new Color(stars[i].C.R, stars[i].C.G, stars[i].C.B, stars[i].C.A);
-                fixedPs.Sizes[i] = stars[i].Size * scale;
-            }
-            ps.Play(true);
-            return fixedPs;
-        }
-
-        private static Quaternion Random3(System.Random rng)
-        {
-            return Quaternion.Euler((float)rng.NextDouble() * 360f, (float)rng.NextDouble() * 360f, (float)rng.NextDouble() * 360f);
-        }
-
-        // Opacity over a 0..1 lifetime: in by inEnd, hold, out after outStart.
-        private static Gradient Fade(float inEnd, float outStart)
-        {
-            var g = new Gradient();
-            g.SetKeys(
-                new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
-                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, inEnd), new GradientAlphaKey(1f, outStart), new GradientAlphaKey(0f, 1f) });
-            return g;
-        }
-
-        // ------------------------- sky dome ---------------------------------
-
-        public static void SkyDome(GameObject root, int style)
-        {
-            SkyDome(root, style, 4f);
-        }
-
-        public static void SkyDome(GameObject root, int style, float R)
-        {
-            SkyStyle sk = SkyDomePainter.Styles[style];
-            Color glow = sk.Cloud.Length > 0 ? ToColor(sk.Cloud[1])
-                           : sk.Aurora ? new Color(0.30f, 1.00f, 0.60f)
-                           : sk.Galaxy ? new Color(0.70f, 0.60f, 1.00f)
-                           : sk.GlowAmount > 0f ? ToColor(sk.HorizonGlow) : new Color(0.60f, 0.70f, 1.00f);
-            SkyDomeBody(root, R, CosmosAssets.SkyMaterial(style, true), glow, style, true, delegate(Transform sky, Transform stars, Light light)
-            {
-                DomeEffects(root, sk, R, sky, stars, light);
-            });
-        }
-
-        // Biome render set: sky + celestial clusters, twinkle stars and weather particles sharing the
-        // authored world radius. Fill and colliders match the full dome.
-        public static void BiomeDome(GameObject root, int biome, float R)
-        {
-            SkyLayers.BiomeSky b = SkyLayers.Biomes[biome];
-            SkyDomeBody(root, R, CosmosAssets.BiomeSkyMaterial(biome), ToColor(b.Fill), 200 + biome, b.Night,
-                delegate(Transform sky, Transform stars, Light light)
-                {
-                    BiomeWeather(root, b.Weather, R, sky.parent);
-                });
-        }
-
-        // Stone dome: a rough-hewn grotto. Vanilla Grausten roof slab in place of the painted sky,
-        // under a pool of sunshine.
-        public static void StoneDome(GameObject root, float R)
-        {
-            float arc = 2f * Mathf.PI * R;
-            Material stone = CosmosAssets.VanillaMetal("Grausten_RoofSlab_mat", new Vector2(Mathf.Round(arc / 2f), Mathf.Max(1f, Mathf.Round(Mathf.PI * R * 0.25f))), CosmosAssets.DarkMarbleMat);
-            SkyDomeBody(root, R, stone, new Color(1.00f, 0.86f, 0.62f), 300, false, null);
-        }
-
         // Open dome: no sky, no roof geometry — stone drum, rim and lights only.
         public static void OpenDome(GameObject root, float R)
         {
@@ -325,7 +122,7 @@ namespace AlviLin
         // SkyDomeBody: shared shell — drum, doorway, inner stone and trim, cap with sky, shell, rim,
         // ribs and glints, floor with inlay, twinkle stars and lights. Effects let a style add its
         // own particles.
-        private static void SkyDomeBody(GameObject root, float R, Material skyMat, Color fill, int seed, bool twinkleStars,
+        private static void SkyDomeBody(GameObject root, float R, Material skyMat, Color fill, int seed, bool night,
             Action<Transform, Transform, Light> effects, bool panorama = false, bool open = false)
         {
             DomeSnaps(root, R);
@@ -394,7 +191,7 @@ namespace AlviLin
 
             // Stars: twinkles instead of the constellation lattice.
             var starsTr = Child(cap, "Stars");
-            if (twinkleStars)
+            if (night)
             {
                 // Star rate and size scale with the dome radius.
                 float density = Mathf.Clamp(R / 4f, 0.6f, 1.3f);

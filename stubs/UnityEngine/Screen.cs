@@ -1,0 +1,26 @@
+// Stand-in for UnityEngine.Screen, Cursor and SystemInfo.
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public static class Screen
+    {
+        public static int width => 1920;
+        public static int height => 1080;
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public static class SystemInfo
+    {
+        public static GraphicsDeviceType graphicsDeviceType => EngineLoop.Headless ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
+        // Nothing here reads textures back from a GPU.
+        public static bool supportsAsyncGPUReadback => false;
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for the game's CharacterDrop: what a creature leaves behind.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class CharacterDrop : MonoBehaviour
+{
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1;
+        public int m_amountMax = 1;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's Procreation: a creature's breeding (nothing breeds in this stand-in's short sessions).
+using UnityEngine;
+
+public class Procreation : MonoBehaviour
+{
+}
