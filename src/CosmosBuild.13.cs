@@ -100,7 +100,7 @@ namespace AlviLin
         }
 
         static void LeavesAlong(Transform parent, List<Vector3> path, float t0, float t1, int count,
-            Material mat, System.Random rng, float scale, bool dense = false)
+            Material mat, System.Random rng, float scale = 0.85f, bool dense = false)
         {
             for (int i = 0; i < count; i++)
             {
@@ -126,7 +126,7 @@ namespace AlviLin
             }
         }
 
-        static void LeafCluster(Transform parent, Tip tip, int count, Material mat, System.Random rng, float scale)
+        static void LeafCluster(Transform parent, Tip tip, int count, Material mat, System.Random rng, float scale = 1f)
         {
             // Leaves are spread evenly around the tip direction, with up to 25 degrees of jitter.
             // Each is tipped 25 to 60 degrees outward, so five leaves land about 72 degrees apart.
@@ -192,7 +192,7 @@ namespace AlviLin
         //  Particle helpers
         // ---------------------------------------------------------------------
 
-        static void Pollen(Transform parent, Color color, float rate, float radius)
+        static void Pollen(Transform parent, Color color, float rate = 6f, float radius = 0.3f)
         {
             // The emitter sits at the parent's origin and spawns inside a sphere of the given
             // radius.
@@ -288,7 +288,7 @@ namespace AlviLin
         }
 
         /// <summary>Grausten stone material at the given tiling.</summary>
-        static Material Grausten(float tiling)
+        static Material Grausten(float tiling = 1f)
         {
             // The same value is used for both axes, so the texture tiles evenly.
             return CosmosAssets.VanillaMetal("Grausten_mat", new Vector2(tiling, tiling), CosmosAssets.DarkMarbleMat);

@@ -23,7 +23,7 @@ namespace AlviLin
         private static void MoonlotusPond(GameObject root, Color main, Color accent, System.Random rng)
         {
             var stone = Grausten();
-            StoneRing(root.transform, "Rim", inner: 1.07f, outer: 1.34f, height: 0.17f, count: 14, phase: 0f, stone, rng);
+            StoneRing(root.transform, "Rim", 1.07f, 1.34f, 0.17f, 14, 0f, stone, rng);
             var water = Child(root.transform, "Water", new Vector3(0f, 0.07f, 0f), Quaternion.identity);
             water.localScale = new Vector3(1.1f, 1f, 1.1f);
             Render(water, CosmosAssets.DiscMesh, PondMaterial(main));
@@ -202,7 +202,7 @@ namespace AlviLin
                 Render(vine, md.ToMesh("renreren_lantern_vine"), CosmosAssets.LineMat);
                 // Tint reads the Renderer that Render just added, so it must come after it.
                 Tint(root, vine.GetComponent<Renderer>(), main, 0.8f);
-                LeavesAlong(vine, spine, lenMin: 0.08f, lenMax: 0.95f, count: vi == 0 ? 12 : 6, mat: gemMat, rng, vi == 0 ? 0.75f : 0.6f, grape: false);
+                LeavesAlong(vine, spine, 0.08f, 0.95f, vi == 0 ? 12 : 6, gemMat, rng, vi == 0 ? 0.75f : 0.6f, false);
                 vi++;
             }
             // The suspended lanterns.
@@ -216,7 +216,7 @@ namespace AlviLin
                 var swing = Child(root.transform, "PodPivot", tip - new Vector3(0f, 0.005f, 0f), Quaternion.identity);
                 // Each lantern draws its own period and phase, so the two do not swing in unison.
                 swayParts.Add(swing, new Vector2(4f, 3f), Rnd(rng, 4f, 5.5f), Rnd(rng, 0f, 6f));
-                var chain = Stalk(swing, "Strand", Vector3.zero, Vector3.down, 0.16f, 0.008f, 0.006f, Vector3.zero, 0.2f, CosmosAssets.LineMat, rng, out var chainRoot, count: 6, tip: true);
+                var chain = Stalk(swing, "Strand", Vector3.zero, Vector3.down, 0.16f, 0.008f, 0.006f, Vector3.zero, 0.2f, CosmosAssets.LineMat, rng, out var chainRoot, sides: 6, pointed: true);
                 Tint(root, chainRoot.GetComponent<Renderer>(), main, 0.8f);
                 LeavesAlong(chainRoot, chain, 0.3f, 0.7f, 2, gemMat, rng, 0.5f, false);
                 // Relative to the pivot, yTop is -0.23 and yBot is -0.53. The glass column of
@@ -453,7 +453,7 @@ namespace AlviLin
                 // strands front to back.
                 var anchor = tip * 1f + new Vector3(tip.x, tip.y - 2.5f, 0f).normalized * -0.19000001f + new Vector3(0f, 0f, Rnd(rng, -0.12f, 0.12f));
                 var len = Rnd(rng, 0.35f, 0.9f);
-                var strand = Stalk(root.transform, "Strand" + k, anchor, Vector3.down, len, 0.007f, 0.003f, Vector3.zero, 0.7f, CosmosAssets.LineMat, rng, out var sRoot, count: 6, tip: true);
+                var strand = Stalk(root.transform, "Strand" + k, anchor, Vector3.down, len, 0.007f, 0.003f, Vector3.zero, 0.7f, CosmosAssets.LineMat, rng, out var sRoot, sides: 6, pointed: true);
                 Tint(root, sRoot.GetComponent<Renderer>(), main, 0.8f);
                 swayParts.Add(sRoot, new Vector2(3f, 3f), Rnd(rng, 4f, 6f), Rnd(rng, 0f, 6f));
                 // Leaf count follows strand length: len 0.9 gives round(6.43) = 6, and len 0.35

@@ -109,7 +109,7 @@ namespace AlviLin
 
         /// <summary>Nebula rifts: a dark gash in the sky with light falling out
         /// of it, in four colours.</summary>
-        public static readonly (string id, string name, string[] c, string hex)[] RiftColours =
+        public static readonly (string Prefab, string Name, string[] c, string hex)[] RiftColours =
         {
             ("nebula_rift_blue",   "Blue",   new[] { "060A2A", "2A5CFF", "8FD2FF", "FFFFFF" }, "6AA8FF"),
             ("nebula_rift_green",  "Green",  new[] { "03180C", "18A050", "9CFF8A", "FFFFFF" }, "6AFF9A"),

@@ -557,7 +557,7 @@ namespace AlviLin
                 // positive value gives at least 8.
                 ParticleSystem em = Emitter(field, "Embers", Vector3.zero, Quaternion.identity,
                     CosmosAssets.Sparkle0Mat, (int)(s.Embers * 4f) + 8, s.Embers,
-                    life: R(2f, 4f), size: R(0.04f, 0.08f), additive: true);
+                    life: R(2f, 4f), size: R(0.04f, 0.08f), prewarm: true);
                 // span is Volume doubled, so a Volume of (3, 1, 3) gives a 6 by 2 by 6 box.
                 Box(em, span);
                 var m = em.main;
@@ -573,7 +573,7 @@ namespace AlviLin
                 // ice motes: small star-sparkle crosses drifting
                 ParticleSystem emf = Emitter(field, "Frost", Vector3.zero, Quaternion.identity,
                     CosmosAssets.Sparkle4Mat, (int)(s.Frost * 3f) + 8, s.Frost,
-                    life: R(1.5f, 3f), size: R(0.08f, 0.16f), additive: true);
+                    life: R(1.5f, 3f), size: R(0.08f, 0.16f), prewarm: true);
                 // Frost uses three per unit plus 8 for its count argument, so Frost 3 gives 17,
                 // and it fills the same doubled box.
                 Box(emf, span);

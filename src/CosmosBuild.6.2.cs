@@ -145,7 +145,7 @@ namespace AlviLin
                 {
                     float ang = (45f + k * 90f) * Mathf.Deg2Rad;
                     AddLight(root.transform, new Vector3(Mathf.Sin(ang) * (R - 0.5f), 0.25f, Mathf.Cos(ang) * (R - 0.5f)),
-                        fill, radius: Mathf.Max(PadHeight, R * 0.9f), intensity: 0.7f);
+                        fill, range: Mathf.Max(PadHeight, R * 0.9f), intensity: 0.7f);
                 }
                 // Cove: a soft ring just inside the drum, tinted with the fill colour.
                 var cove = Child(root.transform, "Cove", new Vector3(0f, 0.09f, 0f));
@@ -213,7 +213,7 @@ namespace AlviLin
             // Lights: a sun under the cap (unless open) and a low wash near the floor.
             Light sun = open ? null : AddLight(cap, new Vector3(0f, R * 0.30f, 0f), fill, (R + 3f) * 1.8f, 1.0f);
             AddLight(root.transform, new Vector3(0f, 1.2f, 0f), Color.Lerp(fill, Color.white, 0.5f),
-                radius: R * 1.8f, intensity: open ? 0.3f : 0.5f);
+                range: R * 1.8f, intensity: open ? 0.3f : 0.5f);
 
             // Per-style effects (weather emitter etc.) with the sky, stars and sun light.
             effects?.Invoke(sky, starsTr, sun);

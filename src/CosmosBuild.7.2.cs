@@ -92,7 +92,7 @@ namespace AlviLin
             var posts = new MeshData(); var glow = new MeshData();
             foreach (float sx in new[] { -door, door })
             {
-                FloraShapes.AddSolidTube(posts, new List<Vector3> { new Vector3(sx, 0, zf), new Vector3(sx, 3f, zf) }, 0.09f, 0.09f, 8, close: false);
+                FloraShapes.AddSolidTube(posts, new List<Vector3> { new Vector3(sx, 0, zf), new Vector3(sx, 3f, zf) }, 0.09f, 0.09f, 8, false);
                 float ix = sx - Mathf.Sign(sx) * 0.1f;
                 FloraShapes.AddTube(glow, new List<Vector3> { new Vector3(ix, 0.1f, zf), new Vector3(ix, 2.9f, zf) }, 0.025f, 0.025f, 6);
             }

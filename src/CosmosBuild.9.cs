@@ -214,7 +214,7 @@ namespace AlviLin
 
         // ---------- shared particle bits ------------------------------------
         private static FixedParticles Points(Transform parent, string name, Material mat, List<Pt> pts,
-            float maxScreen, Color[] palette = null, int slots = 1, Light light = null, int lightSlot = 0, Color? tint = null)
+            float maxScreen = 1f, Color[] palette = null, int slots = 1, Light light = null, int lightSlot = 0, Color? tint = null, Color? color = null, int coreMono = 0)
         {
             // Colour is chosen in this order: the Pt's own colour; otherwise the palette entry at
             // Slot, clamped to 0..slots-1; otherwise the tint; otherwise white. For example, Slot
@@ -223,11 +223,13 @@ namespace AlviLin
             var stars = new List<SkyStar>(pts.Count);
             foreach (var p in pts)
             {
-                var col = p.HasC ? p.C : (palette != null ? palette[Mathf.Clamp(p.Slot, 0, slots - 1)] : (tint ?? Color.white));
+                var col = p.HasC ? p.C : (palette != null ? palette[Mathf.Clamp(p.Slot, 0, slots - 1)] : (tint ?? color ?? Color.white));
                 col = col * p.Bright;
                 stars.Add(new SkyStar { P = new Procedural.V3(p.P.x, p.P.y, p.P.z), C = new SkyColor(col.r, col.g, col.b, p.Alpha), Size = p.Size });
             }
             var fp = FixedSystem(parent, name, mat, stars, 1f, maxScreen);
+            // coreMono > 0: a white core a third of each star's size, like the lantern's Heart under its Star.
+            if (coreMono > 0) Points(parent, name + "Core", CosmosAssets.Sparkle0Mat, pts.Select(p => new Pt(p.P, p.Size / 3f, 0, p.Bright, p.Alpha, p.Rot).WithColor(Color.white)).ToList(), maxScreen);
             // Rotations line up by index with the stars built above, one entry per Pt.
             fp.Rotations = pts.Select(p => p.Rot).ToArray();
             // A palette attaches PaletteParticles with the same per-point slot, brightness and
@@ -263,7 +265,8 @@ namespace AlviLin
         /// <summary>A plain particle stream with no per-particle colour or size
         /// behaviour of its own; the helpers below layer motion and alpha on top.</summary>
         private static ParticleSystem Emitter(Transform parent, string name, Vector3 pos, Quaternion rot,
-            Material mat, int max, float rate, ParticleSystem.MinMaxCurve life, ParticleSystem.MinMaxCurve size, bool prewarm = true)
+            Material mat, int max, float rate, ParticleSystem.MinMaxCurve life, ParticleSystem.MinMaxCurve size, bool prewarm = true,
+            bool loop = true, bool worldSpace = false)
         {
             var t = Child(parent, name, pos, rot);
             // A freshly added system plays on awake. Stopping and clearing first lets the main
@@ -273,7 +276,7 @@ namespace AlviLin
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
 
             var main = ps.main;
-            main.loop = true;
+            main.loop = loop;
             main.prewarm = prewarm;
             main.duration = 5f;
             main.startLifetime = life;
@@ -283,7 +286,7 @@ namespace AlviLin
             main.maxParticles = Mathf.Max(4, max);
             // Local simulation keeps live particles attached to the piece when it moves, and
             // hierarchy scaling makes parent scales resize them.
-            main.simulationSpace = ParticleSystemSimulationSpace.Local;
+            main.simulationSpace = worldSpace ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
             main.scalingMode = ParticleSystemScalingMode.Hierarchy;
             main.playOnAwake = true;
 
@@ -440,7 +443,7 @@ namespace AlviLin
             return ps;
         }
 
-        private static void Tint(GameObject root, Renderer r, Color c, float alpha)
+        private static void Tint(GameObject root, Renderer r, Color c, float alpha = 0.8f)
         {
             // One AdditiveTint per root collects every tinted renderer. Targets and Tints grow
             // together, so entries stay paired by index, and the stored colour is half strength

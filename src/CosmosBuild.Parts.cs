@@ -491,6 +491,9 @@ namespace AlviLin
             return t;
         }
 
+        public static Transform Child(Transform parent, string name) => Child(parent, name, Vector3.zero, Quaternion.identity);
+        public static Transform Child(Transform parent, string name, Vector3 localPos) => Child(parent, name, localPos, Quaternion.identity);
+
         // A mesh renderer without shadows or probes.
         private static void Render(Transform t, Mesh mesh, Material mat)
         {
@@ -566,8 +569,8 @@ namespace AlviLin
             // BeamHeight is attached before either builder runs, and both build under the same
             // column.
             root.AddComponent<BeamHeight>().Column = column;
-            // Only Skylight gets the skylight; any other kind falls through to Hearth.
-            if (def.Item4 == BeamKind.Skylight) Skylight(root, column, color);
+            // Only Clearlight gets the skylight; any other kind falls through to Hearth.
+            if (def.Item4 == BeamKind.Clearlight) Skylight(root, column, color);
             else Hearth(root, column, color);
         }
     }

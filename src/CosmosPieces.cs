@@ -89,7 +89,7 @@ namespace AlviLin
             for (int i = 0; i < CosmosAssets.CrystalKinds.Length; i++)
             {
                 int kind = i;
-                defs.Add(Simple("crystal_" + CosmosAssets.CrystalKinds[kind].Prefab, CosmosAssets.CrystalKinds[kind].Label,
+                defs.Add(Simple("crystal_" + CosmosAssets.CrystalKinds[kind].Kind, CosmosAssets.CrystalKinds[kind].Label,
                     "A glowing crystal cluster. Sits on the ground.",
                     go => CosmosBuild.Crystal(go, kind), () => CosmosAssets.CrystalIcons[kind], new Vector3(0f, 0.45f, 0f), 0.45f, 0.75f, new Vector3(0f, 0.3f, -1f)));
             }
@@ -178,6 +178,7 @@ namespace AlviLin
             });
 
             defs.AddRange(SkyPieces.Defs());
+            defs.AddRange(GeneratedProps.Defs());
 
             // The showcase markers are not offered as pieces.
             defs.RemoveAll(d => d.Prefab.StartsWith("alvilin_showcase_", StringComparison.Ordinal));

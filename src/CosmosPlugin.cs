@@ -285,6 +285,9 @@ namespace AlviLin
             _harmony.Patch(
                 AccessTools.Method(typeof(GameCamera), nameof(GameCamera.UpdateCamera)),
                 prefix: new HarmonyMethod(typeof(TelescopeView), nameof(TelescopeView.UpdateCameraPrefix)));
+            _harmony.Patch(
+                AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.Destroy), new[] { typeof(GameObject) }),
+                prefix: new HarmonyMethod(typeof(CosmosPlugin), nameof(RemovingPrefix)));
             var gizmoUpdate = CosmosMove.GizmoUpdateTarget();
             if (gizmoUpdate != null)
             {
@@ -335,6 +338,9 @@ namespace AlviLin
             ReleaseStatics();
             Logger.LogInfo(string.Format("Cosmos unload timing: {0} ms", unloadTimer.ElapsedMilliseconds));
         }
+
+        // The game removes a networked object (a piece with the hammer, or broken): its IRemoved parts undo their work first.
+        private static void RemovingPrefix(GameObject __0) { if (__0) foreach (IRemoved r in __0.GetComponentsInChildren<IRemoved>(true)) r.OnRemoved(); }
 
         /// The mod's static caches (meshes, materials, dictionaries, cloned prefabs) outlive the
         /// destroyed game objects otherwise: clear them so the garbage collector can take them.

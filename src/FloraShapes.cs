@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -70,6 +71,11 @@ namespace AlviLin
         // and flat caps at both ends.
         public static void AddSolidTube(MeshData md, List<Vector3> path, float r0, float r1,
             int sides, bool barkUv = false)
+            => AddProfileTube(md, path, t => Mathf.Lerp(r0, r1, t), sides, barkUv);
+
+        // The same tube, its radius a profile along the path (t 0 at the start, 1 at the end).
+        public static void AddProfileTube(MeshData md, List<Vector3> path, Func<float, float> radius,
+            int sides, bool barkUv = false)
         {
             int n = path.Count;
             if (n < 2) { return; }
@@ -87,7 +93,7 @@ namespace AlviLin
                 prev = d;
                 Vector3 up = Vector3.Cross(d, side);
                 if (i > 0) { arc += Vector3.Distance(path[i], path[i - 1]); }
-                float r = Mathf.Lerp(r0, r1, i / (float)(n - 1));
+                float r = radius(i / (float)(n - 1));
                 var ring = new Vector3[sides + 1];
                 for (int s = 0; s <= sides; s++)
                 {
@@ -107,7 +113,7 @@ namespace AlviLin
                 }
             if (barkUv)
             {
-                Vector3 tip = path[n - 1] + (path[n - 1] - path[n - 2]).normalized * r1 * 1.5f;
+                Vector3 tip = path[n - 1] + (path[n - 1] - path[n - 2]).normalized * radius(1f) * 1.5f;
                 int tipIdx = md.V.Count;
                 md.V.Add(tip);
                 md.UV.Add(new Vector2(0.5f, arc * 1.2f + 0.05f));
@@ -158,6 +164,7 @@ namespace AlviLin
             r = Mathf.Max(r, s.MinRadius);
             float taperR = Mathf.Max(r * s.Taper, s.MinRadius);
             AddSolidTube(md, path, r, taperR, Mathf.Max(4, s.Sides - depth * 2), true);
+            s.Paths?.Add(new BranchPath { Path = path, R0 = r, R1 = taperR, Depth = depth });
             Vector3 end = path[path.Count - 1];
             Vector3 endDir = (path[path.Count - 1] - path[path.Count - 2]).normalized;
             if (depth >= s.MaxDepth)

@@ -13,7 +13,7 @@ Mesh m = Sphereish(40, 20, d => 1f + 0.55f * (Procedural.Noise.Fbm(d * 1.1f, see
 m.RecalculateNormals(); WeldNormals(m); m.RecalculateTangents(); return m;
 }
 
-static Mesh Sphereish(int lonSeg, int latSeg, Func<Procedural.V3, float> radius) {
+public static Mesh Sphereish(int lonSeg, int latSeg, Func<Procedural.V3, float> radius) {
 var v = new List<Vector3>(); var uv = new List<Vector2>();
 for (int la = 0; la <= latSeg; la++)
 for (int lo = 0; lo <= lonSeg; lo++) {
@@ -34,6 +34,37 @@ m2.SetVertices(v); m2.SetUVs(0, uv);
 if (radius == null) { m2.SetNormals(v); m2.RecalculateTangents(); }
 m2.SetTriangles(tri, 0); m2.RecalculateBounds();
 return m2;
+}
+
+// Flat-shaded copy named name: every triangle gets its own three vertices (uv kept) and its face normal.
+public static Mesh Faceted(Mesh src, string name) {
+Vector3[] sv = src.vertices; Vector2[] su = src.uv; int[] st = src.triangles;
+var v=new List<Vector3>(); var n=new List<Vector3>(); var uv=new List<Vector2>(); var tri=new List<int>();
+for (int i=0;i+2<st.Length;i+=3){
+ Vector3 f=Vector3.Cross(sv[st[i+1]]-sv[st[i]], sv[st[i+2]]-sv[st[i]]).normalized;
+ for (int k=0;k<3;k++){ tri.Add(v.Count); v.Add(sv[st[i+k]]); n.Add(f); uv.Add(su.Length==sv.Length ? su[st[i+k]] : Vector2.zero); }
+}
+Mesh m=Build(v,n,uv,tri); m.name=name; return m;
+}
+
+// Surface of revolution about Y: profile points are (radius, height), turned in seg steps.
+// Faces point out of the region the profile encloses with the axis; degenerate ones (on the axis) are dropped.
+public static Mesh Revolve(Vector2[] profile, int seg) {
+var v=new List<Vector3>(); var uv=new List<Vector2>(); var tri=new List<int>();
+int row=profile.Length;
+float area=profile[row-1].x*profile[row-1].y-profile[0].x*profile[0].y; // closing along the axis
+for (int j=0;j+1<row;j++) area+=profile[j].x*profile[j+1].y-profile[j+1].x*profile[j].y;
+float side=area<0f ? 1f : -1f; // clockwise in (radius, height): outside is left of the travel
+for (int i=0;i<=seg;i++){ float a=(float)i/seg*Mathf.PI*2f;
+ for (int j=0;j<row;j++){ v.Add(new Vector3(Mathf.Cos(a)*profile[j].x, profile[j].y, Mathf.Sin(a)*profile[j].x)); uv.Add(new Vector2((float)i/seg,(float)j/(row-1))); } }
+for (int i=0;i<seg;i++) for (int j=0;j+1<row;j++){
+ Vector2 d=profile[j+1]-profile[j]; float a=(i+0.5f)/seg*Mathf.PI*2f;
+ Vector3 want=new Vector3(Mathf.Cos(a)*-d.y, d.x, Mathf.Sin(a)*-d.y)*side;
+ int p=i*row+j, q=p+row;
+ foreach (var t in new[]{ (p,q,q+1), (p,q+1,p+1) })
+  if (Vector3.Cross(v[t.Item2]-v[t.Item1], v[t.Item3]-v[t.Item1]).sqrMagnitude>1e-12f) AddFacing(tri,v,want,t.Item1,t.Item2,t.Item3);
+}
+Mesh m=new Mesh(); m.SetVertices(v); m.SetUVs(0,uv); m.SetTriangles(tri,0); m.RecalculateNormals(); m.RecalculateBounds(); return m;
 }
 
 // Normalize+average normals across coincident vertices: removes the shading seams

@@ -31,5 +31,7 @@ namespace AlviLin
     public float MinRadius = 0.006f, Up = 0.2f, Wobble = 0.25f;
     public float Droop = 0f;
     public int Steps = 7, Sides = 8;
+    // When set, Grow adds every branch's path, end radii and depth to it.
+    public List<BranchPath> Paths;
   }
 }

@@ -13,6 +13,9 @@ namespace AlviLin
         public Transform Aim;
         public ParticleSystem Halo;
         public Renderer[] Renderers = new Renderer[0];
+        // One hit splash per fan, built hidden (its renderer off).
+        public Transform[] Splashes = new Transform[0];
+        public Renderer[] SplashRenderers = new Renderer[0];
         public Light[] Spills = new Light[0];
         public Light Spot;
         public ParticleSystem Sparkles;

@@ -28,7 +28,7 @@ namespace AlviLin
     internal static class Showcases
     {
         // Display name and radius for each layout.
-        public static readonly Dictionary<string, (string name, float radius)> Layouts =
+        public static readonly Dictionary<string, (string Label, float Reach)> Layouts =
             new Dictionary<string, (string, float)>
         {
             { "hall", ("Celestial Hall", 5.5f) },

@@ -18,6 +18,8 @@ public sealed class SupernovaCycle : MonoBehaviour, IBoothPrepare
     public Light Flash;
     public float LightBase = 0.8f;
     public float LightPeak = 6f;
+    // The impact nova: when set (>= 0), the cycle runs once from this time and holds its end instead of looping.
+    public double OneShotAt = -1d;
 
     private float _last = -1f;
     MaterialPropertyBlock _block;
@@ -48,7 +50,8 @@ public sealed class SupernovaCycle : MonoBehaviour, IBoothPrepare
 
     void Apply(bool _)
     {
-        float t = (float)(CosmosTime.Now % Period);
+        float t = OneShotAt >= 0d ? (float)System.Math.Min(CosmosTime.Now - OneShotAt, Period - 0.001d)
+            : (float)(CosmosTime.Now % Period);
         float d = t - BurstAt;   // >=0 after the burst
 
         if (_last >= 0f)

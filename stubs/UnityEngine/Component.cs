@@ -15,7 +15,6 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
         public override string name { get => _go?.name; set { if (_go != null) _go.name = value; } }
-        public string tag { get => _go?.tag; set { if (_go != null) _go.tag = value; } }
 
         public T GetComponent<T>() => _go.GetComponent<T>();
         public T[] GetComponents<T>() => _go.GetComponents<T>();

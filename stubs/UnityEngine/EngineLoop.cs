@@ -144,7 +144,7 @@ namespace UnityEngine
                 var due = _destroys.FindAll(d => d.at <= Time.time);
                 if (due.Count == 0) break;
                 _destroys.RemoveAll(d => d.at <= Time.time);
-                foreach (var d in due) Object.DestroyImmediate(d.obj, true);
+                foreach (var d in due) Object.DestroyImmediate(d.obj);
             }
         }
     }

@@ -27,7 +27,7 @@ namespace UnityEngine
         // Gives a new identity and enters the registry (also for copies made without a constructor).
         internal void Register()
         {
-            _id = ++_nextId;
+            _id = System.Threading.Interlocked.Increment(ref _nextId);
             _destroyed = false;
             Registry.Add(this);
         }
@@ -67,8 +67,7 @@ namespace UnityEngine
             if (!Alive(obj)) return;
             EngineLoop.ScheduleDestroy(obj, t);
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
             switch (obj)
@@ -108,35 +107,43 @@ namespace UnityEngine
         static readonly List<WeakReference<Object>> _assets = new List<WeakReference<Object>>();
         static int _sceneDead;
 
+        static readonly object _lock = new object();   // painters may make textures on worker threads
+
         internal static void Add(Object o)
         {
-            if (o is GameObject || o is Component) _scene.Add(o);
-            else
+            lock (_lock)
             {
-                if (_assets.Count > 1024 && (_assets.Count & 1023) == 0) _assets.RemoveAll(w => !w.TryGetTarget(out var t) || t._destroyed);
-                _assets.Add(new WeakReference<Object>(o));
+                if (o is GameObject || o is Component) _scene.Add(o);
+                else
+                {
+                    if (_assets.Count > 1024 && (_assets.Count & 1023) == 0) _assets.RemoveAll(w => !w.TryGetTarget(out var t) || t._destroyed);
+                    _assets.Add(new WeakReference<Object>(o));
+                }
             }
         }
 
         internal static void Remove(Object o)
         {
-            if (o is GameObject || o is Component)
-            {
+            if (o is not GameObject && o is not Component) return;
+            lock (_lock)
                 if (++_sceneDead > 256) { _scene.RemoveAll(x => x._destroyed); _sceneDead = 0; }
-            }
         }
 
         internal static List<Object> Scene()
         {
-            if (_sceneDead > 0) { _scene.RemoveAll(x => x._destroyed); _sceneDead = 0; }
-            return new List<Object>(_scene);
+            lock (_lock)
+            {
+                if (_sceneDead > 0) { _scene.RemoveAll(x => x._destroyed); _sceneDead = 0; }
+                return new List<Object>(_scene);
+            }
         }
 
         internal static List<Object> All()
         {
             var all = Scene();
-            foreach (var w in _assets)
-                if (w.TryGetTarget(out var o) && !o._destroyed) all.Add(o);
+            lock (_lock)
+                foreach (var w in _assets)
+                    if (w.TryGetTarget(out var o) && !o._destroyed) all.Add(o);
             return all;
         }
 
@@ -144,14 +151,17 @@ namespace UnityEngine
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            _assets.RemoveAll(w => !w.TryGetTarget(out var t) || t._destroyed);
+            lock (_lock) _assets.RemoveAll(w => !w.TryGetTarget(out var t) || t._destroyed);
         }
 
         internal static void Clear()
         {
-            foreach (var o in _scene) o._destroyed = true;
-            _scene.Clear();
-            _sceneDead = 0;
+            lock (_lock)
+            {
+                foreach (var o in _scene) o._destroyed = true;
+                _scene.Clear();
+                _sceneDead = 0;
+            }
         }
     }
 }

@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine.ParticleSystem, its modules, MinMaxCurve/MinMaxGradient and the ParticleSystem* enums:
+// Stand-in for UnityEngine.ParticleSystem, ParticleSystemRenderer, the modules, MinMaxCurve/MinMaxGradient and the ParticleSystem* enums:
 // the modules write through to the system, and the system keeps a list of live particles that Emit, Simulate
-// and the frame step fill, age and move (nothing is drawn).
+// and the passing engine time fill, age and move (nothing is drawn).
 using System;
 using System.Collections.Generic;
 
@@ -328,17 +328,27 @@ namespace UnityEngine
         bool _playing, _emitting, _paused;
         float _time, _emitDebt;
         int _stateOf;
+        double _clock;
 
-        // Run state belongs to this instance: a new system, or the copy Instantiate made, starts afresh
-        // with no particles, playing when playOnAwake says so.
+        // Brings the run state up to the engine clock before it is read or changed. Run state belongs to this
+        // instance: a new system, or the copy Instantiate made, starts afresh with no particles, playing when
+        // playOnAwake says so. Then the time passed since the last look is simulated while the object is active.
         void Fresh()
         {
-            if (_stateOf == GetInstanceID()) return;
-            _stateOf = GetInstanceID();
-            _particles.Clear();
-            _playing = _emitting = m_playOnAwake;
-            _paused = false; _time = 0f; _emitDebt = 0f;
-            Reseed();
+            double now = Time.timeAsDouble;
+            if (_stateOf != GetInstanceID())
+            {
+                _stateOf = GetInstanceID();
+                _particles.Clear();
+                _playing = _emitting = m_playOnAwake;
+                _paused = false; _time = 0f; _emitDebt = 0f; _clock = now;
+                Reseed();
+                return;
+            }
+            if (now <= _clock) { _clock = now; return; }
+            float dt = (float)(now - _clock);
+            _clock = now;
+            if (gameObject != null && gameObject.activeInHierarchy) Advance(dt, 1f / 30f);
         }
 
         public uint randomSeed { get => m_randomSeed; set { m_randomSeed = value; _rng = new System.Random((int)value); } }
@@ -508,9 +518,8 @@ namespace UnityEngine
 
         // One step of dt seconds: particles age and move (gravity and velocity over lifetime included); the
         // emitter's clock runs, emitting by rate and bursts, looping or running out after its duration.
-        internal void Step(float dt)
+        void Step(float dt)
         {
-            Fresh();
             if (_paused || dt <= 0f) return;
             bool world = m_simulationSpace == ParticleSystemSimulationSpace.World;
             Transform tr = transform;
@@ -559,10 +568,5 @@ namespace UnityEngine
             if (!_emitting && _particles.Count == 0) _playing = false;
         }
 
-        // Steps every live system of an active object; the frame driver calls it once a frame.
-        internal static void StepAll(float dt)
-        {
-            foreach (var ps in FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None)) ps.Step(dt);
-        }
     }
 }

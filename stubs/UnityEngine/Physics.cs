@@ -19,12 +19,12 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // The engine's built-in layers and the game's layers that src/ names (numbers past 7 are this stand-in's).
+        // The engine's built-in layers and the game's layers that src/ and the game stand-in name (numbers past 7 are this stand-in's).
         static readonly string[] Names = new string[32];
         static LayerMask()
         {
             Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water"; Names[5] = "UI";
-            string[] game = { "Default_small", "piece", "piece_nonsolid", "terrain", "static_solid", "character_trigger", "ghost", "vehicle" };
+            string[] game = { "Default_small", "piece", "piece_nonsolid", "terrain", "static_solid", "character_trigger", "ghost", "vehicle", "character", "item" };
             for (int i = 0; i < game.Length; i++) Names[8 + i] = game[i];
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.RenderTexture and its enums (a render target whose pixels are held in memory).
+// Stand-in for UnityEngine.RenderTexture (a render target whose pixels are held in memory), Sprite, GL and Graphics (nothing drawn; Blit copies).
 using System.Collections.Generic;
 
 namespace UnityEngine

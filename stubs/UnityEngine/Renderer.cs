@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Renderer, MeshRenderer, SkinnedMeshRenderer, MeshFilter and ParticleSystemRenderer (settings held; nothing drawn).
+// Stand-in for UnityEngine.Renderer, MeshRenderer, SkinnedMeshRenderer and MeshFilter (settings held; nothing drawn).
 using UnityEngine.Rendering;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine.Rendering and UnityEngine.Experimental.Rendering enums and helpers that src/ uses.
+// Stand-in for the UnityEngine.Rendering and UnityEngine.Experimental.Rendering enums and helpers that src/ uses, and Unity.Collections.NativeArray.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;

@@ -12,7 +12,7 @@ public class Character : MonoBehaviour
     public float m_runSpeed = 7f;
     public float m_jumpForce = 8f;
     public float m_airControl = 0.1f;
-    public float m_health = 50f;
+    public float m_health = 100f;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -37,7 +37,7 @@ public class Character : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
-        m_seman = new SEMan(this);
+        m_seman = new SEMan();
         m_maxAirAltitude = transform.position.y;
         m_lookDir = transform.forward;
     }
@@ -82,12 +82,10 @@ public class Character : MonoBehaviour
         if (m_seman != null && !IsDead()) m_seman.Update(Time.deltaTime);
     }
 
-    protected virtual bool IsKinematicNow() => !m_body || m_body.isKinematic;
-
     // Walking, jumping and gravity, integrated on the physics clock.
     protected virtual void FixedUpdate()
     {
-        if (IsKinematicNow() || (m_nview && !m_nview.IsValid())) return;
+        if (!m_body || m_body.isKinematic || (m_nview && !m_nview.IsValid())) return;
         float dt = Time.fixedDeltaTime;
         Vector3 pos = transform.position;
         Vector3 v = m_body.linearVelocity;
@@ -98,7 +96,8 @@ public class Character : MonoBehaviour
         float speed = baseSpeed;
         m_seman.ModifySpeed(baseSpeed, ref speed, this, dir);
         Vector3 want = dir * speed;
-        float control = m_groundContact || m_swimming ? 1f : Mathf.Clamp01(m_airControl);
+        // Feet on the ground steer fully (unless something is throwing the body upwards); in the air, by m_airControl.
+        float control = (m_groundContact && v.y <= 0.01f) || m_swimming ? 1f : Mathf.Clamp01(m_airControl);
         v.x = Mathf.Lerp(v.x, want.x, control);
         v.z = Mathf.Lerp(v.z, want.z, control);
 

@@ -3,5 +3,4 @@ using UnityEngine;
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
 }

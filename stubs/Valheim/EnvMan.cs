@@ -21,30 +21,33 @@ public class EnvMan : MonoBehaviour
     Vector3 m_windDir = Vector3.forward;
     float m_windIntensity;
 
-    // The weathers this world has: name, wet, cold, freezing, dark, wind min and max, fog by day, what falls.
-    static readonly (string name, bool wet, bool cold, bool freezing, bool dark, float windMin, float windMax, float fog, string fx)[] Weathers =
+    // The weathers this world has: name, wet, cold, freezing, dark, wind min and max, fog by day, what falls,
+    // and the ambient sound loop it plays.
+    static readonly (string name, bool wet, bool cold, bool freezing, bool dark, float windMin, float windMax, float fog, string fx, string amb)[] Weathers =
     {
-        ("Clear", false, false, false, false, 0.1f, 0.5f, 0.002f, null),
-        ("Misty", false, false, false, false, 0.1f, 0.3f, 0.02f, "Mist"),
-        ("LightRain", true, false, false, false, 0.2f, 0.6f, 0.006f, "Rain"),
-        ("Rain", true, false, false, false, 0.4f, 0.8f, 0.01f, "Rain"),
-        ("ThunderStorm", true, false, false, false, 0.7f, 1f, 0.015f, "Rain+Lightning"),
-        ("DeepForest Mist", false, false, false, false, 0.1f, 0.4f, 0.015f, "Mist"),
-        ("SwampRain", true, false, false, false, 0.2f, 0.5f, 0.02f, "Rain"),
-        ("Heath clear", false, false, false, false, 0.3f, 0.8f, 0.002f, null),
-        ("Snow", false, true, false, false, 0.3f, 0.7f, 0.01f, "Snow"),
-        ("SnowStorm", false, true, true, false, 0.8f, 1f, 0.03f, "Snow"),
-        ("Twilight_Clear", false, true, false, false, 0.1f, 0.4f, 0.004f, null),
-        ("Twilight_Snow", false, true, true, false, 0.3f, 0.6f, 0.01f, "Snow"),
-        ("Twilight_SnowStorm", false, true, true, false, 0.8f, 1f, 0.03f, "Snow"),
-        ("Mistlands_clear", false, false, false, false, 0.1f, 0.3f, 0.03f, "Mist"),
-        ("Ashlands_ashrain", false, false, false, false, 0.3f, 0.7f, 0.01f, "Ash"),
-        ("Darklands_dark", false, false, false, true, 0.1f, 0.3f, 0.02f, "Mist"),
-        ("Eikthyr", true, false, false, false, 0.8f, 1f, 0.01f, "Rain+Lightning"),
-        ("Crypt", false, false, false, true, 0f, 0f, 0.03f, "Mist"),
-        ("Caves", false, true, false, true, 0f, 0f, 0.02f, "Snow"),
-        ("Ghosts", false, false, false, true, 0.1f, 0.2f, 0.02f, "Mist"),
+        ("Clear", false, false, false, false, 0.1f, 0.5f, 0.002f, null, "meadows"),
+        ("Misty", false, false, false, false, 0.1f, 0.3f, 0.02f, "Mist", "mist"),
+        ("LightRain", true, false, false, false, 0.2f, 0.6f, 0.006f, "Rain", "rain"),
+        ("Rain", true, false, false, false, 0.4f, 0.8f, 0.01f, "Rain", "rain"),
+        ("ThunderStorm", true, false, false, false, 0.7f, 1f, 0.015f, "Rain+Lightning", "storm"),
+        ("DeepForest Mist", false, false, false, false, 0.1f, 0.4f, 0.015f, "Mist", "forest"),
+        ("SwampRain", true, false, false, false, 0.2f, 0.5f, 0.02f, "Rain", "rain"),
+        ("Heath clear", false, false, false, false, 0.3f, 0.8f, 0.002f, null, "plains"),
+        ("Snow", false, true, false, false, 0.3f, 0.7f, 0.01f, "Snow", "snow"),
+        ("SnowStorm", false, true, true, false, 0.8f, 1f, 0.03f, "Snow", "blizzard"),
+        ("Twilight_Clear", false, true, false, false, 0.1f, 0.4f, 0.004f, null, "north"),
+        ("Twilight_Snow", false, true, true, false, 0.3f, 0.6f, 0.01f, "Snow", "snow"),
+        ("Twilight_SnowStorm", false, true, true, false, 0.8f, 1f, 0.03f, "Snow", "blizzard"),
+        ("Mistlands_clear", false, false, false, false, 0.1f, 0.3f, 0.03f, "Mist", "mistlands"),
+        ("Ashlands_ashrain", false, false, false, false, 0.3f, 0.7f, 0.01f, "Ash", "ash"),
+        ("Darklands_dark", false, false, false, true, 0.1f, 0.3f, 0.02f, "Mist", "forest"),
+        ("Eikthyr", true, false, false, false, 0.8f, 1f, 0.01f, "Rain+Lightning", "storm"),
+        ("Crypt", false, false, false, true, 0f, 0f, 0.03f, "Mist", "crypt"),
+        ("Caves", false, true, false, true, 0f, 0f, 0.02f, "Snow", "cave"),
+        ("Ghosts", false, false, false, true, 0.1f, 0.2f, 0.02f, "Mist", "crypt"),
     };
+
+    readonly Dictionary<string, AudioClip> m_loops = new Dictionary<string, AudioClip>();
 
     void Awake()
     {
@@ -59,6 +62,8 @@ public class EnvMan : MonoBehaviour
                 m_fogDensityEvening = w.fog * 2f, m_fogDensityNight = w.fog * 3f,
             };
             if (w.fx != null) env.m_psystems = new[] { Effect(w.name, w.fx) };
+            if (!m_loops.TryGetValue(w.amb, out AudioClip loop)) m_loops[w.amb] = loop = new AudioClip { name = "amb_" + w.amb };
+            env.m_ambientLoop = loop;
             m_environments.Add(env);
         }
     }

@@ -215,8 +215,6 @@ public class Player : Humanoid
         }
     }
 
-    internal List<Piece> GetAvailablePieces() => m_availablePieces;
-
     internal bool SetSelectedPiece(string prefabName)
     {
         UpdateAvailablePiecesList();

@@ -4,10 +4,7 @@ using UnityEngine;
 
 public class SEMan
 {
-    readonly Character m_character;
     readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public SEMan(Character character) { m_character = character; }
 
     // A copy of the template is what the character carries; an effect already there has its time reset.
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
@@ -21,7 +18,6 @@ public class SEMan
         }
         StatusEffect se = Object.Instantiate(statusEffect);
         se.name = statusEffect.name;
-        se.m_character = m_character;
         se.m_time = 0f;
         m_statusEffects.Add(se);
         return se;

@@ -9,7 +9,6 @@ public class StatusEffect : ScriptableObject
     public float m_ttl;
 
     [System.NonSerialized] internal float m_time;
-    [System.NonSerialized] internal Character m_character;
 
     public int NameHash() => name.GetStableHashCode();
 

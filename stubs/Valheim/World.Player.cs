@@ -27,7 +27,8 @@ public static partial class World
         var label = new GameObject("BiomeName");
         label.transform.SetParent(s_main.transform, false);
         map.m_biomeNameSmall = label.AddComponent<TMPro.TMP_Text>();
-        var cam = new GameObject("Main Camera");
+        label.AddComponent<Animator>();
+        var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
         cam.AddComponent<GameCamera>();
         ZoneSystem.instance.LoadArea(Vector3.zero);

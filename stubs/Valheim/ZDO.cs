@@ -30,8 +30,8 @@ public class ZDO
     public void SetPosition(Vector3 pos) => m_position = pos;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
-    public void SetOwner(long uid) => m_owner = uid;
-    public bool IsOwner() => ZDOMan.instance != null && m_owner == ZDOMan.instance.GetSessionID();
+    internal void SetOwner(long uid) => m_owner = uid;
+    internal bool IsOwner() => ZDOMan.instance != null && m_owner == ZDOMan.instance.GetSessionID();
 
     // Stand-in only: the names behind the key hashes, so the host can print a ZDO's values.
     private static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();

@@ -8,7 +8,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
 
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
+    internal ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
     public bool IsNone() => UserID == 0L && ID == 0u;
 

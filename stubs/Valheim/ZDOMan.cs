@@ -10,15 +10,15 @@ public class ZDOMan
     private uint m_nextUid = 1;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
-    public ZDOMan(long sessionID)
+    internal ZDOMan(long sessionID)
     {
         m_sessionID = sessionID;
         instance = this;
     }
 
-    public long GetSessionID() => m_sessionID;
+    internal long GetSessionID() => m_sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    internal ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         var zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), prefabHash, position, Quaternion.identity, m_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
@@ -27,7 +27,7 @@ public class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
 
-    public void DestroyZDO(ZDO zdo)
+    internal void DestroyZDO(ZDO zdo)
     {
         if (zdo != null) m_objectsByID.Remove(zdo.m_uid);
     }

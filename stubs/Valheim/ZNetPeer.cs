@@ -3,5 +3,5 @@ public class ZNetPeer
 {
     public long m_uid;
 
-    public ZNetPeer(long uid) { m_uid = uid; }
+    internal ZNetPeer(long uid) { m_uid = uid; }
 }

@@ -34,8 +34,8 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var prefab) ? prefab : null;
 
-    // One world in one process: every area is loaded.
-    public bool IsAreaReady(Vector3 point) => true;
+    // Ready once the terrain tile under the point is loaded (without terrain at all, everywhere is).
+    public bool IsAreaReady(Vector3 point) => !ZoneSystem.instance || Heightmap.FindHeightmap(point);
 
     public GameObject FindInstance(ZDOID id)
     {

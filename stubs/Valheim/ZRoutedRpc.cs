@@ -28,7 +28,7 @@ public class ZRoutedRpc
 
     // The local peer's id. A client of a server that runs no mod reaches nobody but itself:
     // what it sends to the server goes unanswered.
-    public ZRoutedRpc(long localId)
+    internal ZRoutedRpc(long localId)
     {
         m_id = localId;
         instance = this;

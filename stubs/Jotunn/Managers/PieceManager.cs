@@ -57,6 +57,8 @@ namespace Jotunn.Managers
             var table = GetPieceTable(pieceTable);
             if (!table) { Log.LogWarning("RegisterPieceInPieceTable: no piece table " + pieceTable); return; }
             if (!string.IsNullOrEmpty(category)) prefab.GetComponent<Piece>().m_category = Category(category);
+            // One piece per name on a table: a new prefab under a known name takes the old one's place.
+            table.m_pieces.RemoveAll(p => p && p != prefab && p.name == prefab.name);
             if (!table.m_pieces.Contains(prefab)) table.m_pieces.Add(prefab);
             _onTable[prefab.name] = pieceTable;
         }
