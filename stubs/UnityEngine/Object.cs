@@ -85,15 +85,12 @@ namespace UnityEngine
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
-            var list = new List<T>();
-            foreach (var o in Registry.Scene())
+            bool all = findObjectsInactive == FindObjectsInactive.Include;
+            var list = Registry.Find<T>(false, o =>
             {
-                if (o is not T t || o._destroyed) continue;
                 GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-                if (go == null) continue;
-                if (findObjectsInactive == FindObjectsInactive.Exclude && !go.activeInHierarchy) continue;
-                list.Add(t);
-            }
+                return go != null && (all || go.activeInHierarchy);
+            });
             if (sortMode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return list.ToArray();
         }
@@ -129,22 +126,19 @@ namespace UnityEngine
                 if (++_sceneDead > 256) { _scene.RemoveAll(x => x._destroyed); _sceneDead = 0; }
         }
 
-        internal static List<Object> Scene()
+        // The live objects of a type (assets too if asked) that pass the filter; no user code runs meanwhile.
+        internal static List<T> Find<T>(bool assets, Func<Object, bool> keep = null)
         {
+            var list = new List<T>();
             lock (_lock)
             {
-                if (_sceneDead > 0) { _scene.RemoveAll(x => x._destroyed); _sceneDead = 0; }
-                return new List<Object>(_scene);
+                foreach (var o in _scene)
+                    if (o is T t && !o._destroyed && (keep == null || keep(o))) list.Add(t);
+                if (assets)
+                    foreach (var w in _assets)
+                        if (w.TryGetTarget(out var o) && o is T t && !o._destroyed && (keep == null || keep(o))) list.Add(t);
             }
-        }
-
-        internal static List<Object> All()
-        {
-            var all = Scene();
-            lock (_lock)
-                foreach (var w in _assets)
-                    if (w.TryGetTarget(out var o) && !o._destroyed) all.Add(o);
-            return all;
+            return list;
         }
 
         internal static void UnloadUnused()
