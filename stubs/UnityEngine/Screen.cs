@@ -20,7 +20,7 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => EngineLoop.Headless ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
-        // Nothing here reads textures back from a GPU.
-        public static bool supportsAsyncGPUReadback => false;
+        // The stand-in's graphics device reads textures back (AsyncGPUReadback); a headless server has none.
+        public static bool supportsAsyncGPUReadback => !EngineLoop.Headless;
     }
 }
