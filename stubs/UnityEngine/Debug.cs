@@ -7,6 +7,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+        internal static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
     }
 }

@@ -129,7 +129,7 @@ namespace UnityEngine
             float m20 = 2f * (x * z - w * y), m22 = 1f - 2f * (x * x + y * y);
             float sa = Mathf.Clamp(-m12, -1f, 1f);
             double a = Math.Asin(sa), b, c;
-            if (Math.Abs(sa) < 0.9999f) { b = Math.Atan2(m02, m22); c = Math.Atan2(m10, m11); }
+            if (Math.Abs(sa) < 0.999999f) { b = Math.Atan2(m02, m22); c = Math.Atan2(m10, m11); }
             else { b = Math.Atan2(-m20, m00); c = 0; }
             return new Vector3(Wrap(a), Wrap(b), Wrap(c));
         }

@@ -11,7 +11,7 @@ namespace UnityEngine
         public static float deltaTime => _delta;
         public static float unscaledTime => (float)_unscaled;
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime => 0.02f;
         public static int frameCount { get; private set; }
 
         internal static void BeginFrame(float dt)

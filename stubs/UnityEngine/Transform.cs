@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Transform : hierarchy and local/world position, rotation, scale.
+// Stand-in for UnityEngine.Transform: hierarchy and local/world position, rotation, scale.
 using System.Collections;
 using System.Collections.Generic;
 

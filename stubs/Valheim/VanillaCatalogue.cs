@@ -2,7 +2,6 @@
 // plain GameObjects with the components src/ reads. They sit under an inactive root, as prefabs do.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 internal static class VanillaCatalogue
 {

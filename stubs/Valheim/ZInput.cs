@@ -2,8 +2,17 @@
 using System.Collections.Generic;
 using UnityEngine;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Jotunn")]
+
 public static class ZInput
 {
+    // While a mod's window holds the input (Jotunn's GUIManager.BlockInput), the game's buttons read as up, to
+    // the end of the frame in which it lets go (the key that closed the window was the window's).
+    static bool s_blocked;
+    static int s_releasedAt = -1;
+    internal static void Block(bool block) { if (s_blocked && !block) s_releasedAt = Time.frameCount; s_blocked = block; }
+    static bool Held => s_blocked || s_releasedAt == Time.frameCount;
+
     // A button is a key, or a mouse button when Mouse >= 0. Joy* buttons have no binding: no pad here.
     struct Binding { public KeyCode Key; public int Mouse; }
 
@@ -23,10 +32,10 @@ public static class ZInput
         { "Remove", new Binding { Key = KeyCode.None, Mouse = 2 } },
     };
 
-    public static bool GetButton(string name) =>
+    public static bool GetButton(string name) => !Held &&
         Buttons.TryGetValue(name, out var b) && (b.Mouse >= 0 ? Input.GetMouseButton(b.Mouse) : Input.GetKey(b.Key));
 
-    public static bool GetButtonDown(string name) =>
+    public static bool GetButtonDown(string name) => !Held &&
         Buttons.TryGetValue(name, out var b) && (b.Mouse >= 0 ? Input.GetMouseButtonDown(b.Mouse) : Input.GetKeyDown(b.Key));
 
     // The key's name as shown in hover texts ($KEY_Use).

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZRoutedRpc (named calls routed to a peer or to everybody; delivered in-process).
+// Stand-in for the game's ZRoutedRpc (named calls routed to a peer; delivered in-process).
 using System;
 using System.Collections.Generic;
 

@@ -29,8 +29,8 @@ namespace Jotunn.Managers
 
         public static bool IsHeadless() => SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
 
-        // The game stand-in reads its keys and mouse without an input block, so there is nothing to block.
-        public static void BlockInput(bool block) { }
+        // While a mod's window is open the game's buttons are held (the player neither walks nor uses).
+        public static void BlockInput(bool block) => ZInput.Block(block);
 
         public Color ValheimOrange => new Color(1f, 0.64f, 0.24f, 1f);
 
