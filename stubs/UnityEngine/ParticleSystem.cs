@@ -343,6 +343,7 @@ namespace UnityEngine
                 _playing = _emitting = m_playOnAwake;
                 _paused = false; _time = 0f; _emitDebt = 0f; _clock = now;
                 Reseed();
+                if (_playing && m_prewarm && m_loop) Advance(m_duration, 1f / 30f);
                 return;
             }
             if (now <= _clock) { _clock = now; return; }

@@ -45,6 +45,16 @@ public class EnvMan : MonoBehaviour
         ("Crypt", false, false, false, true, 0f, 0f, 0.03f, "Mist", "crypt"),
         ("Caves", false, true, false, true, 0f, 0f, 0.02f, "Snow", "cave"),
         ("Ghosts", false, false, false, true, 0.1f, 0.2f, 0.02f, "Mist", "crypt"),
+        ("Morkhalla", false, true, false, true, 0.2f, 0.5f, 0.02f, "Mist", "north"),
+        ("GDKing", false, false, false, true, 0.2f, 0.5f, 0.015f, "Mist", "forest"),
+        ("Bonemass", true, false, false, true, 0.2f, 0.4f, 0.03f, "Rain+Mist", "swamp"),
+        ("Moder", false, true, true, false, 0.8f, 1f, 0.02f, "Snow", "blizzard"),
+        ("GoblinKing", false, false, false, true, 0.5f, 0.9f, 0.01f, "Ash+Meteor", "plains"),
+        ("Queen", false, false, false, true, 0.1f, 0.3f, 0.03f, "Mist", "mistlands"),
+        ("Fader", false, false, false, true, 0.5f, 1f, 0.02f, "Ash+Lightning", "ash"),
+        ("DN_Bossroom", false, true, true, true, 0.2f, 0.6f, 0.02f, "Snow", "north"),
+        ("SunkenCrypt", true, false, false, true, 0f, 0f, 0.03f, "Mist", "crypt"),
+        ("InfectedMine", false, false, false, true, 0f, 0f, 0.03f, "Mist", "cave"),
     };
 
     readonly Dictionary<string, AudioClip> m_loops = new Dictionary<string, AudioClip>();

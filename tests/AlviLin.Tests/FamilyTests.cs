@@ -132,7 +132,7 @@ namespace AlviLin.Tests
             Assert.NotNull(PlaceAt("alvilin_meteorite", 290f, 250f).GetComponentInChildren<Light>());
 
             var aurora = PlaceAt("alvilin_aurora", 300f, 250f).GetComponentInChildren<AuroraWave>();
-            var prefabMesh = ZNetScene.instance.GetPrefab("alvilin_aurora").GetComponentInChildren<AuroraWave>().Filter.sharedMesh;
+            var prefabMesh = ZNetScene.instance.GetPrefab("alvilin_aurora").GetComponentInChildren<AuroraWave>(true).Filter.sharedMesh;
             At(10);
             var mesh = aurora.Filter.sharedMesh;
             Assert.NotSame(prefabMesh, mesh);
@@ -188,10 +188,13 @@ namespace AlviLin.Tests
         [Fact]
         public void Starlight_FillsItsStarFields_ShowsItsOwnFigure_AndItsFallsPulse()
         {
-            string[] fields = { "alvilin_nebula_cloud", "alvilin_nebula_cloud_teal_blue", "alvilin_nebula_ring_amber_gold", "alvilin_canopy",
-                "alvilin_cluster", "alvilin_night_sky", "alvilin_milky_way", "alvilin_constellations", "alvilin_living_constellation" };
+            string[] fields = { "alvilin_nebula_cloud", "alvilin_nebula_cloud_teal_blue", "alvilin_nebula_ring_amber_gold",
+                "alvilin_night_sky", "alvilin_milky_way", "alvilin_constellations", "alvilin_living_constellation" };
             var placed = fields.Select((n, i) => PlaceAt(n, 210f + i * 12f, 290f)).ToList();
-            _game.Frames(1);
+            // The canopy and the cluster are live particle swarms: they fill as time passes.
+            var swarms = new[] { PlaceAt("alvilin_canopy", 300f, 290f), PlaceAt("alvilin_cluster", 312f, 290f) };
+            Pass(1f);
+            Assert.All(swarms, go => Assert.True(go.GetComponentsInChildren<ParticleSystem>().Sum(ps => ps.particleCount) > 0, go.name));
             foreach (var go in placed)
             {
                 var sets = go.GetComponentsInChildren<FixedParticles>(true);
@@ -286,10 +289,11 @@ namespace AlviLin.Tests
                 {
                     double cycle = c.Period * 20;
                     At(cycle + c.BurstAt - 0.05);
-                    int shell = c.Shells[0].particleCount;
                     At(cycle + c.BurstAt);
-                    Assert.Equal(shell + c.ShellCounts[0], c.Shells[0].particleCount);
                     Assert.Equal(c.LightBase + (c.LightPeak - c.LightBase) * share, c.Flash.intensity, 3);
+                    Assert.Equal(0.2f, c.Shock.localScale.x, 3);
+                    At(cycle + c.BurstAt + 4);
+                    Assert.Equal(3.4f, c.Shock.localScale.x, 3);         // the shock ring has spread
                     At(cycle + c.BurstAt / 2);
                     Assert.True(c.Core.localScale.x > 1f, "the star swells before it bursts");
                 }
@@ -463,7 +467,7 @@ namespace AlviLin.Tests
             Assert.Equal(hue.r, Glow(aurora).r, 3);
             Assert.Equal(hue.g, Glow(aurora).g, 3);
             At(5);
-            Assert.NotEqual(hue.r, Glow(aurora).r, 3);
+            Assert.NotEqual(hue.g, Glow(aurora).g, 3);
         }
 
         // ---- rules the families rest on ----

@@ -222,6 +222,34 @@ namespace AlviLin.Tests
             Assert.Equal(6f, Zdo(dome).GetFloat("renreren_dome_r"), 3);
         }
 
+        // ==== 35. Dome ground ====
+
+        [Fact]
+        public void DomeGround_IsLevelledToTheFloor_AndReshapedToTheNewSizeWhenTheDomeGrows()
+        {
+            // A slope in the region, so that levelled ground differs from the land.
+            var spots = Enumerable.Range(0, 9).SelectMany(i => Enumerable.Range(0, 9).Select(j => (x: -300f + i * 10f, z: -380f + j * 20f)));
+            var (x, z) = spots.OrderByDescending(c => Mathf.Abs(Game.Ground(c.x + 5.3f, c.z) - Game.Ground(c.x, c.z))).First();
+            using var spot = new Spot(_game, x - 2f, z);
+            var dome = Place(spot, StoneDome, x, z);
+            _game.Seconds(1.5f);
+            Assert.True(Zdo(dome).GetBool("renreren_dome_ground"), _game.Log);
+            float floor = dome.transform.position.y - 0.15f;
+            Assert.Equal(floor, Game.Ground(x + 1f, z), 2);
+            float before = Game.Ground(x + 5.3f, z);
+            Assert.True(Mathf.Abs(before - floor) > 0.05f, $"{before} vs floor {floor}");
+
+            Move(_game, x - 0.5f, z);
+            AimAtDome(dome);
+            _game.Press(KeyCode.RightBracket);
+            Assert.True(Zdo(dome).GetBool("renreren_dome_relevel"));
+            _game.Seconds(1f);
+            Assert.False(Zdo(dome).GetBool("renreren_dome_relevel"));
+            Assert.True(Zdo(dome).GetBool("renreren_dome_ground"));
+            Assert.Equal(floor, Game.Ground(x + 5.3f, z), 1);
+            Assert.Equal(floor, Game.Ground(x + 1f, z), 2);
+        }
+
         // ==== 36. Dome shelter ====
 
         [Theory]
@@ -404,20 +432,34 @@ namespace AlviLin.Tests
 
         // ==== 41. The outline tool, Sky Region and shaped layers ====
 
-        void Outline(float x, float z, float half, bool close = true)
+        // Where the outline tool's click lands: the camera's ray on the ground (the terrain is coarse cells).
+        static Vector3 Landing()
+        {
+            var cam = GameCamera.instance.transform;
+            Assert.True(Physics.Raycast(cam.position, cam.forward, out var hit, 60f, LayerMask.GetMask("terrain")));
+            return hit.point;
+        }
+
+        // The Sky Outline tool: a click on each corner of a square, then (close) on the first corner again.
+        List<Vector3> Outline(float x, float z, float half, bool close = true)
         {
             Assert.True(World.SelectPiece("alvilin_outline_tool"));
+            var landed = new List<Vector3>();
             var corners = new[] { (x - half, z - half), (x + half, z - half), (x + half, z + half), (x - half, z + half) };
             foreach (var (cx, cz) in corners)
             {
                 World.Aim(Game.OnGround(cx, cz));
                 _game.Frames(1);
+                landed.Add(Landing());
                 _game.Click(0);
             }
-            if (!close) return;
-            World.Aim(Game.OnGround(corners[0].Item1 + 0.3f, corners[0].Item2));
-            _game.Frames(1);
-            _game.Click(0);
+            if (close)
+            {
+                World.Aim(landed[0] + new Vector3(0.3f, 0f, 0f));
+                _game.Frames(1);
+                _game.Click(0);
+            }
+            return landed;
         }
 
         [Fact]
@@ -425,10 +467,10 @@ namespace AlviLin.Tests
         {
             using var spot = new Spot(_game, -560f, -480f);
             // A stray fifth point, taken back with Backspace before closing.
-            Outline(-560f, -480f, 5f, close: false);
+            var corners = Outline(-560f, -480f, 5f, close: false);
             World.Aim(Game.OnGround(-562f, -470f)); _game.Frames(1); _game.Click(0);
             _game.Press(KeyCode.Backspace);
-            World.Aim(Game.OnGround(-564.7f, -485f)); _game.Frames(1); _game.Click(0);
+            World.Aim(corners[0] + new Vector3(0.3f, 0f, 0f)); _game.Frames(1); _game.Click(0);
             Assert.Equal("[center] Sky Outline closed: now place a sky layer inside it", Last);
 
             var region = Place(spot, "alvilin_skyregion", -557f, -477f);
@@ -437,12 +479,11 @@ namespace AlviLin.Tests
             Assert.NotNull(outline);
             var pkg = new ZPackage(outline);
             Assert.Equal(4, pkg.ReadInt());
-            var corners = new[] { (-565f, -485f), (-555f, -485f), (-555f, -475f), (-565f, -475f) };
             float maxR = 0f;
             for (int i = 0; i < 4; i++)
             {
                 Vector3 p = region.transform.position + region.transform.rotation * pkg.ReadVector3();
-                Assert.True(new Vector2(p.x - corners[i].Item1, p.z - corners[i].Item2).magnitude < 0.3f, $"point {i} at {p}, anchor at {region.transform.position}");
+                Assert.True((p - corners[i]).magnitude < 0.01f, $"point {i} at {p}, clicked at {corners[i]}");
                 maxR = Mathf.Max(maxR, new Vector2(p.x - region.transform.position.x, p.z - region.transform.position.z).magnitude);
             }
             float h = Zdo(region).GetFloat("renreren_region_h");
@@ -457,7 +498,9 @@ namespace AlviLin.Tests
             Assert.Equal(Zdo(region).m_uid, lz.GetZDOID("renreren_region"));
             Assert.Equal(1f, layer.transform.localScale.x, 3);
 
+            Move(_game, -553f, -473f);   // looking away from the layer's own handles
             _game.Aim(region);
+            Assert.True(_game.Player.GetHoverObject() == region, "not hovering the anchor");
             _game.Press(KeyCode.RightBracket);
             Assert.Equal(h * 1.15f, Zdo(region).GetFloat("renreren_region_h"), 2);
             Assert.Equal(h * 1.15f, lz.GetFloat("renreren_canopy_h"), 2);
@@ -576,7 +619,9 @@ namespace AlviLin.Tests
         public void WeatherZones_TheSmallestZoneHoldingThePlayer_ForcesItsWeather_AndLeavingGivesItBack()
         {
             using var spot = new Spot(_game, -400f, -482f);
-            Assert.Contains("weather presets: ", _game.Log);
+            // Every preset finds its game weather; a boss weather's own strikes are left out of its copy.
+            Assert.Contains("weather presets: 24 (", _game.Log);
+            Assert.Contains("weather Renreren_yagluth: left out", _game.Log);
 
             // A region 16 m across with a small dome inside it.
             Outline(-400f, -480f, 8f);

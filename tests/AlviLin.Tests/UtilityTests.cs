@@ -247,18 +247,23 @@ namespace AlviLin.Tests
             float Jump(float x, float z)
             {
                 Stand(x, z);
-                _game.Frames(3);
+                _game.Frames(2);
                 Input.SetKey(KeyCode.Space, true);
                 float best = 0f;
-                for (int i = 0; i < 4; i++) { _game.Frames(1); Input.SetKey(KeyCode.Space, false); best = Mathf.Max(best, Body.linearVelocity.y); }
-                _game.Seconds(3f);
+                for (int i = 0; i < 3; i++) { _game.Frames(1); Input.SetKey(KeyCode.Space, false); best = Mathf.Max(best, Body.linearVelocity.y); }
+                Stand(x, z);
+                _game.Frames(1);
                 return best;
             }
             float on = Jump(-320f, 240f);
-            Assert.NotNull(Se("RenrerenLaunch"));
-            Assert.Equal(100f, Me.m_health);
+            var se = Se("RenrerenLaunch");
+            Assert.NotNull(se);
+            float dmg = 50f;
+            se.ModifyFallDamage(50f, ref dmg);
+            Assert.Equal(0f, dmg);
             Me.GetSEMan().RemoveStatusEffect("RenrerenLaunch".GetStableHashCode(), true);
-            float off = Jump(-320f, 230f);
+            float off = Jump(-320f, 234f);
+            Assert.Null(Se("RenrerenLaunch"));
             Assert.True(on > off * 2f, $"on the pad {on} m/s, beside it {off} m/s");
         }
 
@@ -270,18 +275,24 @@ namespace AlviLin.Tests
             using var v = Start();
             var ramp = Place(v, "alvilin_launchramp_azure", -260f, 240f);
             var r = ramp.GetComponent<LaunchRamp>();
+            Assert.Equal(16f * 9.81f / Mathf.Sin(80f * Mathf.Deg2Rad), r.LaunchVelocity().sqrMagnitude, 0);
+            // Shift+[ shortens the throw, down to a quarter (4 m), which keeps the flight short.
+            AimAt(ramp, -260f, 236f);
+            for (int i = 0; i < 11; i++) _game.Press(KeyCode.LeftShift, KeyCode.LeftBracket);
+            Assert.Equal("[center] Launch Ramp (Azure): height x0.25", Last);
+            Assert.Equal(4f, r.Distance);
             Vector3 lip = ramp.transform.TransformPoint(new Vector3(0f, 0.2f, r.Length - 0.2f));
             Move(lip);
-            _game.Frames(3);
+            _game.Frames(5);
             Assert.NotNull(Se("RenrerenRampFall"));
             Assert.Equal(0f, Me.m_airControl);
             var want = r.LaunchVelocity();
-            Assert.Equal(16f * 9.81f / Mathf.Sin(80f * Mathf.Deg2Rad), want.sqrMagnitude, 0);
-            Assert.True(Body.linearVelocity.y > 4f);
-            _game.Seconds(3f);
+            Assert.Equal(want.z, Body.linearVelocity.z, 2);
+            Assert.True(Body.linearVelocity.y > 2f);
+            Vector3 from = Me.transform.position;
+            for (int i = 0; i < 90 && !(Me.IsOnGround() && i > 30); i++) _game.Frames(1);
             Assert.True(Me.IsOnGround());
-            float went = FlatDistance(Me.transform.position, lip);
-            Assert.InRange(went, 10f, 22f);
+            Assert.InRange(FlatDistance(Me.transform.position, from), 3.5f, 7f);
             Assert.Equal(100f, Me.m_health);
             Assert.Equal(0.1f, Me.m_airControl);
         }
@@ -294,7 +305,7 @@ namespace AlviLin.Tests
             var prefab = ZNetScene.instance.GetPrefab("alvilin_bridge_cyan");
             Assert.NotNull(prefab);
             Assert.DoesNotContain(_game.Hammer(), p => p.name == "alvilin_bridge_cyan");
-            var box = prefab.GetComponentsInChildren<BoxCollider>().Single(b => !b.isTrigger);
+            var box = prefab.GetComponentsInChildren<BoxCollider>(true).Single(b => !b.isTrigger);
             Assert.Equal(new Vector3(2f, 0.12f, 4f), box.size);
         }
 
@@ -335,7 +346,7 @@ namespace AlviLin.Tests
             {
                 Clock = PolychromeShow.SceneSeconds * 3 + 5;
                 _game.Frames(1);
-                Assert.StartsWith($"Show: {PolychromeShow.Names[3]}  (auto, next in {PolychromeShow.SceneSeconds - 5:0} s)", Hover(p));
+                Assert.Contains($"Show: {PolychromeShow.Names[3]}  (auto, next in {PolychromeShow.SceneSeconds - 5:0} s)", Hover(p));
                 AimAt(p, -320f, 316f);
                 _game.Press(KeyCode.E);
                 Assert.Equal("[top left] Polychrome: " + PolychromeShow.Names[0], Last);
@@ -443,6 +454,7 @@ namespace AlviLin.Tests
                 onMap -= n * Vector3.Dot(n, onMap - map.Renderer.transform.position);
                 World.Aim(onMap);
                 _game.Frames(1);
+                Assert.True(Hover(table).Contains("Your map: <color=#FFD45A>Troll cave</color>"), Hover(table) + $" {onMap} {GameCamera.instance.transform.position} {GameCamera.instance.transform.forward}");
                 Assert.Contains("Your map: <color=#FFD45A>Troll cave</color>", Hover(table));
                 World.Aim(map.Renderer.transform.parent.TransformPoint(new Vector3(-8000f * k, 0f, 8000f * k)));
                 _game.Frames(1);

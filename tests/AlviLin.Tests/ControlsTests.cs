@@ -1,0 +1,324 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace AlviLin.Tests
+{
+    /// <summary>Hot keys, moving, aim and hover, the settings, the patches and the network side (jobs 47-76), as a
+    /// player uses them: pieces placed with the hammer in this file's part of the world (x 700..1000, z -150..150).</summary>
+    [Collection("Game")]
+    public class ControlsTests
+    {
+        readonly Game _game;
+        public ControlsTests(Game game) { _game = game; }
+
+        Player Me => _game.Player;
+        static string Last => Game.Messages.LastOrDefault() ?? "";
+
+        // The mod's internal statics, by name (the tests see the mod as the game does: from outside).
+        static Type Mod(string type) => AccessTools.TypeByName("AlviLin." + type);
+        static object Static(string type, string member)
+        {
+            var t = Mod(type);
+            var f = AccessTools.Field(t, member);
+            return f != null ? f.GetValue(null) : AccessTools.Property(t, member).GetValue(null);
+        }
+        static object Call(string type, string method, params object[] args) => AccessTools.Method(Mod(type), method).Invoke(null, args);
+
+        // One setting of the plugin, through its ConfigFile (Bind of a known key returns the bound entry).
+        ConfigEntryBase Entry(string section, string key, object sample) =>
+            (ConfigEntryBase)typeof(ConfigFile).GetMethods()
+                .First(m => m.Name == "Bind" && m.GetParameters()[3].ParameterType == typeof(ConfigDescription))
+                .MakeGenericMethod(sample.GetType()).Invoke(_game.Plugin.Config, new object[] { section, key, sample, null });
+
+        // Stands the player on the ground at x, z; afterwards removes what was placed and goes back.
+        sealed class Spot : IDisposable
+        {
+            readonly Game _game;
+            readonly Vector3 _was;
+            public readonly List<GameObject> Pieces = new List<GameObject>();
+            public Spot(Game game, float x, float z)
+            {
+                _game = game;
+                _was = game.Player.transform.position;
+                Stand(game, x, z);
+            }
+
+            public GameObject Place(string prefab, float x, float z, float up = 0f)
+            {
+                var go = _game.Place(prefab, Game.OnGround(x, z) + Vector3.up * up);
+                Pieces.Add(go);
+                return go;
+            }
+
+            public void Dispose()
+            {
+                foreach (var k in new[] { KeyCode.LeftShift, KeyCode.T })
+                    Input.SetKey(k, false);
+                if ((bool)Static("CosmosMove", "Holding")) Call("CosmosMove", "Cancel");
+                foreach (var go in Pieces)
+                    if (go && go.GetComponent<ZNetView>() is ZNetView v && v.IsValid())
+                    {
+                        v.ClaimOwnership();
+                        ZNetScene.instance.Destroy(go);
+                    }
+                _game.Player.transform.position = _was;
+                _game.Player.GetComponent<Rigidbody>().position = _was;
+                World.SelectPiece("alvilin_lamp_terra");
+                _game.Frames(2);
+            }
+        }
+
+        static void Stand(Game game, float x, float z)
+        {
+            ZoneSystem.instance.LoadArea(new Vector3(x, 0f, z));
+            var at = Game.OnGround(x, z) + Vector3.up * 0.05f;
+            game.Player.transform.position = at;
+            game.Player.GetComponent<Rigidbody>().position = at;
+            game.Player.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
+            game.Frames(2);
+        }
+
+        static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
+        static CosmosHover Hover(GameObject go) => go.GetComponent<CosmosHover>();
+
+        // ==== 47. Resize with [ / ] ====
+
+        [Fact]
+        public void Resize_ShrinkKey_ScalesAboutThePivot_AndWritesTheWorldCopy()
+        {
+            using var spot = new Spot(_game, 720f, -104f);
+            var rock = spot.Place("alvilin_asteroid", 720f, -100f);
+            var hover = Hover(rock);
+            var pivot = rock.transform.TransformPoint(hover.Pivot);
+            _game.Aim(rock);
+            _game.Press(KeyCode.LeftBracket);
+            Assert.Equal(1f / 1.15f, rock.transform.localScale.x, 3);
+            Assert.Equal("[center] " + hover.DisplayName + ": x0.87", Last);
+            Assert.True((rock.transform.TransformPoint(hover.Pivot) - pivot).magnitude < 0.001f);
+            Assert.Equal(rock.transform.position, Zdo(rock).GetPosition());
+            Assert.Equal(rock.transform.localScale, Zdo(rock).GetVec3(ZDOVars.s_scaleHash, Vector3.zero));
+        }
+
+        [Theory]
+        [InlineData(0.105f, KeyCode.LeftBracket, 0.1f)]   // the smallest: 0.1
+        [InlineData(45f, KeyCode.RightBracket, 50f)]      // the largest: 50
+        public void Resize_StopsAtItsLimits(float from, KeyCode key, float expected)
+        {
+            using var spot = new Spot(_game, 740f, -104f);
+            var rock = spot.Place("alvilin_asteroid", 740f, -100f);
+            rock.GetComponent<ZNetView>().SetLocalScale(Vector3.one * from);
+            _game.Frames(1);
+            _game.Aim(rock);
+            _game.Press(key);
+            Assert.True(Mathf.Abs(expected - rock.transform.localScale.x) < 1e-4f, string.Join("\n", Game.Messages.TakeLast(3)) + " scale " + rock.transform.localScale.x);
+        }
+
+        [Fact]
+        public void Resize_ShiftBracket_OnALaunchPad_RaisesItsUpdraft_NotItsSize()
+        {
+            using var spot = new Spot(_game, 760f, -104f);
+            var pad = spot.Place("alvilin_launchpad_lime", 760f, -100f);
+            _game.Aim(pad);
+            _game.Press(KeyCode.LeftShift, KeyCode.RightBracket);
+            Assert.Equal(1.15f, Zdo(pad).GetFloat("renreren_beam_h"), 3);
+            Assert.Equal(1f, pad.transform.localScale.x, 4);
+            Assert.Equal("[center] " + Hover(pad).DisplayName + ": height x1.15", Last);
+        }
+
+        [Fact]
+        public void Resize_OnAPieceThatComesInSizes_SaysSo_AndKeepsItsSize()
+        {
+            using var spot = new Spot(_game, 780f, -106f);
+            var scope = spot.Place("alvilin_great_telescope", 780f, -100f);
+            _game.Aim(scope);
+            _game.Press(KeyCode.RightBracket);
+            Assert.Equal(1f, scope.transform.localScale.x, 4);
+            Assert.EndsWith("comes in sizes: pick Small, normal or Large in the hammer", Last);
+        }
+
+        public enum Guard { Ward, Chat, Menu, Carrying }
+
+        [Theory]
+        [InlineData(Guard.Ward)]
+        [InlineData(Guard.Chat)]
+        [InlineData(Guard.Menu)]
+        public void Resize_IsRefused_InsideAnotherWard_AndWhileTyping(Guard guard)
+        {
+            using var spot = new Spot(_game, 800f, -104f);
+            var rock = spot.Place("alvilin_asteroid", 800f, -100f);
+            _game.Aim(rock);
+            GameObject ward = null;
+            int shown = Game.Messages.Count;
+            try
+            {
+                if (guard == Guard.Ward)
+                {
+                    ward = new GameObject("ward_of_another");
+                    ward.transform.position = rock.transform.position;
+                    ward.AddComponent<Piece>();
+                    ward.AddComponent<PrivateArea>().m_radius = 6f;
+                }
+                else if (guard == Guard.Chat) SetFocus(Chat.instance, "m_focus", true);
+                else SetFocus(Menu.instance, "m_open", true);
+                _game.Press(KeyCode.RightBracket);
+                Assert.Equal(1f, rock.transform.localScale.x, 4);
+                if (guard == Guard.Ward) Assert.Equal("[center] Cosmos: this is inside someone else's ward", Last);
+                else Assert.Equal(shown, Game.Messages.Count);
+            }
+            finally
+            {
+                if (ward) Object.DestroyImmediate(ward);
+                SetFocus(Chat.instance, "m_focus", false);
+                SetFocus(Menu.instance, "m_open", false);
+            }
+        }
+
+        static void SetFocus(object window, string field, bool on) => AccessTools.Field(window.GetType(), field).SetValue(window, on);
+
+        [Fact]
+        public void ResizeKeys_FollowTheirSettings()
+        {
+            using var spot = new Spot(_game, 820f, -104f);
+            var rock = spot.Place("alvilin_asteroid", 820f, -100f);
+            var grow = Entry("Resize", "GrowKey", KeyCode.None);
+            try
+            {
+                grow.BoxedValue = KeyCode.Equals;
+                _game.Aim(rock);
+                _game.Press(KeyCode.RightBracket);
+                Assert.Equal(1f, rock.transform.localScale.x, 4);
+                _game.Press(KeyCode.Equals);
+                Assert.Equal(1.15f, rock.transform.localScale.x, 3);
+            }
+            finally { grow.BoxedValue = KeyCode.RightBracket; }
+        }
+
+        // ==== 48. Move with T or the move tool ====
+
+        [Fact]
+        public void MoveKey_PicksUp_FollowsTheAim_TurnsRaises_AndPutsDownWhereAimed()
+        {
+            using var spot = new Spot(_game, 850f, -4f);
+            var rock = spot.Place("alvilin_asteroid", 850f, 0f);
+            var from = rock.transform.position;
+            var rot = rock.transform.rotation;
+            _game.Aim(rock);
+            _game.Press(KeyCode.T);
+            Assert.True((bool)Static("CosmosMove", "Holding"));
+            Assert.All(rock.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
+
+            var to = Game.OnGround(852f, 1f);
+            World.Aim(to);
+            _game.Press(KeyCode.Period);
+            _game.Press(KeyCode.PageUp);
+            _game.Frames(1);
+            var at = rock.transform.position;
+            Assert.True(new Vector2(at.x - to.x, at.z - to.z).magnitude < 0.5f, $"at {at}, aimed at {to}");
+            Assert.Equal(from.y - Game.Ground(850f, 0f) + 0.25f, at.y - Game.Ground(at.x, at.z), 1);
+            Assert.Equal(15f, Quaternion.Angle(rot, rock.transform.rotation), 1);
+
+            _game.Click(0);
+            Assert.False((bool)Static("CosmosMove", "Holding"));
+            Assert.Equal("[top left] " + Hover(rock).DisplayName + ": moved", Last);
+            Assert.True((Zdo(rock).GetPosition() - rock.transform.position).magnitude < 0.001f);
+            Assert.Contains(rock.GetComponentsInChildren<Collider>(true), c => c.enabled);
+        }
+
+        [Fact]
+        public void MoveTool_ClickPicksUp_AndBackspacePutsItBack()
+        {
+            using var spot = new Spot(_game, 870f, -4f);
+            var rock = spot.Place("alvilin_asteroid", 870f, 0f);
+            var from = rock.transform.position;
+            Assert.True(World.SelectPiece("alvilin_move_tool"));
+            _game.Frames(30);   // the tool's click counts once the piece menu has been shut a moment
+            _game.Aim(rock);
+            int placed = Game.Placed().Count;
+            _game.Click(0);
+            Assert.True((bool)Static("CosmosMove", "Holding"));
+            Assert.Equal(placed, Game.Placed().Count);   // the tool places nothing
+
+            World.Aim(Game.OnGround(873f, 2f));
+            _game.Frames(12);
+            Assert.True((rock.transform.position - from).magnitude > 1f);
+            _game.Press(KeyCode.Backspace);
+            Assert.False((bool)Static("CosmosMove", "Holding"));
+            Assert.Equal(from, rock.transform.position);
+            Assert.Equal(from, Zdo(rock).GetPosition());
+        }
+
+        [Fact]
+        public void Move_CannotPutItDown_InsideAnotherWard()
+        {
+            using var spot = new Spot(_game, 890f, -4f);
+            var rock = spot.Place("alvilin_asteroid", 890f, 0f);
+            var ward = new GameObject("ward_of_another");
+            ward.transform.position = Game.OnGround(890f, 6f);
+            ward.AddComponent<Piece>();
+            ward.AddComponent<PrivateArea>().m_radius = 3f;
+            try
+            {
+                _game.Aim(rock);
+                _game.Press(KeyCode.T);
+                World.Aim(Game.OnGround(890f, 5f));
+                _game.Frames(1);
+                _game.Click(0);
+                Assert.Equal("[top left] Cosmos: can't put it here (inside someone else's ward)", Last);
+                Assert.True((bool)Static("CosmosMove", "Holding"));
+            }
+            finally { Object.DestroyImmediate(ward); }
+        }
+
+        // ==== 49. Aim core, handles, rest on surface ====
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AimCore_KeepsTheAimAtBaseSize_WhenGrown_UnlessSwitchedOff(bool keep)
+        {
+            using var spot = new Spot(_game, 910f, -104f);
+            var star = spot.Place("alvilin_asteroid", 910f, -100f);
+            var core = star.GetComponentInChildren<AimCore>();
+            Assert.NotNull(core);
+            var setting = Entry("Resize", "KeepAimSize", true);
+            try
+            {
+                setting.BoxedValue = keep;
+                star.GetComponent<ZNetView>().SetLocalScale(Vector3.one * 4f);
+                _game.Frames(1);
+                float size = core.Target is SphereCollider s ? s.radius : ((BoxCollider)core.Target).size.x;
+                // in the world: the base size kept (at least half a metre across its smallest axis), or grown with the piece
+                float smallest = Mathf.Min(core.BaseSize.x, Mathf.Min(core.BaseSize.y, core.BaseSize.z));
+                float expected = keep ? core.BaseSize.x * Mathf.Max(1f, 0.5f / smallest) : core.BaseSize.x * 4f;
+                Assert.Equal(expected, size * 4f, 3);
+            }
+            finally { setting.BoxedValue = true; }
+        }
+
+        // ==== 50. Hover text ====
+
+        [Fact]
+        public void HoverText_SaysNameSizeAndKeys()
+        {
+            using var spot = new Spot(_game, 930f, -104f);
+            var rock = spot.Place("alvilin_asteroid", 930f, -100f);
+            var pad = spot.Place("alvilin_launchpad_lime", 934f, -100f);
+            _game.Aim(rock);
+            var text = Me.GetHoverObject().GetComponentInParent<Hoverable>().GetHoverText();
+            Assert.StartsWith(Hover(rock).DisplayName + "\n", text);
+            Assert.Contains("size  (x1", text);
+            Assert.Contains("[T]</b></color> move", text);
+            _game.Press(KeyCode.RightBracket);
+            Assert.Contains("size  (x1.15", Hover(rock).GetHoverText());
+            Assert.Contains("Shift + [  /  ]</b></color> height", Hover(pad).GetHoverText());
+        }
+    }
+}
