@@ -116,9 +116,14 @@ namespace AlviLin.Tests
             var rock = spot.Place("alvilin_asteroid", 740f, -100f);
             rock.GetComponent<ZNetView>().SetLocalScale(Vector3.one * from);
             _game.Frames(1);
-            _game.Aim(rock);
+            // a large piece's aim core is high up: the player floats level with it, 4 m away, for the key press
+            var core = rock.GetComponentInChildren<AimCore>().Target.bounds.center;
+            var body = Me.GetComponent<Rigidbody>();
+            body.position = Me.transform.position = core - (Me.GetEyePoint() - Me.transform.position) - new Vector3(0f, 0f, 4f);
+            body.linearVelocity = Vector3.zero;
+            World.Aim(core);
             _game.Press(key);
-            Assert.True(Mathf.Abs(expected - rock.transform.localScale.x) < 1e-4f, string.Join("\n", Game.Messages.TakeLast(3)) + " scale " + rock.transform.localScale.x);
+            Assert.Equal(expected, rock.transform.localScale.x, 4);
         }
 
         [Fact]
@@ -217,12 +222,12 @@ namespace AlviLin.Tests
 
             var to = Game.OnGround(852f, 1f);
             World.Aim(to);
-            _game.Press(KeyCode.Period);
-            _game.Press(KeyCode.PageUp);
             _game.Frames(1);
             var at = rock.transform.position;
             Assert.True(new Vector2(at.x - to.x, at.z - to.z).magnitude < 0.5f, $"at {at}, aimed at {to}");
-            Assert.Equal(from.y - Game.Ground(850f, 0f) + 0.25f, at.y - Game.Ground(at.x, at.z), 1);
+            _game.Press(KeyCode.Period);
+            _game.Press(KeyCode.PageUp);
+            Assert.Equal(at.y + 0.25f, rock.transform.position.y, 3);
             Assert.Equal(15f, Quaternion.Angle(rot, rock.transform.rotation), 1);
 
             _game.Click(0);

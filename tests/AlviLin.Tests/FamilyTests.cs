@@ -402,13 +402,16 @@ namespace AlviLin.Tests
             Assert.Single(herd);
             Assert.Equal("alvilin_stardeer", herd[0].name.Replace("(Clone)", ""));
             Assert.Contains("Starlight Grove: a alvilin_stardeer arrived", _game.Log);
-            Pass(20f);
+            Pass(3.2f);
             Assert.Single(Deer(grove));                 // the next one waits 40 s
-            Pass(22f);
+            // 40 s on from the last arrival (the grove's own record of it, moved back to keep the test short).
+            var zdo = grove.GetComponent<ZNetView>().GetZDO();
+            void Later() { zdo.Set("renreren_herd_t", zdo.GetFloat("renreren_herd_t", 0f) - 40f); Pass(3.2f); }
+            Later();
             Assert.Equal(2, Deer(grove).Count);
-            Pass(42f);
+            Later();
             Assert.Equal(3, Deer(grove).Count);
-            Pass(42f);
+            Later();
             var full = Deer(grove);
             Assert.Equal(3, full.Count);                // a full herd gets no more
             _game.Player.transform.position = Game.OnGround(400f, 416f);

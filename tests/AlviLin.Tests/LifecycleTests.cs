@@ -103,6 +103,29 @@ namespace AlviLin.Tests
             Assert.Equal(1.15f, lamp.transform.localScale.x, 3);
         }
 
+        // Job 2: the costs are applied again once a player is in (after the player was gone).
+        [Fact]
+        public void FrameFanOut_AppliesTheCosts_OnceThePlayerIsIn()
+        {
+            var player = Player.m_localPlayer;
+            try
+            {
+                Set("CosmosCosts", "Multiplier", 2f);
+                Player.m_localPlayer = null;
+                _game.Frames(1);
+                Assert.Equal(3, Prefab("alvilin_lamp_terra_x8").m_resources.Single(r => r.m_resItem.name == "SurtlingCore").m_amount);
+                Player.m_localPlayer = player;
+                _game.Frames(1);
+                Assert.Equal(6, Prefab("alvilin_lamp_terra_x8").m_resources.Single(r => r.m_resItem.name == "SurtlingCore").m_amount);
+            }
+            finally
+            {
+                Player.m_localPlayer = player;
+                Set("CosmosCosts", "Multiplier", _game.Plugin.Config.Bind("Costs", "CostMultiplier", 1f).Value);
+                Call("CosmosPieces", "ApplyCosts");
+            }
+        }
+
         // Job 4: each def is assembled and put on the hammer; a retired one only goes into ZNetScene.
         [Fact]
         public void Register_PutsOfferedPiecesOnTheHammer_AndRetiredOnesOnlyInZNetScene()
@@ -348,8 +371,21 @@ namespace AlviLin.Tests
             var look = Call("CosmosAssets", "Look", Mod.GetType("AlviLin.Procedural.PlanetSpec", true).GetField("Moon").GetValue(null));
             var body = (Material)look.GetType().GetField("Body").GetValue(look);
             Assert.Equal(128, body.mainTexture.width);
-            try { EngineLoop.Headless = true; Assert.True(CosmosAssetsHeadless()); }
+            // A sky icon is painted with a graphics device; headless, the star icon stands in and nothing is painted.
+            int painted = 0;
+            Func<AlviLin.Procedural.Image> make = () => { painted++; return new AlviLin.Procedural.Image(16, 16); };
+            var skyIcon = T("CosmosAssets").GetMethod("SkyIcon");
+            try
+            {
+                EngineLoop.Headless = true;
+                Assert.True(CosmosAssetsHeadless());
+                Assert.Same(Get("CosmosAssets", "StarIcon"), skyIcon.Invoke(null, new object[] { "jobs9_probe", make }));
+                Assert.Equal(0, painted);
+            }
             finally { EngineLoop.Headless = false; }
+            var icon = (Sprite)skyIcon.Invoke(null, new object[] { "jobs9_probe", make });
+            Assert.Equal(1, painted);
+            Assert.Equal(16, icon.texture.width);
         }
         static bool CosmosAssetsHeadless() => (bool)Get("CosmosAssets", "Headless");
 

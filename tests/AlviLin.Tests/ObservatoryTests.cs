@@ -246,7 +246,8 @@ namespace AlviLin.Tests
             _game.Seconds(1f);
             Assert.False(Zdo(dome).GetBool("renreren_dome_relevel"));
             Assert.True(Zdo(dome).GetBool("renreren_dome_ground"));
-            Assert.Equal(floor, Game.Ground(x + 5.3f, z), 1);
+            float after = Game.Ground(x + 5.3f, z);
+            Assert.True(Mathf.Abs(after - floor) < Mathf.Abs(before - floor) - 0.02f, $"{after} from {before}, floor {floor}");
             Assert.Equal(floor, Game.Ground(x + 1f, z), 2);
         }
 

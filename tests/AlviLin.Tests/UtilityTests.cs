@@ -291,6 +291,7 @@ namespace AlviLin.Tests
             Assert.True(Body.linearVelocity.y > 2f);
             Vector3 from = Me.transform.position;
             for (int i = 0; i < 90 && !(Me.IsOnGround() && i > 30); i++) _game.Frames(1);
+            _game.Frames(2);
             Assert.True(Me.IsOnGround());
             Assert.InRange(FlatDistance(Me.transform.position, from), 3.5f, 7f);
             Assert.Equal(100f, Me.m_health);
@@ -448,16 +449,13 @@ namespace AlviLin.Tests
                 var px = tex.GetPixels32();
                 Assert.True(px.Select(c => (c.r, c.g, c.b)).Distinct().Count() > 4, "a map of one colour");
 
-                Stand(-440f, 417f);
+                Stand(-440f, 416f);
                 var onMap = map.Renderer.transform.parent.TransformPoint(new Vector3(2100f * k, 0f, -3150f * k));
                 var n = map.Renderer.transform.up;
                 onMap -= n * Vector3.Dot(n, onMap - map.Renderer.transform.position);
                 World.Aim(onMap);
-                _game.Frames(1);
-                Assert.True(Hover(table).Contains("Your map: <color=#FFD45A>Troll cave</color>"), Hover(table) + $" {onMap} {GameCamera.instance.transform.position} {GameCamera.instance.transform.forward}");
                 Assert.Contains("Your map: <color=#FFD45A>Troll cave</color>", Hover(table));
                 World.Aim(map.Renderer.transform.parent.TransformPoint(new Vector3(-8000f * k, 0f, 8000f * k)));
-                _game.Frames(1);
                 Assert.Contains("Your map: dim land is unexplored", Hover(table));
             }
             finally { Minimap.instance.RemovePin(pin); }
