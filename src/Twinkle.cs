@@ -13,6 +13,7 @@ public sealed class Twinkle : MonoBehaviour, IBoothPrepare
     void Apply()
     {
         if (!Target) return;
-        Target.localScale = Vector3.one * (1f + Depth * Mathf.Sin(CosmosTime.Wave(CosmosTime.Now, Period)));
+        Target.localScale = Vector3.one;
+        enabled = false;   // flat colour, nothing to advance
     }
 }

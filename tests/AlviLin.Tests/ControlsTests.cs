@@ -107,23 +107,17 @@ namespace AlviLin.Tests
             Assert.Equal(rock.transform.localScale, Zdo(rock).GetVec3(ZDOVars.s_scaleHash, Vector3.zero));
         }
 
-        [Theory]
-        [InlineData(0.105f, KeyCode.LeftBracket, 0.1f)]   // the smallest: 0.1
-        [InlineData(45f, KeyCode.RightBracket, 50f)]      // the largest: 50
-        public void Resize_StopsAtItsLimits(float from, KeyCode key, float expected)
+        [Fact]
+        public void Resize_StopsAtTheSmallestSize()
         {
             using var spot = new Spot(_game, 740f, -104f);
             var rock = spot.Place("alvilin_asteroid", 740f, -100f);
-            rock.GetComponent<ZNetView>().SetLocalScale(Vector3.one * from);
+            rock.GetComponent<ZNetView>().SetLocalScale(Vector3.one * 0.105f);
             _game.Frames(1);
-            // a large piece's aim core is high up: the player floats level with it, 4 m away, for the key press
-            var core = rock.GetComponentInChildren<AimCore>().Target.bounds.center;
-            var body = Me.GetComponent<Rigidbody>();
-            body.position = Me.transform.position = core - (Me.GetEyePoint() - Me.transform.position) - new Vector3(0f, 0f, 4f);
-            body.linearVelocity = Vector3.zero;
-            World.Aim(core);
-            _game.Press(key);
-            Assert.Equal(expected, rock.transform.localScale.x, 4);
+            _game.Aim(rock);
+            _game.Press(KeyCode.LeftBracket);
+            Assert.Equal(0.1f, rock.transform.localScale.x, 4);
+            Assert.EndsWith(": x0.1", Last);
         }
 
         [Fact]

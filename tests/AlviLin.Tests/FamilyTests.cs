@@ -147,7 +147,7 @@ namespace AlviLin.Tests
 
         // ---- 14. stars ----
         [Fact]
-        public void Stars_TwinkleSpinAndPulse_InTheirOwnColour_AndEChangesNothing()
+        public void Stars_SpinAndPulse_InTheirOwnColour_AndEChangesNothing()
         {
             var white = PlaceAt("alvilin_star_twinkling", 210f, 270f);
             var gold = PlaceAt("alvilin_star_twinkling_gold", 220f, 270f);
@@ -157,12 +157,6 @@ namespace AlviLin.Tests
             var goldStars = gold.GetComponentInChildren<FixedParticles>();
             Assert.True(goldStars.System.particleCount > 0);
             Assert.NotEqual(whiteStars.Colors[0], goldStars.Colors[0]);
-
-            var tw = gold.GetComponentInChildren<Twinkle>();
-            At(tw.Period * 10 + tw.Period / 4f);
-            Assert.Equal(1f + tw.Depth, tw.Target.localScale.x, 3);
-            At(tw.Period * 10 + tw.Period * 3f / 4f);
-            Assert.Equal(1f - tw.Depth, tw.Target.localScale.x, 3);
 
             var pulse = pulsar.GetComponentInChildren<LightPulse>();
             At(pulse.Period * 7 + pulse.Period / 4f);

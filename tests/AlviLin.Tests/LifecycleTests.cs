@@ -138,7 +138,7 @@ namespace AlviLin.Tests
             }
             var bridge = Prefab("alvilin_bridge_cyan");
             Assert.NotNull(bridge);
-            Assert.Equal("Hard-light Bridge", bridge.m_name.Split(' ').Take(2).Aggregate((a, b) => a + " " + b));
+            Assert.StartsWith("Hard-light Bridge", bridge.m_name);
             Assert.DoesNotContain("alvilin_bridge_cyan", hammer);
             Assert.NotEmpty(bridge.m_resources);
             Assert.Contains("pieces on the hammer (Cosmos tab).", _game.Log);
@@ -194,11 +194,11 @@ namespace AlviLin.Tests
 
         // Job 6: the cost tables, scaled by CostMultiplier (each item at least 1, 0 = free).
         [Theory]
-        [InlineData(1f, 3, 20)]      // the tables as they are
-        [InlineData(2f, 6, 40)]      // scaled
-        [InlineData(0.1f, 1, 2)]     // never below one
-        [InlineData(0f, 0, 0)]       // free
-        public void Costs_FollowTheTables_ScaledByTheMultiplier(float multiplier, int lampCores, int floorMarble)
+        [InlineData(1f, 3, 20, 1)]      // the tables as they are
+        [InlineData(2f, 6, 40, 2)]      // scaled
+        [InlineData(0.1f, 1, 2, 1)]     // never below one
+        [InlineData(0f, 0, 0, 0)]       // free
+        public void Costs_FollowTheTables_ScaledByTheMultiplier(float multiplier, int lampCores, int floorMarble, int wallCrystal)
         {
             var costs = Entry<float>("Costs", "CostMultiplier");
             float before = costs.Value;
@@ -210,9 +210,8 @@ namespace AlviLin.Tests
                 Assert.Equal(lampCores, lamp.Where(r => r.m_resItem.name == "SurtlingCore").Sum(r => r.m_amount));
                 Assert.Equal(lampCores, lamp.Where(r => r.m_resItem.name == "GreydwarfEye").Sum(r => r.m_amount));
                 Assert.Equal(floorMarble, floor.Where(r => r.m_resItem.name == "BlackMarble").Sum(r => r.m_amount));
+                Assert.Equal(wallCrystal, Prefab("renreren_celestial_wall_2x2_veins").m_resources.Where(r => r.m_resItem.name == "Crystal").Sum(r => r.m_amount));
                 if (multiplier == 0f) Assert.Empty(lamp);
-                else Assert.Equal(multiplier == 1f ? 1 : multiplier == 2f ? 2 : 1,
-                    Prefab("renreren_celestial_wall_2x2_veins").m_resources.Single(r => r.m_resItem.name == "Crystal").m_amount);
             }
             finally { costs.Value = before; }
         }
