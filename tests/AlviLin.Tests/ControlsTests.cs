@@ -23,7 +23,7 @@ namespace AlviLin.Tests
         static string Last => Game.Messages.LastOrDefault() ?? "";
 
         // The mod's internal statics, by name (the tests see the mod as the game does: from outside).
-        static Type Mod(string type) => AccessTools.TypeByName("AlviLin." + type);
+        static Type Mod(string type) => AccessTools.TypeByName("AlviLin." + type) ?? AccessTools.TypeByName(type);
         static object Static(string type, string member)
         {
             var t = Mod(type);
@@ -243,7 +243,9 @@ namespace AlviLin.Tests
             int placed = Game.Placed().Count;
             _game.Click(0);
             Assert.True((bool)Static("CosmosMove", "Holding"));
-            Assert.Equal(placed, Game.Placed().Count);   // the tool places nothing
+            Assert.Equal(placed, Game.Placed().Count);   // the tool places nothing (69: vanilla placement skipped)
+            var ghost = (GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Me);
+            Assert.True(!ghost || !ghost.activeSelf);
 
             World.Aim(Game.OnGround(873f, 2f));
             _game.Frames(12);
@@ -319,5 +321,188 @@ namespace AlviLin.Tests
             Assert.Contains("size  (x1.15", Hover(rock).GetHoverText());
             Assert.Contains("Shift + [  /  ]</b></color> height", Hover(pad).GetHoverText());
         }
+
+        // ==== 51-68. Settings: each one read at start and followed when changed; admin-only ones synced (75) ====
+
+        static object StaticValue(string key, object value) => key == "SpeedBonusPercent" ? (int)value / 100f : value;
+
+        [Theory]
+        [InlineData("Light Beacons", "MaxRange", 200f, "BeaconLink", "MaxRange", true)]
+        [InlineData("Costs", "CostMultiplier", 2f, "CosmosCosts", "Multiplier", true)]
+        [InlineData("Hyperlight Tunnels", "SpeedBonusPercent", 100, "SE_Hyperlight", "Bonus", true)]
+        [InlineData("Gravity Wells", "RiseSpeed", 4f, "GravityWell", "RiseSpeed", true)]
+        [InlineData("Slowfall Wells", "FallSpeed", 3f, "GravityWell", "FallSpeed", true)]
+        [InlineData("Launch Pads", "JumpBoost", 3f, "SE_Launch", "JumpBoost", true)]
+        [InlineData("Searchlights", "BeamLength", 30f, "SearchlightRig", "BeamLength", true)]
+        [InlineData("Searchlights", "TiltDegrees", 45f, "SearchlightRig", "TiltDegrees", true)]
+        [InlineData("Searchlights", "SweepSeconds", 20f, "SearchlightRig", "SweepSeconds", true)]
+        [InlineData("Searchlights", "ConeWidth", 5f, "SearchlightRig", "ConeWidth", true)]
+        [InlineData("Searchlights", "SpotRange", 50f, "SearchlightRig", "SpotRange", true)]
+        [InlineData("Searchlights", "SpotAngle", 20f, "SearchlightRig", "SpotAngle", true)]
+        [InlineData("Searchlights", "SpotIntensity", 3f, "SearchlightRig", "SpotIntensity", true)]
+        [InlineData("Accessibility", "CalmLights", true, "CosmosComfort", "CalmLights", false)]
+        [InlineData("World Map Table", "ShowExplored", false, "WorldMapDisplay", "Live", false)]
+        [InlineData("Comfort", "CosmosDecor", false, "CosmosDecorComfort", "Enabled", true)]
+        [InlineData("Polychrome", "SceneSeconds", 30f, "PolychromeShow", "SceneSeconds", true)]
+        [InlineData("Polychrome", "FadeSeconds", 3f, "PolychromeShow", "FadeSeconds", true)]
+        [InlineData("Resize", "KeepAimSize", false, "AimCore", "Enabled", false)]
+        [InlineData("Resize", "ShowHandles", false, "CosmosHandles", "Enabled", false)]
+        [InlineData("Resize", "LinkLayersKey", KeyCode.L, "LayerFit", "LinkKey", false)]
+        [InlineData("Weather", "SnowMinutes", 6f, "WeatherFx", "SnowMinutes", true)]
+        [InlineData("Weather", "MeltMinutes", 3f, "WeatherFx", "MeltMinutes", true)]
+        [InlineData("Sky Canopy", "ClearSides", 0.5f, "CanopyShape", "SideFade", false)]
+        [InlineData("Sky Domes", "LayersCoverWalls", false, "LayerFit", "CoverWalls", false)]
+        [InlineData("Sky Domes", "NoWindInside", false, "DomeShelter", "Enabled", false)]
+        [InlineData("Placing", "LevelGroundUnderDomes", false, "DomeGrassClear", "LevelGround", false)]
+        [InlineData("Placing", "RestOnSurface", false, "RestOnSurface", "Enabled", false)]
+        [InlineData("Moving", "MoveKey", KeyCode.Y, "CosmosMove", "Key", false)]
+        [InlineData("Moving", "CancelKey", KeyCode.Delete, "CosmosMove", "CancelKey", false)]
+        [InlineData("Moving", "TurnLeftKey", KeyCode.Q, "CosmosMove", "TurnLeftKey", false)]
+        [InlineData("Moving", "TurnRightKey", KeyCode.R, "CosmosMove", "TurnRightKey", false)]
+        [InlineData("Moving", "UpKey", KeyCode.Home, "CosmosMove", "UpKey", false)]
+        [InlineData("Moving", "DownKey", KeyCode.End, "CosmosMove", "DownKey", false)]
+        [InlineData("Moving", "ScrollToTurn", false, "CosmosMove", "ScrollToTurn", false)]
+        [InlineData("Moving", "TurnStep", 30f, "CosmosMove", "TurnStep", false)]
+        [InlineData("Moving", "FineTurnStep", 2f, "CosmosMove", "FineTurnStep", false)]
+        [InlineData("Moving", "HeightStep", 0.5f, "CosmosMove", "HeightStep", false)]
+        [InlineData("Moving", "FineHeightStep", 0.05f, "CosmosMove", "FineHeightStep", false)]
+        [InlineData("Moving", "NudgeStep", 0.2f, "CosmosMove", "NudgeStep", false)]
+        [InlineData("Moving", "MaxReach", 40f, "CosmosMove", "MaxReach", true)]
+        public void Setting_ReachesItsStatic_AtStartAndWhenChanged(string section, string key, object value, string type, string member, bool adminOnly)
+        {
+            var entry = Entry(section, key, value);
+            var was = entry.BoxedValue;
+            Assert.Equal(StaticValue(key, was), Static(type, member));   // read at start
+            Assert.Equal(adminOnly, entry.Description.Tags.Any(t => t != null && t.GetType().Name == "ConfigurationManagerAttributes"
+                && Equals(AccessTools.Field(t.GetType(), "IsAdminOnly").GetValue(t), true)));
+            try
+            {
+                entry.BoxedValue = value;
+                Assert.Equal(StaticValue(key, value), Static(type, member));
+            }
+            finally { entry.BoxedValue = was; }
+            Assert.Equal(StaticValue(key, was), Static(type, member));
+        }
+
+        [Fact]
+        public void Settings_AreSavedToTheConfigFile_AndCostsFollowTheMultiplier()
+        {
+            var range = Entry("Light Beacons", "MaxRange", 0f);
+            var costs = Entry("Costs", "CostMultiplier", 0f);
+            string path = Path.Combine(_game.Folder, "BepInEx", "config", "com.telnotia.cosmos.cfg");
+            var piece = _game.Hammer().First(p => p.name == "alvilin_asteroid");
+            int amount = piece.m_resources[0].m_amount;
+            try
+            {
+                range.BoxedValue = 222f;
+                costs.BoxedValue = 2f;
+                Assert.Contains("MaxRange = 222", File.ReadAllText(path));
+                Assert.Contains("CostMultiplier = 2", File.ReadAllText(path));
+                Assert.Equal(amount * 2, piece.m_resources[0].m_amount);
+                Assert.Equal(44, File.ReadAllLines(path).Count(l => !l.StartsWith("#") && l.Contains(" = ")));
+            }
+            finally { range.BoxedValue = 150f; costs.BoxedValue = 1f; }
+            Assert.Contains("MaxRange = 150", File.ReadAllText(path));
+            Assert.Equal(amount, piece.m_resources[0].m_amount);
+        }
+
+        [Fact]
+        public void NetworkCompatibility_NeedsNoSync_AndNoSameVersion()
+        {
+            var attr = _game.Plugin.GetType().GetCustomAttribute<Jotunn.Utils.NetworkCompatibilityAttribute>();
+            Assert.Equal(Jotunn.Utils.CompatibilityLevel.NoNeedForSync, attr.EnforceModOnClients);
+            Assert.Equal(Jotunn.Utils.VersionStrictness.None, attr.EnforceSameVersion);
+        }
+
+        // ==== 74. The server handshake and the piece gate ====
+
+        [Fact]
+        public void Handshake_HidesPiecesOnAServerWithoutTheMod_AllowsWhatAServerWithItLists_AndTheSettingForcesAllOn()
+        {
+            var net = ZNet.instance;
+            var isServer = AccessTools.Field(typeof(ZNet), "m_isServer");
+            var peer = AccessTools.Field(typeof(ZNet), "m_serverPeer");
+            var allow = Entry("Safety", "AllowOnRemoteServers", false);
+            var rock = ZNetScene.instance.GetPrefab("alvilin_asteroid").GetComponent<Piece>();
+            var hole = ZNetScene.instance.GetPrefab("alvilin_blackhole").GetComponent<Piece>();
+            bool Allows(string name, bool first) => (bool)Call("ServerHandshake", "Allows", name, first);
+            bool HasMod() => (bool)Static("ServerHandshake", "ServerHasMod");
+            Assert.True(HasMod());   // the boot is its own server
+            try
+            {
+                // This game joins a server as a client: a new session, whose Hello and Ping go unanswered.
+                isServer.SetValue(net, false);
+                peer.SetValue(net, Activator.CreateInstance(typeof(ZNetPeer), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 1L }, null));
+                Call("ServerHandshake", "Shutdown");
+                Call("ServerHandshake", "Tick");
+                _game.Seconds(1.1f);
+                Assert.False(HasMod());
+                Assert.False(rock.m_enabled);
+                Assert.Contains("Cosmos: pieces hidden", _game.Log);
+
+                // The server answers Ping, then sends its list.
+                ZRoutedRpc.instance.InvokeRoutedRPC(1L, "AlviLin_Pong");
+                Assert.True(HasMod());
+                Assert.True(Allows("alvilin_blackhole", true));
+                Assert.False(Allows("alvilin_blackhole", false));
+                var list = new ZPackage();
+                list.Write(1);
+                list.Write("alvilin_asteroid".GetStableHashCode());
+                ZRoutedRpc.instance.InvokeRoutedRPC(1L, "AlviLin_Pieces", list);
+                _game.Seconds(1.1f);
+                Assert.True(rock.m_enabled);
+                Assert.False(hole.m_enabled);
+
+                allow.BoxedValue = true;
+                _game.Seconds(1.1f);
+                Assert.True(hole.m_enabled);
+            }
+            finally
+            {
+                allow.BoxedValue = false;
+                isServer.SetValue(net, true);
+                peer.SetValue(net, null);
+                Call("ServerHandshake", "Shutdown");
+                Call("ServerHandshake", "Tick");
+                _game.Seconds(1.1f);
+            }
+            Assert.True(hole.m_enabled);
+        }
+
+        [Fact]
+        public void Handshake_TheServerAnswersHelloWithItsPieces()
+        {
+            try
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(1L, "AlviLin_Hello");   // as server, it answers itself with its list
+                Assert.True((bool)Call("ServerHandshake", "Allows", "anything", false));   // a server allows all
+                var pieces = (HashSet<int>)Static("ServerHandshake", "_serverPieces");
+                Assert.Contains("alvilin_asteroid".GetStableHashCode(), pieces);
+                Assert.True(pieces.Count > 100);
+            }
+            finally { Call("ServerHandshake", "Shutdown"); Call("ServerHandshake", "Tick"); }
+        }
+
+        // ==== 76. Piece sync ====
+
+        [Fact]
+        public void PieceSync_KeepsTheInitialScale_AndNonOwnersFollowScalePositionAndRotation()
+        {
+            using var spot = new Spot(_game, 960f, -4f);
+            var rock = spot.Place("alvilin_asteroid", 960f, 0f);
+            var zdo = Zdo(rock);
+            Assert.Equal(Vector3.one, zdo.GetVec3(ZDOVars.s_scaleHash, Vector3.zero));
+            // another player owns it now and changes it
+            AccessTools.Field(typeof(ZDO), "m_owner").SetValue(zdo, 999L);
+            var to = rock.transform.position + new Vector3(1f, 0.5f, 0f);
+            zdo.Set(ZDOVars.s_scaleHash, Vector3.one * 1.5f);
+            zdo.SetPosition(to);
+            zdo.SetRotation(Quaternion.Euler(0f, 30f, 0f));
+            _game.Seconds(0.6f);
+            Assert.Equal(1.5f, rock.transform.localScale.x, 4);
+            Assert.True((rock.transform.position - to).magnitude < 0.001f);
+            Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 30f, 0f), rock.transform.rotation) < 0.1f);
+        }
+
     }
 }
