@@ -508,7 +508,7 @@ namespace AlviLin.Tests
                 if (lamp) ZNetScene.instance.Destroy(lamp);
             }
             Assert.DoesNotContain(game.Hammer(), Ours);
-            Assert.All(PluginTests.Patched, m => Assert.False(PluginTests.PatchedByUs(m), m.Name));
+            Assert.All(PluginTests.Patched, m => Assert.False(PluginTests.PatchedByUs(m), m.Name + "\n" + string.Join("\n", EngineLoop.Exceptions)));
         }
     }
 }
