@@ -278,6 +278,30 @@ namespace AlviLin.Tests
             finally { Object.DestroyImmediate(ward); }
         }
 
+        [Fact]
+        public void Move_ADome_BringsItsFittedSkyLayers()
+        {
+            using var spot = new Spot(_game, 850f, 92f);
+            var dome = spot.Place("alvilin_skydome_small_plain", 850f, 100f);
+            Stand(_game, 850f, 98f);
+            var layer = spot.Place(_game.Hammer().First(p => p.name.StartsWith("alvilin_skylayer_1_")).name, 851f, 101f);
+            _game.Seconds(1.2f);
+            Assert.Equal(Zdo(dome).m_uid, Zdo(layer).GetZDOID("renreren_layer_dome"));
+            var offset = layer.transform.position - dome.transform.position;
+
+            Stand(_game, 850f, 92f);
+            _game.Aim(dome);
+            _game.Press(KeyCode.T);
+            Assert.True((bool)Static("CosmosMove", "Holding"));
+            World.Aim(Game.OnGround(857f, 97f));
+            _game.Frames(1);
+            _game.Click(0);
+            Assert.Equal("[top left] " + Hover(dome).DisplayName + ": moved, with its 1 sky layers", Last);
+            Assert.True((dome.transform.position - Game.OnGround(850f, 100f)).magnitude > 5f);
+            Assert.True((layer.transform.position - dome.transform.position - offset).magnitude < 0.01f);
+            Assert.True((Zdo(layer).GetPosition() - layer.transform.position).magnitude < 0.001f);
+        }
+
         // ==== 49. Aim core, handles, rest on surface ====
 
         [Theory]
@@ -302,6 +326,70 @@ namespace AlviLin.Tests
                 Assert.Equal(expected, size * 4f, 3);
             }
             finally { setting.BoxedValue = true; }
+        }
+
+        // 70: a floating piece's ghost is pushed out of the ground it is aimed at, unless Shift (free
+        // placement) is held or the setting is off.
+        [Fact]
+        public void Ghost_OfAFloatingPiece_RestsOnTheSurface_UnlessShiftIsHeld_OrTheSettingIsOff()
+        {
+            using var spot = new Spot(_game, 730f, 96f);
+            var setting = Entry("Placing", "RestOnSurface", true);
+            Assert.True(World.SelectPiece("alvilin_chandelier"));   // it hangs below its pivot
+            World.Aim(Game.OnGround(730f, 100f));
+            _game.Frames(1);
+            var ghost = (GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Me);
+            var rest = ghost.GetComponent<RestOnSurface>();
+            Assert.True(rest.Min.y < -0.01f);
+            float rested = ghost.transform.position.y;
+            try
+            {
+                Input.SetKey(KeyCode.LeftShift, true);
+                _game.Frames(1);
+                float free = ghost.transform.position.y;
+                Assert.Equal(-rest.Min.y, rested - free, 3);
+                Input.SetKey(KeyCode.LeftShift, false);
+                setting.BoxedValue = false;
+                _game.Frames(1);
+                Assert.Equal(free, ghost.transform.position.y, 3);
+            }
+            finally { setting.BoxedValue = true; }
+        }
+
+        // 71: aimed through a piece's aim handle, the hammer builds on the ground behind it.
+        [Fact]
+        public void Hammer_AimedThroughAnAimHandle_BuildsOnTheSurfaceBehindIt()
+        {
+            using var spot = new Spot(_game, 760f, 96f);
+            var star = spot.Place("alvilin_star_twinkling", 760f, 99f);
+            var handle = star.GetComponent<AimCore>().Target;
+            star.transform.position += Vector3.up * (Game.Ground(760f, 99f) + 0.8f - handle.bounds.center.y);   // below the eye
+            var eye = Me.GetEyePoint();
+            var through = (handle.bounds.center - eye).normalized;
+            Assert.True(Physics.Raycast(handle.bounds.center, through, out var behind, 10f, LayerMask.GetMask("terrain")));
+            Assert.True(Physics.Raycast(eye, through, out var first, 10f, -1) && first.collider == handle);
+
+            var lamp = _game.Place("alvilin_lamp_terra", behind.point);
+            spot.Pieces.Add(lamp);
+            Assert.True(new Vector2(lamp.transform.position.x - behind.point.x, lamp.transform.position.z - behind.point.z).magnitude < 0.01f,
+                $"placed at {lamp.transform.position}, the ground behind the handle at {behind.point}");
+        }
+
+        // 73: with the Gizmo build helper present, its placement update pauses while a piece is carried.
+        [Fact]
+        public void Gizmo_IsFound_AndPausesWhileAPieceIsCarried()
+        {
+            Assert.Contains("Gizmo found: it pauses while a Cosmos piece is being moved.", _game.Log);
+            using var spot = new Spot(_game, 790f, 96f);
+            var rock = spot.Place("alvilin_asteroid", 790f, 100f);
+            int runs = ComfyGizmo.PlayerPatch.Runs;
+            ComfyGizmo.PlayerPatch.UpdatePlacementPostfix();
+            Assert.Equal(runs + 1, ComfyGizmo.PlayerPatch.Runs);
+            _game.Aim(rock);
+            _game.Press(KeyCode.T);
+            Assert.True((bool)Static("CosmosMove", "Holding"));
+            ComfyGizmo.PlayerPatch.UpdatePlacementPostfix();
+            Assert.Equal(runs + 1, ComfyGizmo.PlayerPatch.Runs);
         }
 
         // ==== 50. Hover text ====
@@ -416,6 +504,10 @@ namespace AlviLin.Tests
 
         // ==== 74. The server handshake and the piece gate ====
 
+        // The routed calls this game makes, and when.
+        static readonly List<(float At, string Name)> Sent = new List<(float, string)>();
+        static void Sending(string methodName) => Sent.Add((Time.unscaledTime, methodName));
+
         [Fact]
         public void Handshake_HidesPiecesOnAServerWithoutTheMod_AllowsWhatAServerWithItLists_AndTheSettingForcesAllOn()
         {
@@ -427,6 +519,7 @@ namespace AlviLin.Tests
             var hole = ZNetScene.instance.GetPrefab("alvilin_blackhole").GetComponent<Piece>();
             bool Allows(string name, bool first) => (bool)Call("ServerHandshake", "Allows", name, first);
             bool HasMod() => (bool)Static("ServerHandshake", "ServerHasMod");
+            var spy = new Harmony("alvilin.tests.sent");
             Assert.True(HasMod());   // the boot is its own server
             try
             {
@@ -434,15 +527,31 @@ namespace AlviLin.Tests
                 isServer.SetValue(net, false);
                 peer.SetValue(net, Activator.CreateInstance(typeof(ZNetPeer), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 1L }, null));
                 Call("ServerHandshake", "Shutdown");
+                Sent.Clear();
+                spy.Patch(AccessTools.Method(typeof(ZRoutedRpc), nameof(ZRoutedRpc.InvokeRoutedRPC)), prefix: new HarmonyMethod(typeof(ControlsTests), nameof(Sending)));
+                float t0 = Time.unscaledTime;
                 Call("ServerHandshake", "Tick");
                 _game.Seconds(1.1f);
                 Assert.False(HasMod());
                 Assert.False(rock.m_enabled);
                 Assert.Contains("Cosmos: pieces hidden", _game.Log);
 
-                // The server answers Ping, then sends its list.
+                // Unanswered, the client says Hello and Ping every 5 s (its clock ticks once a second).
+                while (Time.unscaledTime < t0 + 12f) EngineLoop.Step(0.1f);
+                Assert.Equal(new[] { "AlviLin_Hello", "AlviLin_Ping" }, Sent.Select(s => s.Name).Distinct());
+                var hellos = Sent.Where(s => s.Name == "AlviLin_Hello").Select(s => s.At - t0).ToList();
+                Assert.Equal(3, hellos.Count);
+                Assert.Equal(3, Sent.Count(s => s.Name == "AlviLin_Ping"));
+                Assert.All(hellos.Zip(hellos.Skip(1), (a, b) => b - a), gap => Assert.InRange(gap, 4.9f, 6.2f));
+
+                // The server answers Ping: from then on Hello alone, every 15 s, until the list comes.
                 ZRoutedRpc.instance.InvokeRoutedRPC(1L, "AlviLin_Pong");
                 Assert.True(HasMod());
+                Sent.Clear();
+                while (Time.unscaledTime < t0 + 12f + 32f) EngineLoop.Step(0.1f);
+                Assert.All(Sent, s => Assert.Equal("AlviLin_Hello", s.Name));
+                Assert.Equal(2, Sent.Count);
+                Assert.InRange(Sent[1].At - Sent[0].At, 14.9f, 16.2f);
                 Assert.True(Allows("alvilin_blackhole", true));
                 Assert.False(Allows("alvilin_blackhole", false));
                 var list = new ZPackage();
@@ -459,6 +568,7 @@ namespace AlviLin.Tests
             }
             finally
             {
+                spy.UnpatchAll(spy.Id);
                 allow.BoxedValue = false;
                 isServer.SetValue(net, true);
                 peer.SetValue(net, null);
@@ -503,6 +613,16 @@ namespace AlviLin.Tests
             Assert.True((rock.transform.position - to).magnitude < 0.001f);
             Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 30f, 0f), rock.transform.rotation) < 0.1f);
         }
+    }
+}
 
+// Plays the part of the Gizmo build helper, another mod: its patch method, which the plugin pauses while a piece is carried.
+namespace ComfyGizmo
+{
+    public static class PlayerPatch
+    {
+        public static int Runs;
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static void UpdatePlacementPostfix() => Runs++;
     }
 }

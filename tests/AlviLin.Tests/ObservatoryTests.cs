@@ -271,7 +271,7 @@ namespace AlviLin.Tests
             Assert.False(env.m_debugWind);
         }
 
-        // ==== 37. The Great Telescope ====
+        // ==== 37. The Great Telescope (and 72: the camera patch, which leaves the camera alone once nobody looks through) ====
 
         [Fact]
         public void GreatTelescope_SeatsOnE_PutsTheViewAtTheLens_AimsZooms_AndStandsUpOnE()
