@@ -85,7 +85,7 @@ namespace AlviLin
 
     internal static void Shutdown()
     {
-      if (_root) { _root.SetActive(false); }
+      Hide();
       _root = _content = null;
       _target = null;
     }

@@ -452,6 +452,14 @@ namespace AlviLin.Tests
     {
         static bool Ours(Piece p) => p.name.StartsWith("alvilin_") || p.name.StartsWith("renreren_");
 
+        // W held: does the game read it as walking forward?
+        static bool Forward()
+        {
+            Input.SetKey(KeyCode.W, true);
+            try { return ZInput.GetButton("Forward"); }
+            finally { Input.SetKey(KeyCode.W, false); }
+        }
+
         [Fact]
         public void HotUnload_ThenHotReload_RebuildsThePlacedPieces_AndUnloadsAgain()
         {
@@ -477,6 +485,7 @@ namespace AlviLin.Tests
             ObjectDB.instance.m_items.Remove(trophy);
             bool inScene = ZNetScene.instance.m_namedPrefabs.Remove(hash);
             BaseUnityPlugin copy = null;
+            GameObject dome = null;
             try
             {
                 int before = game.Log.Length;
@@ -499,6 +508,17 @@ namespace AlviLin.Tests
                     Assert.Null(lamp.GetComponent(LifecycleTests.T("CosmosHover")));
                 }
                 game.Frames(2);
+
+                // The copy's Weather Panel is open (it holds the game's input) when the copy unloads.
+                ZoneSystem.instance.LoadArea(new Vector3(440f, 0f, -440f));
+                game.Player.transform.position = Game.OnGround(440f, -444f);
+                game.Frames(1);
+                dome = game.Place("alvilin_skydome_small_plain", Game.OnGround(440f, -440f));
+                game.Player.transform.position = Game.OnGround(440f, -440f) + Vector3.up * 0.05f;
+                game.Frames(2);
+                game.Aim(dome);
+                game.Press(KeyCode.E);
+                Assert.False(Forward(), "the panel did not open");
             }
             finally
             {
@@ -506,7 +526,10 @@ namespace AlviLin.Tests
                 if (inScene) ZNetScene.instance.m_namedPrefabs[hash] = trophy;
                 if (copy) Object.DestroyImmediate(copy.gameObject);
                 if (lamp) ZNetScene.instance.Destroy(lamp);
+                if (dome) ZNetScene.instance.Destroy(dome);
             }
+            game.Frames(1);
+            Assert.True(Forward(), "the unload left the game's input blocked");
             Assert.DoesNotContain(game.Hammer(), Ours);
             Assert.All(PluginTests.Patched, m => Assert.False(PluginTests.PatchedByUs(m), m.Name + "\n" + string.Join("\n", EngineLoop.Exceptions)));
         }
