@@ -68,8 +68,6 @@ namespace UnityEngine
             _subMeshes = next;
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => (int[])_subMeshes[submesh].Clone();
-
         public void MarkDynamic() { }
 
         public void Clear()

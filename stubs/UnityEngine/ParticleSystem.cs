@@ -358,14 +358,6 @@ namespace UnityEngine
         public bool isPlaying { get { Fresh(); return _playing && !_paused; } }
         public int particleCount { get { Fresh(); return _particles.Count; } }
 
-        public int GetParticles(Particle[] particles)
-        {
-            Fresh();
-            int n = Math.Min(particles.Length, _particles.Count);
-            for (int i = 0; i < n; i++) particles[i] = _particles[i];
-            return n;
-        }
-
         public void SetParticles(Particle[] particles, int size)
         {
             Fresh();

@@ -7,7 +7,7 @@ namespace UnityEngine
 
         static Random() => InitState(System.Environment.TickCount);
 
-        // Seeds the generator; the host calls it to make a run repeatable.
+        // Seeds the generator (from the clock at start).
         public static void InitState(int seed)
         {
             x = (uint)seed;

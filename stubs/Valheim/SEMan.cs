@@ -43,8 +43,6 @@ public class SEMan
         return null;
     }
 
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     public void Update(float dt)

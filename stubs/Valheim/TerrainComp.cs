@@ -111,8 +111,4 @@ public class TerrainComp : MonoBehaviour
         for (int i = 0; i < heights.Length && i < m_levelDelta.Length; i++)
             if (m_modifiedHeight[i]) heights[i] += m_levelDelta[i] + m_smoothDelta[i];
     }
-
-    // Painted (1, 0, 0, 0) means bare ground: no grass grows there.
-    internal bool IsCleared(int index) =>
-        m_initialized && index < m_modifiedPaint.Length && m_modifiedPaint[index] && m_paintMask[index].r > 0.5f;
 }

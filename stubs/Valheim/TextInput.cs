@@ -23,9 +23,8 @@ public class TextInput : MonoBehaviour
         m_visible = true;
     }
 
-    // The open dialog's topic and its current text, for the host; null when closed.
+    // The open dialog's topic, for the host; null when closed.
     public string Topic => m_visible ? m_topic : null;
-    public string CurrentText => m_visible && m_queuedSign != null ? m_queuedSign.GetText() : null;
 
     // The host typed text and pressed Enter (null: cancelled).
     public void Submit(string text)

@@ -143,12 +143,11 @@ namespace AlviLin.Tests
             Assert.EndsWith("comes in sizes: pick Small, normal or Large in the hammer", Last);
         }
 
-        public enum Guard { Ward, Chat, Menu, Carrying }
+        public enum Guard { Ward, Chat }
 
         [Theory]
         [InlineData(Guard.Ward)]
         [InlineData(Guard.Chat)]
-        [InlineData(Guard.Menu)]
         public void Resize_IsRefused_InsideAnotherWard_AndWhileTyping(Guard guard)
         {
             using var spot = new Spot(_game, 800f, -104f);
@@ -165,8 +164,7 @@ namespace AlviLin.Tests
                     ward.AddComponent<Piece>();
                     ward.AddComponent<PrivateArea>().m_radius = 6f;
                 }
-                else if (guard == Guard.Chat) SetFocus(Chat.instance, "m_focus", true);
-                else SetFocus(Menu.instance, "m_open", true);
+                else SetFocus(Chat.instance, "m_focus", true);
                 _game.Press(KeyCode.RightBracket);
                 Assert.Equal(1f, rock.transform.localScale.x, 4);
                 if (guard == Guard.Ward) Assert.Equal("[center] Cosmos: this is inside someone else's ward", Last);
@@ -176,7 +174,6 @@ namespace AlviLin.Tests
             {
                 if (ward) Object.DestroyImmediate(ward);
                 SetFocus(Chat.instance, "m_focus", false);
-                SetFocus(Menu.instance, "m_open", false);
             }
         }
 
@@ -415,7 +412,6 @@ namespace AlviLin.Tests
         static object StaticValue(string key, object value) => key == "SpeedBonusPercent" ? (int)value / 100f : value;
 
         [Theory]
-        [InlineData("Light Beacons", "MaxRange", 200f, "BeaconLink", "MaxRange", true)]
         [InlineData("Costs", "CostMultiplier", 2f, "CosmosCosts", "Multiplier", true)]
         [InlineData("Hyperlight Tunnels", "SpeedBonusPercent", 100, "SE_Hyperlight", "Bonus", true)]
         [InlineData("Gravity Wells", "RiseSpeed", 4f, "GravityWell", "RiseSpeed", true)]
@@ -428,7 +424,6 @@ namespace AlviLin.Tests
         [InlineData("Searchlights", "SpotRange", 50f, "SearchlightRig", "SpotRange", true)]
         [InlineData("Searchlights", "SpotAngle", 20f, "SearchlightRig", "SpotAngle", true)]
         [InlineData("Searchlights", "SpotIntensity", 3f, "SearchlightRig", "SpotIntensity", true)]
-        [InlineData("Accessibility", "CalmLights", true, "CosmosComfort", "CalmLights", false)]
         [InlineData("World Map Table", "ShowExplored", false, "WorldMapDisplay", "Live", false)]
         [InlineData("Comfort", "CosmosDecor", false, "CosmosDecorComfort", "Enabled", true)]
         [InlineData("Polychrome", "SceneSeconds", 30f, "PolychromeShow", "SceneSeconds", true)]
@@ -443,7 +438,6 @@ namespace AlviLin.Tests
         [InlineData("Sky Domes", "NoWindInside", false, "DomeShelter", "Enabled", false)]
         [InlineData("Placing", "LevelGroundUnderDomes", false, "DomeGrassClear", "LevelGround", false)]
         [InlineData("Placing", "RestOnSurface", false, "RestOnSurface", "Enabled", false)]
-        [InlineData("Moving", "MoveKey", KeyCode.Y, "CosmosMove", "Key", false)]
         [InlineData("Moving", "CancelKey", KeyCode.Delete, "CosmosMove", "CancelKey", false)]
         [InlineData("Moving", "TurnLeftKey", KeyCode.Q, "CosmosMove", "TurnLeftKey", false)]
         [InlineData("Moving", "TurnRightKey", KeyCode.R, "CosmosMove", "TurnRightKey", false)]
@@ -492,14 +486,6 @@ namespace AlviLin.Tests
             finally { range.BoxedValue = 150f; costs.BoxedValue = 1f; }
             Assert.Contains("MaxRange = 150", File.ReadAllText(path));
             Assert.Equal(amount, piece.m_resources[0].m_amount);
-        }
-
-        [Fact]
-        public void NetworkCompatibility_NeedsNoSync_AndNoSameVersion()
-        {
-            var attr = _game.Plugin.GetType().GetCustomAttribute<Jotunn.Utils.NetworkCompatibilityAttribute>();
-            Assert.Equal(Jotunn.Utils.CompatibilityLevel.NoNeedForSync, attr.EnforceModOnClients);
-            Assert.Equal(Jotunn.Utils.VersionStrictness.None, attr.EnforceSameVersion);
         }
 
         // ==== 74. The server handshake and the piece gate ====

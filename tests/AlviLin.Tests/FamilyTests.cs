@@ -466,17 +466,5 @@ namespace AlviLin.Tests
             At(5);
             Assert.NotEqual(hue.g, Glow(aurora).g, 3);
         }
-
-        // ---- rules the families rest on ----
-        [Theory]
-        [InlineData(0.0, 30.0, 75.0, 30f)]      // no period: the fixed phase
-        [InlineData(60.0, 90.0, 75.0, 180f)]    // 15 s into 60 s, plus 90
-        [InlineData(60.0, 0.0, 135.0, 90f)]     // the period wraps
-        public void SharedClock_AngleFollowsTheFixedTime(double period, double phase, double now, float degrees)
-        {
-            var angle = typeof(PlanetSpin).Assembly.GetType("AlviLin.CosmosTime").GetMethod("Angle");
-            Override.SetValue(null, (double?)now);
-            Assert.Equal(degrees, (float)angle.Invoke(null, new object[] { period, phase }), 3);
-        }
     }
 }

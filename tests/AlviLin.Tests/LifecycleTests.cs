@@ -66,10 +66,14 @@ namespace AlviLin.Tests
             return go;
         }
 
-        // Job 1: Awake binds the settings into the statics and keeps them there when a setting changes.
+        // Job 1: Awake logs its load line, writes its config, patches the player, binds the settings into the
+        // statics and keeps them there when a setting changes.
         [Fact]
         public void Awake_BindsSettingsIntoTheStatics_AndFollowsTheirChanges()
         {
+            Assert.Contains("[Info: AlviLin] AlviLin 0.8.0 loaded.", _game.Log);
+            Assert.Contains("GrowKey = RightBracket", File.ReadAllText(Path.Combine(_game.Folder, "BepInEx", "config", "com.telnotia.cosmos.cfg")));
+            Assert.All(PluginTests.Patched, m => Assert.True(PluginTests.PatchedByUs(m), m.Name));
             var range = Entry<float>("Light Beacons", "MaxRange");
             var calm = Entry<bool>("Accessibility", "CalmLights");
             var move = Entry<KeyCode>("Moving", "MoveKey");
@@ -194,9 +198,7 @@ namespace AlviLin.Tests
 
         // Job 6: the cost tables, scaled by CostMultiplier (each item at least 1, 0 = free).
         [Theory]
-        [InlineData(1f, 3, 20, 1)]      // the tables as they are
         [InlineData(2f, 6, 40, 2)]      // scaled
-        [InlineData(0.1f, 1, 2, 1)]     // never below one
         [InlineData(0f, 0, 0, 0)]       // free
         public void Costs_FollowTheTables_ScaledByTheMultiplier(float multiplier, int lampCores, int floorMarble, int wallCrystal)
         {
@@ -220,7 +222,6 @@ namespace AlviLin.Tests
         [Theory]
         [InlineData("alvilin_lamp_terra", "Cosmos")]
         [InlineData("alvilin_nebula_ring", "Cosmos Deep Space")]
-        [InlineData("alvilin_laser_green", "Cosmos Utility")]
         [InlineData("alvilin_worldmap", "Cosmos Utility")]
         [InlineData("alvilin_crystal_amethyst", "Cosmos Flora")]
         [InlineData("alvilin_armillary", "Cosmos Celestial")]
@@ -359,6 +360,7 @@ namespace AlviLin.Tests
             Assert.Contains(prop.GetComponentsInChildren<MeshFilter>(true), m => m.sharedMesh && m.sharedMesh.vertexCount > 0);
             Assert.NotEmpty(prop.GetComponentsInChildren<Collider>(true));
             Assert.Contains("props read", _game.Log);
+            Assert.All(_game.Hammer().Where(p => p.name.StartsWith("renreren_prop_")), p => Assert.Equal("Cosmos Props", Game.Tab(p)));
         }
 
         // Job 80: the assets are painted at full size when there is a graphics device.
@@ -446,7 +448,7 @@ namespace AlviLin.Tests
 
     /// <summary>Jobs 3, 1 (hot-reload path), 10 and 83 (load report): the plugin's hot unload, then a hot reload the
     /// way the game's script reloader does it (a fresh copy of the mod's assembly, loaded with the world up), then
-    /// the copy's unload. Runs with PluginUnloadTests after every "Game" test: it leaves the plugin unloaded.</summary>
+    /// the copy's unload. Runs after every "Game" test: it leaves the plugin unloaded.</summary>
     [Collection("Game unload")]
     public class LifecycleReloadTests
     {

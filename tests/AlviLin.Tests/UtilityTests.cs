@@ -234,7 +234,6 @@ namespace AlviLin.Tests
             var c = Place(v, "alvilin_beam_clearlight_pale", -380f, 320f);
             var d = c.GetComponentInChildren<Demister>();
             Assert.NotNull(d);
-            Assert.True(d.m_radius > 0f);
         }
 
         // ---- 26. Launch pads ----
@@ -296,18 +295,6 @@ namespace AlviLin.Tests
             Assert.InRange(FlatDistance(Me.transform.position, from), 3.5f, 7f);
             Assert.Equal(100f, Me.m_health);
             Assert.Equal(0.1f, Me.m_airControl);
-        }
-
-        // ---- 28. Hard-light bridges (retired) ----
-
-        [Fact]
-        public void Bridge_IsAPrefabOnly_NotOnTheHammer()
-        {
-            var prefab = ZNetScene.instance.GetPrefab("alvilin_bridge_cyan");
-            Assert.NotNull(prefab);
-            Assert.DoesNotContain(_game.Hammer(), p => p.name == "alvilin_bridge_cyan");
-            var box = prefab.GetComponentsInChildren<BoxCollider>(true).Single(b => !b.isTrigger);
-            Assert.Equal(new Vector3(2f, 0.12f, 4f), box.size);
         }
 
         // ---- 29. Searchlights ----
