@@ -388,9 +388,11 @@ namespace AlviLin
         // Picks the game's own materials as shader templates, so the variants in use are never stripped.
         private static void FindTemplates(ManualLogSource log)
         {
-            // Every loaded material except those whose name starts with the renreren_ prefix.
+            // Every loaded material except the mod's own, named renreren_* or alvilin_* (after a hot
+            // reload the first copy's are still loaded).
             Material[] candidates = Resources.FindObjectsOfTypeAll<Material>()
-                .Where(m => m && !m.name.StartsWith("renreren_", StringComparison.Ordinal)).ToArray();
+                .Where(m => m && !m.name.StartsWith("renreren_", StringComparison.Ordinal)
+                            && !m.name.StartsWith("alvilin_", StringComparison.Ordinal)).ToArray();
             // Opaque template: a Standard material with emission on and no keyword besides
             // _EMISSION and _NORMALMAP. Among matches it takes the one with the fewest keywords,
             // then the first by name. The pick is therefore the same whenever the same materials

@@ -76,6 +76,8 @@ namespace AlviLin
         private static bool _domeGround = true;
         private static float _nextGroundCheck;
         private static float _nextSync;
+        /// The frame the carried piece was last put down in.
+        private static int _putDownFrame = -1;
         /// Whether it can be put down here, and why.
         private static bool _valid;
         private static string _why = "";
@@ -324,6 +326,7 @@ namespace AlviLin
                         _riders.Count > 0
                             ? $"{_held.DisplayName}: moved, with its {_riders.Count} sky layers"
                             : $"{_held.DisplayName}: moved");
+                    _putDownFrame = Time.frameCount;
                     Clear();
                 }
                 else player.Message(MessageHud.MessageType.TopLeft, $"Cosmos: can't put it here ({_why})");
@@ -537,12 +540,14 @@ namespace AlviLin
             try { GizmoHide?.Invoke(null, null); } catch { }
         }
 
-        /// While carrying or with a move tool selected, skips the vanilla placement update and
-        /// hides the placement ghost.
+        /// While carrying, in the frame the carried piece is put down, or with a move tool selected,
+        /// skips the vanilla placement update and hides the placement ghost: the click that puts a
+        /// piece down builds nothing, whether the plugin's Update or the player's runs first.
         public static bool UpdatePlacementPrefix(Player __instance)
         {
             if (__instance != Player.m_localPlayer) return true;
-            if (!_held && !ToolSelected(__instance) && !CanopyOutline.ToolSelected(__instance))
+            if (!_held && Time.frameCount != _putDownFrame
+                && !ToolSelected(__instance) && !CanopyOutline.ToolSelected(__instance))
                 return true;
 
             // Keep the build menu input working while the tool is selected and not carrying.

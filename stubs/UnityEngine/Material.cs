@@ -14,11 +14,35 @@ namespace UnityEngine
         static readonly List<string> IdNames = new List<string>();
         static readonly Dictionary<int, object> Globals = new Dictionary<int, object>();
 
-        // The properties this shader declares, in order. A shader here has no source: it declares each property
-        // that a material using it has been given, with the kind of value it was given.
+        // The properties each shader declares, in order, as (colours, textures, floats): the shaders src/ finds by
+        // name or clones from the game's materials, with the properties src/ and the game's materials use. A shader
+        // not listed here declares only _Color and _MainTex, the two that Material.color and mainTexture stand for.
+        static readonly Dictionary<string, string[]> Lists = new Dictionary<string, string[]>
+        {
+            ["Standard"] = new[] { "_Color _EmissionColor",
+                "_MainTex _MetallicGlossMap _BumpMap _ParallaxMap _OcclusionMap _EmissionMap _DetailMask _DetailAlbedoMap _DetailNormalMap",
+                "_Cutoff _Glossiness _GlossMapScale _Metallic _Mode _SrcBlend _DstBlend _ZWrite" },
+            ["Legacy Shaders/Particles/Additive"] = new[] { "_TintColor", "_MainTex", "_InvFade" },
+            ["Legacy Shaders/Particles/Alpha Blended"] = new[] { "_TintColor", "_MainTex", "_InvFade" },
+            ["Custom/Piece"] = new[] { "_Color _EmissionColor", "_MainTex _BumpMap _MetallicGlossMap _EmissionMap", "" },
+            ["Custom/Creature"] = new[] { "_Color _EmissionColor", "_MainTex _BumpMap _MetallicGlossMap _EmissionMap", "" },
+            ["Custom/Distortion"] = new[] { "_Color", "_MainTex", "_RefractionIntensity _WaveVel" },
+            ["Custom/Heightmap"] = new[] { "", "_MainTex _SnowTex", "" },
+            ["Hidden/Internal-Colored"] = new[] { "_Color", "", "_SrcBlend _DstBlend _Cull _ZWrite _ZTest" },
+        };
+        static readonly ShaderPropertyType[] Kinds = { ShaderPropertyType.Color, ShaderPropertyType.Texture, ShaderPropertyType.Float };
+
+        // The properties this shader declares, in order: fixed by its name, whatever materials set.
         readonly List<(int id, ShaderPropertyType type)> _props = new List<(int, ShaderPropertyType)>();
 
-        Shader(string name) { this.name = name; }
+        Shader(string name)
+        {
+            this.name = name;
+            string[] list = Lists.TryGetValue(name, out var l) ? l : new[] { "_Color", "_MainTex", "" };
+            for (int k = 0; k < Kinds.Length; k++)
+                foreach (string p in list[k].Split(' ', System.StringSplitOptions.RemoveEmptyEntries))
+                    _props.Add((PropertyToID(p), Kinds[k]));
+        }
 
         public static Shader Find(string name)
         {
@@ -41,11 +65,7 @@ namespace UnityEngine
 
         internal static string IdToName(int id) { lock (Ids) return id >= 0 && id < IdNames.Count ? IdNames[id] : null; }
 
-        internal void Declare(int id, ShaderPropertyType type)
-        {
-            lock (_props) if (!_props.Any(p => p.id == id)) _props.Add((id, type));
-        }
-        internal bool Declares(int id) { lock (_props) return _props.Any(p => p.id == id); }
+        internal bool Declares(int id) => _props.Any(p => p.id == id);
 
         public int GetPropertyCount() => _props.Count;
         public string GetPropertyName(int propertyIndex) => IdToName(_props[propertyIndex].id);
@@ -92,23 +112,24 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
-        void Set(int id, object v, ShaderPropertyType type) { _values[id] = v; _shader?.Declare(id, type); }
+        void Set(int id, object v) => _values[id] = v;
         T Get<T>(int id) => _values.TryGetValue(id, out var v) && v is T t ? t : default;
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => _values.ContainsKey(nameID) || (_shader != null && _shader.Declares(nameID));
+        // As the engine answers: from the shader's own property list, not from what this material was given.
+        public bool HasProperty(int nameID) => _shader != null && _shader.Declares(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => Set(nameID, value, ShaderPropertyType.Color);
+        public void SetColor(int nameID, Color value) => Set(nameID, value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => _values.TryGetValue(nameID, out var v) && v is Vector4 q ? new Color(q.x, q.y, q.z, q.w) : Get<Color>(nameID);
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => Set(nameID, value, ShaderPropertyType.Vector);
+        public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
 
         // Floats and ints share one slot per property, as the engine keeps them.
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => Set(nameID, value, ShaderPropertyType.Float);
+        public void SetFloat(int nameID, float value) => Set(nameID, value);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Get<float>(nameID);
         public void SetInt(string name, int value) => SetFloat(name, value);
@@ -117,7 +138,7 @@ namespace UnityEngine
         public int GetInt(int nameID) => (int)GetFloat(nameID);
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => Set(nameID, value, ShaderPropertyType.Texture);
+        public void SetTexture(int nameID, Texture value) => Set(nameID, value);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
 
@@ -132,8 +153,6 @@ namespace UnityEngine
             if (_shader != null)
                 for (int i = 0; i < _shader.GetPropertyCount(); i++)
                     if (_shader.GetPropertyType(i) == ShaderPropertyType.Texture) names.Add(_shader.GetPropertyName(i));
-            foreach (var kv in _values)
-                if (kv.Value is Texture || kv.Value == null) { string n = Shader.IdToName(kv.Key); if (!names.Contains(n)) names.Add(n); }
             return names.ToArray();
         }
 

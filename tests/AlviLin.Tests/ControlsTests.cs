@@ -256,6 +256,26 @@ namespace AlviLin.Tests
             Assert.Equal(from, Zdo(rock).GetPosition());
         }
 
+        // With a build piece selected on the hammer (not the move tool), the click that puts the carried
+        // piece down is not also a build click (69).
+        [Fact]
+        public void MoveKey_ThePutDownClick_BuildsNoPiece()
+        {
+            using var spot = new Spot(_game, 910f, -4f);
+            var lamp = spot.Place("alvilin_lamp_moon", 910f, 0f);
+            _game.Aim(lamp);
+            _game.Press(KeyCode.T);
+            Assert.True((bool)Static("CosmosMove", "Holding"));
+            World.Aim(Game.OnGround(912f, 2f));
+            _game.Frames(1);
+            var before = Game.Placed();
+            _game.Click(0);
+            var added = Game.Placed().Except(before).ToList();
+            spot.Pieces.AddRange(added);
+            Assert.Equal("[top left] " + Hover(lamp).DisplayName + ": moved", Last);
+            Assert.Empty(added);
+        }
+
         [Fact]
         public void Move_CannotPutItDown_InsideAnotherWard()
         {

@@ -479,6 +479,9 @@ namespace AlviLin.Tests
             Assert.All(PluginTests.Patched, m => Assert.False(PluginTests.PatchedByUs(m), m.Name));
             Assert.Empty((ICollection)LifecycleTests.T("CosmosPieces").GetProperty("Defs").GetValue(null));
 
+            // The first load's star material (its materials stay loaded after the unload).
+            var stars = Resources.FindObjectsOfTypeAll<Material>().First(m => m.name == "alvilin_stars");
+
             // A cost item gone from the game (another mod took it): the piece that needs it is skipped.
             var trophy = ObjectDB.instance.GetItemPrefab("TrophyDeer");
             int hash = "TrophyDeer".GetStableHashCode();
@@ -492,6 +495,16 @@ namespace AlviLin.Tests
                 var asm = Assembly.Load(File.ReadAllBytes(LifecycleTests.Mod.Location));
                 copy = Chainloader.Load(asm, game.Folder);
                 string said = game.Log.Substring(before);
+                // Job 80: the copy takes the game's materials as templates, as the first load did, not the first
+                // load's own; and its additive materials get their tint in the same property.
+                const string templates = @"Cosmos assets built: .*templates (opaque=\S+ alpha=\S+ additive=[^;\s]+)";
+                var again = Regex.Match(said, templates);
+                Assert.True(again.Success, said);
+                Assert.Equal(Regex.Match(game.Log, templates).Groups[1].Value, again.Groups[1].Value);
+                Assert.DoesNotContain("alvilin_", again.Groups[1].Value);
+                var copyStars = (Material)asm.GetType("AlviLin.CosmosAssets").GetField("StarMat").GetValue(null);
+                Assert.Equal(stars.GetColor("_TintColor"), copyStars.GetColor("_TintColor"));
+                Assert.Equal(stars.color, copyStars.color);
                 // Job 1's hot-reload path: Register, RefreshPlaced, the load report (job 83).
                 Assert.Matches(@"Cosmos load timing: assets \d+ ms, creatures \d+ ms, pieces \d+ ms, celestial \d+ ms, placed pieces \d+ ms, unload \+ GC \d+ ms \| inside: .*strip.* \| slowest: .* \| paint cache: ", said);
                 Assert.Contains("skipping alvilin_grove_stardeer, cost item 'TrophyDeer' does not exist.", said);
