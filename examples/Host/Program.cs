@@ -2,6 +2,7 @@
 // the BepInEx replacement (the current directory is the game folder), raises the vanilla-prefabs moment, spawns
 // the player with the hammer, then runs frames on typed commands (standard input, or a file given as argument).
 // Flags: --headless (dedicated server), --vanilla-server (client of a server without the mod). `help` lists commands.
+// `reload` does what the game's script reloader does: the plugin's unload, then a fresh copy of the mod's assembly.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 var inv = CultureInfo.InvariantCulture;
@@ -20,7 +22,8 @@ TextReader input = file != null ? new StreamReader(file) : System.Console.In;
 // As in the game: the loader starts the plugin first; entering the world brings up ZNetScene and ObjectDB,
 // whose PrefabsReady is Jotunn's OnVanillaPrefabsAvailable (CosmosPieces.Register).
 EngineLoop.Headless = headless;
-BaseUnityPlugin plugin = Chainloader.Load(Assembly.Load("AlviLin"), Directory.GetCurrentDirectory());
+Assembly mod = Assembly.Load("AlviLin");
+BaseUnityPlugin plugin = Chainloader.Load(mod, Directory.GetCurrentDirectory());
 World.Boot(headless, vanilla);
 Player player = World.SpawnPlayer(Vector3.zero);
 PieceTable hammer = player.GetRightItem()?.m_shared.m_buildPieces;
@@ -29,7 +32,8 @@ int seenMessages = 0;
 
 const string Help = "commands: select <prefab> | pieces [filter] | tabs | aim <x> [<y>] <z> | aim <prefab> | place [<x> [<y>] <z>] | remove\n"
     + "  key [shift+][ctrl+][alt+]<key> | hold <keys> <seconds> | e (interact) | type <text> | frames <n> | wait <seconds>\n"
-    + "  look | messages | status | quit";
+    + "  mouse <dx> <dy> [<wheel> [<keys>]] | ui (buttons and toggles on screen) | click <label>\n"
+    + "  look | messages | status | reload | quit";
 Say(Help);
 bool typed = file == null && !System.Console.IsInputRedirected;
 for (string line; (line = Prompt()) != null;)
@@ -83,12 +87,54 @@ for (string line; (line = Prompt()) != null;)
         case "type": World.TypeText(rest); Frames(1); Messages(); break;
         case "frames": Frames(int.Parse(w[1], inv)); Messages(); break;
         case "wait": Frames(Seconds(w[1])); Messages(); break;
+        case "mouse":
+            ZInput.SetMouseForNextFrame(new Vector2(float.Parse(w[1], inv), float.Parse(w[2], inv)), w.Length > 3 ? float.Parse(w[3], inv) : 0f);
+            Press(w.Length > 4 ? Keys(w[4]) : new KeyCode[0], 1); Messages(); break;
+        case "ui":
+        {
+            var all = Widgets();
+            if (all.Count == 0) Say("no buttons or toggles on screen");
+            foreach (var row in all.GroupBy(x => Mathf.Round(At(x.widget.transform).y)))
+                Say("  " + string.Join("  |  ", row.Select(x => x.label)));
+            break;
+        }
+        case "click":
+        {
+            var all = Widgets();
+            var hit = all.Where(x => x.label.Equals(rest, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (hit.Count == 0) hit = all.Where(x => x.label.Contains(rest, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (hit.Count != 1)
+            {
+                Say(hit.Count == 0 ? "no button or toggle on screen reads " + rest : "which one? " + string.Join("  |  ", hit.Select(x => x.label)));
+                break;
+            }
+            Say("clicked " + hit[0].label);
+            if (hit[0].widget is Toggle toggle) toggle.isOn = !toggle.isOn;
+            else if (hit[0].widget is Button button) button.onClick.Invoke();
+            Frames(1); Messages(); break;
+        }
+        case "reload":
+            Object.DestroyImmediate(plugin.gameObject);
+            plugin = Chainloader.Load(Assembly.Load(File.ReadAllBytes(mod.Location)), Directory.GetCurrentDirectory());
+            Frames(1); Messages(); break;
         case "look": Look(); break;
         case "messages": Messages(all: true); break;
         case "status":
             foreach (var se in player.GetSEMan().GetStatusEffects())
                 Say($"  {se.name} \"{se.m_name}\" ttl {se.m_ttl:0.##}");
             Say($"  player at {V(player.transform.position)}");
+            if (EnvMan.instance is EnvMan env)
+            {
+                Vector3 wind = env.GetWindDir();
+                Say(string.Format(inv, "  weather {0}  wind yaw {1:0.#} intensity {2:0.##}{3}", env.GetCurrentEnvironment()?.m_name,
+                    Mathf.Atan2(wind.x, wind.z) * Mathf.Rad2Deg, env.GetWindIntensity(), env.m_debugWind ? " (held)" : ""));
+            }
+            if (GameCamera.instance is GameCamera gc)
+            {
+                Vector3 f = gc.transform.forward;
+                Say(string.Format(inv, "  camera at {0}  yaw {1:0.#} pitch {2:0.#}  fov {3:0.#}", V(gc.transform.position),
+                    Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg, Mathf.Asin(f.y) * Mathf.Rad2Deg, gc.GetComponent<Camera>().fieldOfView));
+            }
             break;
         default: Say("unknown command; " + Help); break;
     }
@@ -187,6 +233,36 @@ void Look()
     if (zdo != null) foreach (var kv in zdo.Values()) Say($"  zdo {kv.Key} = {kv.Value}");
     foreach (var h in view.GetComponentsInChildren<Hoverable>())
         Say("  hover: " + h.GetHoverText().Replace("\n", "\n         "));
+}
+
+// The buttons and toggles on screen (the open windows on the GUI canvas), top to bottom and left to right, each with
+// what a player reads on it: a button's text; for a toggle, its box and the text next to it on its right.
+List<(string label, Selectable widget)> Widgets()
+{
+    var front = Jotunn.Managers.GUIManager.CustomGUIFront;
+    if (!front) return new List<(string, Selectable)>();
+    var texts = front.GetComponentsInChildren<Text>().Where(t => !t.GetComponentInParent<Toggle>()).ToList();
+    return front.GetComponentsInChildren<Selectable>()
+        .OrderByDescending(s => Mathf.Round(At(s.transform).y)).ThenBy(s => At(s.transform).x)
+        .Select(s => (s is Toggle t ? (t.isOn ? "[x] " : "[ ] ") + Beside(t, texts)
+            : string.Join(" ", s.GetComponentsInChildren<Text>().Select(x => x.text)), s)).ToList();
+}
+
+// The nearest text to the right of the toggle on its row.
+string Beside(Toggle t, List<Text> texts)
+{
+    Vector2 p = At(t.transform);
+    float half = ((RectTransform)t.transform).sizeDelta.y * 0.5f;
+    return texts.Where(x => Mathf.Abs(At(x.transform).y - p.y) <= half && At(x.transform).x > p.x)
+        .OrderBy(x => At(x.transform).x).FirstOrDefault()?.text ?? "";
+}
+
+// Where a widget sits on the canvas: its position added up through its parents.
+Vector2 At(Transform t)
+{
+    Vector2 p = Vector2.zero;
+    for (; t is RectTransform rt; t = t.parent) p += rt.anchoredPosition;
+    return p;
 }
 
 void Messages(bool all = false)

@@ -193,4 +193,6 @@ public class EnvMan : MonoBehaviour
 
     public Vector3 GetWindDir() => m_windDir;
 
+    public float GetWindIntensity() => m_windIntensity;
+
 }
