@@ -74,8 +74,10 @@ namespace AlviLin
             Velocity(wisps, R(-0.3f, 0.3f), R(0.1f, 0.4f), R(-0.3f, 0.3f));
             FadeColor(wisps, 0.2f, 0.6f);
             wisps.Play(true);
-            Transform cloud = Child(root.transform, "Cloud", new Vector3(0f, PadHeight + 2.5f, 0f), Quaternion.identity);
-            root.AddComponent<BeamTop>().Add(cloud, PadHeight + 2.5f);
+            Transform top = Child(root.transform, "Cloud", new Vector3(0f, PadHeight + 2.5f, 0f), Quaternion.identity);
+            root.AddComponent<BeamTop>().Add(top, PadHeight + 2.5f);
+            // BeamTop sets the height of top; the FloatBob below bobs cloud, its child, about it.
+            Transform cloud = Child(top, "Bob", Vector3.zero, Quaternion.identity);
             List<Pt> puffs = new List<Pt>();
             for (int k = 0; k < 16; k++)
             {

@@ -198,8 +198,8 @@ namespace AlviLin
                 _se.m_name = "Launched";
                 _se.m_tooltip = "No fall damage until you land.";
             }
-            _se.m_ttl = seconds;
-            m.AddStatusEffect(_se, true, 0, 0f, -1);
+            // The player carries a copy of _se: its time is set on that copy.
+            m.AddStatusEffect(_se, true, 0, 0f, -1).m_ttl = seconds;
         }
 
         private static void End()

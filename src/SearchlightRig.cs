@@ -64,7 +64,7 @@ namespace AlviLin
                 // Rays start 0.4 units in front of the head and skip colliders under this rig.
                 _target = BeamClip.ReachCone(Tilt, 0.4f, BeamLength, ConeWidth * WidthScale, transform);
                 // A wall 10 m out limits the range to 12, even with SpotRange at 40.
-                if (Spot) Spot.range = Mathf.Min(SpotRange, _target + 2f);
+                if (Spot) Spot.range = SpotReach(_target);
                 // placed from the raw target, not the eased length
                 if (FarSpill)
                 {
@@ -86,6 +86,10 @@ namespace AlviLin
                 if (Mathf.Abs(_len - _drawn) > 0.02f) Draw(_len);
             }
         }
+
+        // An unclipped beam (as Draw tells it, 98% of BeamLength or more) lights all of SpotRange;
+        // a clipped one lights 2 m past the clip, never beyond SpotRange.
+        static float SpotReach(float len) => len < BeamLength * 0.98f ? Mathf.Min(SpotRange, len + 2f) : SpotRange;
 
         void Draw(float len)
         {
@@ -129,7 +133,7 @@ namespace AlviLin
             Draw(len);
             if (Spot)
             {
-                Spot.range = Mathf.Min(SpotRange, len + 2f);
+                Spot.range = SpotReach(len);
                 Spot.spotAngle = SpotAngle;
                 Spot.intensity = SpotIntensity;
             }

@@ -228,13 +228,23 @@ namespace AlviLin.Tests
         }
 
         [Fact]
-        public void ClearlightBeam_CarriesAMistClearer()
+        public void ClearlightBeam_CarriesAMistClearer_AndItsCloudRisesWithShiftBracket()
         {
             using var v = Start();
             var c = Place(v, "alvilin_beam_clearlight_pale", -380f, 320f);
             var d = c.GetComponentInChildren<Demister>();
             Assert.NotNull(d);
             Assert.True(d.m_radius > 0f);
+            // The cloud's puffs hang 5 m up (bobbing by 0.08) and rise with the beam's height.
+            var puffs = c.GetComponentsInChildren<Transform>().First(t => t.name == "Puffs");
+            float Up() => puffs.position.y - c.transform.position.y;
+            Assert.InRange(Up(), 4.9f, 5.1f);
+            AimAt(c, -380f, 316f);
+            for (int i = 0; i < 5; i++) _game.Press(KeyCode.LeftShift, KeyCode.RightBracket);
+            float h = Zdo(c).GetFloat("renreren_beam_h");
+            Assert.Equal(Mathf.Pow(1.15f, 5), h, 2);
+            _game.Frames(2);
+            Assert.InRange(Up(), 5f * h - 0.1f, 5f * h + 0.1f);
         }
 
         // ---- 26. Launch pads ----
@@ -296,6 +306,12 @@ namespace AlviLin.Tests
             Assert.InRange(FlatDistance(Me.transform.position, from), 3.5f, 7f);
             Assert.Equal(100f, Me.m_health);
             Assert.Equal(0.1f, Me.m_airControl);
+            // "Launched" stays for a grace of 1.5 s after landing, then ends.
+            Assert.Equal("Launched", Se("RenrerenRampFall").m_name);
+            _game.Seconds(1.2f);
+            Assert.NotNull(Se("RenrerenRampFall"));
+            _game.Seconds(0.5f);
+            Assert.Null(Se("RenrerenRampFall"));
         }
 
         // ---- 28. Hard-light bridges (retired) ----
@@ -313,26 +329,43 @@ namespace AlviLin.Tests
         // ---- 29. Searchlights ----
 
         [Fact]
-        public void Searchlight_LightsFromTheSettings_AndFollowsAChange()
+        public void Searchlight_LightsFromTheSettings_AndFollowsAChange_AndAWallLimitsItsReach()
         {
             using var v = Start();
             var s = Place(v, "alvilin_searchlight_red", -260f, 320f);
             var s2 = Place(v, "alvilin_searchlight_blue", -250f, 320f);
             var range = _game.Plugin.Config.Bind("Searchlights", "SpotAngle", 14f);
             float was = range.Value;
+            double? clock = Clock;
             try
             {
                 _game.Frames(2);
-                var spot = s.GetComponent<SearchlightRig>().Spot;
+                var rig = s.GetComponent<SearchlightRig>();
+                var spot = rig.Spot;
                 Assert.Equal(SearchlightRig.SpotAngle, spot.spotAngle);
                 Assert.Equal(SearchlightRig.SpotIntensity, spot.intensity);
-                Assert.True(spot.range <= SearchlightRig.SpotRange && spot.range > 0f);
+                // In open air the spot lights all of SpotRange, past the end of the drawn beam.
+                Assert.Equal(SearchlightRig.SpotRange, spot.range);
                 range.Value = 30f;
                 _game.Frames(2);
                 Assert.Equal(30f, spot.spotAngle);
                 Assert.Equal(30f, s2.GetComponent<SearchlightRig>().Spot.spotAngle);
+
+                // The sweep held at its start: the beam points along the light's own forward, square onto a wall
+                // aimed at 3 m out (from the far side, so the wall stands in the beam's line); the spot stops near it.
+                Clock = SearchlightRig.SweepSeconds * 10;
+                _game.Frames(1);
+                var ahead = rig.Tilt.forward;
+                ahead.y = 0f;
+                ahead.Normalize();
+                var at = rig.Tilt.position + ahead * 3f;
+                Stand(at.x + ahead.x * 4f, at.z + ahead.z * 4f);
+                var wall = _game.Place("blackmarble_tile_wall_2x4", Game.OnGround(at.x, at.z));
+                v.Placed.Add(wall);
+                _game.Frames(4);
+                Assert.True(spot.range > 2f && spot.range < 8f, $"spot range {spot.range}, the wall at {wall.transform.position}, the light at {s.transform.position}");
             }
-            finally { range.Value = was; }
+            finally { range.Value = was; Clock = clock; }
         }
 
         // ---- 30. Polychrome ----
