@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace AlviLin
@@ -14,8 +15,10 @@ namespace AlviLin
         public float Period = 6f;
         public Renderer Target;
 
-        // Base emission colours, read once from the materials.
+        // Base emission colours, read once per material: the materials are shared by the ghost and
+        // every placed copy, which all write base × boost back into them.
         static readonly int EmissionId = Shader.PropertyToID("_EmissionColor");
+        static readonly Dictionary<Material, Color> Designed = new Dictionary<Material, Color>();
         Color[] _emission;
 
         // Extra strength added on top of the pulse; the target renderer's _TintColor is set
@@ -24,6 +27,9 @@ namespace AlviLin
         static readonly int TintId = Shader.PropertyToID("_TintColor");
         float[] _base;
         MaterialPropertyBlock _mpb;
+
+        static Color DesignedGlow(Material m) =>
+            Designed.TryGetValue(m, out var c) ? c : Designed[m] = m.GetColor(EmissionId);
 
         void Update() { Apply(); }
 
@@ -52,7 +58,7 @@ namespace AlviLin
                 _emission = new Color[Emissive.Length];
                 for (int i = 0; i < Emissive.Length; i++)
                     _emission[i] = Emissive[i] && Emissive[i].HasProperty(EmissionId)
-                        ? Emissive[i].GetColor(EmissionId) : Color.black;
+                        ? DesignedGlow(Emissive[i]) : Color.black;
             }
             // The boost rides on top of the 0.25..1.15 breathe.
             float boost = Mathf.Lerp(0.25f, 1.15f, w) + 0.5f * Boost;

@@ -461,8 +461,8 @@ namespace AlviLin.Tests
             var entry = Entry(section, key, value);
             var was = entry.BoxedValue;
             Assert.Equal(StaticValue(key, was), Static(type, member));   // read at start
-            Assert.Equal(adminOnly, entry.Description.Tags.Any(t => t != null && t.GetType().Name == "ConfigurationManagerAttributes"
-                && Equals(AccessTools.Field(t.GetType(), "IsAdminOnly").GetValue(t), true)));
+            // Tagged with Jotunn's own class (global namespace), the type its config sync picks the settings by.
+            Assert.Equal(adminOnly, entry.Description.Tags.Any(t => t is global::ConfigurationManagerAttributes a && a.IsAdminOnly));
             try
             {
                 entry.BoxedValue = value;

@@ -247,9 +247,10 @@ namespace AlviLin.Tests
 
         // ---- 17. dramatic deep space ----
         [Fact]
-        public void ShatteredCrimsonWorld_FlashesLightning_AndCalmLightsHoldsItDark()
+        public void ShatteredCrimsonWorld_FlashesLightning_AndCalmLightsHoldsItDark_CopiesPulseAboutTheDesignedCore()
         {
             var storm = PlaceAt("alvilin_shattered_crimson", 215f, 345f).GetComponentInChildren<CrimsonStorm>();
+            var second = PlaceAt("alvilin_shattered_crimson", 230f, 345f).GetComponentInChildren<CrimsonStorm>();
             Assert.NotNull(storm.Pulse);
             float Peak()
             {
@@ -264,7 +265,24 @@ namespace AlviLin.Tests
                 return peak;
             }
             Assert.True(Peak() > 1f, "no lightning in 24 s");
-            try { Calm(true); Assert.Equal(0f, Peak()); }
+            try
+            {
+                Calm(true);
+                Assert.Equal(0f, Peak());
+                // Both worlds (sharing the style's core material) breathe from a quarter of the designed core glow,
+                // the crimson core (0.7, 0.08, 0.06) at 1.1, up to 1.15 times it.
+                var core = new Color(0.7f, 0.08f, 0.06f) * 1.1f;
+                _game.Frames(1);                // no bolt anywhere: no boost
+                foreach (var pulse in new[] { storm.Pulse, second.Pulse })
+                    foreach (var (phase, share) in new[] { (0.0, 0.25f), (0.5, 1.15f) })
+                    {
+                        Override.SetValue(null, (double?)(pulse.Period * (20 + phase)));
+                        pulse.Prepare();
+                        var glow = pulse.Emissive[0].GetColor("_EmissionColor");
+                        Assert.Equal(core.r * share, glow.r, 3);
+                        Assert.Equal(core.g * share, glow.g, 3);
+                    }
+            }
             finally { Calm(false); }
         }
 
