@@ -63,9 +63,11 @@ namespace AlviLin
                 foreach (var side in new[] { frame.right, -frame.right, frame.up, -frame.up })
                 {
                     Vector3 dir = Quaternion.AngleAxis(angle, Vector3.Cross(fwd, side)) * fwd;
-                    // Each edge ray is capped by the reach found so far. Its hit distance times
-                    // cos(angle) gives the depth along the forward axis.
-                    reach = Mathf.Min(reach, Reach(origin, dir, reach, self) * Mathf.Cos(angle * Mathf.Deg2Rad));
+                    // Each edge ray runs as far as the reach found so far, divided by cos(angle), so a
+                    // miss keeps the reach. Its hit distance times cos(angle) gives the depth along the
+                    // forward axis.
+                    float cos = Mathf.Cos(angle * Mathf.Deg2Rad);
+                    reach = Mathf.Min(reach, Reach(origin, dir, reach / cos, self) * cos);
                 }
             }
             return reach;

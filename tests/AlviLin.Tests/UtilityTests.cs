@@ -322,16 +322,21 @@ namespace AlviLin.Tests
             var s = Place(v, "alvilin_searchlight_red", -260f, 320f);
             var s2 = Place(v, "alvilin_searchlight_blue", -250f, 320f);
             var range = _game.Plugin.Config.Bind("Searchlights", "SpotAngle", 14f);
-            float was = range.Value;
+            var width = _game.Plugin.Config.Bind("Searchlights", "ConeWidth", 4f);
+            float was = range.Value, wasWidth = width.Value;
             double? clock = Clock;
             try
             {
-                _game.Frames(2);
+                width.Value = 20f;
+                _game.Frames(4);
                 var rig = s.GetComponent<SearchlightRig>();
                 var spot = rig.Spot;
                 Assert.Equal(SearchlightRig.SpotAngle, spot.spotAngle);
                 Assert.Equal(SearchlightRig.SpotIntensity, spot.intensity);
-                // In open air the spot lights all of SpotRange, past the end of the drawn beam.
+                // In open air, even at the widest cone, the beam is drawn in full, shows no splash and
+                // the spot lights all of SpotRange, past the end of the drawn beam.
+                Assert.Equal(SearchlightRig.BeamLength, rig.Cones[0].localScale.y);
+                Assert.False(rig.SplashRenderer.enabled);
                 Assert.Equal(SearchlightRig.SpotRange, spot.range);
                 range.Value = 30f;
                 _game.Frames(2);
@@ -352,7 +357,7 @@ namespace AlviLin.Tests
                 _game.Frames(4);
                 Assert.True(spot.range > 2f && spot.range < 8f, $"spot range {spot.range}, the wall at {wall.transform.position}, the light at {s.transform.position}");
             }
-            finally { range.Value = was; Clock = clock; }
+            finally { range.Value = was; width.Value = wasWidth; Clock = clock; }
         }
 
         // ---- 30. Polychrome ----
