@@ -60,13 +60,13 @@ namespace AlviLin
             float angle = Mathf.Atan2(farWidth * 0.5f * 0.9f, Mathf.Max(0.1f, max)) * Mathf.Rad2Deg;
             if (angle > 0.2f)
             {
+                float cos = Mathf.Cos(angle * Mathf.Deg2Rad);
                 foreach (var side in new[] { frame.right, -frame.right, frame.up, -frame.up })
                 {
                     Vector3 dir = Quaternion.AngleAxis(angle, Vector3.Cross(fwd, side)) * fwd;
                     // Each edge ray runs as far as the reach found so far, divided by cos(angle), so a
                     // miss keeps the reach. Its hit distance times cos(angle) gives the depth along the
                     // forward axis.
-                    float cos = Mathf.Cos(angle * Mathf.Deg2Rad);
                     reach = Mathf.Min(reach, Reach(origin, dir, reach / cos, self) * cos);
                 }
             }
