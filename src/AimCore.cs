@@ -45,8 +45,8 @@ namespace AlviLin
             float inv = 1f;
             if (Enabled && s > 1f) inv = 1f / s;
             float smallest = Mathf.Min(BaseSize.x, Mathf.Min(BaseSize.y, BaseSize.z));
-            if (smallest * s * inv < MinWorld && smallest > 0f)
-                inv = Mathf.Max(inv, MinWorld / (smallest * s));
+            if (inv < 1f && smallest * s * inv < MinWorld && smallest > 0f)
+                inv = Mathf.Min(1f, Mathf.Max(inv, MinWorld / (smallest * s)));
             var center = inv < 1f ? Pivot + (BaseCenter - Pivot) * inv : BaseCenter;
 
             if (Target is BoxCollider box)
