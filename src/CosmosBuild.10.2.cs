@@ -216,7 +216,7 @@ namespace AlviLin
         // Registers a renderer with the root's additive tint; the stored tint is half the colour.
         private static void Tint(GameObject root, Renderer r, Color c, float alpha)
         {
-            AdditiveTint t = root.GetComponent<AdditiveTint>() ?? root.AddComponent<AdditiveTint>();
+            AdditiveTint t = root.GetComponent<AdditiveTint>() ? root.GetComponent<AdditiveTint>() : root.AddComponent<AdditiveTint>();
             Color source = c * 0.5f; source.a = alpha;
             t.Targets = t.Targets.Concat(new[] { r }).ToArray();
             t.Tints = t.Tints.Concat(new[] { source }).ToArray();
@@ -256,7 +256,7 @@ namespace AlviLin
         private static void Pulse(GameObject root, Renderer r, Color color, float alpha, float phase,
             float period = 1.8f, float depth = 0.45f, float surgeEvery = 7f)
         {
-            RingPulse p = root.GetComponent<RingPulse>() ?? root.AddComponent<RingPulse>();
+            RingPulse p = root.GetComponent<RingPulse>() ? root.GetComponent<RingPulse>() : root.AddComponent<RingPulse>();
             p.Period = period;
             p.Depth = depth;
             p.SurgeEvery = surgeEvery;
