@@ -54,7 +54,7 @@ namespace AlviLin {
       }
       Vector3 size = have ? bounds.size : new Vector3(0.6f, 1.2f, BlackHoleY);
       // The dust sits at the bounds center, relative to the piece.
-      Vector3 dustAt = have ? bounds.center - go.transform.position
+      Vector3 dustAt = have ? go.transform.InverseTransformPoint(bounds.center)
                             : new Vector3(0f, 1f, 0f);
       ParticleSystem ds = Emitter(go.transform, "CosmicDust", dustAt, Quaternion.identity,
         CosmosAssets.Sparkle0Mat, 70, 9f, R(PadHeight, 4f), R(0.03f, 0.07f), true);
@@ -115,6 +115,7 @@ namespace AlviLin {
         m.SetColor("_EmissionColor", new Color(0.04f, 0.06f, 0.18f));
       }
       StarHide[src] = m;
+      StarHide[m] = m;
       return m;
     }
   }
