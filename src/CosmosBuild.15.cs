@@ -207,9 +207,9 @@ internal static partial class CosmosBuild
             Quad(f0, f1, f2, f3, f0 * 0.5f, f1 * 0.5f, f2 * 0.5f, f3 * 0.5f, Vector3.forward);
         }
 
-        // want is the circle tangent at that angle, taken as is at a0 and negated at a1, so the
-        // two end faces get opposite windings.
-        foreach (var (angle, sign) in new[] { (a0, 1f), (a1, -1f) })
+        // want is the circle tangent at that angle, turned away from the stone at both ends (back
+        // past a0, on past a1, whichever way the angles run), so the two end faces get opposite windings.
+        foreach (var (angle, sign) in new[] { (a0, -Mathf.Sign(a1 - a0)), (a1, Mathf.Sign(a1 - a0)) })
         {
             var want = new Vector3(-Mathf.Sin(angle), Mathf.Cos(angle), 0f) * sign;
             Quad(P(rIn, angle, -halfDepth), P(rOut, angle, -halfDepth), P(rOut, angle, halfDepth), P(rIn, angle, halfDepth),
