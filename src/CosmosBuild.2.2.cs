@@ -278,7 +278,7 @@ namespace AlviLin
                 {
                     var a = nv[o]; var b = nv[i];
                     var ia = a * ShellScale; var ib = b * ShellScale;
-                    var q = Vector3.Cross(ia - b, a - b).normalized;
+                    var q = Vector3.Cross(a - b, ia - b).normalized;
                     int ba = nv.Count; nv.Add(b); nv.Add(a); nv.Add(ia); nv.Add(ib);
                     for (int j = 0; j < 4; j++) { nn.Add(q); nta.Add(new Vector4(1, 0, 0, 1)); }
                     nu.Add(nu[i]); nu.Add(nu[o]); nu.Add(nu[o]); nu.Add(nu[i]);
