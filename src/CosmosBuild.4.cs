@@ -80,7 +80,7 @@ internal static partial class CosmosBuild {
             foreach (var e in edges.Values) {
                 int a = e.Item1, b = e.Item2;
                 Vector3 a0 = V[a], b0 = V[b], a1 = a0 * .8f, b1 = b0 * .8f;
-                Vector3 nn = Vector3.Cross(a1 - b0, a0 - b0).normalized;
+                Vector3 nn = Vector3.Cross(a0 - b0, a1 - b0).normalized;
                 int vi = V.Count;
                 V.Add(b0); V.Add(a0); V.Add(a1); V.Add(b1);
                 for (int k = 0; k < 4; k++) { N.Add(nn); T.Add(new Vector4(1, 0, 0, 1)); }
