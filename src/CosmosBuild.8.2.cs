@@ -257,7 +257,7 @@ namespace AlviLin
                 for (int i = 0; i <= 24; i++)
                 {
                     float u = i / 24f;
-                    float el = Mathf.Lerp(-Mathf.PI * 0.5f + 0.02f, Mathf.Asin(-0.3f), u);
+                    float el = Mathf.Lerp(-Mathf.PI * 0.5f + 0.02f, Mathf.Asin(0.3f), u);
                     float ce = Mathf.Cos(el), se = -Mathf.Sin(el);
                     float s = Mathf.Sqrt(Mathf.Max(0f, 16.81f - x * x));
                     path.Add(new Vector3(x, ce * s, se * s));
@@ -344,8 +344,8 @@ namespace AlviLin
                 uv.Add(new Vector2(0f, 0f)); uv.Add(new Vector2(0.15f, 0f));
                 uv.Add(new Vector2(0.15f, 1f)); uv.Add(new Vector2(0f, 1f));
                 Vector3 chord = Vector3.Cross(Vector3.up, Arc(deg, 4f, 0f) + new Vector3(0f, 0f, 4f)).normalized * Mathf.Sign(deg);
-                AddFacing(tris, v, -chord, b, b + 1, b + 2);
-                AddFacing(tris, v, -chord, b, b + 2, b + 3);
+                AddFacing(tris, v, chord, b, b + 1, b + 2);
+                AddFacing(tris, v, chord, b, b + 2, b + 3);
             }
             Mesh mesh = new Mesh { name = "renreren_tower_wall" };
             mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetTriangles(tris, 0);
