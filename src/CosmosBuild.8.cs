@@ -49,14 +49,14 @@ namespace AlviLin
                 for (int i = 0; i <= 24; i++)
                 {
                     float t = i / 24f;
-                    // Phi runs from just past -90° up to asin(-0.3). At the first point the rail
+                    // Phi runs from just past -90° up to asin(0.3). At the first point the rail
                     // sits almost at y = 0, at z ≈ rr; at the last point y = 0.954·rr and z =
-                    // 0.3·rr.
-                    float phi = Mathf.Lerp(-Mathf.PI * 0.5f + 0.02f, Mathf.Asin(-0.3f), t);
+                    // -0.3·rr.
+                    float phi = Mathf.Lerp(-Mathf.PI * 0.5f + 0.02f, Mathf.Asin(0.3f), t);
                     float cp = Mathf.Cos(phi), sp = -Mathf.Sin(phi);
                     // rr is the radius of the circle where the plane at this x cuts a sphere of
                     // radius R + 0.1, so every point lies on that sphere. For x = ±0.75, rr =
-                    // √(16.81 − 0.5625) ≈ 4.03, and the rail ends near y ≈ 3.85, z ≈ 1.21. Max(0,
+                    // √(16.81 − 0.5625) ≈ 4.03, and the rail ends near y ≈ 3.85, z ≈ -1.21. Max(0,
                     // …) keeps the root defined if x were ever wider than the sphere.
                     float rr = Mathf.Sqrt(Mathf.Max(0f, (R + 0.1f) * (R + 0.1f) - x * x));
                     pts.Add(new Vector3(x, cp * rr, sp * rr));
