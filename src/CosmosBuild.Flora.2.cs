@@ -220,7 +220,7 @@ namespace AlviLin
                         {
                             dripI++;
                             var tipPos = path[path.Count - 1];
-                            var drip = Emitter(Child(root.transform, "Drip", tipPos, Quaternion.identity), "Drip", Vector3.zero, Quaternion.identity, CosmosAssets.StarMat, 24, 6f, R(0.35f, 2.2f), R(0.03f, 0.06f), true);
+                            var drip = Emitter(Child(strand, "Drip", tipPos, Quaternion.identity), "Drip", Vector3.zero, Quaternion.identity, CosmosAssets.StarMat, 24, 6f, R(0.35f, 2.2f), R(0.03f, 0.06f), true);
                             var dM = drip.main; dM.startColor = new ParticleSystem.MinMaxGradient(acc, top);
                             dM.simulationSpace = ParticleSystemSimulationSpace.World;
                             Velocity(drip, R(-0.02f, 0.02f), R(-0.8f, -0.5f), R(-0.02f, 0.02f));
