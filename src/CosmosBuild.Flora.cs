@@ -350,7 +350,7 @@ namespace AlviLin
                         if (drips < 8 && rnd.NextDouble() < 0.4)
                         {
                             drips++;
-                            var end = Child(root.transform, "Drip", tube[tube.Count - 1], Quaternion.identity);
+                            var end = Child(s, "Drip", tube[tube.Count - 1], Quaternion.identity);
                             var em = Emitter(end, "Drip", Vector3.zero, Quaternion.identity, CosmosAssets.StarMat, 24, 6f,
                                 R(BlackHoleY, 2.2f), R(0.03f, PlanetariumThickness));
                             var main = em.main;
