@@ -359,9 +359,12 @@ namespace AlviLin
         private void Apply()
         {
             if (!_mesh) return;
-            // Time is wrapped at 10000 s so the float keeps enough precision for smooth sine
-            // phases.
-            float now = (float)(CosmosTime.Now % 10000.0);
+            // Each phase is wrapped at its own period in double precision, so the float keeps
+            // enough precision for smooth sine phases.
+            double t = CosmosTime.Now;
+            float phaseA = (float)(t * 0.5 % (Math.PI * 2.0));
+            float phaseB = (float)(t * 0.8 % (Math.PI * 2.0));
+            float scroll = (float)(t * 0.015 % 1.0);
             for (int i = 0; i < _base.Length; i++)
             {
                 var v = _base[i];
@@ -369,8 +372,8 @@ namespace AlviLin
                 float atten = 0.25f + 0.75f * (v.y / _height); // stronger toward the top
                 // Two sine waves travel along x at different speeds and in opposite directions.
                 // Their sum is at most 0.5 before scaling, and it pushes vertices along z only.
-                float wave = (Mathf.Sin(v.x * 0.9f + now * 0.5f) * 0.35f
-                            + Mathf.Sin(v.x * 2.1f - now * 0.8f + v.y) * 0.15f) * atten;
+                float wave = (Mathf.Sin(v.x * 0.9f + phaseA) * 0.35f
+                            + Mathf.Sin(v.x * 2.1f - phaseB + v.y) * 0.15f) * atten;
                 _work[i] = new Vector3(v.x, v.y, v.z + wave);
             }
             _mesh.vertices = _work;
@@ -378,7 +381,7 @@ namespace AlviLin
             _mesh.RecalculateBounds();
             // The texture offset scrolls 0.015 per second in x and wraps at 1. It is set through a
             // property block, so the shared material is not changed.
-            _mpb.SetVector("_MainTex_ST", new Vector4(1f, 1f, now * 0.015f % 1f, 0f));
+            _mpb.SetVector("_MainTex_ST", new Vector4(1f, 1f, scroll, 0f));
             Renderer.SetPropertyBlock(_mpb);
         }
 
