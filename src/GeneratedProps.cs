@@ -277,14 +277,18 @@ namespace AlviLin
             // Mesh.vertices returns a copy, so pulling each vertex 6% toward the bounds center
             // shrinks only the core. A vertex 1 from the center ends up 0.94 from it, just inside
             // the shell.
+            if (!Meshes.TryGetValue(name + "|core", out Mesh piece) || !piece)
+            {
             Vector3[] verts = mesh.vertices;
             Vector3 center = mesh.bounds.center;
             for (int i = 0; i < verts.Length; i++) verts[i] = Vector3.Lerp(verts[i], center, 0.06f);
             // The core keeps the shell's uv, holds only the crystal triangles and draws with the
-            // second crystal material; it is built anew on every placement rather than cached.
-            Mesh piece = new Mesh { name = mesh.name + " core", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32,
+            // second crystal material; it is cached per prop name like the shell.
+            piece = new Mesh { name = mesh.name + " core", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32,
                 vertices = verts, uv = mesh.uv, triangles = data.crystal };
             piece.RecalculateNormals();
+            Meshes[name + "|core"] = piece;
+            }
             core.AddComponent<MeshFilter>().sharedMesh = piece;
             core.AddComponent<MeshRenderer>().sharedMaterial = crystal[1];
         }
