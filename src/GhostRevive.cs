@@ -38,7 +38,10 @@ namespace AlviLin
                 // Pre-simulate the topmost systems (with their children) for four seconds.
                 foreach (var ps in parts)
                     if (ps && ps.transform.parent && !ps.transform.parent.GetComponentInParent<ParticleSystem>())
+                    {
                         ps.Simulate(4f, true, true);
+                        ps.Play(true);
+                    }
             }
 
             if (_warmed) return;
