@@ -68,7 +68,7 @@ namespace AlviLin
         /// A node whose ZDO lacks the flag reads as false here and falls back to nearest-node
         /// pairing.
         /// </summary>
-        bool Explicit => _live && _nview.GetZDO().GetBool(V2Key, false);
+        bool Explicit => _live && _nview.IsValid() && _nview.GetZDO().GetBool(V2Key, false);
 
         void Start()
         {
