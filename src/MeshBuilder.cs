@@ -31,8 +31,9 @@ AddOutward(tri, v, a, b, d); AddOutward(tri, v, a, d, c);
 }
 Mesh m2 = new Mesh();
 m2.SetVertices(v); m2.SetUVs(0, uv);
-if (radius == null) { m2.SetNormals(v); m2.RecalculateTangents(); }
+if (radius == null) m2.SetNormals(v);
 m2.SetTriangles(tri, 0); m2.RecalculateBounds();
+if (radius == null) m2.RecalculateTangents();
 return m2;
 }
 
@@ -190,7 +191,7 @@ static void Quad(List<Vector3> v,List<Vector3> n,List<Vector2> uv,List<int> tris
 }
 
 static void Tri(List<Vector3> v,List<Vector3> n,List<Vector2> uv,List<int> tris,Vector3 a,Vector3 b,Vector3 c,float v0,float v1){
-Vector3 dir=Vector3.Cross(b-a,c-a).normalized;
+Vector3 dir=Vector3.Cross(c-a,b-a).normalized;
 int o=v.Count;
 v.Add(a);v.Add(b);v.Add(c);n.Add(dir);n.Add(dir);n.Add(dir);
 uv.Add(new Vector2(0,v0));uv.Add(new Vector2(1,v0));uv.Add(new Vector2(.5f,v1));
