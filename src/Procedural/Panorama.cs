@@ -61,6 +61,8 @@ namespace AlviLin.Procedural
                     float u = (float)r.NextDouble();
                     float eld = M.Asin((float)r.NextDouble()) * M.R2D;
                     int x = System.Math.Min(w - 1, (int)(u * w));
+                    if (eld < elMin) continue;
+                    if (eld < ridges[x * 3] || eld < ridges[x * 3 + 1] || eld < ridges[x * 3 + 2]) continue;
                     int y = System.Math.Min(h - 1, (int)((eld - elMin) / (90f - elMin) * h));
                     var px = img[x, y];
                     if (px.R + px.G + px.B > 0.9f) continue;
