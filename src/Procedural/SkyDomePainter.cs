@@ -100,6 +100,7 @@ namespace AlviLin.Procedural
                     var p = new V3((x + 0.5f) / w - 0.5f, 0.55f, (y + 0.5f) / h - 0.5f).Normalized; // looking up
                     img[x, y] = SkyColor(p, s);
                 }
+            _noWrapX = true;
             Stars(img, s, dir =>
             {
                 if (dir.Y < 0.2f) return (-1f, -1f);
@@ -107,6 +108,7 @@ namespace AlviLin.Procedural
                 return (dir.X * t + 0.5f, dir.Z * t + 0.5f);
             });
             Galaxies(img, s, dir => dir.Y < 0.2f ? (-1f, -1f) : (dir.X * (0.55f / dir.Y) + 0.5f, dir.Z * (0.55f / dir.Y) + 0.5f));
+            _noWrapX = false;
             return img;
         }
 
@@ -232,8 +234,12 @@ namespace AlviLin.Procedural
             }
         }
 
+        // set while painting the flat ceiling image, which does not wrap horizontally
+        [ThreadStatic] private static bool _noWrapX;
+
         private static void Add(Image img, int x, int y, Col c)
         {
+            if (_noWrapX && (x < 0 || x >= img.W)) return;
             x = (x % img.W + img.W) % img.W;
             if (y < 0 || y >= img.H) return;
             img[x, y] = (img[x, y] + c).WithA(1f);
