@@ -76,7 +76,8 @@ namespace Renreren.Shared
         public static Sprite LoadSprite(string tag, string name)
         {
             // A file written by SaveTexture has no sprite block, so this returns null for it.
-            if (!On || !Read(PathFor(tag, name), out var tex, out var info) || info == null) return null;
+            if (!On || !Read(PathFor(tag, name), out var tex, out var info)) return null;
+            if (info == null) { UnityEngine.Object.Destroy(tex); Loaded--; return null; }
             var s = Sprite.Create(tex, info.Value.Rect, info.Value.Pivot, info.Value.PixelsPerUnit);
             s.name = name;
             return s;
