@@ -160,7 +160,7 @@ public sealed class TelescopeView : MonoBehaviour, Interactable, IHoverLines
     {
         if (!_viewing || Event.current.type != EventType.Repaint) return;
         if (!_vignette) _vignette = MakeVignette(256);
-        float s = Mathf.Max(Screen.width, Screen.height);
+        float s = Mathf.Min(Screen.width, Screen.height);
         GUI.DrawTexture(new Rect((Screen.width - s) * 0.5f, (Screen.height - s) * 0.5f, s, s),
             _vignette, ScaleMode.StretchToFill, true);
         if (Screen.width > Screen.height)
