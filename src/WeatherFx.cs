@@ -421,7 +421,7 @@ namespace AlviLin
 					float hi = Mathf.Max(Mathf.Max(heights[i0], heights[i1]), Mathf.Max(heights[i2], heights[i3]));
 					if (hi - lo > 0.6f || hi > _base.y + _top) continue;
 					// keep the faces pointing up
-					if (Vector3.Cross(verts[i2] - verts[i0], verts[i1] - verts[i0]).y >= 0f)
+					if (Vector3.Cross(verts[i2] - verts[i1], verts[i3] - verts[i1]).y >= 0f)
 						tris.AddRange(new[] { i0, i2, i1, i1, i2, i3 });
 					else
 						tris.AddRange(new[] { i0, i1, i2, i1, i3, i2 });
