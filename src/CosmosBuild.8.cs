@@ -139,9 +139,9 @@ namespace AlviLin
                 V.Add(Arc(g, 3.85f, 0f)); V.Add(Arc(g, 4.15f, 0f)); V.Add(Arc(g, 4.15f, 2f)); V.Add(Arc(g, 3.85f, 2f));
                 uv.Add(new Vector2(0f, 0f)); uv.Add(new Vector2(0.15f, 0f)); uv.Add(new Vector2(0.15f, 1f)); uv.Add(new Vector2(0f, 1f));
                 // side is the horizontal tangent of the arc at angle g. Multiplying by Sign(g)
-                // flips it at the -22.5° end, so -side faces away from the wall at both ends.
+                // flips it at the -22.5° end, so side faces away from the wall at both ends.
                 var side = Vector3.Cross(Vector3.up, Arc(g, 4f, 0f) + new Vector3(0f, 0f, 4f)).normalized * Mathf.Sign(g);
-                AddFacing(tris, V, -side, h, h + 1, h + 2); AddFacing(tris, V, -side, h, h + 2, h + 3);
+                AddFacing(tris, V, side, h, h + 1, h + 2); AddFacing(tris, V, side, h, h + 2, h + 3);
             }
             var sidesMesh = new Mesh { name = "renreren_tower_wall" };
             sidesMesh.SetVertices(V); sidesMesh.SetUVs(0, uv); sidesMesh.SetTriangles(tris, 0); sidesMesh.RecalculateNormals(); sidesMesh.RecalculateTangents(); sidesMesh.RecalculateBounds();

@@ -448,7 +448,7 @@ namespace AlviLin
             // One AdditiveTint per root collects every tinted renderer. Targets and Tints grow
             // together, so entries stay paired by index, and the stored colour is half strength
             // with the given alpha.
-            var tint = root.GetComponent<AdditiveTint>() ?? root.AddComponent<AdditiveTint>();
+            var tint = root.GetComponent<AdditiveTint>() ? root.GetComponent<AdditiveTint>() : root.AddComponent<AdditiveTint>();
             var col = c * 0.5f; col.a = alpha;
             tint.Targets = tint.Targets.Concat(new[] { r }).ToArray();
             tint.Tints = tint.Tints.Concat(new[] { col }).ToArray();
@@ -494,7 +494,7 @@ namespace AlviLin
             // One RingPulse serves the whole root. Every call overwrites Period, Depth and
             // SurgeEvery, so the last call's timing applies to all pulsing renderers, while each
             // renderer keeps its own colour and phase.
-            var p = root.GetComponent<RingPulse>() ?? root.AddComponent<RingPulse>();
+            var p = root.GetComponent<RingPulse>() ? root.GetComponent<RingPulse>() : root.AddComponent<RingPulse>();
             p.Period = period; p.Depth = depth; p.SurgeEvery = surgeEvery;
             var col = color * 0.5f; col.a = alpha;
             p.Add(r, col, phase);

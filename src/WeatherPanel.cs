@@ -206,7 +206,7 @@ namespace AlviLin
     static void Button(string text, Vector2 pos, float width, float height, bool selected, UnityAction click)
     {
       var o = GUIManager.Instance.CreateButton(text, _content.transform, Mid, Mid, pos, width, height);
-      Button b = o.GetComponent<Button>() ?? o.GetComponentInChildren<Button>(true);
+      Button b = o.GetComponent<Button>() ? o.GetComponent<Button>() : o.GetComponentInChildren<Button>(true);
       if (b != null) { b.onClick.AddListener(click); }
       if (selected)
       {
@@ -222,7 +222,7 @@ namespace AlviLin
       var rt = o.GetComponent<RectTransform>();
       rt.anchorMin = rt.anchorMax = Mid;
       rt.anchoredPosition = pos;
-      Toggle t = o.GetComponent<Toggle>() ?? o.GetComponentInChildren<Toggle>(true);
+      Toggle t = o.GetComponent<Toggle>() ? o.GetComponent<Toggle>() : o.GetComponentInChildren<Toggle>(true);
       if (t != null)
       {
         t.isOn = on;
