@@ -33,18 +33,20 @@ public sealed class AuroraWave : MonoBehaviour, IBoothPrepare
     {
         if (!_mesh) return;
         // Two waves at unrelated periods: the surface never visibly repeats.
-        float t = (float)(CosmosTime.Now % 10000d);
+        double now = CosmosTime.Now;
+        float phaseA = (float)(now * 0.5 % (System.Math.PI * 2.0));
+        float phaseB = (float)(now * 0.8 % (System.Math.PI * 2.0));
         for (int i = 0; i < _base.Length; i++)
         {
             Vector3 v = _base[i];
             float fall = 0.25f + 0.75f * (v.y / _height); // full sway at the crown, almost none at the skirt
-            float wave = (Mathf.Sin(v.x * 0.9f + t * 0.5f) * 0.35f
-                        + Mathf.Sin(v.x * 2.1f - t * 0.8f + v.y) * 0.15f) * fall;
+            float wave = (Mathf.Sin(v.x * 0.9f + phaseA) * 0.35f
+                        + Mathf.Sin(v.x * 2.1f - phaseB + v.y) * 0.15f) * fall;
             _work[i] = new Vector3(v.x, v.y, v.z + wave);
         }
         _mesh.vertices = _work;
         _mesh.RecalculateBounds();
-        var offset = t * 0.015f % 1f;
+        var offset = (float)(now * 0.015 % 1.0);
         _mpb.SetVector("_MainTex_ST", new Vector4(1f, 1f, offset, 0f));
         Renderer.SetPropertyBlock(_mpb);
     }

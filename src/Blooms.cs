@@ -16,7 +16,7 @@ public sealed class BloomPetals : MonoBehaviour, IBoothPrepare
 
     private void Apply()
     {
-        float t = (float)(CosmosTime.Now % 10000d);
+        float t = (float)(CosmosTime.Now % Period);
         for (int i = 0; i < Petals.Length; i++)
         {
             if (!Petals[i]) continue;

@@ -19,7 +19,7 @@ namespace AlviLin
         private readonly List<float> _lastK = new List<float>();
         private static LaserNode _linkFrom;
 
-        private bool Explicit => _live && _nview.GetZDO().GetBool(V2Key);
+        private bool Explicit => _live && _nview.IsValid() && _nview.GetZDO().GetBool(V2Key);
 
         private static readonly List<LaserNode> All = new List<LaserNode>();
         private static readonly LaserNode[] LastPlaced = new LaserNode[32];

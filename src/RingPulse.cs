@@ -45,13 +45,13 @@ namespace AlviLin
         private void Apply()
         {
             _block = _block ?? new MaterialPropertyBlock();
-            float t = (float)(CosmosTime.Now % 10000d);
+            double t = CosmosTime.Now;
             for (int i = 0; i < Targets.Length; i++)
             {
                 if (!Targets[i]) { continue; }
-                float w = 0.5f + 0.5f * Mathf.Sin(t * Mathf.PI * 2f / Period + Phases[i]);
+                float w = 0.5f + 0.5f * Mathf.Sin((float)(t % Period / Period) * Mathf.PI * 2f + Phases[i]);
                 float surge = SurgeEvery > 0f ? Mathf.Pow(
-                    Mathf.Max(0f, Mathf.Sin(t * Mathf.PI * 2f / SurgeEvery + Phases[i] * 0.5f)), 12f) : 0f;
+                    Mathf.Max(0f, Mathf.Sin((float)(t % SurgeEvery / SurgeEvery) * Mathf.PI * 2f + Phases[i] * 0.5f)), 12f) : 0f;
                 Color b = Bases[i];
                 // Boost raises the alpha and lightens the colour towards white.
                 b.a = Mathf.Clamp01(b.a * (1f - Depth + Depth * w) + surge * 0.5f + Boost);
