@@ -61,6 +61,28 @@ namespace AlviLin.Tests
         static void Close(Quaternion expected, Quaternion actual, string what) =>
             Assert.True(Quaternion.Angle(expected, actual) < 0.5f, $"{what}: {Quaternion.Angle(expected, actual)} degrees off");
 
+        // Every end face of every arch stone (its triangles whose corners share one polar angle in the
+        // stone's own XY plane) faces away from the stone: four end triangles per stone.
+        static void StoneEndsFaceOut(GameObject piece, int stones)
+        {
+            var meshes = piece.GetComponentsInChildren<MeshFilter>(true).Where(f => f.sharedMesh && f.sharedMesh.name == "renreren_voussoir").Select(f => f.sharedMesh).ToList();
+            Assert.Equal(stones, meshes.Count);
+            foreach (var m in meshes)
+            {
+                var v = m.vertices; var t = m.triangles; int ends = 0;
+                var mid = v.Aggregate(Vector3.zero, (s, p) => s + p) / v.Length;
+                float Deg(Vector3 p) => Mathf.Atan2(p.y, p.x) * Mathf.Rad2Deg;
+                for (int i = 0; i < t.Length; i += 3)
+                {
+                    Vector3 a = v[t[i]], b = v[t[i + 1]], c = v[t[i + 2]];
+                    if (Mathf.Abs(Mathf.DeltaAngle(Deg(a), Deg(b))) > 0.01f || Mathf.Abs(Mathf.DeltaAngle(Deg(a), Deg(c))) > 0.01f) continue;
+                    ends++;
+                    Assert.True(Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3f - mid) > 0f, piece.name + ": a stone's end faces into it");
+                }
+                Assert.Equal(4, ends);
+            }
+        }
+
         static Collider Below(Vector3 top) =>
             Physics.Raycast(top + Vector3.up * 3f, Vector3.down, out var hit, 6f, ~0) ? hit.collider : null;
 
@@ -143,6 +165,12 @@ namespace AlviLin.Tests
             Assert.Contains(Enumerable.Range(0, first.Length), i => Mathf.Abs(first[i].z - second[i].z) > 0.01f);
             Assert.All(Enumerable.Range(0, first.Length), i => Assert.Equal(first[i].x, second[i].x, 4));
             Assert.Equal(prefabMesh.vertices.Select(v => v.x), second.Select(v => v.x));
+            // Smooth across a multiple of 10000 s: 0.02 s moves a vertex by well under 0.02 m.
+            At(9999.99);
+            var before = mesh.vertices;
+            At(10000.01);
+            var after = mesh.vertices;
+            Assert.All(Enumerable.Range(0, before.Length), i => Assert.True(Mathf.Abs(before[i].z - after[i].z) < 0.02f, "vertex " + i));
         }
 
         // ---- 14. stars ----
@@ -368,11 +396,20 @@ namespace AlviLin.Tests
 
             foreach (var (n, x) in new[] { ("alvilin_flora_reeds_azure", 222f), ("alvilin_garden_grass_aurora", 232f), ("alvilin_flora_willow_violet", 242f) })
             {
-                var sway = PlaceAt(n, x, 405f).GetComponentInChildren<SwayParts>();
+                var piece = PlaceAt(n, x, 405f);
+                var sway = piece.GetComponentInChildren<SwayParts>();
                 At(40);
                 var pose = sway.Targets[0].localRotation;
                 At(40 + sway.Periods[0] / 4f);
                 Assert.True(Quaternion.Angle(pose, sway.Targets[0].localRotation) > 0.1f, n + " sways");
+                if (n != "alvilin_flora_willow_violet") continue;
+                // The willow's drips of light hang at strand ends (a strand's mesh ends at its tip).
+                var strandPoints = piece.GetComponentsInChildren<Transform>(true).Where(s => s.name == "Strand")
+                    .SelectMany(s => s.GetComponent<MeshFilter>().sharedMesh.vertices.Select(s.TransformPoint)).ToList();
+                var drips = piece.GetComponentsInChildren<ParticleSystem>(true).Where(p => p.name == "Drip").ToList();
+                Assert.NotEmpty(drips);
+                foreach (var d in drips)
+                    Assert.True(strandPoints.Min(p => (p - d.transform.position).magnitude) < 0.25f, "a drip hangs away from every strand");
             }
         }
 
@@ -382,6 +419,8 @@ namespace AlviLin.Tests
             var pond = PlaceAt("alvilin_flora_pond_aurora", 260f, 405f);
             var lotus = pond.GetComponentInChildren<LotusBloom>();
             Assert.NotNull(Below(pond.transform.position));
+            StoneEndsFaceOut(pond, 14);                                              // the rim: angles rising
+            StoneEndsFaceOut(PlaceAt("alvilin_garden_arch_aurora", 275f, 405f), 9);  // the arch: angles falling
             var env = EnvMan.instance;
             float day = env.m_dayLengthSec;
             try

@@ -193,6 +193,17 @@ namespace AlviLin.Tests
             var ghost = cluster.transform.Find("_GhostOnly");
             Assert.NotNull(ghost);
             Assert.False(ghost.gameObject.activeSelf);
+            // Shown as the placement ghost (a copy without world data), the warmed-up particles run on.
+            ZNetView.m_forceDisableInit = true;
+            GameObject shown;
+            try { shown = Object.Instantiate(cluster); }
+            finally { ZNetView.m_forceDisableInit = false; }
+            try
+            {
+                shown.transform.Find("_GhostOnly").gameObject.SetActive(true);
+                Assert.All(shown.GetComponentsInChildren<ParticleSystem>(true), ps => Assert.True(ps.isPlaying, ps.name));
+            }
+            finally { Object.Destroy(shown); _game.Frames(1); }
             Assert.Equal(LayerMask.NameToLayer("piece_nonsolid"), ZNetScene.instance.GetPrefab("alvilin_skylayer_0_ringed").layer);
         }
 

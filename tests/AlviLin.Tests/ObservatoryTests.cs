@@ -367,6 +367,24 @@ namespace AlviLin.Tests
             var onHammer = _game.Hammer().Select(p => p.name).ToHashSet();
             Assert.DoesNotContain(retired, onHammer.Contains);
 
+            Mesh MeshOf(string prefab, string mesh) => ZNetScene.instance.GetPrefab(prefab).GetComponentsInChildren<MeshFilter>(true)
+                .Select(f => f.sharedMesh).Single(m => m && m.name == mesh);
+            // The slit runs from the horizon over the top to z = -1.2; its rails run as far.
+            Assert.True(MeshOf("alvilin_slitdome", "renreren_slit_rails").vertices.Min(p => p.z) < -1.1f, "the slit rails stop short of the crown");
+            // The tower wall's two end caps (corners at one angle about its centre (0, 0, -4)) face out of the wall.
+            var wall = MeshOf("alvilin_tower_wall", "renreren_tower_wall");
+            var wv = wall.vertices; var wt = wall.triangles; int caps = 0;
+            var wmid = wv.Aggregate(Vector3.zero, (s, p) => s + p) / wv.Length;
+            float Deg(Vector3 p) => Mathf.Atan2(p.x, p.z + 4f) * Mathf.Rad2Deg;
+            for (int i = 0; i < wt.Length; i += 3)
+            {
+                Vector3 a = wv[wt[i]], b = wv[wt[i + 1]], c = wv[wt[i + 2]];
+                if (Mathf.Abs(Deg(a) - Deg(b)) > 0.01f || Mathf.Abs(Deg(a) - Deg(c)) > 0.01f) continue;
+                caps++;
+                Assert.True(Vector3.Dot(Vector3.Cross(b - a, c - a), (a + b + c) / 3f - wmid) > 0f, "a tower wall end cap faces into the wall");
+            }
+            Assert.Equal(4, caps);
+
             // An old world still holds one: the game builds it from its prefab.
             var old = Object.Instantiate(ZNetScene.instance.GetPrefab("alvilin_slitdome"), Game.OnGround(-260f, -300f), Quaternion.identity);
             try
@@ -693,6 +711,13 @@ namespace AlviLin.Tests
             CosmosTimeOverride(t0 + WeatherFx.SnowMinutes * 60f + 1f);
             _game.Seconds(0.6f);
             Assert.NotNull(dome.transform.Find("SnowCover"));
+            var cover = dome.transform.Find("SnowCover").GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] cv = cover.vertices; int[] ct = cover.triangles;
+            for (int i = 0; i < ct.Length; i += 3)
+            {
+                var n = Vector3.Cross(cv[ct[i + 1]] - cv[ct[i]], cv[ct[i + 2]] - cv[ct[i]]);
+                Assert.True(n.sqrMagnitude < 1e-12f || n.y > 0f, $"snow triangle {i / 3} faces down");   // seen from above, none culled
+            }
             var se = _game.Player.GetSEMan().GetStatusEffects().OfType<SE_RenrerenDeepSnow>().FirstOrDefault();
             Assert.NotNull(se);
             Assert.Equal(_game.Player.m_deepSnowSlowMax, se.Slow, 3);
@@ -700,7 +725,8 @@ namespace AlviLin.Tests
             ClickButton("Outside's");
             _game.Press(KeyCode.Escape);
             CosmosTimeOverride(t0 + WeatherFx.SnowMinutes * 60f + 1f + WeatherFx.MeltMinutes * 60f + 1f);
-            _game.Seconds(0.6f);
+            // The snow is checked every 0.25 s and the deep-snow effect, last renewed then, runs 0.5 s.
+            _game.Seconds(1f);
             Assert.Null(dome.transform.Find("SnowCover"));
             Assert.Empty(_game.Player.GetSEMan().GetStatusEffects().OfType<SE_RenrerenDeepSnow>());
         }

@@ -426,6 +426,13 @@ namespace AlviLin.Tests
             Assert.Contains(Zdo(a).m_uid, Links(c));
             _game.Seconds(0.6f);
             Assert.Equal(2, c.GetComponentsInChildren<Transform>(true).Count(t => t.name == "LaserBeam" && t.gameObject.activeSelf));
+            // Older nodes (no v2 flag) pair by nearness: one is removed in the frame another re-resolves.
+            Zdo(a).Set("renreren_laser_v2", false);
+            Zdo(b).Set("renreren_laser_v2", false);
+            ZNetScene.instance.Destroy(b);      // the ZDO goes now, the object at the end of the frame
+            typeof(LaserNode).GetMethod("Resolve", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(a.GetComponent<LaserNode>(), null);
+            _game.Frames(1);
         }
 
         [Fact]
