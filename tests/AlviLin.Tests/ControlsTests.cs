@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace AlviLin.Tests
 {
-    /// <summary>Hot keys, moving, aim and hover, the settings, the patches and the network side (jobs 47-76), as a
+    /// <summary>Hot keys, moving, aim and hover, the settings, the patches and the network side, as a
     /// player uses them: pieces placed with the hammer in this file's part of the world (x 700..1000, z -150..150).</summary>
     [Collection("Game")]
     public class ControlsTests
@@ -89,7 +89,7 @@ namespace AlviLin.Tests
         static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
         static CosmosHover Hover(GameObject go) => go.GetComponent<CosmosHover>();
 
-        // ==== 47. Resize with [ / ] ====
+        // ==== Resize with [ / ] ====
 
         [Fact]
         public void Resize_ShrinkKey_ScalesAboutThePivot_AndWritesTheWorldCopy()
@@ -197,7 +197,7 @@ namespace AlviLin.Tests
             finally { grow.BoxedValue = KeyCode.RightBracket; }
         }
 
-        // ==== 48. Move with T or the move tool ====
+        // ==== Move with T or the move tool ====
 
         [Fact]
         public void MoveKey_PicksUp_FollowsTheAim_TurnsRaises_AndPutsDownWhereAimed()
@@ -319,7 +319,7 @@ namespace AlviLin.Tests
             Assert.True((Zdo(layer).GetPosition() - layer.transform.position).magnitude < 0.001f);
         }
 
-        // ==== 49. Aim core, handles, rest on surface ====
+        // ==== Aim core, handles, rest on surface ====
 
         [Theory]
         [InlineData(true)]
@@ -409,7 +409,7 @@ namespace AlviLin.Tests
             Assert.Equal(runs + 1, ComfyGizmo.PlayerPatch.Runs);
         }
 
-        // ==== 50. Hover text ====
+        // ==== Hover text ====
 
         [Fact]
         public void HoverText_SaysNameSizeAndKeys()
@@ -427,7 +427,7 @@ namespace AlviLin.Tests
             Assert.Contains("Shift + [  /  ]</b></color> height", Hover(pad).GetHoverText());
         }
 
-        // ==== 51-68. Settings: each one read at start and followed when changed; admin-only ones synced (75) ====
+        // ==== Settings: each one read at start and followed when changed; admin-only ones synced ====
 
         static object StaticValue(string key, object value) => key == "SpeedBonusPercent" ? (int)value / 100f : value;
 
@@ -508,7 +508,7 @@ namespace AlviLin.Tests
             Assert.Equal(amount, piece.m_resources[0].m_amount);
         }
 
-        // ==== 74. The server handshake and the piece gate ====
+        // ==== The server handshake and the piece gate ====
 
         // The routed calls this game makes, and when.
         static readonly List<(float At, string Name)> Sent = new List<(float, string)>();
@@ -599,7 +599,7 @@ namespace AlviLin.Tests
             finally { Call("ServerHandshake", "Shutdown"); Call("ServerHandshake", "Tick"); }
         }
 
-        // ==== 76. Piece sync ====
+        // ==== Piece sync ====
 
         [Fact]
         public void PieceSync_KeepsTheInitialScale_AndNonOwnersFollowScalePositionAndRotation()

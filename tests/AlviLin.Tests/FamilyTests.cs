@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace AlviLin.Tests
 {
-    /// <summary>The buildable families (jobs 11-21): each chosen on the hammer, placed in this class's region
+    /// <summary>The buildable families: each chosen on the hammer, placed in this class's region
     /// (x and z 200-600), then read back at fixed clock times (CosmosTime.Override) or after frames.</summary>
     [Collection("Game")]
     public class FamilyTests : IDisposable
@@ -86,7 +86,7 @@ namespace AlviLin.Tests
         static Collider Below(Vector3 top) =>
             Physics.Raycast(top + Vector3.up * 3f, Vector3.down, out var hit, 6f, ~0) ? hit.collider : null;
 
-        // ---- 11. planet lamps ----
+        // ---- planet lamps ----
         [Fact]
         public void PlanetLamps_SpinOnTheClock_AndTheirLightReachFollowsTheScale()
         {
@@ -112,7 +112,7 @@ namespace AlviLin.Tests
             Assert.True(giant.GetComponentInChildren<Light>().range > range, "the large lamp lights further");
         }
 
-        // ---- 12. orreries ----
+        // ---- orreries ----
         [Fact]
         public void Orreries_PoseTheirPivotsAndWorldsFromTheSharedClock()
         {
@@ -136,7 +136,7 @@ namespace AlviLin.Tests
             Assert.True(Quaternion.Angle(before, a.Pivots[0].localRotation) > 1f, "the inner world moved on");
         }
 
-        // ---- 13. deep-space singles ----
+        // ---- deep-space singles ----
         [Fact]
         public void DeepSpaceSingles_TurnOnTheClock_AndTheAuroraBendsItsOwnMesh()
         {
@@ -173,7 +173,7 @@ namespace AlviLin.Tests
             Assert.All(Enumerable.Range(0, before.Length), i => Assert.True(Mathf.Abs(before[i].z - after[i].z) < 0.02f, "vertex " + i));
         }
 
-        // ---- 14. stars ----
+        // ---- stars ----
         [Fact]
         public void Stars_SpinAndPulse_InTheirOwnColour_AndEChangesNothing()
         {
@@ -206,7 +206,7 @@ namespace AlviLin.Tests
             Assert.Equal(colours, goldStars.Colors);
         }
 
-        // ---- 15. starlight ----
+        // ---- starlight ----
         [Fact]
         public void Starlight_FillsItsStarFields_ShowsItsOwnFigure_AndItsFallsPulse()
         {
@@ -237,7 +237,7 @@ namespace AlviLin.Tests
             Assert.NotNull(PlaceAt("alvilin_starfall_aurora", 246f, 305f).GetComponentInChildren<AuroraWave>().Filter.sharedMesh);
         }
 
-        // ---- 16. celestial decor ----
+        // ---- celestial decor ----
         [Fact]
         public void CelestialDecor_FloorsCarryThePlayer_PillarStands_RiftsPulseInTheirColours()
         {
@@ -273,7 +273,7 @@ namespace AlviLin.Tests
             PlaceAt("alvilin_starfall", 280f, 325f);
         }
 
-        // ---- 17. dramatic deep space ----
+        // ---- dramatic deep space ----
         [Fact]
         public void ShatteredCrimsonWorld_FlashesLightning_AndCalmLightsHoldsItDark_CopiesPulseAboutTheDesignedCore()
         {
@@ -370,7 +370,7 @@ namespace AlviLin.Tests
             for (int i = 0; i < more.Length; i++) Assert.NotNull(PlaceAt(more[i], 275f + i * 12f, 365f).GetComponentInChildren<Spinner>());
         }
 
-        // ---- 18. crystals ----
+        // ---- crystals ----
         [Fact]
         public void Crystals_GlowEachInItsColour_OnTheFloraTab()
         {
@@ -381,7 +381,7 @@ namespace AlviLin.Tests
             Assert.All(_game.Hammer().Where(p => names.Contains(p.name)), p => Assert.Equal("Cosmos Flora", Game.Tab(p)));
         }
 
-        // ---- 19. flora and garden ----
+        // ---- flora and garden ----
         [Fact]
         public void Flora_SwaysAndBloomsOnTheClock()
         {
@@ -436,7 +436,7 @@ namespace AlviLin.Tests
             finally { env.m_dayLengthSec = day; }
         }
 
-        // ---- 20. the Starlight Grove and its deer ----
+        // ---- the Starlight Grove and its deer ----
         static List<Character> Deer(GameObject grove)
         {
             var home = grove.GetComponent<ZNetView>().GetZDO().m_uid;
@@ -494,7 +494,7 @@ namespace AlviLin.Tests
             Assert.Contains("a grove creature's grove is gone: it leaves", _game.Log);
         }
 
-        // ---- 21. celestial marble ----
+        // ---- celestial marble ----
         [Fact]
         public void CelestialMarble_SixtyFourPieces_EachFinishAnimatesItsEmission()
         {

@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace AlviLin.Tests
 {
-    /// <summary>Issue 9: the plugin's lifecycle, registration and shared machinery (jobs 1-10, 77-83) on the shared
+    /// <summary>The plugin's lifecycle, registration and shared machinery on the shared
     /// boot; pieces stand in x 200..600, z -600..-200. The hot unload and reload is in LifecycleReloadTests (last).</summary>
     [Collection("Game")]
     public class LifecycleTests : IDisposable
@@ -49,7 +49,7 @@ namespace AlviLin.Tests
             if (t.GetField(member, all) is FieldInfo f) f.SetValue(null, value);
             else t.GetProperty(member, all).SetValue(null, value);
         }
-        static readonly BepInEx.Logging.ManualLogSource TestLog = BepInEx.Logging.Logger.CreateLogSource("jobs9");
+        static readonly BepInEx.Logging.ManualLogSource TestLog = BepInEx.Logging.Logger.CreateLogSource("lifecycle");
 
         BepInEx.Configuration.ConfigEntry<V> Entry<V>(string section, string key) => _game.Plugin.Config.Bind(section, key, default(V));
         static Piece Prefab(string name) => ZNetScene.instance.GetPrefab(name)?.GetComponent<Piece>();
@@ -66,7 +66,7 @@ namespace AlviLin.Tests
             return go;
         }
 
-        // Job 1: Awake logs its load line, writes its config, patches the player, binds the settings into the
+        // Awake logs its load line, writes its config, patches the player, binds the settings into the
         // statics and keeps them there when a setting changes.
         [Fact]
         public void Awake_BindsSettingsIntoTheStatics_AndFollowsTheirChanges()
@@ -90,7 +90,7 @@ namespace AlviLin.Tests
             Assert.True((bool)Get("CosmosPieces", "IsRegistered"));
         }
 
-        // Job 2: every frame the hot keys run, but not on a headless instance.
+        // Every frame the hot keys run, but not on a headless instance.
         [Fact]
         public void FrameFanOut_HandlesTheResizeKey_ExceptWhenHeadless()
         {
@@ -107,7 +107,7 @@ namespace AlviLin.Tests
             Assert.Equal(1.15f, lamp.transform.localScale.x, 3);
         }
 
-        // Job 2: the costs are applied again once a player is in (after the player was gone).
+        // The costs are applied again once a player is in (after the player was gone).
         [Fact]
         public void FrameFanOut_AppliesTheCosts_OnceThePlayerIsIn()
         {
@@ -130,7 +130,7 @@ namespace AlviLin.Tests
             }
         }
 
-        // Job 4: each def is assembled and put on the hammer; a retired one only goes into ZNetScene.
+        // Each def is assembled and put on the hammer; a retired one only goes into ZNetScene.
         [Fact]
         public void Register_PutsOfferedPiecesOnTheHammer_AndRetiredOnesOnlyInZNetScene()
         {
@@ -148,7 +148,7 @@ namespace AlviLin.Tests
             Assert.Contains("pieces on the hammer (Cosmos tab).", _game.Log);
         }
 
-        // Job 5: Assemble gives each kind of piece its layer, colliders and parts.
+        // Assemble gives each kind of piece its layer, colliders and parts.
         [Fact]
         public void Assemble_FloatingPiece_GetsHoverSphereTargetChildAimCoreAndRest()
         {
@@ -207,7 +207,7 @@ namespace AlviLin.Tests
             Assert.Equal(LayerMask.NameToLayer("piece_nonsolid"), ZNetScene.instance.GetPrefab("alvilin_skylayer_0_ringed").layer);
         }
 
-        // Job 6: the cost tables, scaled by CostMultiplier (each item at least 1, 0 = free).
+        // The cost tables, scaled by CostMultiplier (each item at least 1, 0 = free).
         [Theory]
         [InlineData(2f, 6, 40, 2)]      // scaled
         [InlineData(0f, 0, 0, 0)]       // free
@@ -229,7 +229,7 @@ namespace AlviLin.Tests
             finally { costs.Value = before; }
         }
 
-        // Job 7: the post-pass re-tabs by prefix.
+        // The post-pass re-tabs by prefix.
         [Theory]
         [InlineData("alvilin_lamp_terra", "Cosmos")]
         [InlineData("alvilin_nebula_ring", "Cosmos Deep Space")]
@@ -243,7 +243,7 @@ namespace AlviLin.Tests
             Assert.Equal(tab, Game.Tab(_game.Hammer().Single(p => p.name == prefab)));
         }
 
-        // Job 8: painted icons first, then PieceIcons swaps in one rendered from the piece (sky layers keep theirs).
+        // Painted icons first, then PieceIcons swaps in one rendered from the piece (sky layers keep theirs).
         [Fact]
         public void Icons_ArePaintedThenRenderedFromThePiece_SkyLayersKeepTheirs()
         {
@@ -260,7 +260,7 @@ namespace AlviLin.Tests
             Assert.Same(layerIcon, Prefab("alvilin_skylayer_0_ringed").m_icon);
         }
 
-        // Job 9: the server gate. Booted as the server everything is allowed; as a client of a server that never
+        // The server gate. Booted as the server everything is allowed; as a client of a server that never
         // answered, everything hides unless AllowOnRemoteServers forces it.
         [Fact]
         public void ServerGate_HidesPiecesUntilTheServerAnswers_UnlessForced()
@@ -291,7 +291,7 @@ namespace AlviLin.Tests
             Assert.DoesNotContain(_game.Hammer(), p => p.name == "alvilin_bridge_gold");
         }
 
-        // Job 10: RefreshPlaced rebuilds the live pieces with the current code, domes and tunnels at their saved size.
+        // RefreshPlaced rebuilds the live pieces with the current code, domes and tunnels at their saved size.
         [Fact]
         public void RefreshPlaced_RebuildsLivePieces_AtTheirSavedSizes()
         {
@@ -307,7 +307,7 @@ namespace AlviLin.Tests
             Assert.NotEmpty(lamp.GetComponent<Piece>().m_resources);
         }
 
-        // Job 77: decor counts +1 comfort in group 100; utility, celestial and retired pieces don't; the setting follows.
+        // Decor counts +1 comfort in group 100; utility, celestial and retired pieces don't; the setting follows.
         [Fact]
         public void Comfort_DecorGivesOne_InItsOwnGroup_AndTheSettingTurnsItOff()
         {
@@ -329,12 +329,12 @@ namespace AlviLin.Tests
             Assert.Equal(1, lamp.m_comfort);
         }
 
-        // Job 78: the public API builds once the assets are ready, and refuses bad input or an early call.
+        // The public API builds once the assets are ready, and refuses bad input or an early call.
         [Fact]
         public void CosmosApi_Builds_AndAnswersFalseOrNull_ForBadInputOrBeforeTheAssets()
         {
             Assert.Equal(12, CosmosApi.Version);
-            var root = new GameObject("jobs9_api");
+            var root = new GameObject("lifecycle_api");
             try
             {
                 Assert.True(CosmosApi.BuildBlackHole(root, 1f, 0));
@@ -362,7 +362,7 @@ namespace AlviLin.Tests
             finally { Object.DestroyImmediate(root); }
         }
 
-        // Job 79: the props come from the embedded data, built as renreren_prop_* pieces.
+        // The props come from the embedded data, built as renreren_prop_* pieces.
         [Fact]
         public void DataDrivenProps_AreBuiltFromTheirData()
         {
@@ -374,7 +374,7 @@ namespace AlviLin.Tests
             Assert.All(_game.Hammer().Where(p => p.name.StartsWith("renreren_prop_")), p => Assert.Equal("Cosmos Props", Game.Tab(p)));
         }
 
-        // Job 80: the assets are painted at full size when there is a graphics device.
+        // The assets are painted at full size when there is a graphics device.
         [Fact]
         public void Assets_ArePainted_AtFullSizeWithAGraphicsDevice()
         {
@@ -391,17 +391,17 @@ namespace AlviLin.Tests
             {
                 EngineLoop.Headless = true;
                 Assert.True(CosmosAssetsHeadless());
-                Assert.Same(Get("CosmosAssets", "StarIcon"), skyIcon.Invoke(null, new object[] { "jobs9_probe", make }));
+                Assert.Same(Get("CosmosAssets", "StarIcon"), skyIcon.Invoke(null, new object[] { "lifecycle_probe", make }));
                 Assert.Equal(0, painted);
             }
             finally { EngineLoop.Headless = false; }
-            var icon = (Sprite)skyIcon.Invoke(null, new object[] { "jobs9_probe", make });
+            var icon = (Sprite)skyIcon.Invoke(null, new object[] { "lifecycle_probe", make });
             Assert.Equal(1, painted);
             Assert.Equal(16, icon.texture.width);
         }
         static bool CosmosAssetsHeadless() => (bool)Get("CosmosAssets", "Headless");
 
-        // Job 81: painted textures go to gzip files under BepInEx/cache/alvilin; files of older painting code are pruned.
+        // Painted textures go to gzip files under BepInEx/cache/alvilin; files of older painting code are pruned.
         [Fact]
         public void DiskCache_KeepsGzipFiles_AndPrunesStaleOnes()
         {
@@ -423,7 +423,7 @@ namespace AlviLin.Tests
             Assert.Contains("paint caches: deleted", _game.Log);
         }
 
-        // Job 82: the shared clock.
+        // The shared clock.
         [Fact]
         public void SharedClock_OverrideFixesNow_AngleAndWaveFollowIt()
         {
@@ -442,7 +442,7 @@ namespace AlviLin.Tests
             finally { Set("CosmosTime", "Override", saved); }
         }
 
-        // Job 83: CosmosPerf reports our per-frame cost once switched on.
+        // CosmosPerf reports our per-frame cost once switched on.
         [Fact]
         public void CosmosPerf_ReportsWhenOn()
         {
@@ -457,7 +457,7 @@ namespace AlviLin.Tests
         }
     }
 
-    /// <summary>Jobs 3, 1 (hot-reload path), 10 and 83 (load report): the plugin's hot unload, then a hot reload the
+    /// <summary>The plugin's hot unload, then a hot reload the
     /// way the game's script reloader does it (a fresh copy of the mod's assembly, loaded with the world up), then
     /// the copy's unload. Runs after every "Game" test: it leaves the plugin unloaded.</summary>
     [Collection("Game unload")]
@@ -486,7 +486,7 @@ namespace AlviLin.Tests
                 lamp = game.Place("alvilin_lamp_terra", Game.OnGround(420f, -420f));
                 game.Unload();
             }
-            // Job 3: shut down, unpatched, pieces off the hammer, statics released.
+            // Shut down, unpatched, pieces off the hammer, statics released.
             Assert.Matches(@"Cosmos unload timing: \d+ ms", game.Log);
             Assert.DoesNotContain(game.Hammer(), Ours);
             Assert.All(PluginTests.Patched, m => Assert.False(PluginTests.PatchedByUs(m), m.Name));
@@ -508,7 +508,7 @@ namespace AlviLin.Tests
                 var asm = Assembly.Load(File.ReadAllBytes(LifecycleTests.Mod.Location));
                 copy = Chainloader.Load(asm, game.Folder);
                 string said = game.Log.Substring(before);
-                // Job 80: the copy takes the game's materials as templates, as the first load did, not the first
+                // The copy takes the game's materials as templates, as the first load did, not the first
                 // load's own; and its additive materials get their tint in the same property.
                 const string templates = @"Cosmos assets built: .*templates (opaque=\S+ alpha=\S+ additive=[^;\s]+)";
                 var again = Regex.Match(said, templates);
@@ -518,7 +518,7 @@ namespace AlviLin.Tests
                 var copyStars = (Material)asm.GetType("AlviLin.CosmosAssets").GetField("StarMat").GetValue(null);
                 Assert.Equal(stars.GetColor("_TintColor"), copyStars.GetColor("_TintColor"));
                 Assert.Equal(stars.color, copyStars.color);
-                // Job 1's hot-reload path: Register, RefreshPlaced, the load report (job 83).
+                // Awake's hot-reload path: Register, RefreshPlaced, the load report.
                 Assert.Matches(@"Cosmos load timing: assets \d+ ms, creatures \d+ ms, pieces \d+ ms, celestial \d+ ms, placed pieces \d+ ms, unload \+ GC \d+ ms \| inside: .*strip.* \| slowest: .* \| paint cache: ", said);
                 Assert.Contains("skipping alvilin_grove_stardeer, cost item 'TrophyDeer' does not exist.", said);
                 var rebuilt = Regex.Match(said, @"Cosmos: rebuilt (\d+) placed piece\(s\)");
@@ -528,7 +528,7 @@ namespace AlviLin.Tests
                 Assert.All(PluginTests.Patched, m => Assert.True(PluginTests.PatchedByUs(m), m.Name));
                 if (lamp)
                 {
-                    // Job 10: the placed lamp now runs the reloaded code.
+                    // The placed lamp now runs the reloaded code.
                     Assert.True(int.Parse(rebuilt.Groups[1].Value) >= 1);
                     Assert.NotNull(lamp.GetComponent(asm.GetType("AlviLin.CosmosHover")));
                     Assert.Null(lamp.GetComponent(LifecycleTests.T("CosmosHover")));

@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace AlviLin.Tests
 {
-    /// <summary>Observatory, domes, sky layers and weather (jobs 33-46), played from the hammer in the
+    /// <summary>Observatory, domes, sky layers and weather, played from the hammer in the
     /// region x, z in -600..-200. Each test stands the player in its own spot and puts it back after.</summary>
     [Collection("Game")]
     public class ObservatoryTests
@@ -118,7 +118,7 @@ namespace AlviLin.Tests
             Assert.True(_game.Player.GetHoverObject() == dome, "not hovering " + dome.name);
         }
 
-        // ==== 33. Domes ====
+        // ==== Domes ====
 
         [Fact]
         public void Domes_AllFourKindsOnTheHammer_AndCtrlE_TurnsABiomeDomeFloorToMarble()
@@ -165,7 +165,7 @@ namespace AlviLin.Tests
             Assert.Null(skyDome.GetComponent<DomeFloor>());
         }
 
-        // ==== 34. Dome radius ====
+        // ==== Dome radius ====
 
         [Fact]
         public void DomeRadius_GrowsWithTheGrowKey_AndItsFittedLayerFollows()
@@ -222,7 +222,7 @@ namespace AlviLin.Tests
             Assert.Equal(6f, Zdo(dome).GetFloat("renreren_dome_r"), 3);
         }
 
-        // ==== 35. Dome ground ====
+        // ==== Dome ground ====
 
         [Fact]
         public void DomeGround_IsLevelledToTheFloor_AndReshapedToTheNewSizeWhenTheDomeGrows()
@@ -251,7 +251,7 @@ namespace AlviLin.Tests
             Assert.Equal(floor, Game.Ground(x + 1f, z), 2);
         }
 
-        // ==== 36. Dome shelter ====
+        // ==== Dome shelter ====
 
         [Theory]
         [InlineData(StoneDome, true)]
@@ -271,7 +271,7 @@ namespace AlviLin.Tests
             Assert.False(env.m_debugWind);
         }
 
-        // ==== 37. The Great Telescope (and 72: the camera patch, which leaves the camera alone once nobody looks through) ====
+        // ==== The Great Telescope (and 72: the camera patch, which leaves the camera alone once nobody looks through) ====
 
         [Fact]
         public void GreatTelescope_SeatsOnE_PutsTheViewAtTheLens_AimsZooms_AndStandsUpOnE()
@@ -334,7 +334,7 @@ namespace AlviLin.Tests
             Assert.Equal((float)(late / 240d % 1d) * 360f, head.localEulerAngles.y, 0);
         }
 
-        // ==== 38. The astronomical clock ====
+        // ==== The astronomical clock ====
 
         [Fact]
         public void AstronomicalClock_SunHandShowsTheTimeOfDay_AndHoverSaysDayAndTime()
@@ -349,7 +349,7 @@ namespace AlviLin.Tests
             Assert.Contains($"Day {EnvMan.instance.GetDay()}, {m / 60:00}:{m % 60:00}", clock.GetComponent<Hoverable>().GetHoverText());
         }
 
-        // ==== 39. Retired observatory parts ====
+        // ==== Retired observatory parts ====
 
         [Fact]
         public void RetiredObservatoryParts_AreGamePrefabsButNotOnTheHammer_AndStillBuildForOldWorlds()
@@ -395,7 +395,7 @@ namespace AlviLin.Tests
             finally { ZNetScene.instance.Destroy(old); }
         }
 
-        // ==== 40. Sky layers fitted into domes ====
+        // ==== Sky layers fitted into domes ====
 
         [Fact]
         public void SkyLayers_FitIntoTheDome_TakeRingSlots_CoverTheWalls_AndPickANightPartnerOnE()
@@ -449,7 +449,7 @@ namespace AlviLin.Tests
             Assert.Contains("sky layer placed outside any dome", _game.Log);
         }
 
-        // ==== 41. The outline tool, Sky Region and shaped layers ====
+        // ==== The outline tool, Sky Region and shaped layers ====
 
         // Where the outline tool's click lands: the camera's ray on the ground (the terrain is coarse cells).
         static Vector3 Landing()
@@ -544,7 +544,7 @@ namespace AlviLin.Tests
             Assert.Contains("no outline", region.GetComponent<Hoverable>().GetHoverText());
         }
 
-        // ==== 42. Link layers ====
+        // ==== Link layers ====
 
         [Fact]
         public void LinkKey_LinksTheDomesLayers_ThenTheShrinkKeySizesThemTogether()
@@ -584,7 +584,7 @@ namespace AlviLin.Tests
             Assert.Equal(sa, a.transform.localScale.x, 3);
         }
 
-        // ==== 43. Weather zones, 44. the Weather Panel ====
+        // ==== Weather zones, 44. the Weather Panel ====
 
         [Fact]
         public void WeatherPanel_OpensOnE_WritesTheZonesWeather_AndClosesOnEEscAndDistance()
@@ -693,7 +693,7 @@ namespace AlviLin.Tests
             Assert.DoesNotContain("Renreren_", Env());
         }
 
-        // ==== 45. Zone weather visuals and deep snow ====
+        // ==== Zone weather visuals and deep snow ====
 
         [Fact]
         public void SnowGlobe_BuildsSnowOverSnowMinutes_SlowsThePlayer_AndMeltsWhenSwitchedOff()
@@ -746,7 +746,7 @@ namespace AlviLin.Tests
             Assert.Equal(cover, (float)Coverage.Invoke(null, new object[] { preset, since, start }), 3);
         }
 
-        // ==== 46. Named places ====
+        // ==== Named places ====
 
         [Fact]
         public void NamedPlace_ShiftE_NamesTheDome_PinsItOnTheMap_AndGreetsThePlayerOnTheWayIn()

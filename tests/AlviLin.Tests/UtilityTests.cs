@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace AlviLin.Tests
 {
-    /// <summary>The utility pieces (jobs 22-32) as a player uses them: placed with the hammer in this file's
+    /// <summary>The utility pieces as a player uses them: placed with the hammer in this file's
     /// corner of the world (x -600..-200, z 200..600), then used with E, Shift+E, Shift+[ / ] or by walking in.</summary>
     [Collection("Game")]
     public class UtilityTests
@@ -77,7 +77,7 @@ namespace AlviLin.Tests
             typeof(PolychromeShow).Assembly.GetType("AlviLin.CosmosTime").GetProperty("Override");
         static double? Clock { get => (double?)ClockOverride.GetValue(null); set => ClockOverride.SetValue(null, value); }
 
-        // ---- 22. Light beacons ----
+        // ---- Light beacons ----
 
         [Fact]
         public void Beacon_E_TravelsToTheNextBeaconByName_AndFlaresBothEnds()
@@ -126,7 +126,7 @@ namespace AlviLin.Tests
             Assert.Equal("[center] Stand up first", Last);
         }
 
-        // ---- 23. Hyperlight tunnels ----
+        // ---- Hyperlight tunnels ----
 
         [Fact]
         public void Tunnel_GrowsWithShiftBracket_AndSpeedsUpRunningWithItsFlow()
@@ -166,7 +166,7 @@ namespace AlviLin.Tests
             Assert.Equal(0f, Zdo(t).GetFloat("renreren_tunnel_len"));
         }
 
-        // ---- 24. Gravity and slowfall wells ----
+        // ---- Gravity and slowfall wells ----
 
         [Fact]
         public void GravityWell_LiftsThePlayer_WithNoFallDamage()
@@ -208,7 +208,7 @@ namespace AlviLin.Tests
             Assert.True(Fall(true) < -10f);
         }
 
-        // ---- 25. Utility beams ----
+        // ---- Utility beams ----
 
         [Fact]
         public void WarmthBeam_HeatsWithin5m_AndRaisesItsCoreWithShiftBracket()
@@ -246,7 +246,7 @@ namespace AlviLin.Tests
             Assert.InRange(Up(), 5f * h - 0.1f, 5f * h + 0.1f);
         }
 
-        // ---- 26. Launch pads ----
+        // ---- Launch pads ----
 
         [Fact]
         public void LaunchPad_JumpIsBoosted_OnThePadOnly()
@@ -276,7 +276,7 @@ namespace AlviLin.Tests
             Assert.True(on > off * 2f, $"on the pad {on} m/s, beside it {off} m/s");
         }
 
-        // ---- 27. Launch ramps ----
+        // ---- Launch ramps ----
 
         [Fact]
         public void LaunchRamp_ThrowsThePlayerAlongItsArc_AndLandsSoftly()
@@ -313,7 +313,7 @@ namespace AlviLin.Tests
             Assert.Null(Se("RenrerenRampFall"));
         }
 
-        // ---- 29. Searchlights ----
+        // ---- Searchlights ----
 
         [Fact]
         public void Searchlight_LightsFromTheSettings_AndFollowsAChange_AndAWallLimitsItsReach()
@@ -360,7 +360,7 @@ namespace AlviLin.Tests
             finally { range.Value = was; width.Value = wasWidth; Clock = clock; }
         }
 
-        // ---- 30. Polychrome ----
+        // ---- Polychrome ----
 
         [Fact]
         public void Polychrome_E_PicksScenes_AltStepsBack_HoverShowsTheClock()
@@ -387,7 +387,7 @@ namespace AlviLin.Tests
             finally { Clock = was; }
         }
 
-        // ---- 31. Laser links ----
+        // ---- Laser links ----
 
         static List<ZDOID> Links(GameObject go)
         {
@@ -459,7 +459,7 @@ namespace AlviLin.Tests
             Assert.Empty(Links(far));
         }
 
-        // ---- 32. World Map Table ----
+        // ---- World Map Table ----
 
         [Fact]
         public void WorldMap_ShowsTheWorldWithAMarker_AndNamesTheNearestPin()
