@@ -50,25 +50,25 @@ namespace AlviLin
             float s = len / 4f;
             // The range len/16 pairs with the 16 passed to Velocity below, as len/9.6 does with
             // 9.6 for Riders, so both scale with length.
-            ParticleSystem smoke = Emitter(root.transform, "Streaks", new Vector3(0f, lt.CenterY, -len * 0.5f), Quaternion.identity, CosmosAssets.StarMat, Mathf.RoundToInt(60f * s), 70f * s, R(len / 16f * MapY, len / 16f), R(0.04f, 0.09f), true);
+            ParticleSystem smoke = Emitter(root.transform, "Streaks", new Vector3(0f, lt.CenterY, -len * 0.5f), Quaternion.identity, CosmosAssets.StarMat, Mathf.RoundToInt(60f * s), 70f * s, R(len / 16f * 0.9f, len / 16f), R(0.04f, 0.09f), true);
             ParticleSystem.ShapeModule sh = smoke.shape;
             sh.enabled = true;
             sh.shapeType = ParticleSystemShapeType.Circle;
             // A radius of 1.45 keeps the streaks inside the rails at 1.58 and the tube wall at
             // 1.6.
             sh.radius = 1.45f;
-            sh.radiusThickness = BlackHoleR;
+            sh.radiusThickness = 0.35f;
             ParticleSystem.MainModule main = smoke.main;
             main.startColor = new ParticleSystem.MinMaxGradient(Color.white, Color.Lerp(color, Color.white, 0.4f));
             Velocity(smoke, R(0f, 0f), R(0f, 0f), R(16f, 16f));
-            GradientColor(smoke, new[] { Color.white, color, color * 0.7f }, new[] { 0f, 1f, MapY, 0f });
-            Stretch(smoke, 0.055f, BlackHoleY);
+            GradientColor(smoke, new[] { Color.white, color, color * 0.7f }, new[] { 0f, 1f, 0.9f, 0f });
+            Stretch(smoke, 0.055f, 1.4f);
             smoke.Play(true);
-            ParticleSystem riders = Emitter(root.transform, "Riders", new Vector3(0f, lt.CenterY, -len * 0.5f), Quaternion.identity, CosmosAssets.Sparkle4Mat, Mathf.RoundToInt(16f * s), 9f * s, R(len / 9.6f * MapY, len / 9.6f), R(0.1f, 0.2f), true);
+            ParticleSystem riders = Emitter(root.transform, "Riders", new Vector3(0f, lt.CenterY, -len * 0.5f), Quaternion.identity, CosmosAssets.Sparkle4Mat, Mathf.RoundToInt(16f * s), 9f * s, R(len / 9.6f * 0.9f, len / 9.6f), R(0.1f, 0.2f), true);
             ParticleSystem.ShapeModule rs = riders.shape;
             rs.enabled = true;
             rs.shapeType = ParticleSystemShapeType.Circle;
-            rs.radius = BinaryY;
+            rs.radius = 1.3f;
             rs.radiusThickness = 1f;
             ParticleSystem.MainModule rmain = riders.main;
             rmain.startColor = new ParticleSystem.MinMaxGradient(Color.Lerp(color, Color.white, 0.5f), color);

@@ -235,7 +235,7 @@ namespace AlviLin
             // A copy of the clear crystal for the tint, with colour tint·0.85 at alpha 0.30 and
             // emission 0.35·tint.
             made = new Material(ClearCrystalMaterial(tint)) { name = "alvilin_lanternglass_" + ColorUtility.ToHtmlStringRGB(tint) };
-            Color c = tint * HideGlowDay; c.a = 0.30f;
+            Color c = tint * 0.85f; c.a = 0.30f;
             made.color = c;
             made.SetColor("_EmissionColor", tint * 0.35f);
             LanternGlass[tint] = made;
@@ -661,7 +661,7 @@ namespace AlviLin
             if (src)
             {
                 made = new Material(src) { name = "alvilin_crystal_" + ColorUtility.ToHtmlStringRGB(tint) };
-                made.color = Color.Lerp(Color.white, tint, HideGlowDay);
+                made.color = Color.Lerp(Color.white, tint, 0.85f);
                 made.SetColor("_EmissionColor", tint * 0.6f);
                 made.SetColor("_FresnelColor", Color.Lerp(tint, Color.white, 0.15f));
                 if (made.HasProperty("_FresnelPower")) made.SetFloat("_FresnelPower", 3f);
@@ -697,7 +697,7 @@ namespace AlviLin
             var tex = PaintCache.Texture("crystal_facet_" + sig, () => CrystalFacetTexture(tint));
             made = AlphaGlow("alvilin_crystalfacet_" + sig, tex, 1.1f);
             made.color = Color.white;
-            SetFloat(made, "_Glossiness", HideGlowDay);
+            SetFloat(made, "_Glossiness", 0.85f);
             made.SetOverrideTag("RenderType", "Transparent");
             made.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
             made.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);

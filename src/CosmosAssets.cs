@@ -159,7 +159,6 @@ namespace AlviLin
         private static float _nextHideGlow;
         /// <summary>
         /// Hide emission multipliers at full day and full night; TickHideGlow blends between them.
-        /// Several painters also reuse these two numbers as plain constants.
         /// </summary>
         private const float HideGlowDay = 0.85f;
         private const float HideGlowNight = 1.8f;
@@ -739,10 +738,10 @@ namespace AlviLin
                             // 7·scale stripes down the texture, their edges wobbled by noise ×
                             // 1.8. The first fifth of each period is marked, and the first 45%
                             // takes tone 0.85.
-                            float banded = fv * 7f * scale + (n - 0.5f) * HideGlowNight;
+                            float banded = fv * 7f * scale + (n - 0.5f) * 1.8f;
                             float d = banded - Mathf.Floor(banded);
                             mark = d < 0.2f ? 1f : 0f;
-                            tempo = d < 0.45f ? HideGlowDay : n * 0.3f;
+                            tempo = d < 0.45f ? 0.85f : n * 0.3f;
                             break;
                         }
                         case "marble":
@@ -801,7 +800,7 @@ namespace AlviLin
                     // mark 1 and all alphas 1 this gives 0.58.
                     float a = 0.28f * Mathf.Lerp(aL, aM, tempo) + 0.30f * mark * aH;
                     // Image hides use weights 0.85 and 0.15 instead, capped at 1.
-                    if (pattern == "image") a = Mathf.Min(1f, HideGlowDay * Mathf.Lerp(aL, aM, tempo) + 0.15f * mark * aH);
+                    if (pattern == "image") a = Mathf.Min(1f, 0.85f * Mathf.Lerp(aL, aM, tempo) + 0.15f * mark * aH);
                     // Chance of a speck per pixel: 0.2% for cracks, 0.3% for image, 2% for chart
                     // and 1.2% otherwise. A speck is whitened 75% at alpha 0.9 × the mark alpha.
                     if (rng.NextDouble() < (pattern == "cracks" ? 0.002 : pattern == "image" ? 0.003 : pattern == "chart" ? 0.02 : 0.012))
@@ -1266,7 +1265,7 @@ namespace AlviLin
             glyphs.filterMode = FilterMode.Bilinear;
             // The alpha template is reconfigured below as a Standard-style cutout.
             var mat = AlphaGlow("alvilin_zodiac_inlay", glyphs, 0.25f);
-            mat.color = new Color(HideGlowDay, 0.6f, 0.32f, 1f);
+            mat.color = new Color(0.85f, 0.6f, 0.32f, 1f);
             mat.SetColor("_EmissionColor", new Color(0.55f, 0.35f, 0.15f));
             SetFloat(mat, "_Metallic", 0.8f);
             SetFloat(mat, "_Glossiness", 0.6f);
@@ -1551,8 +1550,8 @@ namespace AlviLin
             string sig = ColorUtility.ToHtmlStringRGB(tint);
             Texture2D tex = ToTexture(Shapes.Gradient(12, new[] { head * 0.35f, head, Col.Lerp(head, new Col(1, 1, 1, 1), 0.75f) }),
                 "renreren_crystal_core_" + sig, false);
-            // Gloss 0.85, taken from HideGlowDay's value.
-            Material mat = PlainMaterial("alvilin_crystalcore_" + sig, Color.white, HideGlowDay, 0f, Color.white * 1.1f);
+            // Gloss 0.85.
+            Material mat = PlainMaterial("alvilin_crystalcore_" + sig, Color.white, 0.85f, 0f, Color.white * 1.1f);
             SetTex(mat, "_MainTex", tex);
             SetTex(mat, "_EmissionMap", tex);
             CrystalCores[tint] = mat;

@@ -64,7 +64,7 @@ namespace AlviLin
             Render(sunBar, box, CosmosAssets.SunMaterial(gold, 0.9f));
             var tip = Child(sun, "Disc", new Vector3(0f, 0.6f, -0.01f), Quaternion.identity);
             tip.localScale = new Vector3(0.075f, 0.075f, 0.02f);
-            Render(tip, CosmosAssets.Sphere, CosmosAssets.SunMaterial(gold, BlackHoleY));
+            Render(tip, CosmosAssets.Sphere, CosmosAssets.SunMaterial(gold, 1.4f));
             // With no palette passed, Points colours any Pt without its own colour from the tint.
             // The glow is placed at z -0.03, slightly in front of the disc at -0.01.
             Points(sun, "SunGlow", CosmosAssets.GlowMat, new List<Pt> { new Pt(new Vector3(0f, 0.6f, -0.03f), 0.30f, 0, 1f, 0.7f, 0f) }, 0.12f,
@@ -120,7 +120,7 @@ namespace AlviLin
             Render(Child(axis, "Meridian", Vector3.zero, Quaternion.Euler(90f, 0f, 0f)), MeshBuilder.Torus(0.52f, 0.025f, 64, 6), ObsBronze);
 
             var earth = Child(axis, "Globe", Vector3.zero, Quaternion.identity);
-            earth.localScale = Vector3.one * BeaconTableY;
+            earth.localScale = Vector3.one * 0.45f;
             // FindIndex returns -1 when no style has this Id, and the fallback to 0 keeps the
             // index handed to SkyMaterial non-negative.
             int landGlobe = Array.FindIndex(Procedural.SkyDomePainter.Styles, st => st.Id == "milkyway");
@@ -139,7 +139,7 @@ namespace AlviLin
         {
             var box = BoxMesh();
             var top = Child(root.transform, "Top", new Vector3(0f, 0.8f, 0f), Quaternion.identity);
-            top.localScale = new Vector3(1.8f, 0.07f, MapY);
+            top.localScale = new Vector3(1.8f, 0.07f, 0.9f);
             Render(top, box, ObsWood);
             // Each leg is centred at y 0.38, half its 0.76 height, so the legs stop just under the
             // top at 0.8. Their x and z offsets of ±0.82 and ±0.38 put one leg at each corner.

@@ -52,12 +52,12 @@ namespace AlviLin {
         }
         return;
       }
-      Vector3 size = have ? bounds.size : new Vector3(0.6f, 1.2f, BlackHoleY);
+      Vector3 size = have ? bounds.size : new Vector3(0.6f, 1.2f, 1.4f);
       // The dust sits at the bounds center, relative to the piece.
       Vector3 dustAt = have ? go.transform.InverseTransformPoint(bounds.center)
                             : new Vector3(0f, 1f, 0f);
       ParticleSystem ds = Emitter(go.transform, "CosmicDust", dustAt, Quaternion.identity,
-        CosmosAssets.Sparkle0Mat, 70, 9f, R(PadHeight, 4f), R(0.03f, 0.07f), true);
+        CosmosAssets.Sparkle0Mat, 70, 9f, R(2.5f, 4f), R(0.03f, 0.07f), true);
       var dm2 = ds.main;
       dm2.simulationSpace = ParticleSystemSimulationSpace.World;
       dm2.startColor = new ParticleSystem.MinMaxGradient(Color.Lerp(hp.Item4, Color.white, 0.5f),
@@ -75,7 +75,7 @@ namespace AlviLin {
       ds.Play();
       if (antlers) {
         ParticleSystem glints = Emitter(go.transform, "AntlerGlints",
-          new Vector3(0f, 1.75f, RampRise), Quaternion.identity,
+          new Vector3(0f, 1.75f, 0.55f), Quaternion.identity,
           CosmosAssets.Sparkle4Mat, 12, 3f, R(0.8f, 1.4f), R(0.05f, 0.1f),
           true);   // rides the antlers; soft sheer glints
         var gshape = glints.shape;

@@ -125,7 +125,7 @@ namespace AlviLin
                 Cylinder(0.05f, 1.4999999f, 12), CosmosAssets.PhotonMat);
             Transform star = Child(root.transform, "Star", new Vector3(0f, DaisStarY, 0f));
             Transform sun = Child(star, "Body");
-            sun.localScale = Vector3.one * BlackHoleR;
+            sun.localScale = Vector3.one * 0.35f;
             Render(sun, CosmosAssets.Sphere, CosmosAssets.Look(PlanetSpec.Sun).Body);
             spin.Add(sun, Vector3.up, 40f, 0f);
             // three strata, planetary inclinations, opposite rotations
@@ -146,7 +146,7 @@ namespace AlviLin
                 // gives the alternating directions.
                 spin.Add(pivot, i % 2 == 0 ? Vector3.up : Vector3.down, period[i], 0f);
             }
-            AddLight(star, Vector3.zero, new Color(1f, 0.8f, 0.55f), 10f, BinaryY);
+            AddLight(star, Vector3.zero, new Color(1f, 0.8f, 0.55f), 10f, 1.3f);
         }
 
         // ----- Star Pillar / Star Tile -----------------------------------
@@ -204,8 +204,8 @@ namespace AlviLin
                     // = 0, 3, 6, 9 for 12) takes the Ice look and the rest the Sun look.
                     float ang = j * Mathf.PI * 2f / beads[i];
                     Transform bead = Child(ring, "Orb",
-                        new Vector3(Mathf.Cos(ang) * radius[i], PlanetariumThickness, Mathf.Sin(ang) * radius[i]));
-                    bead.localScale = Vector3.one * PlanetariumThickness;
+                        new Vector3(Mathf.Cos(ang) * radius[i], 0.06f, Mathf.Sin(ang) * radius[i]));
+                    bead.localScale = Vector3.one * 0.06f;
                     Render(bead, CosmosAssets.Sphere, CosmosAssets.Look(j % 3 == 0 ? PlanetSpec.Ice : PlanetSpec.Sun).Body);
                 }
                 // Adjacent rings turn opposite ways, and the third value grows by 15 per ring: 40,
@@ -214,7 +214,7 @@ namespace AlviLin
             }
             // small star at the heart of the orrery
             Transform core = Child(root.transform, "Core", new Vector3(0f, drop[1], 0f));
-            core.localScale = Vector3.one * BridgeThickness;
+            core.localScale = Vector3.one * 0.12f;
             Render(core, CosmosAssets.Sphere, CosmosAssets.Look(PlanetSpec.Sun).Body);
             AddLight(root.transform, new Vector3(0f, drop[1], 0f), new Color(1f, 0.85f, 0.65f), 8f, 1.2f);
         }
@@ -325,9 +325,9 @@ namespace AlviLin
             spinner.Add(skin, Vector3.down, 65f, 0f);
             // the halo behind the swirl
             Transform halo = Child(oval, "Halo", new Vector3(0, -0.02f, 0));
-            halo.localScale = Vector3.one * PanoramaEye;
+            halo.localScale = Vector3.one * 1.7f;
             Render(halo, CosmosAssets.DiscMesh, aura);
-            Render(Child(oval, "Frame"), Torus(1.04f, PlanetariumThickness, 64, 8), CosmosAssets.VeinMat);
+            Render(Child(oval, "Frame"), Torus(1.04f, 0.06f, 64, 8), CosmosAssets.VeinMat);
             // The thin band from 0.97 to 1 sits just inside the frame torus of radius 1.04 and
             // slightly above the swirl.
             Render(Child(oval, "Glow", new Vector3(0f, 0.01f, 0)), Ring(0.97f, 1f, 96), CosmosAssets.OrbitMat);

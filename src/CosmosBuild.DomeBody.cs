@@ -29,7 +29,7 @@ namespace AlviLin
 
             // Second sky pass for night scenes: a twinkle field riding the ceiling's lower edge,
             // right above the walls. Its rate is handed to the time-of-day driver.
-            Transform nightStars = Child(root.transform, "NightStars", new Vector3(0f, PadHeight + 0.5f, 0f), Quaternion.Euler(-90f, 0f, 0f));
+            Transform nightStars = Child(root.transform, "NightStars", new Vector3(0f, 2.5f + 0.5f, 0f), Quaternion.Euler(-90f, 0f, 0f));
             float density = Mathf.Clamp(R / 4f, 0.6f, 1.3f);
             var stars2 = Emitter(nightStars, "Stars", Vector3.zero, Quaternion.identity, CosmosAssets.Sparkle4Mat,
                 120, 0f, CosmosBuild.R(3f, 6f), CosmosBuild.R(0.05f * density, 0.12f * density), worldSpace: true);
@@ -139,17 +139,17 @@ namespace AlviLin
                 // Inner drum surface: the wall seen from inside.
                 Render(Child(root.transform, "DrumInnerStone"), CylinderMesh(R - 0.02f, 3f, true, R * 3.14f, 0f, 1.5f, door, FrontAngle), stone);
                 // Trim ring at the top of the inner wall.
-                Render(Child(root.transform, "InnerRim", new Vector3(0f, 2.97f, 0f)), MeshBuilder.Torus(R - PlanetariumThickness, PlanetariumThickness, 96, 6), trim);
+                Render(Child(root.transform, "InnerRim", new Vector3(0f, 2.97f, 0f)), MeshBuilder.Torus(R - 0.06f, 0.06f, 96, 6), trim);
                 // Four low fill lights on the diagonals, near the wall.
                 for (int k = 0; k < 4; k++)
                 {
                     float ang = (45f + k * 90f) * Mathf.Deg2Rad;
                     AddLight(root.transform, new Vector3(Mathf.Sin(ang) * (R - 0.5f), 0.25f, Mathf.Cos(ang) * (R - 0.5f)),
-                        fill, range: Mathf.Max(PadHeight, R * 0.9f), intensity: 0.7f);
+                        fill, range: Mathf.Max(2.5f, R * 0.9f), intensity: 0.7f);
                 }
                 // Cove: a soft ring just inside the drum, tinted with the fill colour.
                 var cove = Child(root.transform, "Cove", new Vector3(0f, 0.09f, 0f));
-                Tint(root, RenderGet(cove, MeshBuilder.Ring(R - BeaconTableY, R - 0.03f, 96), CosmosAssets.SoftRingMat), fill, RampRise);
+                Tint(root, RenderGet(cove, MeshBuilder.Ring(R - 0.45f, R - 0.03f, 96), CosmosAssets.SoftRingMat), fill, 0.55f);
             }
 
             DomeDoorway(root, R, door, trim, fill);
@@ -161,7 +161,7 @@ namespace AlviLin
             grassClear.Panorama = panorama;
             grassClear.ClearGrass = !panorama;
             grassClear.MarbleRadius = panorama ? R * 0.56f : R;
-            Render(Child(root.transform, "Foundation", new Vector3(0f, -PadHeight * 0.6f, 0f)), CylinderMesh(R + 0.08f, PadHeight * 0.6f, false, R * 3.14f, 0f, 0.75f, 0f, FrontAngle), stone);
+            Render(Child(root.transform, "Foundation", new Vector3(0f, -2.5f * 0.6f, 0f)), CylinderMesh(R + 0.08f, 2.5f * 0.6f, false, R * 3.14f, 0f, 0.75f, 0f, FrontAngle), stone);
 
             // Sky cap: dome, a brass seam ring at its edge, ribs and glints — unless open.
             var cap = Child(root.transform, "Cap", new Vector3(0f, 3f, 0f));
@@ -178,7 +178,7 @@ namespace AlviLin
             floorT.localScale = panorama ? new Vector3(R * 0.56f, 1f, R * 0.56f) : new Vector3(R, 1f, R);
             Render(floorT, CosmosAssets.DiscMesh, floor);
             var floorRing = Child(root.transform, "FloorRing", new Vector3(0f, 0.09f, 0f));
-            InlayLines(root, floorRing, panorama ? R * 0.53f : R * 0.58f, fill, panorama ? 0.3f : BlackHoleR);
+            InlayLines(root, floorRing, panorama ? R * 0.53f : R * 0.58f, fill, panorama ? 0.3f : 0.35f);
             if (panorama)
             {
                 // Full-width ring, hidden until switched on.

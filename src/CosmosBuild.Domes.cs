@@ -199,7 +199,7 @@ namespace AlviLin
             // Shooting stars near the top of the dome.
             var ss = Emitter(sky.parent, "ShootingStars", new Vector3(0f, radius * 0.6f, 0f),
                 Quaternion.identity, CosmosAssets.Sparkle0Mat, 6,
-                s.ShootingStars ? BlackHoleR : 0.1f,
+                s.ShootingStars ? 0.35f : 0.1f,
                 R(0.7f, 1.1f), R(0.05f, 0.08f), true);
             // The box is 1.4r wide and 0.3r tall, centred on the emitter at 0.6r height.
             Box(ss, new Vector3(radius * 0.7f, radius * 0.15f, radius * 0.7f));
@@ -281,9 +281,9 @@ namespace AlviLin
             for (int i = 0; i < 40; i++)
             {
                 // The stars lie within 95% of the square and below the quad. Example: S = 4 gives
-                // x and z in ±1.9, and y from -0.05 downward by up to BlackHoleR.
+                // x and z in ±1.9, and y from -0.05 downward by up to 0.35f.
                 var p = new Vector3(((float)rng.NextDouble() - 0.5f) * S * 0.95f,
-                    -0.05f - BlackHoleR * (float)rng.NextDouble(),
+                    -0.05f - 0.35f * (float)rng.NextDouble(),
                     ((float)rng.NextDouble() - 0.5f) * S * 0.95f);
                 specs.Add(new Pt(p, 0.04f + 0.05f * (float)rng.NextDouble(), 0, 1.3f, 0.9f, 0f));
             }
@@ -466,7 +466,7 @@ namespace AlviLin
             Render(Child(root.transform, "Lip", new Vector3(0f, height, 0f), Quaternion.identity),
                 MeshBuilder.Torus(2.52f, 0.16f, 64, 10), copper); // lip on the top deck
             Render(Child(root.transform, "Ring", new Vector3(0f, height + 0.15f, 0f), Quaternion.identity),
-                MeshBuilder.Torus(2.52f, PlanetariumThickness, 64, 8), copper);
+                MeshBuilder.Torus(2.52f, 0.06f, 64, 8), copper);
             // leg = 1.6. Beam one covers the -z strip across the full 8-unit width, centred at z =
             // -3.2. The other two cover x = ±3.2 over z ±2.4.
             const float leg = half - span; // beam width between opening and rim

@@ -26,7 +26,7 @@ namespace AlviLin
         /// </summary>
         static void Column(GameObject root, Transform at, Color glow)
         {
-            Points(at, "LipGlow", CosmosAssets.GlowMat, One(1.2f, 1f, BeaconTableY), 0.6f, null, 1, null, 0, glow);
+            Points(at, "LipGlow", CosmosAssets.GlowMat, One(1.2f, 1f, 0.45f), 0.6f, null, 1, null, 0, glow);
         }
 
 
@@ -51,31 +51,31 @@ namespace AlviLin
                 // slab.
                 var edge = Child(root.transform, "Edge", new Vector3(x, 0.01f, 0), Quaternion.Euler(90, 0, 0));
                 edge.localScale = new Vector3(0.08f, 4f, 1f);
-                Pulse(root, RenderGet(edge, CosmosAssets.QuadMesh, CosmosAssets.RingLightMat), ink, MapY, 0f, PadHeight, 0.2f, 0f);
+                Pulse(root, RenderGet(edge, CosmosAssets.QuadMesh, CosmosAssets.RingLightMat), ink, 0.9f, 0f, 2.5f, 0.2f, 0f);
             }
             foreach (float z in new float[] { -2f, 2f })
             {
                 // Ends sit at z = ±2 and are 2 wide, matching the slab's short sides. Unlike the
                 // edges, they get a fixed Tint at 0.6 rather than a Pulse.
                 var end = Child(root.transform, "End", new Vector3(0, 0.01f, z), Quaternion.Euler(90, 0, 0));
-                end.localScale = new Vector3(2f, PlanetariumThickness, 1f);
+                end.localScale = new Vector3(2f, 0.06f, 1f);
                 Tint(root, RenderGet(end, CosmosAssets.QuadMesh, CosmosAssets.RingLightMat), ink, 0.6f);
             }
 
             // Particles streaming along the slab.
             var flow = Emitter(root.transform, "Flow", new Vector3(0, 0.03f, 0), Quaternion.identity,
-                CosmosAssets.StarMat, 40, WellHeight, R(0.8f, 1.2f), R(0.03f, PlanetariumThickness), true);
+                CosmosAssets.StarMat, 40, 12f, R(0.8f, 1.2f), R(0.03f, 0.06f), true);
             // The emitter volume is 3.6 long in z, a little inside the 4-long slab.
-            Box(flow, new Vector3(PanoramaEye, 0.01f, 3.6f));
+            Box(flow, new Vector3(1.7f, 0.01f, 3.6f));
             var pm = flow.main;
             // The two-colour gradient gives each particle a random start colour between white and
             // the bridge colour.
             pm.startColor = new ParticleSystem.MinMaxGradient(Color.white, ink);
             // The x and y ranges are zero, so particles move only along z and stream lengthwise
             // down the bridge.
-            Velocity(flow, R(0, 0), R(0, 0), R(-2.5f, PadHeight));
+            Velocity(flow, R(0, 0), R(0, 0), R(-2.5f, 2.5f));
             FadeColor(flow, 0.15f, 0.6f);
-            Stretch(flow, BridgeThickness, 1f);
+            Stretch(flow, 0.12f, 1f);
             // Passing true also starts any child particle systems.
             flow.Play(true);
 
@@ -138,13 +138,13 @@ namespace AlviLin
             // it.
             StonePlinth(root, glow, radius, height, 17);
             var ringTr = Child(root.transform, "Ring", new Vector3(0, 0.03f, 0));
-            // The ring's radii scale with the plinth radius: radius times ArmillaryY, and radius
+            // The ring's radii scale with the plinth radius: radius times 1.15f, and radius
             // times 1.75. It is drawn with 48 segments.
-            Pulse(root, RenderGet(ringTr, MeshBuilder.Ring(radius * ArmillaryY,
-                radius * 1.75f, 48), CosmosAssets.SoftRingMat), glow, 0.6f, 0f, FigureHeight, BlackHoleR, 0f);
+            Pulse(root, RenderGet(ringTr, MeshBuilder.Ring(radius * 1.15f,
+                radius * 1.75f, 48), CosmosAssets.SoftRingMat), glow, 0.6f, 0f, 2.6f, 0.35f, 0f);
             // The sparks circle at 1.45 times the radius, for example 0.899 for the 0.62 plinths,
             // in the glow colour moved 40 percent toward white.
-            RingSparks(ringTr, radius * 1.45f, Color.Lerp(glow, Color.white, 0.4f), 6f, MapY, 0.05f);
+            RingSparks(ringTr, radius * 1.45f, Color.Lerp(glow, Color.white, 0.4f), 6f, 0.9f, 0.05f);
         }
 
         /// <summary>
@@ -186,14 +186,14 @@ namespace AlviLin
                 // hoods, so each tip must be expressed in tilt space.
                 var tip = Quaternion.AngleAxis(h * 60f, Vector3.forward) * (new Vector3(0, 0.2f, -0.05f)
                     + Quaternion.Euler(55f, 0, 0) * new Vector3(0, 0.17f, 0));
-                housing.Add(new Pt(tip, 0.1f, 0, BinaryY, 1, 0));
+                housing.Add(new Pt(tip, 0.1f, 0, 1.3f, 1, 0));
             }
             Points(tilt, "HoodGlints", CosmosAssets.Sparkle0Mat, housing, 0.08f, null, 1, null, 0, glow);
             var lens = Child(tilt, "Lens", Vector3.zero, Quaternion.Euler(90, 0, 0));
             lens.localScale = new Vector3(0.13f, 0.2f, 0.13f);
             Render(lens, CosmosAssets.GemMesh, CosmosAssets.GemMaterial(glow));
-            Points(tilt, "Glow", CosmosAssets.GlowMat, One(MapY, 1, RampRise), BeaconTableY, null, 1, null, 0, glow);
-            SpinParticles(Points(tilt, "Flare", CosmosAssets.Sparkle4Mat, One(RampRise, BlackHoleY, 1, 0),
+            Points(tilt, "Glow", CosmosAssets.GlowMat, One(0.9f, 1, 0.55f), 0.45f, null, 1, null, 0, glow);
+            SpinParticles(Points(tilt, "Flare", CosmosAssets.Sparkle4Mat, One(0.55f, 1.4f, 1, 0),
                 0.3f, null, 1, null, 0, Color.Lerp(glow, Color.white, 0.4f)), 0.2f);
             // Three wide cones, sixty degrees apart about the beam axis.
             foreach (float yaw in new[] { 0f, 60f, 120f })
@@ -201,16 +201,16 @@ namespace AlviLin
                 // All cones share one position along the tilt's z. Turning them 0, 60 and 120
                 // degrees about z crosses the three quads, so the beam reads as a volume from any
                 // side.
-                var cone = Child(tilt, "Cone", new Vector3(0, 0, WellHeight), Quaternion.AngleAxis(yaw, Vector3.forward) * Quaternion.Euler(-90, 0, 0));
+                var cone = Child(tilt, "Cone", new Vector3(0, 0, 12f), Quaternion.AngleAxis(yaw, Vector3.forward) * Quaternion.Euler(-90, 0, 0));
                 cone.localScale = new Vector3(4f, 24f, 1f);
-                Tint(root, RenderGet(cone, CosmosAssets.TaperQuadMesh, CosmosAssets.BeamMat), glow, LampRadius);
+                Tint(root, RenderGet(cone, CosmosAssets.TaperQuadMesh, CosmosAssets.BeamMat), glow, 0.32f);
                 // The rig keeps the wide cones and narrow cores in separate lists.
                 rig.Cones.Add(cone);
             }
             // Two bright narrow cores a quarter turn apart.
             foreach (float ys in new[] { 0f, 90f })
             {
-                var core = Child(tilt, "Core", new Vector3(0, 0, WellHeight),
+                var core = Child(tilt, "Core", new Vector3(0, 0, 12f),
                     Quaternion.AngleAxis(ys, Vector3.forward) * Quaternion.Euler(-90, 0, 0));
                 core.localScale = new Vector3(0.6f, 24f, 1f);
                 // Cores are 0.6 wide against 4 for the cones, and use a brighter colour, 40
@@ -234,7 +234,7 @@ namespace AlviLin
             rig.FarSpill = SpillLights(tilt, glow)[1];
             rig.Spot = light;
             var splash = Points(tilt, "Splash", CosmosAssets.GlowFlatMat,
-                One(2.2f, 1, RampRise), 0.8f, null, 1, null, 0, glow);
+                One(2.2f, 1, 0.55f), 0.8f, null, 1, null, 0, glow);
             rig.Splash = splash.transform;
             // The renderer is read only when Points produced a particle system; otherwise it stays
             // null. A found renderer starts disabled, so the splash is hidden at first.
@@ -279,11 +279,11 @@ namespace AlviLin
                 float yaw = i / 7f * Mathf.PI * 2f;
                 // Seven glints lie on a circle of radius 0.2 in the aim's xy plane, 0.12 forward,
                 // with hue i/7. For example, i = 0 is red at (0.2, 0, 0.12).
-                caps.Add(new Pt(new Vector3(Mathf.Cos(yaw) * 0.2f, Mathf.Sin(yaw) * 0.2f, 0.12f), 0.09f, 0, BinaryY, 1, 0).WithColor(c));
+                caps.Add(new Pt(new Vector3(Mathf.Cos(yaw) * 0.2f, Mathf.Sin(yaw) * 0.2f, 0.12f), 0.09f, 0, 1.3f, 1, 0).WithColor(c));
             }
             // No tint is passed, so each glint keeps the colour set by WithColor.
             SpinParticles(Points(aim, "Glints", CosmosAssets.Sparkle4Mat, caps, 0.08f), 0.3f);
-            Points(aim, "Glow", CosmosAssets.GlowMat, One(MapY, 1, 0.5f), BeaconTableY, null, 1, null, 0, palette);
+            Points(aim, "Glow", CosmosAssets.GlowMat, One(0.9f, 1, 0.5f), 0.45f, null, 1, null, 0, palette);
             var halo = Points(aim, "Halo", CosmosAssets.GlowMat, One(1.6f, 1, 0.5f), 0.6f);
             // A crown of seven gem shards circling below the prism, each its
             // own hue.
@@ -328,13 +328,13 @@ namespace AlviLin
                 // fan i owns entries 2i and 2i+1.
                 foreach (float skin in new[] { 0f, 90f })
                 {
-                    var quad = Child(h, "Beam", new Vector3(0, 0, WellHeight), Quaternion.AngleAxis(skin, Vector3.forward) * Quaternion.Euler(-90, 0, 0));
+                    var quad = Child(h, "Beam", new Vector3(0, 0, 12f), Quaternion.AngleAxis(skin, Vector3.forward) * Quaternion.Euler(-90, 0, 0));
                     quad.localScale = new Vector3(1.6f, 24f, 1f);
                     quads.Add(quad);
                     rens.Add(RenderGet(quad, CosmosAssets.TaperQuadMesh, CosmosAssets.BeamMat));
                 }
                 // The hit splash.
-                var sp = Points(h, "Splash", CosmosAssets.GlowFlatMat, One(BinaryY, 1, 1), 0.6f);
+                var sp = Points(h, "Splash", CosmosAssets.GlowFlatMat, One(1.3f, 1, 1), 0.6f);
                 // A missing renderer is still added as null, so splashRens stays index-aligned
                 // with splashes and fans.
                 var spr = sp.System ? sp.System.GetComponent<Renderer>() : null;
@@ -348,7 +348,7 @@ namespace AlviLin
             Sphere(ps, 0.2f, 1f);
             var sm = ps.main;
             sm.startSpeed = R(1.5f, 5f);
-            sm.startColor = new ParticleSystem.MinMaxGradient(new Color(1, 0.6f, MapY), new Color(0.5f, MapY, 1));
+            sm.startColor = new ParticleSystem.MinMaxGradient(new Color(1, 0.6f, 0.9f), new Color(0.5f, 0.9f, 1));
             // Start rotation is in radians, so this covers a full turn.
             sm.startRotation = R(0, Mathf.PI * 2);
             FadeColor(ps, 0.1f, 0.6f);
@@ -437,14 +437,14 @@ namespace AlviLin
         {
             // kind chooses the colour from Lasers and is also stored as the node's Channel.
             Color ink = ToColor(Col.Hex(Lasers[kind].Item3, 1f));
-            CrystalPlinth(root, ink, 0.36f, LampRadius);
+            CrystalPlinth(root, ink, 0.36f, 0.32f);
             var orb = Child(root.transform, "Orb", new Vector3(0, 0.6f, 0));
             var shard = Child(orb, "Stone", Vector3.zero, Quaternion.identity);
-            shard.localScale = new Vector3(CosmosBuild.BridgeThickness, 0.2f, CosmosBuild.BridgeThickness);
+            shard.localScale = new Vector3(0.12f, 0.2f, 0.12f);
             Render(shard, CosmosAssets.GemMesh, CosmosAssets.GemMaterial(ink));
             // The orb's gem spins slowly about up, separately from the plinth ring's pulse.
             root.AddComponent<Spinner>().Add(shard, Vector3.up, 5f, 0f);
-            Points(orb, "Glow", CosmosAssets.GlowMat, One(0.7f, 1, RampRise), 0.4f, null, 1, null, 0, ink);
+            Points(orb, "Glow", CosmosAssets.GlowMat, One(0.7f, 1, 0.55f), 0.4f, null, 1, null, 0, ink);
 
             // The beam: a pale core over a broad coloured halo. It starts off.
             var pb = Child(root.transform, "Laser", Vector3.zero, Quaternion.identity);
@@ -509,9 +509,9 @@ namespace AlviLin
             var fv = ft.velocityOverLifetime; fv.radial = R(-radius * 0.9f, -radius * 0.5f);
             var noise = ft.noise; noise.enabled = true;
             // Noise strength grows with radius, keeping the flicker in proportion to the fire.
-            noise.strength = radius * BlackHoleR; noise.frequency = 1.6f;
-            noise.scrollSpeed = MapY;
-            GradientColor(ft, new[] { new Color(0.25f, 0.65f, 1f), new Color(0.05f, BlackHoleR, 1f), new Color(0.4f, BridgeThickness, 1f) },
+            noise.strength = radius * 0.35f; noise.frequency = 1.6f;
+            noise.scrollSpeed = 0.9f;
+            GradientColor(ft, new[] { new Color(0.25f, 0.65f, 1f), new Color(0.05f, 0.35f, 1f), new Color(0.4f, 0.12f, 1f) },
                 new[] { 0f, 1f, 0.7f, 0f });
             var fso = ft.sizeOverLifetime; fso.enabled = true;
             // Size goes from 0.8 to a peak of 1 at one fifth of the lifetime, then shrinks to
@@ -549,7 +549,7 @@ namespace AlviLin
         public static Mesh PlanetariumMesh => _planetariumMesh ? _planetariumMesh :
             (_planetariumMesh = MeshBuilder.Cylinder(3f, PlanetariumThickness, 64));   // 6 meters across
         static Mesh PillarMesh => _pillarMesh ? _pillarMesh :
-            (_pillarMesh = MeshBuilder.ScaleUV(MeshBuilder.Cylinder(BlackHoleR, 4f, 24), 1.1f, 2f));
+            (_pillarMesh = MeshBuilder.ScaleUV(MeshBuilder.Cylinder(0.35f, 4f, 24), 1.1f, 2f));
         /// <summary>
         /// Four sides at circumradius 1.4142 make a square tile about 2 metres on a side.
         /// </summary>

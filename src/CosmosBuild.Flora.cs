@@ -57,13 +57,13 @@ namespace AlviLin
                         0.014f, 0.007f, new Vector3(0.5f, 0f, 0.2f), 0.3f, CosmosAssets.LineMat, rnd, out var stalk);
                     Tint(root, stalk.GetComponent<Renderer>(), a);
                     sway.Add(stalk, new Vector2(4f, 3f), 4.5f, Rnd(rnd, 0, 6));
-                    LeavesAlong(stalk, tube, 0.2f, RampRise, 3, bark, rnd);
+                    LeavesAlong(stalk, tube, 0.2f, 0.55f, 3, bark, rnd);
                     // The head sits on the last path point and its up axis is turned to the path's
                     // end direction, so the petals open along the bent tip of the stalk.
                     var head = Child(stalk, "Head", tube[tube.Count - 1], Quaternion.FromToRotation(Vector3.up, EndDir(tube)));
                     var petals = new List<Transform>();
                     var petalMat = CosmosAssets.CrystalFacetMaterial(a);
-                    var petalMat2 = CosmosAssets.CrystalFacetMaterial(Color.Lerp(a, b, RampRise));
+                    var petalMat2 = CosmosAssets.CrystalFacetMaterial(Color.Lerp(a, b, 0.55f));
                     for (int whorl = 0; whorl < 2; whorl++)
                     {
                         // The outer whorl has 7 petals every 360/7, about 51.4 degrees; the inner
@@ -75,7 +75,7 @@ namespace AlviLin
                             var petal = Child(yaw, "Petal", Vector3.zero, Quaternion.identity);
                             // Inner petals are scaled to 0.65 of the outer ones before the random
                             // factor.
-                            float sc = (whorl == 0 ? 1f : 0.65f) * Rnd(rnd, 0.85f, ArmillaryY);
+                            float sc = (whorl == 0 ? 1f : 0.65f) * Rnd(rnd, 0.85f, 1.15f);
                             var scale = new Vector3(0.08f, 0.17f, 0.02f) * sc;
                             // The blade is raised by its own scaled height so its base stays at
                             // the petal pivot; the pivots, not the blades, are what go to
@@ -90,9 +90,9 @@ namespace AlviLin
                     bloom.Petals = petals.ToArray();
                     // The bloom period grows with the palette index, e.g. palette 3 gives 11.
                     bloom.Period = 8f + palette;
-                    SpinParticles(Points(head, "Heart", CosmosAssets.Sparkle4Mat, One(BlackHoleR, BlackHoleY, 1f),
+                    SpinParticles(Points(head, "Heart", CosmosAssets.Sparkle4Mat, One(0.35f, 1.4f, 1f),
                         0.2f, tint: b), 0.3f);
-                    Points(head, "Glow", CosmosAssets.GlowMat, One(0.6f, 1f, BeaconTableY),
+                    Points(head, "Glow", CosmosAssets.GlowMat, One(0.6f, 1f, 0.45f),
                         0.3f, tint: a);
                     Pollen(head, b);
                     light = AddLight(head, Vector3.zero, a, 3.5f, 0.7f);
@@ -110,18 +110,18 @@ namespace AlviLin
                         // A blade placed exactly at the centre normalizes to a zero vector and
                         // gets no outward lean.
                         var dir = new Vector3(pos.x, 0f, pos.y).normalized;
-                        float len = Rnd(rnd, RampRise, ArmillaryY);
+                        float len = Rnd(rnd, 0.55f, 1.15f);
                         // Every third blade (indices 0, 3, 6, 9, 12, so 5 of 15) takes the facet
                         // material; the rest take bark.
                         var pillar = Stalk(root.transform, "Blade" + i, new Vector3(pos.x, 0, pos.y),
-                            Vector3.up + dir * Rnd(rnd, 0.1f, BlackHoleR), len, 0.02f, 0.002f,
-                            dir * Rnd(rnd, 0.4f, 1.2f) + Vector3.down * Rnd(rnd, 0f, WellHeight / 20f),
+                            Vector3.up + dir * Rnd(rnd, 0.1f, 0.35f), len, 0.02f, 0.002f,
+                            dir * Rnd(rnd, 0.4f, 1.2f) + Vector3.down * Rnd(rnd, 0f, 12f / 20f),
                             0.15f, i % 3 == 0 ? facet : bark, rnd, out var tip);
                         sway.Add(tip, new Vector2(6f, 5f), Rnd(rnd, 2.8f, 4.2f), Rnd(rnd, 0, 6));
                         // The tip sparkle is parented to the blade transform at its last path
                         // point, so it follows the blade's sway.
                         Points(tip, "Tip", CosmosAssets.Sparkle0Mat,
-                            new List<Pt>{ new Pt(pillar[pillar.Count - 1], 0.09f, 0, BinaryY, 1f) }, 0.08f, tint: b);
+                            new List<Pt>{ new Pt(pillar[pillar.Count - 1], 0.09f, 0, 1.3f, 1f) }, 0.08f, tint: b);
                     }
                     TwinkleField(root.transform, new Vector3(0, 0.8f, 0), new Vector3(1f, 0.7f, 1f),
                         10, CosmosAssets.Sparkle4Mat, 0.05f, 0.1f);
@@ -135,18 +135,18 @@ namespace AlviLin
                     var stalkMat = CosmosAssets.MushroomStemMaterial(a);
                     for (int i = 0; i < 6; i++)
                     {
-                        // The first mushroom stands at the centre with cap size RampRise; the
-                        // other five scatter within BeaconTableY of it and draw their cap size
+                        // The first mushroom stands at the centre with cap size 0.55f; the
+                        // other five scatter within 0.45f of it and draw their cap size
                         // from 0.16 to 0.38.
-                        var off = i == 0 ? Vector2.zero : Random2(rnd) * BeaconTableY;
-                        float icap = i == 0 ? RampRise : Rnd(rnd, 0.16f, 0.38f);
-                        float chh = icap * Rnd(rnd, BeaconTableY, 0.62f);
+                        var off = i == 0 ? Vector2.zero : Random2(rnd) * 0.45f;
+                        float icap = i == 0 ? 0.55f : Rnd(rnd, 0.16f, 0.38f);
+                        float chh = icap * Rnd(rnd, 0.45f, 0.62f);
                         // The lean grows with distance from the centre, so outer mushrooms splay
                         // outward.
                         var lean = new Vector3(off.x, 0, off.y) * 0.8f;
                         var mush = Child(root.transform, "Mushroom" + i, new Vector3(off.x, 0, off.y), Quaternion.identity);
                         var path = FloraShapes.Curve(Vector3.zero, Vector3.up + lean, icap, 10, lean * 0.5f,
-                            PlanetariumThickness, rnd);
+                            0.06f, rnd);
                         var md = new MeshData();
                         // The stalk radius is chh times a profile along the path: at t = 0 the
                         // exponential term adds 0.15 to 0.17, giving 0.32 chh at the base, which
@@ -160,8 +160,8 @@ namespace AlviLin
                         // leaning stalk.
                         var cap = Child(mush, "Cap", tip, Quaternion.FromToRotation(Vector3.up, EndDir(path)));
                         var dome = Child(cap, "Dome", Vector3.zero, Quaternion.identity);
-                        // The dome keeps width chh and is flattened in height by BeaconTableY.
-                        dome.localScale = new Vector3(chh, chh * BeaconTableY, chh);
+                        // The dome keeps width chh and is flattened in height by 0.45f.
+                        dome.localScale = new Vector3(chh, chh * 0.45f, chh);
                         Render(dome, CosmosAssets.Cap, GalaxyMat(a));
                         var drops = new List<Pt>();
                         for (int s = 0; s < 6; s++)
@@ -170,20 +170,20 @@ namespace AlviLin
                             // the cap centre at height 0.38 chh, sized chh times 0.25 plus 0.03.
                             float ang = Rnd(rnd, 0, Mathf.PI * 2f), r = chh * Rnd(rnd, 0.3f, 0.85f);
                             drops.Add(new Pt(new Vector3(Mathf.Cos(ang) * r, chh * 0.38f, Mathf.Sin(ang) * r),
-                                chh * 0.25f + 0.03f, 0, BinaryY));
+                                chh * 0.25f + 0.03f, 0, 1.3f));
                         }
-                        Points(cap, "Spots", CosmosAssets.Sparkle0Mat, drops, PlanetariumThickness, tint: b);
+                        Points(cap, "Spots", CosmosAssets.Sparkle0Mat, drops, 0.06f, tint: b);
                     }
                     var spores = Emitter(root.transform, "Spores", new Vector3(0, 0.4f, 0), Quaternion.identity,
-                        CosmosAssets.Sparkle0Mat, 40, 6f, R(3f, 5f), R(0.03f, PlanetariumThickness));
-                    Box(spores, new Vector3(MapY, 0.3f, MapY));
+                        CosmosAssets.Sparkle0Mat, 40, 6f, R(3f, 5f), R(0.03f, 0.06f));
+                    Box(spores, new Vector3(0.9f, 0.3f, 0.9f));
                     var main = spores.main;
                     // With two colours, each spore starts at a random mix between b and a.
                     main.startColor = new ParticleSystem.MinMaxGradient(b, a);
-                    Velocity(spores, R(-0.06f, PlanetariumThickness), R(BridgeThickness, 0.3f), R(-0.06f, PlanetariumThickness));
+                    Velocity(spores, R(-0.06f, 0.06f), R(0.12f, 0.3f), R(-0.06f, 0.06f));
                     FadeColor(spores, 0.2f, 0.6f);
                     spores.Play(true);
-                    light = AddLight(root.transform, new Vector3(0f, PadHeight / 5f, 0f), a, 4f, 0.8f);
+                    light = AddLight(root.transform, new Vector3(0f, 2.5f / 5f, 0f), a, 4f, 0.8f);
                     break;
                 }
 
@@ -200,7 +200,7 @@ namespace AlviLin
                         float len = Rnd(rnd, 1.1f, 1.9f);
                         var tube = Stalk(root.transform, "Stalk" + i, new Vector3(off.x, 0, off.y),
                             Vector3.up + dir * 0.15f, len, 0.011f, 0.005f,
-                            dir * Rnd(rnd, 0.4f, MapY) + Vector3.down * Rnd(rnd, 0.1f, BlackHoleR), 0.15f,
+                            dir * Rnd(rnd, 0.4f, 0.9f) + Vector3.down * Rnd(rnd, 0.1f, 0.35f), 0.15f,
                             CosmosAssets.LineMat, rnd, out var tip);
                         // Here tip is the stalk transform, so the tint goes onto the stalk's
                         // renderer.
@@ -219,8 +219,8 @@ namespace AlviLin
                         // the outward direction so they grow from just below the tip.
                         for (int lf = 0; lf < 3; lf++)
                             Leaf(tip, tipPos - outward * 0.01f,
-                                veil * Quaternion.Euler(0, lf * 120f + Rnd(rnd, -12f, WellHeight), 0) * Quaternion.Euler(-38f, 0, 0),
-                                new Vector3(PlanetariumThickness, 0.1f, 0.02f), bark, true, false);
+                                veil * Quaternion.Euler(0, lf * 120f + Rnd(rnd, -12f, 12f), 0) * Quaternion.Euler(-38f, 0, 0),
+                                new Vector3(0.06f, 0.1f, 0.02f), bark, true, false);
                         // bulb rides the leaves' convergence point (just past their shared tips)
                         var orbPiv = Child(tip, "OrbPivot", tipPos + outward * osize * 0.42f, Quaternion.identity);
                         var orb = Child(orbPiv, "Orb", Vector3.zero, Quaternion.identity);
@@ -233,9 +233,9 @@ namespace AlviLin
                         Points(orbPiv, "Halo", CosmosAssets.GlowMat, One(0.3f, 1f, 0.25f), 0.2f, tint: orbTint);
                         // Bob amplitude is 0.012 along the outward direction, so each orb nods in
                         // the direction its stalk points.
-                        sway2.Add(orbPiv, outward * 0.012f, Rnd(rnd, PadHeight, 4f), Rnd(rnd, 0, 6));
+                        sway2.Add(orbPiv, outward * 0.012f, Rnd(rnd, 2.5f, 4f), Rnd(rnd, 0, 6));
                     }
-                    light = AddLight(root.transform, new Vector3(0f, BlackHoleY, 0f), a, 5f, 0.8f);
+                    light = AddLight(root.transform, new Vector3(0f, 1.4f, 0f), a, 5f, 0.8f);
                     break;
                 }
 
@@ -248,7 +248,7 @@ namespace AlviLin
                     var tips = FloraShapes.Grow(twigMesh, rnd, Vector3.zero, Vector3.up, 0.32f, 0.045f, new GrowStyle
                     {
                         MaxDepth = 3, ChildMin = 3, ChildMax = 4, SpreadDeg = 42f,
-                        LengthFalloff = 0.72f, Up = 0.7f, Wobble = BeaconTableY, Sides = 6, Steps = 5,
+                        LengthFalloff = 0.72f, Up = 0.7f, Wobble = 0.45f, Sides = 6, Steps = 5,
                     });
                     var bush = Child(root.transform, "Bush", Vector3.zero, Quaternion.identity);
                     Render(Child(bush, "Twigs", Vector3.zero, Quaternion.identity), twigMesh.ToMesh("renreren_shrub"), barkMat);
@@ -300,12 +300,12 @@ namespace AlviLin
                         // Vines grow straight down from the root plane with no pull, scattered
                         // within 0.6 of the centre.
                         var tube = Stalk(root.transform, "Vine" + i, new Vector3(off.x, 0, off.y),
-                            Vector3.down, len, 0.007f, 0.003f, Vector3.zero, MapY, CosmosAssets.LineMat, rnd, out var tip);
+                            Vector3.down, len, 0.007f, 0.003f, Vector3.zero, 0.9f, CosmosAssets.LineMat, rnd, out var tip);
                         Tint(root, tip.GetComponent<Renderer>(), a);
                         sway.Add(tip, new Vector2(3f, 3f), Rnd(rnd, 4f, 6f), Rnd(rnd, 0, 6));
                         // Leaf count follows length at one per 0.14: a 2.3 vine gets 16 leaves and
                         // a 1.1 vine gets 8.
-                        LeavesAlong(tip, tube, PlanetariumThickness, 0.97f, Mathf.RoundToInt(len / 0.14f), bark, rnd, 0.6f, false);
+                        LeavesAlong(tip, tube, 0.06f, 0.97f, Mathf.RoundToInt(len / 0.14f), bark, rnd, 0.6f, false);
                         var end = tube[tube.Count - 1];
                         GalaxyBerries(tip, end, Color.Lerp(a, b, 0.25f), rnd);
                         if (len > deepMax) { deepMax = len; deep = tip; deepTip = end; }
@@ -325,7 +325,7 @@ namespace AlviLin
                     var graft = FloraShapes.Grow(trunkMesh, rnd, Vector3.zero, new Vector3(0.08f, 1, 0), 1.5f, 0.14f, new GrowStyle
                     {
                         MaxDepth = 3, ChildMin = 3, ChildMax = 4, SpreadDeg = 38f,
-                        LengthFalloff = 0.7f, Up = BlackHoleR, Droop = RampRise, Wobble = 0.3f,
+                        LengthFalloff = 0.7f, Up = 0.35f, Droop = 0.55f, Wobble = 0.3f,
                         Sides = 10, Steps = 8, MinRadius = 0.014f,
                     });
                     Roots(trunkMesh, rnd, 5, 0.6f, 0.08f);
@@ -333,7 +333,7 @@ namespace AlviLin
                     int drips = 0;
                     foreach (var tip in graft)
                     {
-                        Points(root.transform, "Bud", CosmosAssets.Sparkle4Mat, new List<Pt>{ new Pt(tip.Pos, 0.16f, 0, BinaryY) },
+                        Points(root.transform, "Bud", CosmosAssets.Sparkle4Mat, new List<Pt>{ new Pt(tip.Pos, 0.16f, 0, 1.3f) },
                             0.1f, tint: b);
                         // Strand length scales with tip height: a tip at y = 1.4 keeps the full
                         // draw, one at y = 0 keeps 30%.
@@ -342,8 +342,8 @@ namespace AlviLin
                         // radius, and the strong downward pull makes it droop into a curtain.
                         var tube = Stalk(root.transform, "Strand", tip.Pos, tip.Dir, strand, tip.Radius, 0.004f,
                             Vector3.down * 9f, 0.15f, barkMat, rnd, out var s);
-                        LeavesAlong(s, tube, 0.2f, 0.98f, Mathf.RoundToInt(strand / BridgeThickness),
-                            rnd.NextDouble() < 0.3 ? facet : bark, rnd, RampRise, true);
+                        LeavesAlong(s, tube, 0.2f, 0.98f, Mathf.RoundToInt(strand / 0.12f),
+                            rnd.NextDouble() < 0.3 ? facet : bark, rnd, 0.55f, true);
                         sway.Add(s, new Vector2(4, 4), Rnd(rnd, 3.5f, 5f), Rnd(rnd, 0, 6));
                         // At most eight strands get a drip, each with a 40% chance while the cap
                         // is not reached.
@@ -352,7 +352,7 @@ namespace AlviLin
                             drips++;
                             var end = Child(s, "Drip", tube[tube.Count - 1], Quaternion.identity);
                             var em = Emitter(end, "Drip", Vector3.zero, Quaternion.identity, CosmosAssets.StarMat, 24, 6f,
-                                R(BlackHoleY, 2.2f), R(0.03f, PlanetariumThickness));
+                                R(1.4f, 2.2f), R(0.03f, 0.06f));
                             var main = em.main;
                             main.startColor = new ParticleSystem.MinMaxGradient(b, a);
                             // World simulation space leaves falling drops behind when the strand
@@ -378,7 +378,7 @@ namespace AlviLin
                     var style = new GrowStyle
                     {
                         MaxDepth = 3, ChildMin = 2, ChildMax = 3, SpreadDeg = 32f,
-                        LengthFalloff = 0.72f, Up = MapY, Wobble = BlackHoleR,
+                        LengthFalloff = 0.72f, Up = 0.9f, Wobble = 0.35f,
                         Sides = 10, Steps = 8, MinRadius = 0.014f, Paths = new List<BranchPath>(),
                     };
                     // Grow is handed an empty Paths list and the seam loop below reads each
@@ -398,9 +398,9 @@ namespace AlviLin
                         var P = seg.Path;
                         var d0 = (P[1] - P[0]).normalized;
                         // The starting side vector is taken perpendicular to the first direction,
-                        // crossing with up unless the branch is steep (|y| at least MapY), where
+                        // crossing with up unless the branch is steep (|y| at least 0.9f), where
                         // right is used instead so the cross product does not vanish.
-                        var e0 = Vector3.Cross(d0, Mathf.Abs(d0.y) < MapY ? Vector3.up : Vector3.right).normalized;
+                        var e0 = Vector3.Cross(d0, Mathf.Abs(d0.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
                         var prev = d0;
                         // The seam starts at a random angle round the branch and winds 0.6 to 1.1
                         // full turns along it.
@@ -427,7 +427,7 @@ namespace AlviLin
                         FloraShapes.AddSolidTube(bandMesh, band, 0.0045f, 0.0035f, 5, true);
                         // Because depth 0 is skipped, only depths 1 and 2 get a star at the seam's
                         // middle point.
-                        if (seg.Depth <= 2) bandStars.Add(new Pt(band[band.Count / 2], 0.09f, 0, BinaryY));
+                        if (seg.Depth <= 2) bandStars.Add(new Pt(band[band.Count / 2], 0.09f, 0, 1.3f));
                     }
                     var seams = Child(root.transform, "Seams", Vector3.zero, Quaternion.identity);
                     Render(seams, bandMesh.ToMesh("renreren_galaxytree_seams"), CosmosAssets.LineMat);
@@ -441,20 +441,20 @@ namespace AlviLin
                         for (int v = rnd.Next(2, 4), vi = 0; vi < v; vi++)
                         {
                             // The pull mixes random jitter with a lift of 0.3 and is scaled by
-                            // MapY over the length, so shorter threads bend harder.
+                            // 0.9f over the length, so shorter threads bend harder.
                             var pull = Jitter3(rnd) * 0.6f + Vector3.up * 0.3f;
                             float len = Rnd(rnd, 0.25f, 0.5f);
                             // start a hair inside the tip, so every vine reads as budding
                             // out of the end of its branch.
                             var start = tip.Pos - tip.Dir * Mathf.Max(0.02f, tip.Radius * 1.5f);
                             var tube = Stalk(root.transform, "Thread", start, tip.Dir,
-                                len, Mathf.Max(tip.Radius, 0.008f), 0.003f, pull * (MapY / len), 0.1f,
+                                len, Mathf.Max(tip.Radius, 0.008f), 0.003f, pull * (0.9f / len), 0.1f,
                                 CosmosAssets.LineMat, rnd, out var thread);
                             Tint(root, thread.GetComponent<Renderer>(), seamTint, 0.85f);
                             // Adding start places the bud at the thread's end in root space; the
                             // first thread of each tip gets the larger 0.18 bud.
                             Points(root.transform, "Bud", CosmosAssets.Sparkle4Mat,
-                                new List<Pt>{ new Pt(start + tube[tube.Count - 1], vi == 0 ? 0.18f : BridgeThickness, 0, BinaryY) },
+                                new List<Pt>{ new Pt(start + tube[tube.Count - 1], vi == 0 ? 0.18f : 0.12f, 0, 1.3f) },
                                 0.1f, tint: seamTint);
                         }
                     // a spinning spiral galaxy crowns the tree.
@@ -466,17 +466,17 @@ namespace AlviLin
                     SpiralGalaxy(capR, "Galaxy", rnd, root.AddComponent<Spinner>(),
                         1.5f, 1400, 2, 5f, 0f, Color.Lerp(a, Color.white, 0.4f),
                         a, Color.Lerp(b, Color.white, 0.3f), Quaternion.Euler(-38, 0, 0), 160f);
-                    Points(capR, "CanopyGlow", CosmosAssets.GlowMat, One(FigureHeight, 1f, 0.25f), 1f, tint: a);
+                    Points(capR, "CanopyGlow", CosmosAssets.GlowMat, One(2.6f, 1f, 0.25f), 1f, tint: a);
                     var stars = Emitter(root.transform, "RisingStars", new Vector3(0, 0.6f, 0), Quaternion.identity,
                         CosmosAssets.Sparkle4Mat, 50, 7f, R(3.5f, 5f),
-                        R(0.07f, BridgeThickness));
-                    Box(stars, new Vector3(0.22f, MapY, 0.22f));
+                        R(0.07f, 0.12f));
+                    Box(stars, new Vector3(0.22f, 0.9f, 0.22f));
                     var main = stars.main;
                     main.startColor = new ParticleSystem.MinMaxGradient(seamTint,
                         Color.Lerp(b, Color.white, 0.3f));
-                    // Stars rise between BlackHoleR and RampRise per second, with up to 0.14
+                    // Stars rise between 0.35f and 0.55f per second, with up to 0.14
                     // sideways drift.
-                    Velocity(stars, R(-0.14f, 0.14f), R(BlackHoleR, RampRise), R(-0.14f, 0.14f));
+                    Velocity(stars, R(-0.14f, 0.14f), R(0.35f, 0.55f), R(-0.14f, 0.14f));
                     FadeColor(stars, 0.2f, 0.65f);
                     stars.Play(true);
                     light = AddLight(capR, Vector3.zero, a, 8f, 1.1f);
@@ -516,9 +516,9 @@ namespace AlviLin
                 {
                     name = "alvilin_galaxyberry_" + ColorUtility.ToHtmlStringRGB(c),
                 };
-                // The base colour is pulled toward white by BeaconTableY, and the emission is
+                // The base colour is pulled toward white by 0.45f, and the emission is
                 // pulled 25% toward white and boosted by 1.1.
-                m.color = Color.Lerp(c, Color.white, BeaconTableY);
+                m.color = Color.Lerp(c, Color.white, 0.45f);
                 m.SetColor("_EmissionColor", Color.Lerp(c, Color.white, 0.25f) * 1.1f);
                 BerryMats[c] = m;
             }

@@ -38,8 +38,8 @@ namespace AlviLin
                     // A bar stretches the core along x by bar * 0.5; without one, the core is a
                     // round Gaussian blob.
                     p = bar > 0
-                        ? new Vector3(Gauss(rng) * bar * 0.5f, Gauss(rng) * 0.04f, Gauss(rng) * PlanetariumThickness)
-                        : new Vector3(Gauss(rng) * BridgeThickness, Gauss(rng) * 0.05f, Gauss(rng) * BridgeThickness);
+                        ? new Vector3(Gauss(rng) * bar * 0.5f, Gauss(rng) * 0.04f, Gauss(rng) * 0.06f)
+                        : new Vector3(Gauss(rng) * 0.12f, Gauss(rng) * 0.05f, Gauss(rng) * 0.12f);
                     c = Color.Lerp(coreCol, Color.white, (float)rng.NextDouble() * 0.4f);
                 }
                 else
@@ -61,7 +61,7 @@ namespace AlviLin
                 // the square root of radius / 4, so radius 16 doubles the star size of radius 4.
                 st.Add(new Pt(p * radius, Rnd(rng, 0.04f, 0.1f) * Mathf.Sqrt(radius / 4f), 0, 1f, Rnd(rng, 0.6f, 1f), 0f).WithColor(c));
             }
-            Points(disk, "Stars", CosmosAssets.StarMat, st, PlanetariumThickness);
+            Points(disk, "Stars", CosmosAssets.StarMat, st, 0.06f);
 
             var beacons = new List<Pt>(); var stresses = new List<Pt>(); var blues = new List<Pt>();
             // The 70 extras are split by index: 30 knots, 24 dust wisps (30 to 53) and 16 blue
@@ -74,12 +74,12 @@ namespace AlviLin
                 var pos = new Vector3(Mathf.Cos(a) * r, 0, Mathf.Sin(a) * r) * radius;
                 // Knot size grows linearly with radius / 4, unlike the square-root scaling of the
                 // stars.
-                if (i < 30) beacons.Add(new Pt(pos, Rnd(rng, 0.2f, 0.4f) * radius / 4f, 0, 1f, BeaconTableY, 0f)
+                if (i < 30) beacons.Add(new Pt(pos, Rnd(rng, 0.2f, 0.4f) * radius / 4f, 0, 1f, 0.45f, 0f)
                     .WithColor(new Color(1f, 0.42f, 0.7f)));
                 else if (i < 54) { float b = a - 0.18f; stresses.Add(new Pt(new Vector3(Mathf.Cos(b) * r, 0, Mathf.Sin(b) * r) * radius,
                     Rnd(rng, 0.6f, 1f) * radius / 4f, 0, 1f, 0.11f, Rnd(rng, 0, 360))
                     .WithColor(Color.Lerp(new Color(0.55f, 0.3f, 1f), new Color(0.25f, 0.5f, 1f), (float)rng.NextDouble()))); }
-                else blues.Add(new Pt(pos, Rnd(rng, 0.14f, 0.28f) * Mathf.Sqrt(radius / 4f), 0, BinaryY, 1f, Rnd(rng, 0, 90))
+                else blues.Add(new Pt(pos, Rnd(rng, 0.14f, 0.28f) * Mathf.Sqrt(radius / 4f), 0, 1.3f, 1f, Rnd(rng, 0, 90))
                     .WithColor(new Color(0.75f, 0.85f, 1f)));
             }
             Points(disk, "Knots", CosmosAssets.GlowMat, beacons, 0.3f);
@@ -88,11 +88,11 @@ namespace AlviLin
             SpinParticles(Points(disk, "BlueStars", CosmosAssets.Sparkle4Mat, blues, 0.15f), 0.08f);
 
             // Core glow and radial flare.
-            Points(disk, "CoreGlow", CosmosAssets.GlowMat, One(1.6f * radius / 4f + (bar > 0 ? 0.6f : 0), 1.0f, RampRise), tint: coreCol);
+            Points(disk, "CoreGlow", CosmosAssets.GlowMat, One(1.6f * radius / 4f + (bar > 0 ? 0.6f : 0), 1.0f, 0.55f), tint: coreCol);
             // The flare is a single sparkle, sized by the square root of radius / 4 like the stars
             // and tinted with the core colour.
             SpinParticles(Points(disk, "CoreFlare", CosmosAssets.Sparkle8Mat,
-                One(0.7f * Mathf.Sqrt(radius / 4f), BinaryY, 1f), 0.5f, tint: coreCol), 0.05f);
+                One(0.7f * Mathf.Sqrt(radius / 4f), 1.3f, 1f), 0.5f, tint: coreCol), 0.05f);
         }
 
         // A starburst galaxy: clumpy star knots, pink and blue gas and twinkling sparkles.
@@ -126,7 +126,7 @@ namespace AlviLin
                 gas.Add(new Pt(p + new Vector3(Gauss(rng), Gauss(rng) * 0.5f, Gauss(rng)) * 0.3f, Rnd(rng, 0.4f, 0.8f), 0, 1f, 0.22f, Rnd(rng, 0, 360))
                     .WithColor(pink ? new Color(1f, 0.4f, 0.75f) : new Color(0.4f, 0.6f, 1f)));
             }
-            Points(body, "Stars", CosmosAssets.StarMat, stars, PlanetariumThickness);
+            Points(body, "Stars", CosmosAssets.StarMat, stars, 0.06f);
             Points(body, "Gas", CosmosAssets.WispMat, gas);
             // The twinkle box, 3.6 by 1.0 by 2.8, is twice the clump ellipsoid's extents.
             TwinkleField(body, Vector3.zero, new Vector3(3.6f, 1.0f, 2.8f), 26, CosmosAssets.Sparkle4Mat, 0.14f, 0.3f);
@@ -169,7 +169,7 @@ namespace AlviLin
             for (int i = 0; i < 12; i++)
                 cores.Add(new Pt(Vector3.Lerp(left, right, Rnd(rng, 0.35f, 0.65f)) + new Vector3(Gauss(rng), Gauss(rng), Gauss(rng)) * 0.25f + Vector3.up * 0.5f,
                     Rnd(rng, 0.2f, 0.35f), 0, 1f, 0.5f, 0f).WithColor(new Color(1f, 0.45f, 0.75f)));
-            Points(center, "Streams", CosmosAssets.StarMat, straight, PlanetariumThickness);
+            Points(center, "Streams", CosmosAssets.StarMat, straight, 0.06f);
             Points(center, "Knots", CosmosAssets.GlowMat, cores, 0.3f);
         }
 
@@ -188,7 +188,7 @@ namespace AlviLin
             // disk and jets together.
             var tilt = Child(root.transform, "Tilt", new Vector3(0, 2.4f, 0), Quaternion.Euler(0f, 0f, kind == 1 ? 6f : kind == 0 ? 25f : 0f));
             var core = Child(tilt, "Core");
-            SpinParticles(Points(core, "Flare", CosmosAssets.Sparkle8Mat, One(kind == 1 ? 1.8f : 1.4f, 1.4f, 1f), 1f, tint: hotCol), PlanetariumThickness);
+            SpinParticles(Points(core, "Flare", CosmosAssets.Sparkle8Mat, One(kind == 1 ? 1.8f : 1.4f, 1.4f, 1f), 1f, tint: hotCol), 0.06f);
             Points(core, "Hot", CosmosAssets.Sparkle0Mat, One(0.45f, 1.6f, 1f), 1f, tint: hotCol);
             Points(core, "Glow", CosmosAssets.GlowMat, One(1.8f, 0.9f, 0.5f), 1.2f, tint: blazar ? hotCol : new Color(1f, 0.7f, 0.45f));
             // Kind 1 twinkles faster and deeper (period 0.9, depth 0.2) than the others (period 2,
@@ -238,9 +238,9 @@ namespace AlviLin
                     Pulse(root, RenderGet(g, MeshBuilder.Torus(R, 0.055f, 64, 8), CosmosAssets.OrbitMat), hot, 0.22f, ph, 1.6f, 0.5f, 6f);
                     // Even-indexed loops send sparks one way and odd ones the other, at 2.4 or
                     // -2.4.
-                    RingSparks(loop, R, rim, 9f, i % 2 == 0 ? 2.4f : -2.4f, PlanetariumThickness);
+                    RingSparks(loop, R, rim, 9f, i % 2 == 0 ? 2.4f : -2.4f, 0.06f);
                 }
-                var crack = Emitter(tilt, "Crackle", Vector3.zero, Quaternion.identity, CosmosAssets.Sparkle4Mat, 20, 18f, R(0.15f, 0.3f), R(PlanetariumThickness, 0.14f));
+                var crack = Emitter(tilt, "Crackle", Vector3.zero, Quaternion.identity, CosmosAssets.Sparkle4Mat, 20, 18f, R(0.15f, 0.3f), R(0.06f, 0.14f));
                 Sphere(crack, 1f, 0.3f);
                 // The crackle's colours and rotation are set after Emitter returns, and Play(true)
                 // runs only once setup is done.
@@ -262,7 +262,7 @@ namespace AlviLin
             // 4.6 figures match startSpeed 4.6 below, giving about 0.49 to 0.54 for len 2.5.
             var sys = Emitter(tilt, sign > 0 ? "JetUp" : "JetDown",
                 Vector3.zero, Quaternion.Euler(sign > 0 ? -90f : 90f, 0, 0),
-                CosmosAssets.StarMat, 80, 110f, R(len / 4.6f * 0.9f, len / 4.6f), R(PlanetariumThickness, 0.12f));
+                CosmosAssets.StarMat, 80, 110f, R(len / 4.6f * 0.9f, len / 4.6f), R(0.06f, 0.12f));
             // A narrow 1.5 degree cone with a 0.04 radius keeps the jet nearly a straight thread.
             var sh = sys.shape; sh.enabled = true; sh.shapeType = ParticleSystemShapeType.Cone; sh.angle = 1.5f; sh.radius = 0.04f;
             var mm = sys.main;
@@ -296,10 +296,10 @@ namespace AlviLin
             Color ring = new Color(0.62f, 0.82f, 1f), icon = new Color(1f, 0.85f, 0.62f);
 
             // Both warp spheres are built only when the first lens material is available; the Warp
-            // sphere is squashed in z by BlackHoleR.
-            var pstill = CosmosAssets.LensMaterial(PlanetariumThickness); var pmat = CosmosAssets.LensMaterial(BridgeThickness);
+            // sphere is squashed in z by 0.35f.
+            var pstill = CosmosAssets.LensMaterial(0.06f); var pmat = CosmosAssets.LensMaterial(0.12f);
             if (pstill) { var warp = Child(bend, "Warp");
-                warp.localScale = new Vector3(1.02f, 1.02f, BlackHoleR); Render(warp, CosmosAssets.Sphere, pstill);
+                warp.localScale = new Vector3(1.02f, 1.02f, 0.35f); Render(warp, CosmosAssets.Sphere, pstill);
                 var core = Child(bend, "WarpCore");
                 core.localScale = new Vector3(0.6f, 0.6f, 0.25f); Render(core, CosmosAssets.Sphere, pmat); }
 
@@ -313,7 +313,7 @@ namespace AlviLin
                     Pulse(root, RenderGet(ring1, MeshBuilder.Ring(0.86f, 0.9f, 128), CosmosAssets.RingLightMat), ring, 0.9f, 0f, 3.5f, 0.3f, 9f);
                     var halo = Child(bend, "Soft", Vector3.zero, Quaternion.Euler(90f, 0f, 0f));
                     Pulse(root, RenderGet(halo, MeshBuilder.Ring(0.7f, 1.06f, 128), CosmosAssets.SoftRingMat), ring, 0.6f, 1.2f, 3.5f, 0.4f, 9f);
-                    RingSparks(ring1, 0.88f, new Color(0.8f, 0.92f, 1f), 10f, 0.9f, PlanetariumThickness);
+                    RingSparks(ring1, 0.88f, new Color(0.8f, 0.92f, 1f), 10f, 0.9f, 0.06f);
                     var knots = Child(bend, "Knots", Vector3.zero, Quaternion.identity);
                     var pts = new List<Pt>();
                     // The four images sit on the ring's 0.88 radius at uneven angles, and their
@@ -336,7 +336,7 @@ namespace AlviLin
                         // centre, just inside the faint ring's 0.4 to 0.58 band.
                         float a = (d + 12f) * Mathf.Deg2Rad;
                         var ip = Child(bend, "Image" + d, new Vector3(Mathf.Cos(a) * 0.48f, Mathf.Sin(a) * 0.48f, 0));
-                        SpinParticles(Points(ip, "Star", CosmosAssets.Sparkle4Mat, One(0.55f, 1.4f, 1f, d * 0.25f), 0.3f, tint: ring), BridgeThickness);
+                        SpinParticles(Points(ip, "Star", CosmosAssets.Sparkle4Mat, One(0.55f, 1.4f, 1f, d * 0.25f), 0.3f, tint: ring), 0.12f);
                         Points(ip, "Glow", CosmosAssets.GlowMat, One(0.5f, 0.8f, 0.4f), 0.3f, tint: ring);
                         // Twinkle periods of 2, 2.5, 3 and 3.5 keep the four images out of step.
                         var tw = root.AddComponent<Twinkle>(); tw.Target = ip; tw.Period = 2f + d / 180f; tw.Depth = 0.25f;
@@ -355,7 +355,7 @@ namespace AlviLin
                         // glow, jittered a little in z, and a core at the same x and y.
                         var u = Random2(rng) * 0.65f;
                         cored.Add(new Pt(new Vector3(u.x, u.y, Rnd(rng, -0.1f, 0.1f)), Rnd(rng, 0.2f, 0.42f), 0, 1f, 0.6f, 0));
-                        cores.Add(new Pt(new Vector3(u.x, u.y, 0), Rnd(rng, PlanetariumThickness, BridgeThickness), 0, 1.4f, 1f, 0));
+                        cores.Add(new Pt(new Vector3(u.x, u.y, 0), Rnd(rng, 0.06f, 0.12f), 0, 1.4f, 1f, 0));
                     }
                     Points(bend, "Cluster", CosmosAssets.GlowMat, cored, 0.3f, tint: icon);
                     Points(bend, "Cores", CosmosAssets.Sparkle0Mat, cores, 0.1f, tint: icon);

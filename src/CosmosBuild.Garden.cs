@@ -57,7 +57,7 @@ namespace AlviLin
                 Render(berry, CosmosAssets.GemMesh, cheek);
                 // Each core sits at its berry's offset in the stem's space and is 1.6 times the
                 // berry scale, so a 0.055 berry gets a 0.088 core.
-                cores.Add(new Pt(offsets[i], s * 1.6f, 0, BlackHoleY, 1f, 0f));
+                cores.Add(new Pt(offsets[i], s * 1.6f, 0, 1.4f, 1f, 0f));
             }
 
             // A bright heart burns through the facets of every berry
@@ -68,7 +68,7 @@ namespace AlviLin
             Points(stem, "Glint", CosmosAssets.Sparkle4Mat, new List<Pt>
             {
                 new Pt(offsets[0] + new Vector3(0.012f, 0.012f, -0.025f), 0.09f, 0, 1.3f, 1f, Rnd(rng, 0f, 90f))
-            }, PlanetariumThickness, null, 1, null, 0, Color.Lerp(accent, Color.white, 0.6f));
+            }, 0.06f, null, 1, null, 0, Color.Lerp(accent, Color.white, 0.6f));
         }
 
         // ---------------------------------------------------------------------
@@ -197,7 +197,7 @@ namespace AlviLin
             // The emitter sits at the parent's origin and spawns inside a sphere of the given
             // radius.
             var p = Emitter(parent, "Pollen", Vector3.zero, Quaternion.identity,
-                CosmosAssets.Sparkle0Mat, 30, rate, R(PadHeight, 4f), R(0.03f, 0.06f), true);
+                CosmosAssets.Sparkle0Mat, 30, rate, R(2.5f, 4f), R(0.03f, 0.06f), true);
             Sphere(p, radius, 1f);
             var main = p.main;
             // With two colours, each particle starts at a random colour between the tint and

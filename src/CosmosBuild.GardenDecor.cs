@@ -134,9 +134,9 @@ namespace AlviLin
                 // jittered by up to 0.006.
                 float ts = 0.2f * (1f - 0.09f * k);
                 float x = ts + Rnd(rng, -0.006f, 0.006f), z = ts + Rnd(rng, -0.006f, 0.006f);
-                // Blocks stack upward from BridgeThickness with centres at k*0.4+0.2. Their height
+                // Blocks stack upward from 0.12f with centres at k*0.4+0.2. Their height
                 // of 0.388 leaves a 0.012 joint between neighbours.
-                var pos = new Vector3(Rnd(rng, -0.004f, 0.004f), BridgeThickness + k * tileH + tileH * 0.5f, Rnd(rng, -0.004f, 0.004f));
+                var pos = new Vector3(Rnd(rng, -0.004f, 0.004f), 0.12f + k * tileH + tileH * 0.5f, Rnd(rng, -0.004f, 0.004f));
                 var rot = Quaternion.Euler(0f, Rnd(rng, -1.5f, 1.5f), 0f);
                 Render(Child(root.transform, "PostBlock", pos, rot), MeterBox(new Vector3(x, tileH - 0.012f, z)), stone);
             }
@@ -186,9 +186,9 @@ namespace AlviLin
                 // With 33 points the vine makes two full turns, starting at the random phase t0.
                 float th = t0 + f * Mathf.PI * 2f * 2f;
                 // The radius tapers from 0.144 at the bottom (0.2*0.62+0.02) to 0.1068 at the top,
-                // while height rises by 1.7 above BridgeThickness.
+                // while height rises by 1.7 above 0.12f.
                 float rr = 0.2f * (1f - 0.3f * f) * 0.62f + 0.02f;
-                corona.Add(new Vector3(Mathf.Cos(th) * rr, BridgeThickness + f * 1.7f, Mathf.Sin(th) * rr));
+                corona.Add(new Vector3(Mathf.Cos(th) * rr, 0.12f + f * 1.7f, Mathf.Sin(th) * rr));
             }
             // Inserting the post vine at index 0 lets vi==0 single it out for 12 leaves and the
             // 0.75 factor, while the two crook vines get 6 leaves and 0.6.

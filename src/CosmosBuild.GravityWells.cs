@@ -26,9 +26,9 @@ namespace AlviLin
         {
             var (_, _, hex) = SlowWells[kind];
             var c = ToColor(Col.Hex(hex));
-            // hot is c multiplied by RampRise. It tints the pool, rim, tube and beams, while the
+            // hot is c multiplied by 0.55f. It tints the pool, rim, tube and beams, while the
             // spiral, particles and light take the unscaled c.
-            var hot = c * RampRise;
+            var hot = c * 0.55f;
             var gw = root.AddComponent<GravityWell>();
             gw.Radius = 1.6f;
             gw.Height = WellHeight;
@@ -49,7 +49,7 @@ namespace AlviLin
             // darker than the lift well's, which uses c unchanged.
             Render(emitter, CosmosAssets.CrystalBaseMesh, CosmosAssets.CrystalMaterial(Color.Lerp(c, new Color(0.08f, 0.07f, 0.12f), 0.65f)));
 
-            var pool = Child(root.transform, "Pool", new Vector3(0, BridgeThickness, 0), Quaternion.identity);
+            var pool = Child(root.transform, "Pool", new Vector3(0, 0.12f, 0), Quaternion.identity);
             // Scales to 1.68 across, slightly smaller than the lift well's 1.76 pool.
             pool.localScale = new Vector3(1.4f * 1.2f, 1f, 1.4f * 1.2f);
             Pulse(root, RenderGet(pool, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), hot, 0.3f, 0f, 5f, 0.25f);
@@ -76,7 +76,7 @@ namespace AlviLin
             // The final argument is -0.6 here and 1.5 in the lift well, the only sign difference
             // between the two spirals.
             Spiral(root, Child(columnMotes, "Sink", new Vector3(0, 0.3f, 0), Quaternion.identity),
-                1.6f, WellHeight * 0.95f, 3f, 2, c, RampRise, -0.6f);
+                1.6f, WellHeight * 0.95f, 3f, 2, c, 0.55f, -0.6f);
 
             // Emits from 62% of the well height inside a box 2.4 wide and 0.7 of the height tall.
             // The Y velocity of -0.9 to -0.45 then carries the particles downward.
@@ -98,13 +98,13 @@ namespace AlviLin
             // Passing true also plays any child particle systems.
             minus.Play(true);
 
-            // LightPulse.Base is set to the same RampRise the light starts at, so pulsing begins
+            // LightPulse.Base is set to the same 0.55f the light starts at, so pulsing begins
             // from the light's initial intensity.
-            var wellLight = AddLight(root.transform, new Vector3(0, 2f, 0), c, 7f, RampRise);
+            var wellLight = AddLight(root.transform, new Vector3(0, 2f, 0), c, 7f, 0.55f);
             var pulse = root.AddComponent<LightPulse>();
             pulse.Target = wellLight;
-            pulse.Base = RampRise;
-            pulse.Amplitude = BridgeThickness;
+            pulse.Base = 0.55f;
+            pulse.Amplitude = 0.12f;
             pulse.Period = 5f;
         }
 
@@ -132,13 +132,13 @@ namespace AlviLin
 
             var pool = Child(root.transform, "Pool", new Vector3(0, 0.14f, 0), Quaternion.identity);
             pool.localScale = new Vector3(1.76f, 1f, 1.76f);
-            Pulse(root, RenderGet(pool, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), c, RampRise, 0f, 3f, 0.3f);
+            Pulse(root, RenderGet(pool, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), c, 0.55f, 0f, 3f, 0.3f);
 
-            var rim = Child(root.transform, "Rim", new Vector3(0, PlanetariumThickness, 0), Quaternion.identity);
-            Pulse(root, RenderGet(rim, MeshBuilder.Ring(1.65f, 2.05f, 64), CosmosAssets.SoftRingMat), c, 0.75f, 0.5f, 3f, BlackHoleR);
+            var rim = Child(root.transform, "Rim", new Vector3(0, 0.06f, 0), Quaternion.identity);
+            Pulse(root, RenderGet(rim, MeshBuilder.Ring(1.65f, 2.05f, 64), CosmosAssets.SoftRingMat), c, 0.75f, 0.5f, 3f, 0.35f);
             // The sparks run at radius 1.85, midway between the rim's inner 1.65 and outer 2.05
             // edges.
-            RingSparks(rim, 1.85f, Color.Lerp(c, Color.white, 0.4f), 10f, -0.9f, PlanetariumThickness);
+            RingSparks(rim, 1.85f, Color.Lerp(c, Color.white, 0.4f), 10f, -0.9f, 0.06f);
 
             var tube = Child(columnMotes, "Tube", new Vector3(0, WellHeight / 2, 0), Quaternion.Euler(-90, 0, 0));
             Tint(root, RenderGet(tube, TubeMesh(1.6f, WellHeight, 48), CosmosAssets.OrbitMat), c, 0.04f);
@@ -156,11 +156,11 @@ namespace AlviLin
                 1.6f, WellHeight * 0.95f, 4f, 2, c, 0.75f, 1.5f);
 
             var motes = Emitter(columnMotes, "Motes", new Vector3(0, 0.2f, 0), Quaternion.identity, CosmosAssets.Sparkle4Mat,
-                120, 18f, R(4f, 6f), R(PlanetariumThickness, 0.16f), loop: true);
+                120, 18f, R(4f, 6f), R(0.06f, 0.16f), loop: true);
             var motesShape = motes.shape;
             motesShape.enabled = true;
             motesShape.shapeType = ParticleSystemShapeType.Circle;
-            motesShape.radius = BlackHoleY;
+            motesShape.radius = 1.4f;
             // A radiusThickness of 1 spreads emission over the whole disc rather than only its
             // edge.
             motesShape.radiusThickness = 1f;
@@ -169,7 +169,7 @@ namespace AlviLin
             motesMain.startColor = new ParticleSystem.MinMaxGradient(Color.Lerp(c, Color.white, 0.6f), c);
             // Particle start rotation is in radians, so this picks an angle between 0° and 90°.
             motesMain.startRotation = R(0f, Mathf.Deg2Rad * 90f);
-            Velocity(motes, R(-0.1f, 0.1f), R(1.6f, FigureHeight), R(-0.1f, 0.1f));
+            Velocity(motes, R(-0.1f, 0.1f), R(1.6f, 2.6f), R(-0.1f, 0.1f));
             FadeColor(motes, 0.1f, 0.75f);
             TwinkleSize(motes);
             motes.Play(true);

@@ -146,8 +146,8 @@ internal static partial class CosmosBuild {
         Points(streak, "Heat", CosmosAssets.GlowMat, One(1.4f, 1f, 0.5f),
             1f, null, 1, null, 0, Color.Lerp(hot, mid, 0.4f));
         // Incandescent flames licking off the surface
-        var flames = Emitter(streak, "Flames", Vector3.zero, Quaternion.identity, CosmosAssets.GlowMat, 60, 70f, R(0.3f, RampRise), R(BlackHoleR, RampRise), true);
-        Sphere(flames, BridgeThickness, 1f); ShrinkSize(flames, .2f);
+        var flames = Emitter(streak, "Flames", Vector3.zero, Quaternion.identity, CosmosAssets.GlowMat, 60, 70f, R(0.3f, 0.55f), R(0.35f, 0.55f), true);
+        Sphere(flames, 0.12f, 1f); ShrinkSize(flames, .2f);
         GradientColor(flames, new[] { hot, mid, cool }, new[] { 0f, 0.9f, 0.7f, 0f });
         if (s.Trail) Velocity(flames, R(0.6f, 1.2f), R(-0.15f, 0.15f), R(-0.15f, 0.15f));
         else Velocity(flames, R(-0.15f, 0.15f), R(0.6f, 1.1f), R(-0.15f, 0.15f));
@@ -159,7 +159,7 @@ internal static partial class CosmosBuild {
             // TrailLen scales the first three figures given to Emitter together, and the int cast
             // truncates, so TrailLen 0.5 gives 70 and 50. Ice trails use smaller particles, and
             // their size grows to 1.4× by the end of life instead of 2.4×.
-            var trail = Emitter(streak, "Trail", Vector3.zero, Quaternion.identity, CosmosAssets.GlowMat, (int)(140f * menu), 100f * menu, R(1.2f * menu, 1.5f * menu), R(s.Ice ? 0.16f : 0.22f, s.Ice ? 0.22f : LampRadius), true);
+            var trail = Emitter(streak, "Trail", Vector3.zero, Quaternion.identity, CosmosAssets.GlowMat, (int)(140f * menu), 100f * menu, R(1.2f * menu, 1.5f * menu), R(s.Ice ? 0.16f : 0.22f, s.Ice ? 0.22f : 0.32f), true);
             Sphere(trail, 0.08f, 1f);
             var tsm = trail.sizeOverLifetime; tsm.enabled = true; tsm.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, s.Ice ? 1.4f : 2.4f));
             GradientColor(trail, new[] { mid, cool, new Color(0.3f,0.1f,0.45f) }, new[] { 0.6f, 0.35f, 0f });
@@ -168,7 +168,7 @@ internal static partial class CosmosBuild {
         }
         // Molten debris (ember) / frost shatter (ice).
         var embers = Emitter(streak, "Embers", Vector3.zero, Quaternion.identity, CosmosAssets.StarMat, 50, 30f, R(0.6f, 1.2f), R(0.03f, 0.06f), true);
-        Sphere(embers, BridgeThickness, 1f); var em = embers.main; em.startColor = new ParticleSystem.MinMaxGradient(hot, mid);
+        Sphere(embers, 0.12f, 1f); var em = embers.main; em.startColor = new ParticleSystem.MinMaxGradient(hot, mid);
         if (s.Trail) Velocity(embers, R(2.5f, 4.5f), R(-0.5f, 0.5f), R(-0.5f, 0.5f));
         else Velocity(embers, R(-0.4f, 0.4f), R(1f, 2f), R(-0.4f, 0.4f));
         FadeColor(embers, 0.05f, 0.6f); Stretch(embers, 0.06f, 1f);
@@ -231,7 +231,7 @@ internal static partial class CosmosBuild {
             var pu = root.AddComponent<LightPulse>(); pu.Target = lp; pu.Base = 1f; pu.Amplitude = .25f; pu.Period = 5f;
         } else {
             var cc = Child(c0, "Core", Vector3.zero, Quaternion.identity);
-            SpinParticles(Points(cc, "Flare", CosmosAssets.Sparkle8Mat, One(1.6f, BlackHoleY, 1f), 1f, null, 1, null, 0, core), .05f);
+            SpinParticles(Points(cc, "Flare", CosmosAssets.Sparkle8Mat, One(1.6f, 1.4f, 1f), 1f, null, 1, null, 0, core), .05f);
             Points(cc, "Hot", CosmosAssets.Sparkle0Mat, One(.5f, 1.6f, 1f), 1f, null, 1, null, 0, core);
             Points(cc, "Glow", CosmosAssets.GlowMat, One(2.2f, .9f, .5f), 1.5f, null, 1, null, 0, Color.Lerp(core, b, .3f));
             // ShellCounts later pairs 420 with this emitter and 70 with the gas, and both stay
@@ -341,7 +341,7 @@ internal static partial class CosmosBuild {
             default:
                 // Left, Right and the tidal streams draw from one random source, so changing the
                 // order or point counts of an earlier call shifts the scatter of the later ones.
-                SpiralGalaxy(c0, "Left", rng, spin, PanoramaEye, 1800, 2, 5f, 0f,
+                SpiralGalaxy(c0, "Left", rng, spin, 1.7f, 1800, 2, 5f, 0f,
                     new Color(0.84f, 0.89f, 1.0f), new Color(0.62f, 0.75f, 1.0f), new Color(1.0f, 0.88f, 0.66f),
                     Quaternion.Euler(25f, 0f, 10f), 260, new Vector3(-1.5f, 0.2f, 0f));
                 SpiralGalaxy(c0, "Right", rng, spin, 1.5f, 1500, 2, 5f, 0f,

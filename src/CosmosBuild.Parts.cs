@@ -133,7 +133,7 @@ namespace AlviLin
                 // the same point turned by their slot angle.
                 var tip = Quaternion.Euler(0f, a, 0f) * (new Vector3(0.4f, 0f, 0f)
                     + Quaternion.Euler(0f, 0f, -22f) * new Vector3(0f, 0.17f, 0f));
-                shards.Add(new Pt(tip, 0.12f, 0, BinaryY, 1f, 0f));
+                shards.Add(new Pt(tip, 0.12f, 0, 1.3f, 1f, 0f));
             }
             // The glints are parented to the crown, so they turn with the shards instead of
             // staying still.
@@ -149,7 +149,7 @@ namespace AlviLin
             root.AddComponent<Spinner>().Add(body, Vector3.up, 6f);
             // The bob's last argument is channel times 1.3, so beacons of different channels don't
             // rise and fall in step.
-            root.AddComponent<FloatBob>().Add(gem, new Vector3(0f, 0.06f, 0f), 3.2f, channel * BinaryY);
+            root.AddComponent<FloatBob>().Add(gem, new Vector3(0f, 0.06f, 0f), 3.2f, channel * 1.3f);
             Points(gem, "GemGlow", CosmosAssets.GlowMat, One(0.9f, 1f, 0.55f, 0f), 0.5f, color: glow);
             SpinParticles(Points(gem, "GemFlare", CosmosAssets.Sparkle4Mat, One(0.45f, 1.3f, 1f, 0f), 0.3f,
                 color: Color.Lerp(glow, Color.white, 0.4f)), 0.15f);
@@ -175,7 +175,7 @@ namespace AlviLin
             // The motes use 40 particles at 14 per second, with ranges given by R for lifetime and
             // size.
             var motes = Emitter(focus, "Motes", Vector3.zero, Quaternion.identity, CosmosAssets.Sparkle4Mat,
-                40, 14f, R(BlackHoleY, 2f), R(0.06f, 0.14f), true);
+                40, 14f, R(1.4f, 2f), R(0.06f, 0.14f), true);
             Box(motes, new Vector3(0.5f, 0.1f, 0.5f));
             // Each mote starts at a random colour between a lightened glow and the pure glow.
             var mm = motes.main; mm.startColor = new ParticleSystem.MinMaxGradient(Color.Lerp(glow, Color.white, 0.5f), glow);
@@ -199,7 +199,7 @@ namespace AlviLin
             // The arrival spot, marked by a smaller ring.
             var arrival = Child(root.transform, "Arrival", new Vector3(0f, 0.05f, 1.6f), Quaternion.identity);
             Pulse(root, RenderGet(arrival, MeshBuilder.Ring(0.28f, 0.36f, 40), CosmosAssets.SoftRingMat),
-                glow, 0.8f, 0.5f, 1.6f, BlackHoleR, 0f);
+                glow, 0.8f, 0.5f, 1.6f, 0.35f, 0f);
 
             // Chevrons at the arrival spot, pointing the way in.
             var chev = new List<Pt>();
@@ -208,7 +208,7 @@ namespace AlviLin
             for (int row = 0; row < 3; row++)
             {
                 // Rows start 0.45 out from the arrival ring's centre and step 0.22 further each.
-                float z = BeaconTableY + row * 0.22f;
+                float z = 0.45f + row * 0.22f;
                 for (int c = -(cols / 2); c <= cols / 2; c++)
                 {
                     float x = c * 0.06f;
@@ -222,11 +222,11 @@ namespace AlviLin
                 color: Color.Lerp(glow, Color.white, 0.3f));
 
             // The beacon's colour over the board, breathing.
-            var light = AddLight(root.transform, new Vector3(0f, 1f, 0f), glow, 9f, BlackHoleY);
+            var light = AddLight(root.transform, new Vector3(0f, 1f, 0f), glow, 9f, 1.4f);
             var li = root.AddComponent<LightPulse>();
             // LightPulse swings the intensity around the same 1.4 by 0.3, with the beams' 2.6
             // period.
-            li.Target = light; li.Base = BlackHoleY; li.Amplitude = 0.3f; li.Period = 2.6f;
+            li.Target = light; li.Base = 1.4f; li.Amplitude = 0.3f; li.Period = 2.6f;
         }
 
         /// <summary>Height of the lamp's centre above its base.</summary>
@@ -259,7 +259,7 @@ namespace AlviLin
             }
             // Light that grows with the model.
             AddLight(root.transform, center, ToColor(spec.LightColor),
-                Mathf.Min(40f, 7f * Mathf.Sqrt(scale) + r), BinaryY);
+                Mathf.Min(40f, 7f * Mathf.Sqrt(scale) + r), 1.3f);
 
             // Only the body is handed over, so the ring, a sibling under Tilt, does not spin.
             var spinner = root.AddComponent<PlanetSpin>();
@@ -362,8 +362,8 @@ namespace AlviLin
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main;
             main.loop = true; main.prewarm = true; main.duration = 10f;
-            // Lifetimes run from 6 to 12 (WellHeight holds 12).
-            main.startLifetime = new ParticleSystem.MinMaxCurve(6f, WellHeight);
+            // Lifetimes run from 6 to 12.
+            main.startLifetime = new ParticleSystem.MinMaxCurve(6f, 12f);
             main.startSpeed = 0f;
             main.startSize = new ParticleSystem.MinMaxCurve(0.03f, 0.1f);
             main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 1f, 1f), new Color(0.7f, 0.82f, 1f));
@@ -400,15 +400,15 @@ namespace AlviLin
             // Alpha rises over the first 15% of a star's life, holds, and falls over the last 15%,
             // so stars never pop in or out.
             grad.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
-                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(AuroraBase, 0.15f), new GradientAlphaKey(AuroraBase, 0.85f), new GradientAlphaKey(0f, 1f) });
+                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.15f), new GradientAlphaKey(1f, 0.85f), new GradientAlphaKey(0f, 1f) });
             col.color = new ParticleSystem.MinMaxGradient(grad);
             var size = ps.sizeOverLifetime;
             size.enabled = true;
             // The size swings between full and about half several times in one life; this is the
             // twinkle.
-            size.size = new ParticleSystem.MinMaxCurve(AuroraBase, new AnimationCurve(
-                new Keyframe(0f, 0.6f), new Keyframe(0.2f, AuroraBase), new Keyframe(0.33f, 0.5f),
-                new Keyframe(0.5f, AuroraBase), new Keyframe(0.66f, 0.55f), new Keyframe(0.82f, AuroraBase), new Keyframe(1f, 0.4f)));
+            size.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
+                new Keyframe(0f, 0.6f), new Keyframe(0.2f, 1f), new Keyframe(0.33f, 0.5f),
+                new Keyframe(0.5f, 1f), new Keyframe(0.66f, 0.55f), new Keyframe(0.82f, 1f), new Keyframe(1f, 0.4f)));
 
             var r = ps.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = CosmosAssets.StarMat;
@@ -430,7 +430,7 @@ namespace AlviLin
             // at once, which matches the cap of 16.
             main.startLifetime = new ParticleSystem.MinMaxCurve(18f, 30f);
             main.startSpeed = 0f;
-            main.startSize = new ParticleSystem.MinMaxCurve(1.2f, FigureHeight);
+            main.startSize = new ParticleSystem.MinMaxCurve(1.2f, 2.6f);
             // Each billboard starts at a random angle between 0 and 2π radians.
             main.startRotation = new ParticleSystem.MinMaxCurve(0f, 2f * Mathf.PI);
             // Both end colours have alpha 0.16, so overlapping nebulae stay faint.
@@ -457,7 +457,7 @@ namespace AlviLin
             col.enabled = true;
             var grad = new Gradient();
             grad.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
-                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(AuroraBase, 0.3f), new GradientAlphaKey(AuroraBase, 0.7f), new GradientAlphaKey(0f, 1f) });
+                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.3f), new GradientAlphaKey(1f, 0.7f), new GradientAlphaKey(0f, 1f) });
             col.color = new ParticleSystem.MinMaxGradient(grad);
             var rot = ps.rotationOverLifetime;
             rot.enabled = true;

@@ -71,7 +71,7 @@ namespace AlviLin
 
             lensed.localScale = Vector3.one * horizonR;
 
-            Render(lensed, MeshBuilder.Ring(1.05f, PanoramaEye, 128), diskMat);
+            Render(lensed, MeshBuilder.Ring(1.05f, 1.7f, 128), diskMat);
 
             // In the panorama the upright ring follows the camera, sitting 5% of the horizon
             // radius behind, instead of spinning; the tabletop ring spins at a fixed 9.
@@ -115,9 +115,9 @@ namespace AlviLin
         {
             Transform center = Child(root.transform, "Center", new Vector3(0, 1.6f, 0), Quaternion.identity);
 
-            Points(center, "Star", CosmosAssets.GlowMat, One(BlackHoleR, 1f, BeaconTableY, 0f), 0.3f, null, 1, null, 0, new Color(1f, 0.92f, 0.75f));
+            Points(center, "Star", CosmosAssets.GlowMat, One(0.35f, 1f, 0.45f, 0f), 0.3f, null, 1, null, 0, new Color(1f, 0.92f, 0.75f));
 
-            Points(center, "StarCore", CosmosAssets.Sparkle4Mat, One(0.18f, BinaryY, 1f, 0f), 0.2f, null, 1, null, 0, new Color(1f, 0.95f, 0.85f));
+            Points(center, "StarCore", CosmosAssets.Sparkle4Mat, One(0.18f, 1.3f, 1f, 0f), 0.2f, null, 1, null, 0, new Color(1f, 0.95f, 0.85f));
 
             Transform pivot = Child(center, "Pivot", Vector3.zero, Quaternion.identity);
 
@@ -133,9 +133,9 @@ namespace AlviLin
 
             // Two tails share one emitter point. The gas tail is slow-spawning but grows to four
             // times its size; the dust tail keeps a constant size.
-            Tail(nucleus, "GasTail", CosmosAssets.NebulaMat, 70f, spin: 2.4f, speed: PanoramaEye, size: BridgeThickness, grow: 4, color: new Color(0.6f, 0.85f, 1f, 0.22f));
+            Tail(nucleus, "GasTail", CosmosAssets.NebulaMat, 70f, spin: 2.4f, speed: 1.7f, size: 0.12f, grow: 4, color: new Color(0.6f, 0.85f, 1f, 0.22f));
 
-            Tail(nucleus, "DustTail", CosmosAssets.StarMat, 30f, spin: 2f, speed: 1.1f, size: 0.04f, grow: 1, color: new Color(1f, 0.92f, 0.78f, MapY));
+            Tail(nucleus, "DustTail", CosmosAssets.StarMat, 30f, spin: 2f, speed: 1.1f, size: 0.04f, grow: 1, color: new Color(1f, 0.92f, 0.78f, 0.9f));
 
             // Parented to the nucleus, so the light orbits with it.
             AddLight(nucleus, Vector3.zero, new Color(0.6f, 0.85f, 1f), 4f, 0.8f);
@@ -187,7 +187,7 @@ namespace AlviLin
 
             shape.shapeType = ParticleSystemShapeType.Sphere;
 
-            shape.radius = PlanetariumThickness;
+            shape.radius = 0.06f;
 
             ParticleSystem.VelocityOverLifetimeModule velocity = iceTail.velocityOverLifetime;
 
@@ -199,7 +199,7 @@ namespace AlviLin
 
             velocity.x = new ParticleSystem.MinMaxCurve(speed * 0.8f, speed);
 
-            velocity.y = new ParticleSystem.MinMaxCurve(-0.05f, BridgeThickness);
+            velocity.y = new ParticleSystem.MinMaxCurve(-0.05f, 0.12f);
 
             velocity.z = new ParticleSystem.MinMaxCurve(-0.08f, 0.08f);
 
@@ -241,7 +241,7 @@ namespace AlviLin
         {
             Transform body = Child(root.transform, "Tumble", new Vector3(0, 1f, 0), Quaternion.Euler(20, 40, 10));
 
-            body.localScale = new Vector3(RampRise, BeaconTableY, 0.5f);
+            body.localScale = new Vector3(0.55f, 0.45f, 0.5f);
 
             Render(body, CosmosAssets.Rocks[1], CosmosAssets.RockMat);
 
@@ -258,7 +258,7 @@ namespace AlviLin
 
             Points(center, "Star", CosmosAssets.GlowMat, One(0.5f, 1f, 0.5f, 0f), 0.4f, null, 1, null, 0, new Color(1f, 0.85f, 0.6f));
 
-            Points(center, "StarCore", CosmosAssets.Sparkle4Mat, One(0.25f, BinaryY, 1f, 0f), 0.2f, null, 1, null, 0, new Color(1f, 0.92f, 0.75f));
+            Points(center, "StarCore", CosmosAssets.Sparkle4Mat, One(0.25f, 1.3f, 1f, 0f), 0.2f, null, 1, null, 0, new Color(1f, 0.92f, 0.75f));
 
             AddLight(center, Vector3.zero, new Color(1f, 0.85f, 0.6f), 6f, 0.8f);
 
@@ -300,7 +300,7 @@ namespace AlviLin
 
         public static void Meteorite(GameObject root)
         {
-            Transform rock = Child(root.transform, "Rock", new Vector3(0, LampRadius, 0), Quaternion.Euler(10, 25, -8));
+            Transform rock = Child(root.transform, "Rock", new Vector3(0, 0.32f, 0), Quaternion.Euler(10, 25, -8));
 
             rock.localScale = new Vector3(0.75f, 0.5f, 0.6f);
 
@@ -331,9 +331,9 @@ namespace AlviLin
 
             Points(disk, "CoreGlow", CosmosAssets.GlowMat, One(0.7f, 1f, 0.55f, 0f), 0.5f, null, 1, null, 0, new Color(1f, 0.85f, 0.62f));
 
-            Points(disk, "CoreFlare", CosmosAssets.Sparkle8Mat, One(BlackHoleR, BinaryY, 1f, 0f), 0.3f, null, 1, null, 0, new Color(1f, 0.92f, 0.75f));
+            Points(disk, "CoreFlare", CosmosAssets.Sparkle8Mat, One(0.35f, 1.3f, 1f, 0f), 0.3f, null, 1, null, 0, new Color(1f, 0.92f, 0.75f));
 
-            AddLight(tilt, Vector3.zero, new Color(1f, 0.85f, 0.65f), 6f, MapY);
+            AddLight(tilt, Vector3.zero, new Color(1f, 0.85f, 0.65f), 6f, 0.9f);
         }
 
         public static void Aurora(GameObject root)
@@ -385,7 +385,7 @@ namespace AlviLin
 
             Render(Child(root.transform, "Cluster", Vector3.zero, Quaternion.identity), CosmosAssets.Crystals[kind], CosmosAssets.CrystalFacetMaterial(tint));
 
-            TwinkleField(root.transform, new Vector3(0, RampRise, 0), new Vector3(0.6f, 0.8f, 0.6f), 6, CosmosAssets.Sparkle4Mat, 0.05f, 0.09f);
+            TwinkleField(root.transform, new Vector3(0, 0.55f, 0), new Vector3(0.6f, 0.8f, 0.6f), 6, CosmosAssets.Sparkle4Mat, 0.05f, 0.09f);
 
             AddLight(root.transform, new Vector3(0, 0.6f, 0), tint, 6f, 1.1f);
         }
@@ -428,7 +428,7 @@ namespace AlviLin
             // The globe is tilted 23° on Z and spins about its own tilted up axis.
             Transform globe = Child(center, "Globe", Vector3.zero, Quaternion.Euler(0, 0, 23));
 
-            globe.localScale = Vector3.one * BridgeThickness;
+            globe.localScale = Vector3.one * 0.12f;
 
             Render(globe, CosmosAssets.Sphere, CosmosAssets.Look(PlanetSpec.Terra).Body);
 
@@ -493,7 +493,7 @@ namespace AlviLin
 
             display.Radius = 1.1f;
 
-            AddLight(root.transform, new Vector3(0, BlackHoleY, 0), new Color(0.75f, 0.85f, 1f), 5f, 0.6f);
+            AddLight(root.transform, new Vector3(0, 1.4f, 0), new Color(0.75f, 0.85f, 1f), 5f, 0.6f);
         }
 
         /// <summary>

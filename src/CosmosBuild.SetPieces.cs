@@ -62,16 +62,16 @@ namespace AlviLin
                         float norm = new Vector3(w.x / 1.6f, w.y / 0.95f, w.z / 1.1f).magnitude / scale;
                         // Splits puffs into three bands by that distance. For example, norm 0.5
                         // gives band 1, opacity 0.22 and a size of Lerp(0.8, 1.6, 0.5) = 1.2, plus
-                        // a random extra of up to BlackHoleR.
+                        // a random extra of up to 0.35f.
                         int sort = norm < 0.38f ? 0 : norm < 0.74f ? 1 : 2;
-                        clouds.Add(new Pt(w, Mathf.Lerp(0.8f, 1.6f, norm) + Rnd(rnd, 0f, BlackHoleR), sort, 1f,
+                        clouds.Add(new Pt(w, Mathf.Lerp(0.8f, 1.6f, norm) + Rnd(rnd, 0f, 0.35f), sort, 1f,
                             sort == 0 ? 0.30f : (sort == 1 ? 0.22f : 0.15f), Rnd(rnd, 0f, 360f)));
                     }
                     for (j = 0; j < 9; j++)
                     {
                         // Nine loose stars are scattered through the whole cloud for every
                         // ellipsoid form.
-                        stars.Add(new Pt(InEllipsoid(rnd, new Vector3(1.5f, MapY, 1f), 1f / 3f),
+                        stars.Add(new Pt(InEllipsoid(rnd, new Vector3(1.5f, 0.9f, 1f), 1f / 3f),
                             Rnd(rnd, 0.08f, 0.2f), 0, 1.2f, 1f, Rnd(rnd, 0f, 90f)));
                     }
 
@@ -83,7 +83,7 @@ namespace AlviLin
                         for (int k = 0; k < 18; k++)
                         {
                             stars.Add(new Pt(core + new Vector3(Gauss(rnd), Gauss(rnd), Gauss(rnd)) * 0.22f,
-                                Rnd(rnd, 0.14f, 0.34f), 0, BlackHoleY, 1f, Rnd(rnd, 0f, 90f))
+                                Rnd(rnd, 0.14f, 0.34f), 0, 1.4f, 1f, Rnd(rnd, 0f, 90f))
                                 .WithColor(new Color(0.75f, 0.85f, 1f)));
                         }
                         var knots = new List<Pt>();
@@ -91,16 +91,16 @@ namespace AlviLin
                         {
                             knots.Add(new Pt(InEllipsoid(rnd, new Vector3(1.2f, 0.7f, 0.8f), 1f / 3f),
                                 Rnd(rnd, 0.3f, 0.5f), 0, 1f, 0.4f, 0f)
-                                .WithColor(new Color(1f, BeaconTableY, 0.75f)));
+                                .WithColor(new Color(1f, 0.45f, 0.75f)));
                         }
                         // Knots and Brightest are built directly under gas, so they turn with it
                         // under the Spinner added below.
                         Points(gas, "Knots", CosmosAssets.GlowMat, knots, 0.5f);
                         Points(gas, "Brightest", CosmosAssets.Sparkle8Mat, new List<Pt>
                         {
-                            new Pt(core, 0.7f, 0, BlackHoleY, 1f, 0f).WithColor(new Color(0.8f, MapY, 1f)),
-                            new Pt(core + new Vector3(-0.3f, 0.2f, 0.1f), BeaconTableY, 0, BinaryY, 1f, 20f)
-                                .WithColor(new Color(0.8f, MapY, 1f)),
+                            new Pt(core, 0.7f, 0, 1.4f, 1f, 0f).WithColor(new Color(0.8f, 0.9f, 1f)),
+                            new Pt(core + new Vector3(-0.3f, 0.2f, 0.1f), 0.45f, 0, 1.3f, 1f, 20f)
+                                .WithColor(new Color(0.8f, 0.9f, 1f)),
                         }, 0.4f);
                     }
                     // The Spinner goes on the root but is given the gas transform, so the halo
@@ -112,7 +112,7 @@ namespace AlviLin
                     // Each tuple holds x, z, column height and base radius. The loop builds rings
                     // of gas from y = 0.1 upward in steps of 0.2.
                     foreach (var star in new[] {
-                        (-0.95f, 0.1f, FigureHeight, 0.42f),
+                        (-0.95f, 0.1f, 2.6f, 0.42f),
                         (0.15f, -0.15f, 3.4f, 0.5f),
                         (1.05f, 0.2f, 2.3f, 0.38f) })
                     {
@@ -122,9 +122,9 @@ namespace AlviLin
                             // For height 3.4 the rows fall at 0.1, 0.3 … 3.3, giving 17 rows of
                             // three puffs.
                             float at = y / star.Item3;
-                            // Narrows each column toward its top by the factor BlackHoleR times
+                            // Narrows each column toward its top by the factor 0.35f times
                             // at.
-                            float r = star.Item4 * (1f - BlackHoleR * at);
+                            float r = star.Item4 * (1f - 0.35f * at);
                             for (int k = 0; k < 3; k++)
                             {
                                 float angle = Rnd(rnd, 0f, (float)(Math.PI * 2));
@@ -147,7 +147,7 @@ namespace AlviLin
                                 star.Item1 + Rnd(rnd, -0.25f, 0.25f),
                                 star.Item3 + Rnd(rnd, -0.2f, 0.25f),
                                 star.Item2 + Rnd(rnd, -0.2f, 0.2f)),
-                                Rnd(rnd, BridgeThickness, 0.24f), 0, BinaryY, 1f, Rnd(rnd, 0f, 90f)));
+                                Rnd(rnd, 0.12f, 0.24f), 0, 1.3f, 1f, Rnd(rnd, 0f, 90f)));
                         }
                     }
 
@@ -158,9 +158,9 @@ namespace AlviLin
                             Rnd(rnd, 1f, 1.6f), 2, 1f, 0.12f, Rnd(rnd, 0f, 360f)));
                     }
 
-                    // The halo box is moved up to PanoramaEye and stretched tall to cover the
+                    // The halo box is moved up to 1.7f and stretched tall to cover the
                     // columns.
-                    halo = new Vector3(0f, PanoramaEye, 0f);
+                    halo = new Vector3(0f, 1.7f, 0f);
                     haloSize = new Vector3(3.8f, 3.4f, 1.6f);
                     break;
 
@@ -177,14 +177,14 @@ namespace AlviLin
                         float side = Rnd(rnd, 0f, (float)(Math.PI * 2));
                         // side walks around the ring's tube. Its cosine moves a puff toward or
                         // away from the ring's centre line, and its sine gives the z depth.
-                        float dy = 1.1f + LampRadius * Mathf.Cos(side) * Rnd(rnd, 0.4f, 1f);
-                        var w = new Vector3(dy * Mathf.Cos(angle), dy * Mathf.Sin(angle), LampRadius * Mathf.Sin(side));
+                        float dy = 1.1f + 0.32f * Mathf.Cos(side) * Rnd(rnd, 0.4f, 1f);
+                        var w = new Vector3(dy * Mathf.Cos(angle), dy * Mathf.Sin(angle), 0.32f * Mathf.Sin(side));
 
                         float depth = Mathf.Cos(side);
                         // Puffs whose cosine is below -0.3 go to band 0 and those above 0.4 go to
                         // band 2. For example, side = 0 gives depth 1 and band 2.
                         int sort = depth < -0.3f ? 0 : (depth > 0.4f ? 2 : 1);
-                        clouds.Add(new Pt(w, Rnd(rnd, RampRise, 0.85f), sort, 1f, 0.24f, Rnd(rnd, 0f, 360f)));
+                        clouds.Add(new Pt(w, Rnd(rnd, 0.55f, 0.85f), sort, 1f, 0.24f, Rnd(rnd, 0f, 360f)));
                     }
                     for (int k = 0; k < 10; k++)
                     {
@@ -196,10 +196,10 @@ namespace AlviLin
                     var dwarf = Child(gas, "WhiteDwarf", Vector3.zero, Quaternion.identity);
                     // The dwarf's sparkle gets its own particle spin, and Twinkle is pointed at
                     // the dwarf object that holds both its particle sets.
-                    SpinParticles(Points(dwarf, "Star", CosmosAssets.Sparkle4Mat, One(RampRise, 1.5f, 1f, 0f),
+                    SpinParticles(Points(dwarf, "Star", CosmosAssets.Sparkle4Mat, One(0.55f, 1.5f, 1f, 0f),
                         0.5f, tint: new Color(0.85f, 0.92f, 1f)), 0.1f);
                     Points(dwarf, "Glow", CosmosAssets.GlowMat, One(0.8f, 0.8f, 0.4f, 0f),
-                        0.5f, tint: new Color(0.8f, MapY, 1f));
+                        0.5f, tint: new Color(0.8f, 0.9f, 1f));
                     var twinkle = root.AddComponent<Twinkle>();
                     twinkle.Target = dwarf;
                     twinkle.Depth = 0.15f;
@@ -217,27 +217,27 @@ namespace AlviLin
                         // The middle strands (2 and 3) are band 0. Strands 0 and 4 are band 1, and
                         // strands 1 and 5 are band 2.
                         int kind = strand == 2 || strand == 3 ? 0 : strand % 2 == 0 ? 1 : 2;
-                        for (float along = -2.1f; along <= DaisStarY; along += 0.14f)
+                        for (float along = -2.1f; along <= 2.1f; along += 0.14f)
                         {
                             // A sine along x makes each strand wave. Adding the strand index
                             // shifts each strand's phase so they do not move in step.
-                            float wave = strandY + BlackHoleR * Mathf.Sin(along * BinaryY + strand)
+                            float wave = strandY + 0.35f * Mathf.Sin(along * 1.3f + strand)
                                 + Rnd(rnd, -0.05f, 0.05f);
                             // fray pushes points out of the plane in z along a second sine, giving
                             // the strands depth.
-                            float fray = 0.3f * Mathf.Sin(along * MapY + strand * PanoramaEye);
+                            float fray = 0.3f * Mathf.Sin(along * 0.9f + strand * 1.7f);
                             clouds.Add(new Pt(new Vector3(along, wave, fray),
-                                Rnd(rnd, BlackHoleR, RampRise), kind, 1f,
+                                Rnd(rnd, 0.35f, 0.55f), kind, 1f,
                                 kind == 0 ? 0.26f : 0.18f, Rnd(rnd, 0f, 360f)));
                         }
                     }
                     for (int k = 0; k < 6; k++)
                     {
-                        stars.Add(new Pt(new Vector3(Rnd(rnd, -2f, 2f), Rnd(rnd, CanopyCenterY, 1.1f), Rnd(rnd, -0.3f, 0.3f)),
+                        stars.Add(new Pt(new Vector3(Rnd(rnd, -2f, 2f), Rnd(rnd, -1.1f, 1.1f), Rnd(rnd, -0.3f, 0.3f)),
                             Rnd(rnd, 0.08f, 0.18f), 0, 1.2f, 1f, Rnd(rnd, 0f, 90f)));
                     }
                     // The halo box is made wide and shallow in z to match the flat strand sheet.
-                    haloSize = new Vector3(4.4f, FigureHeight, 0.8f);
+                    haloSize = new Vector3(4.4f, 2.6f, 0.8f);
                     break;
             }
 
@@ -292,13 +292,13 @@ namespace AlviLin
             var dim = new List<Pt>();
             for (int k = 0; k < 110; k++)
             {
-                dim.Add(new Pt(new Vector3(Rnd(rnd, -1.3f, BinaryY), Rnd(rnd, -1.3f, BinaryY), Rnd(rnd, -0.05f, 0.05f)),
+                dim.Add(new Pt(new Vector3(Rnd(rnd, -1.3f, 1.3f), Rnd(rnd, -1.3f, 1.3f), Rnd(rnd, -0.05f, 0.05f)),
                     Rnd(rnd, 0.03f, 0.07f), 0, 1f, Rnd(rnd, 0.4f, 0.8f), 0f));
             }
-            Points(chart, "Background", CosmosAssets.Sparkle0Mat, dim, 0.08f, tint: new Color(0.85f, MapY, 1f));
+            Points(chart, "Background", CosmosAssets.Sparkle0Mat, dim, 0.08f, tint: new Color(0.85f, 0.9f, 1f));
 
             // Eighteen twinkles fill a flat box across the chart.
-            TwinkleField(chart, Vector3.zero, new Vector3(FigureHeight, FigureHeight, 0.1f), 18,
+            TwinkleField(chart, Vector3.zero, new Vector3(2.6f, 2.6f, 0.1f), 18,
                 CosmosAssets.Sparkle4Mat, 0.08f, 0.16f);
 
             AddLight(chart, new Vector3(0f, 0f, 0.4f), new Color(0.6f, 0.72f, 1f), 5f, 0.6f);
@@ -328,10 +328,10 @@ namespace AlviLin
                 if (star.Bright >= 0.7f)
                 {
                     bright.Add(new Pt(at(star), (0.14f + 0.22f * star.Bright) * size / 2.2f,
-                        0, BinaryY, 1f, Rnd(rnd, 0f, 90f)).WithColor(color));
+                        0, 1.3f, 1f, Rnd(rnd, 0f, 90f)).WithColor(color));
                 }
                 stars.Add(new Pt(at(star), (0.06f + 0.1f * star.Bright) * size / 2.2f,
-                    0, BlackHoleY, 1f, 0f).WithColor(color));
+                    0, 1.4f, 1f, 0f).WithColor(color));
             }
 
             // Each line is pulled in short of both its ends, so
@@ -344,7 +344,7 @@ namespace AlviLin
                 var a = at(f.Stars[f.Lines[p]]);
                 var b = at(f.Stars[f.Lines[p + 1]]);
                 // A zero-length line normalises to zero, so its inset is zero too.
-                var inset = (b - a).normalized * PlanetariumThickness * size / 2.2f;
+                var inset = (b - a).normalized * 0.06f * size / 2.2f;
                 lines.Add(new KeyValuePair<Vector3, Vector3>(a + inset, b - inset));
             }
             // All segments of a figure are merged into one line mesh, with the line width also
@@ -352,7 +352,7 @@ namespace AlviLin
             Render(Child(g, "Lines", Vector3.zero, Quaternion.identity),
                 MeshBuilder.Lines(lines, 0.012f * size / 2.2f), CosmosAssets.LineMat);
 
-            Points(g, "Stars", CosmosAssets.Sparkle0Mat, stars, BridgeThickness);
+            Points(g, "Stars", CosmosAssets.Sparkle0Mat, stars, 0.12f);
             if (bright.Count > 0)
             {
                 SpinParticles(Points(g, "Bright", CosmosAssets.Sparkle4Mat, bright, 0.2f), 0.05f);
@@ -373,7 +373,7 @@ namespace AlviLin
                 float x = -2.4f + (end % 4) * 1.6f;
                 float z = end < 4 ? 0.8f : -0.8f;
                 Figure(Child(chart, Sky.Figures[end].Name, Vector3.zero, Quaternion.identity),
-                    Sky.Figures[end], BinaryY, new Vector3(x, z, 0f));
+                    Sky.Figures[end], 1.3f, new Vector3(x, z, 0f));
             }
 
             // The 120 twinkles go in a wide, thin box just under the chart plane, filling the
@@ -395,7 +395,7 @@ namespace AlviLin
                 float along = Rnd(rnd, -3.5f, 3.5f);
                 // The band's half-width swells and thins along x. It ranges from 0.38 × 0.3 ≈ 0.11
                 // up to 0.38.
-                float halfWidth = 0.38f * (0.65f + 0.35f * Mathf.Cos(along * MapY - 0.8f));
+                float halfWidth = 0.38f * (0.65f + 0.35f * Mathf.Cos(along * 0.9f - 0.8f));
                 // A Gauss-scaled offset across the band crowds stars toward its centre line.
                 float fray = Gauss(rnd) * halfWidth;
                 // Height is held near -0.45, so the band is a thin sheet. Opacity is drawn between
@@ -411,13 +411,13 @@ namespace AlviLin
             {
                 float along = Rnd(rnd, -3.3f, 3.3f);
                 // Clouds whose draw lands within 0.7 become warm and lerp between orange and pink.
-                // The rest are a single blue, spread across the band by BlackHoleR rather than
+                // The rest are a single blue, spread across the band by 0.35f rather than
                 // 0.15.
                 bool warm = Mathf.Abs(Gauss(rnd)) < 0.7f;
                 var tint = warm
                     ? Color.Lerp(new Color(1f, 0.65f, 0.4f), new Color(1f, 0.5f, 0.75f), (float)rnd.NextDouble())
                     : new Color(0.35f, 0.5f, 1f);
-                dust.Add(new Pt(new Vector3(along, -0.5f, Gauss(rnd) * (warm ? 0.15f : BlackHoleR)),
+                dust.Add(new Pt(new Vector3(along, -0.5f, Gauss(rnd) * (warm ? 0.15f : 0.35f)),
                     Rnd(rnd, 0.6f, 1.1f), 0, 1f, 0.12f, Rnd(rnd, 0f, 360f)).WithColor(tint));
             }
             Points(root.transform, "Dust", CosmosAssets.WispMat, dust, 1f);
@@ -445,7 +445,7 @@ namespace AlviLin
             // falls (0.95, 0.55, 0.25), giving a soft falloff.
             Points(sun, "Halo", CosmosAssets.GlowMat, new List<Pt>
             {
-                new Pt(Vector3.zero, 2.24f, 0, BinaryY, 0.95f, 0f).WithColor(new Color(1f, 0.97f, 0.88f)),
+                new Pt(Vector3.zero, 2.24f, 0, 1.3f, 0.95f, 0f).WithColor(new Color(1f, 0.97f, 0.88f)),
                 new Pt(Vector3.zero, 4.2f, 0, 1f, 0.55f, 0f).WithColor(new Color(1f, 0.85f, 0.55f)),
                 new Pt(Vector3.zero, 7.7f, 0, 1f, 0.25f, 0f).WithColor(new Color(1f, 0.75f, 0.4f)),
             }, 2f);
@@ -453,7 +453,7 @@ namespace AlviLin
             var rays = Child(sun, "Rays", Vector3.zero, Quaternion.identity);
             // The two ray sets spin in opposite directions (0.05 and -0.03), so their spokes keep
             // crossing.
-            SpinParticles(Points(rays, "RaysA", CosmosAssets.Rays8Mat, One(4.9f, BinaryY, 0.8f, 0f),
+            SpinParticles(Points(rays, "RaysA", CosmosAssets.Rays8Mat, One(4.9f, 1.3f, 0.8f, 0f),
                 2f, tint: new Color(1f, 0.92f, 0.7f)), 0.05f);
             SpinParticles(Points(rays, "RaysB", CosmosAssets.Rays4Mat, One(6.3f, 1f, 0.5f, 45f),
                 2f, tint: new Color(1f, 0.85f, 0.6f)), -0.03f);
@@ -552,11 +552,11 @@ namespace AlviLin
             for (int k = 0; k < 4; k++)
             {
                 var dir = new Vector3(Rnd(rnd, -1f, 1f), Rnd(rnd, -0.6f, 1f), Rnd(rnd, -1f, 1f)).normalized;
-                // Each jet sits on its direction at distance 0.7 × MapY. LookRotation aims the
+                // Each jet sits on its direction at distance 0.7 × 0.9f. LookRotation aims the
                 // child's +Z along dir, which is the axis the cone emits along.
-                var jet = Emitter(Child(jets, "Jet" + k, dir * 0.7f * MapY, Quaternion.LookRotation(dir)),
+                var jet = Emitter(Child(jets, "Jet" + k, dir * 0.7f * 0.9f, Quaternion.LookRotation(dir)),
                     "Jet", Vector3.zero, Quaternion.identity, CosmosAssets.WispMat,
-                    60, 28f, R(0.5f, MapY), R(0.18f, BlackHoleR));
+                    60, 28f, R(0.5f, 0.9f), R(0.18f, 0.35f));
                 var cone = jet.shape;
                 cone.enabled = true;
                 cone.shapeType = ParticleSystemShapeType.Cone;

@@ -514,7 +514,7 @@ internal static partial class CosmosBuild
             }
             if (first - second < 0.025f)
             {
-                glow.Add(new Pt(dir * MapY, Rnd(rng, 0.16f, 0.26f), 0, 1f, RampRise, 0f).WithColor(Color.white));
+                glow.Add(new Pt(dir * 0.9f, Rnd(rng, 0.16f, 0.26f), 0, 1f, 0.55f, 0f).WithColor(Color.white));
             }
         }
         FixedParticles slit = Points(planet, "CrackGlow", CosmosAssets.GlowMat, glow, 0.4f, null, 1, null, 0, null);

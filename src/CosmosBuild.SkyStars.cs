@@ -52,14 +52,14 @@ namespace AlviLin
                 case 0:  // Spark: a bright diamond
                     // Each form passes glow to at most one Points layer; the other layers get only
                     // the palette.
-                    Points(pulse, "Core", CosmosAssets.Sparkle0Mat, One(0.65f, BinaryY, 1, 0), 1.0f, palette, 1, glow);
-                    Points(pulse, "Halo", CosmosAssets.GlowMat, One(1.8f, 0.7f, BlackHoleR, 0), 1.0f, palette, 1);
+                    Points(pulse, "Core", CosmosAssets.Sparkle0Mat, One(0.65f, 1.3f, 1, 0), 1.0f, palette, 1, glow);
+                    Points(pulse, "Halo", CosmosAssets.GlowMat, One(1.8f, 0.7f, 0.35f, 0), 1.0f, palette, 1);
                     twinkle.Period = 2.4f; twinkle.Depth = 0.22f;
                     break;
                 case 1:  // Flare: spikes that turn
                     SpinParticles(Points(pulse, "Spikes", CosmosAssets.Sparkle4Mat,
-                        One(BlackHoleY, 1.2f, 1, 0), 1.0f, palette, 1, glow), 0.12f);
-                    Points(pulse, "Core", CosmosAssets.Sparkle0Mat, One(BlackHoleR, 1.6f, 1, 0), 1.0f, palette, 1);
+                        One(1.4f, 1.2f, 1, 0), 1.0f, palette, 1, glow), 0.12f);
+                    Points(pulse, "Core", CosmosAssets.Sparkle0Mat, One(0.35f, 1.6f, 1, 0), 1.0f, palette, 1);
                     Points(pulse, "Halo", CosmosAssets.GlowMat, One(1.5f, 0.6f, 0.25f, 0), 1.0f, palette, 1);
                     twinkle.Period = 2.8f; twinkle.Depth = 0.15f;
                     break;
@@ -70,29 +70,29 @@ namespace AlviLin
                     // layer's 0.07, so the two patterns keep sliding across each other.
                     SpinParticles(Points(pulse, "Spikes4", CosmosAssets.Sparkle4Mat,
                         One(1.1f, 1.0f, 1, 45), 1.0f, palette, 1), -0.15f);
-                    Points(pulse, "Core", CosmosAssets.Sparkle0Mat, One(BeaconTableY, PanoramaEye, 1, 0), 1.0f, palette, 1);
-                    Points(pulse, "Halo", CosmosAssets.GlowMat, One(DaisStarY, 0.6f, 0.3f, 0), 1.0f, palette, 1);
+                    Points(pulse, "Core", CosmosAssets.Sparkle0Mat, One(0.45f, 1.7f, 1, 0), 1.0f, palette, 1);
+                    Points(pulse, "Halo", CosmosAssets.GlowMat, One(2.1f, 0.6f, 0.3f, 0), 1.0f, palette, 1);
                     twinkle.Period = 3.4f; twinkle.Depth = 0.12f;
                     break;
                 case 3:  // Pulsar: a dense core, two beams crossing at an angle, spinning
                     Points(pulse, "Core", CosmosAssets.Sparkle4Mat, One(0.8f, 1.4f, 1, 0), 1.0f, palette, 1, glow);
                     Points(pulse, "Halo", CosmosAssets.GlowMat, One(1.2f, 0.8f, 0.4f, 0), 1.0f, palette, 1);
                     // The beam rig hangs from center, not pulse, so the beams sit outside the
-                    // twinkle target. Axis tilts by WellHeight degrees about z, and the beams spin
+                    // twinkle target. Axis tilts by 12f degrees about z, and the beams spin
                     // about that tilted up axis. The further 38° on Tilted makes them sweep a cone
                     // rather than a flat disc.
-                    Transform pulsarAxis = Child(center, "Axis", Vector3.zero, Quaternion.Euler(0, 0, WellHeight));
+                    Transform pulsarAxis = Child(center, "Axis", Vector3.zero, Quaternion.Euler(0, 0, 12f));
                     Transform pulsarBeams = Child(pulsarAxis, "Beams", Vector3.zero, Quaternion.identity);
                     root.AddComponent<Spinner>().Add(pulsarBeams, Vector3.up, 1.6f);
                     Transform pulsarTilt = Child(pulsarBeams, "Tilted", Vector3.zero, Quaternion.Euler(0, 0, 38));
                     List<Renderer> pulsarColors = new List<Renderer>();
                     // Two sides times two yaws gives four quads: a crossed pair offset up by
-                    // BlackHoleY and a crossed pair offset down. The lower pair is flipped 180°
+                    // 1.4f and a crossed pair offset down. The lower pair is flipped 180°
                     // about z so both pairs point away from the core.
                     foreach (float side in new float[] { 1, -1 })
                         foreach (float yaw in new float[] { 0, 90 })
                         {
-                            Transform beam = Child(pulsarTilt, "Beam", new Vector3(0, side * BlackHoleY, 0),
+                            Transform beam = Child(pulsarTilt, "Beam", new Vector3(0, side * 1.4f, 0),
                                 Quaternion.Euler(0, yaw, side < 0 ? 180 : 0));
                             beam.localScale = new Vector3(0.3f, 2.8f, 1);
                             pulsarColors.Add(RenderGet(beam, CosmosAssets.QuadMesh, CosmosAssets.BeamMat));
@@ -155,7 +155,7 @@ namespace AlviLin
                     sparks.Play(true);
                     // A box of 40 tiny twinkling points, 1.8 wide and deep, fills the space around
                     // the core.
-                    TwinkleField(pulse, Vector3.zero, new Vector3(1.8f, BlackHoleY, 1.8f), 40,
+                    TwinkleField(pulse, Vector3.zero, new Vector3(1.8f, 1.4f, 1.8f), 40,
                         CosmosAssets.Sparkle0Mat, 0.04f, 0.09f);
                     Points(pulse, "Halo", CosmosAssets.GlowMat, One(1.6f, 0.6f, 0.28f, 0), 1.0f, palette, 1);
                     // No Points layer in this form receives glow. The light reaches TintEmitters
@@ -168,7 +168,7 @@ namespace AlviLin
                     break;
                 default:  // Seeker: a star that turns slowly and flings pale streaks
                     SpinParticles(Points(pulse, "Guide", CosmosAssets.Sparkle4Mat,
-                        One(BeaconTableY, 1.2f, 1, 0), 1.0f, palette, 1, glow), 0.2f);
+                        One(0.45f, 1.2f, 1, 0), 1.0f, palette, 1, glow), 0.2f);
                     // The streak emitter sits 2.4 to one side of the center and 0.7 above it,
                     // turned 90° in yaw and 12° in pitch. With start speeds of 4.4–5.4 and trails,
                     // its particles read as fast streaks.
@@ -232,9 +232,9 @@ namespace AlviLin
                     float life = FallTime(tierHeight);
                     Ledge(root, "Ledge" + t, new Vector3(0, y, z), width, a);
                     Fall(root.transform, "Tier" + t, new Vector3(0, y, z), width, tierHeight,
-                        BlackHoleR, life, a, b, sparkle, s.Rate);
+                        0.35f, life, a, b, sparkle, s.Rate);
                     // Each tier lands where the drift carried the one above.
-                    z += BlackHoleR * life;
+                    z += 0.35f * life;
                     // After the loop, bottomWidth holds the last and narrowest tier's width, which
                     // then sizes the pool and the mist.
                     bottomWidth = width;
@@ -245,13 +245,13 @@ namespace AlviLin
             // pool's x scale is 0.75 times bottomWidth plus 0.2, so 1.4 gives 1.25.
             Transform pool = Child(root.transform, "Pool", new Vector3(0, 0.03f, z), Quaternion.identity);
             pool.localScale = new Vector3(bottomWidth * 0.75f + 0.2f, 1, 0.65f);
-            Tint(root, RenderGet(pool, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), mist, RampRise);
+            Tint(root, RenderGet(pool, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), mist, 0.55f);
 
             ParticleSystem haze = Emitter(root.transform, "Mist", new Vector3(0, 0.2f, z), Quaternion.identity,
-                CosmosAssets.WispMat, 16, 2.2f, R(4f, 6f), R(0.7f, BlackHoleY), true);
+                CosmosAssets.WispMat, 16, 2.2f, R(4f, 6f), R(0.7f, 1.4f), true);
             // The mist box is 0.8 wider than the bottom width, so the haze spills past the sides
             // of the pool.
-            Box(haze, new Vector3(bottomWidth + 0.8f, 0.1f, MapY));
+            Box(haze, new Vector3(bottomWidth + 0.8f, 0.1f, 0.9f));
             ParticleSystem.MainModule hazeMain = haze.main;
             // Alpha 0.13 keeps the mist faint whatever mist colour the style gives, and each puff
             // starts at a random angle up to a full turn.
@@ -310,7 +310,7 @@ namespace AlviLin
             // Seven glints are spread evenly across the width, since i/6 - 0.5 runs from -0.5 to
             // 0.5. With width 2 they sit at x -1, -0.67, -0.33, 0, 0.33, 0.67 and 1.
             for (int i = 0; i < 7; i++)
-                glints.Add(new Pt(at + new Vector3((i / 6f - 0.5f) * width, 0.07f, 0), BridgeThickness, 0, 1.2f, MapY, 0));
+                glints.Add(new Pt(at + new Vector3((i / 6f - 0.5f) * width, 0.07f, 0), 0.12f, 0, 1.2f, 0.9f, 0));
             // The glints take the ledge colour directly and have no palette.
             Points(parent, name + "Glints", CosmosAssets.Sparkle0Mat, glints, 0.1f, null, 1, null, 0, glow);
         }
@@ -329,7 +329,7 @@ namespace AlviLin
             // The first count given to Emitter scales with rate, width and L, like the emission
             // itself, so a wider or longer-lived tier gets room for more particles.
             ParticleSystem stream = Emitter(parent, name + "Stream", top, Quaternion.identity, CosmosAssets.StarMat,
-                (int)(rate * width * L * BinaryY), rate * width, L, R(0.035f, 0.07f), true);
+                (int)(rate * width * L * 1.3f), rate * width, L, R(0.035f, 0.07f), true);
             Box(stream, new Vector3(width, 0.02f, 0.08f));
             ParticleSystem.MainModule streamMain = stream.main;
             // Each streak starts at a random colour between a and b.
@@ -338,7 +338,7 @@ namespace AlviLin
             // and sparkles fall together and end at the same foot.
             Velocity(stream, Cv(0), Ramp(pull), Cv(drift));
             FadeColor(stream, 0.04f, 0.85f);
-            Stretch(stream, 0.05f, BlackHoleY);
+            Stretch(stream, 0.05f, 1.4f);
             stream.Play(true);
 
             // The count is 10·width·L·1.5 plus 4, so it never drops below 4, even for a very
@@ -362,15 +362,15 @@ namespace AlviLin
             // Pitching -90° about x turns the cone's forward axis upward, so the 30° cone throws
             // the splash up from the foot. The cone's radius scales with the tier width.
             ParticleSystem splash = Emitter(parent, name + "Splash", foot, Quaternion.Euler(-90, 0, 0),
-                CosmosAssets.Sparkle0Mat, 40, 26f * width, R(BeaconTableY, 0.8f), R(0.04f, 0.09f), true);
+                CosmosAssets.Sparkle0Mat, 40, 26f * width, R(0.45f, 0.8f), R(0.04f, 0.09f), true);
             ParticleSystem.ShapeModule shape = splash.shape;
             shape.enabled = true;
             shape.shapeType = ParticleSystemShapeType.Cone;
             shape.angle = 30f;
-            shape.radius = width * BlackHoleR;
+            shape.radius = width * 0.35f;
             ParticleSystem.MainModule splashMain = splash.main;
             splashMain.startSpeed = R(0.5f, 1.2f);
-            splashMain.gravityModifier = BeaconTableY;
+            splashMain.gravityModifier = 0.45f;
             splashMain.startColor = new ParticleSystem.MinMaxGradient(Color.Lerp(a, Color.white, 0.3f), b);
             FadeColor(splash, 0.05f, 0.5f);
             splash.Play(true);
@@ -390,10 +390,10 @@ namespace AlviLin
             // The flat ring is a wide band from 0.37 to 0.77. The tilted ring, 12° off level, is a
             // thin band from 0.5 to 0.6 lying within that span.
             Pulse(root, RenderGet(topRing, MeshBuilder.Ring(0.37f, 0.77f, 64), CosmosAssets.SoftRingMat),
-                mist, 0.8f, 0, 3.0f, BlackHoleR);
+                mist, 0.8f, 0, 3.0f, 0.35f);
             Transform tiltRing = Child(root.transform, "TopRingTilt", new Vector3(0, H + 0.02f, 0), Quaternion.Euler(12, 0, 0));
             Pulse(root, RenderGet(tiltRing, MeshBuilder.Ring(0.5f, 0.6f, 64), CosmosAssets.SoftRingMat),
-                a, 0.6f, 1.6f, 3.0f, BlackHoleR);
+                a, 0.6f, 1.6f, 3.0f, 0.35f);
 
             // Sparks circling the lip.
             RingSparks(topRing, 0.55f, Color.Lerp(a, Color.white, 0.3f), 8.0f, 1.4f, 0.06f);
@@ -402,19 +402,19 @@ namespace AlviLin
             foreach (var (name, material, rate, size, streaked) in new (string, Material, float, ParticleSystem.MinMaxCurve, bool)[]
             {
                 ("Stream", CosmosAssets.StarMat, 70f, R(0.035f, 0.07f), true),
-                ("Sparkles", sparkle, 10f, R(BridgeThickness, 0.24f), false),
+                ("Sparkles", sparkle, 10f, R(0.12f, 0.24f), false),
             })
             {
                 // Both layers live for 3, and the first count uses the same 3, so it follows each
                 // layer's rate of 70 or 10 and never falls below 4.
                 ParticleSystem layer = Emitter(root.transform, name, new Vector3(0, H, 0), Quaternion.identity,
-                    material, (int)(rate * 3f * BinaryY) + 4, rate, 3f, size, true);
+                    material, (int)(rate * 3f * 1.3f) + 4, rate, 3f, size, true);
                 ParticleSystem.ShapeModule shape = layer.shape;
                 shape.enabled = true;
                 shape.shapeType = ParticleSystemShapeType.Circle;
                 // A radiusThickness of 0.15 makes the circle emit only from its outer 15%, which
                 // gives the thin ring the particles leave.
-                shape.radius = RampRise;
+                shape.radius = 0.55f;
                 shape.radiusThickness = 0.15f;
                 shape.rotation = new Vector3(90, 0, 0);
                 ParticleSystem.MainModule main = layer.main;
@@ -431,13 +431,13 @@ namespace AlviLin
                 velocity.orbitalX = 0f;
                 // Orbiting only about y makes the particles circle the vertical axis as they fall,
                 // which produces the spiral.
-                velocity.orbitalY = DaisStarY;
+                velocity.orbitalY = 2.1f;
                 velocity.orbitalZ = 0f;
                 FadeColor(layer, 0.05f, 0.88f);
                 // Only the stream layer is stretched into streaks; the sparkle layer twinkles in
                 // size instead.
                 if (streaked)
-                    Stretch(layer, BridgeThickness, 1.2f);
+                    Stretch(layer, 0.12f, 1.2f);
                 else
                     TwinkleSize(layer);
                 layer.Play(true);
@@ -485,7 +485,7 @@ namespace AlviLin
             switch (form)
             {
                 case 3: return 1.6f;
-                case 1: return CosmosBuild.PanoramaEye;
+                case 1: return 1.7f;
                 default: return 1.9f;
             }
         }

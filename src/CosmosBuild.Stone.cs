@@ -316,9 +316,9 @@ internal static partial class CosmosBuild
             {
                 var angle = studOffset + s * Mathf.PI * 2f / studs + Rnd(rng, -0.3f, 0.3f);
                 var at = center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * circleR;
-                // Star positions are lifted to BridgeThickness and tinted 30% of the way from
+                // Star positions are lifted to 0.12f and tinted 30% of the way from
                 // accent toward white.
-                stars.Add(new Pt(new Vector3(at.x, BridgeThickness, at.y), Rnd(rng, 0.15f, 0.2f), 0, PanoramaEye, 1f, Rnd(rng, 0f, 90f))
+                stars.Add(new Pt(new Vector3(at.x, 0.12f, at.y), Rnd(rng, 0.15f, 0.2f), 0, 1.7f, 1f, Rnd(rng, 0f, 90f))
                     .WithColor(Color.Lerp(accent, Color.white, 0.3f)));
             }
 
@@ -330,7 +330,7 @@ internal static partial class CosmosBuild
             // One brighter star, 50% toward white, marks the first point of the glyph's first
             // stroke.
             var glyphStart = center + Rot(glyph[0][0] * glyphScale);
-            stars.Add(new Pt(new Vector3(glyphStart.x, BridgeThickness, glyphStart.y), 0.22f, 0, 1.8f, 1f, Rnd(rng, 0f, 90f))
+            stars.Add(new Pt(new Vector3(glyphStart.x, 0.12f, glyphStart.y), 0.22f, 0, 1.8f, 1f, Rnd(rng, 0f, 90f))
                 .WithColor(Color.Lerp(accent, Color.white, 0.5f)));
         }
 
@@ -342,7 +342,7 @@ internal static partial class CosmosBuild
         var glow = Child(root.transform, "RuneGlow", new Vector3(0f, 0.096f, 0f), Quaternion.Euler(90f, 0f, 0f));
         Tint(root, RenderGet(glow, MeshBuilder.Lines(lines, 0.032f), CosmosAssets.LineFlatMat), main, 0.8f);
         var runes = Child(root.transform, "Runes", new Vector3(0f, 0.102f, 0f), Quaternion.Euler(90f, 0f, 0f));
-        Tint(root, RenderGet(runes, MeshBuilder.Lines(lines, 0.014f), CosmosAssets.LineFlatMat), Color.Lerp(main, Color.white, RampRise), 1f);
+        Tint(root, RenderGet(runes, MeshBuilder.Lines(lines, 0.014f), CosmosAssets.LineFlatMat), Color.Lerp(main, Color.white, 0.55f), 1f);
         SpinParticles(Points(root.transform, "RuneStars", CosmosAssets.Sparkle4FlatMat, stars, 0.16f, null, 1, null, 0, default(Color?)), 0.05f);
         // Snap is called at z = -1.5 and 1.5, half a stone spacing beyond the outer stone centres
         // at ±1.
@@ -559,9 +559,9 @@ internal static partial class CosmosBuild
         {
             // Strands are spread evenly about Y; three strands sit at 0°, 120° and 240°.
             var strand = Child(parent, "Spiral" + i, Vector3.zero, Quaternion.Euler(0f, i * 360f / strands, 0f));
-            // The core is pulled toward white by BlackHoleR, while the halo keeps the base colour
+            // The core is pulled toward white by 0.35f, while the halo keeps the base colour
             // at half alpha.
-            Tint(root, RenderGet(strand, core, CosmosAssets.RingLightMat), Color.Lerp(color, Color.white, BlackHoleR), alpha);
+            Tint(root, RenderGet(strand, core, CosmosAssets.RingLightMat), Color.Lerp(color, Color.white, 0.35f), alpha);
             var haloT = Child(strand, "Halo", Vector3.zero, Quaternion.identity);
             Tint(root, RenderGet(haloT, halo, CosmosAssets.SoftRingMat), color, alpha * 0.5f);
             // Every strand is registered with the same spinner, direction and period, so all

@@ -28,7 +28,7 @@ namespace AlviLin
             pool.localScale = new Vector3(1.6f, 1f, 1.6f);
             // The pool is scaled to 1.6 in x and z, so the disc mesh spreads to that size flat on
             // the ground.
-            Pulse(root, RenderGet(pool, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), glow, BlackHoleR, 0f, 5f, 0.25f);
+            Pulse(root, RenderGet(pool, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), glow, 0.35f, 0f, 5f, 0.25f);
             // The fixed seed gives the same layout on every build. Shards, shafts and puffs all
             // draw from this one sequence in turn, so adding, removing or reordering any Rnd call
             // moves every piece drawn after it.
@@ -39,7 +39,7 @@ namespace AlviLin
                 // Five shards 72° apart, each jittered by up to 15°, so they ring the pool without
                 // looking regular.
                 float ang = (float)i * 72f + Rnd(rng, -15f, 15f);
-                float rad = Rnd(rng, BlackHoleR, 0.6f);
+                float rad = Rnd(rng, 0.35f, 0.6f);
                 Transform shard = Child(root.transform, "Shard" + i, Quaternion.Euler(0f, ang, 0f) * new Vector3(rad, 0.08f, 0f), Quaternion.Euler(0f, ang, Rnd(rng, -30f, -12f)));
                 shard.localScale = new Vector3(0.05f, Rnd(rng, 0.12f, 0.2f), 0.05f);
                 Render(shard, CosmosAssets.GemMesh, glass);
@@ -47,16 +47,16 @@ namespace AlviLin
             for (int j = 0; j < 6; j++)
             {
                 float az = (float)j * 30f + Rnd(rng, -6f, 6f);
-                // The outer "Shaft" holder sits at PadHeight + 2.5 and carries the random tilt.
+                // The outer "Shaft" holder sits at 2.5f + 2.5 and carries the random tilt.
                 // The inner "Light" is pushed 2.5 down and stretched to 5, so the tilt swings the
                 // shaft around that upper point and not around its middle.
-                Transform shaft = Child(Child(col, "Shaft" + j, new Vector3(0f, PadHeight + 2.5f, 0f), Quaternion.Euler(Rnd(rng, -4f, 4f), az, Rnd(rng, -4f, 4f))), "Light", new Vector3(0f, -2.5f, 0f), Quaternion.identity);
+                Transform shaft = Child(Child(col, "Shaft" + j, new Vector3(0f, 2.5f + 2.5f, 0f), Quaternion.Euler(Rnd(rng, -4f, 4f), az, Rnd(rng, -4f, 4f))), "Light", new Vector3(0f, -2.5f, 0f), Quaternion.identity);
                 shaft.localScale = new Vector3(Rnd(rng, 1.4f, 2.6f), 5f, 1f);
-                Pulse(root, RenderGet(shaft, CosmosAssets.TaperQuadMesh, CosmosAssets.BeamMat), ray, Rnd(rng, 0.08f, 0.14f), (float)j * 0.37f, Rnd(rng, 4f, 7f), BlackHoleR);
+                Pulse(root, RenderGet(shaft, CosmosAssets.TaperQuadMesh, CosmosAssets.BeamMat), ray, Rnd(rng, 0.08f, 0.14f), (float)j * 0.37f, Rnd(rng, 4f, 7f), 0.35f);
             }
-            // Dust and wisps share the 5-tall box above PadHeight. Dust drifts down and wisps
+            // Dust and wisps share the 5-tall box above 2.5f. Dust drifts down and wisps
             // drift up, so the column fills from both ends.
-            ParticleSystem dust = Emitter(col, "Dust", new Vector3(0f, PadHeight, 0f), Quaternion.identity, CosmosAssets.Sparkle0Mat, 60, 8f, R(5f, 8f), R(0.025f, 0.05f), true);
+            ParticleSystem dust = Emitter(col, "Dust", new Vector3(0f, 2.5f, 0f), Quaternion.identity, CosmosAssets.Sparkle0Mat, 60, 8f, R(5f, 8f), R(0.025f, 0.05f), true);
             Box(dust, new Vector3(1.6f, 5f, 1.6f));
             // MainModule is a struct handle on the live system, so setting startColor through this
             // local copy still changes the emitter.
@@ -67,15 +67,15 @@ namespace AlviLin
             // Play runs only after shape, colour, velocity and fade are set, so the first
             // particles already use the final settings.
             dust.Play(true);
-            ParticleSystem wisps = Emitter(col, "Wisps", new Vector3(0f, PadHeight, 0f), Quaternion.identity, CosmosAssets.WispMat, 40, 6f, R(4f, 6f), R(0.25f, 0.5f), true);
+            ParticleSystem wisps = Emitter(col, "Wisps", new Vector3(0f, 2.5f, 0f), Quaternion.identity, CosmosAssets.WispMat, 40, 6f, R(4f, 6f), R(0.25f, 0.5f), true);
             Box(wisps, new Vector3(1.4f, 5f, 1.4f));
             ParticleSystem.MainModule wispsMain2 = wisps.main;
             wispsMain2.startColor = new ParticleSystem.MinMaxGradient(Color.Lerp(glow, Color.white, 0.4f), glow);
             Velocity(wisps, R(-0.3f, 0.3f), R(0.1f, 0.4f), R(-0.3f, 0.3f));
             FadeColor(wisps, 0.2f, 0.6f);
             wisps.Play(true);
-            Transform top = Child(root.transform, "Cloud", new Vector3(0f, PadHeight + 2.5f, 0f), Quaternion.identity);
-            root.AddComponent<BeamTop>().Add(top, PadHeight + 2.5f);
+            Transform top = Child(root.transform, "Cloud", new Vector3(0f, 2.5f + 2.5f, 0f), Quaternion.identity);
+            root.AddComponent<BeamTop>().Add(top, 2.5f + 2.5f);
             // BeamTop sets the height of top; the FloatBob below bobs cloud, its child, about it.
             Transform cloud = Child(top, "Bob", Vector3.zero, Quaternion.identity);
             List<Pt> puffs = new List<Pt>();
@@ -89,8 +89,8 @@ namespace AlviLin
                 // Z is scaled by 0.8, which makes the cloud oval. Height is multiplied by (1 −
                 // rd·0.5), so a puff at the rim (rd = 1.1) keeps only 0.45 of its random height
                 // and the cloud thins toward its edge.
-                Vector3 p = new Vector3(Mathf.Cos(th) * rd, Rnd(rng, -0.1f, BlackHoleR) * (1f - rd * 0.5f), Mathf.Sin(th) * rd * 0.8f);
-                puffs.Add(new Pt(p, Rnd(rng, 0.9f, 1.6f), 0, 1f, Rnd(rng, BlackHoleR, RampRise), Rnd(rng, 0f, 360f)).WithColor(Color.Lerp(ray, Color.white, 0.4f)));
+                Vector3 p = new Vector3(Mathf.Cos(th) * rd, Rnd(rng, -0.1f, 0.35f) * (1f - rd * 0.5f), Mathf.Sin(th) * rd * 0.8f);
+                puffs.Add(new Pt(p, Rnd(rng, 0.9f, 1.6f), 0, 1f, Rnd(rng, 0.35f, 0.55f), Rnd(rng, 0f, 360f)).WithColor(Color.Lerp(ray, Color.white, 0.4f)));
             }
             // Puffs sit on their own child of cloud, so the Spinner turns only the puffs while
             // FloatBob moves the whole cloud, underglow and light with them.
@@ -99,8 +99,8 @@ namespace AlviLin
             root.AddComponent<Spinner>().Add(puffsH, Vector3.up, 90f, 0f);
             root.AddComponent<FloatBob>().Add(cloud, new Vector3(0f, 0.08f, 0f), 6f, 0.5f);
             Transform under = Child(cloud, "Underglow", new Vector3(0f, -0.15f, 0f), Quaternion.identity);
-            under.localScale = new Vector3(BlackHoleY, 1f, 1.1f);
-            Pulse(root, RenderGet(under, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), ray, BeaconTableY, 0.2f, 6f, 0.2f);
+            under.localScale = new Vector3(1.4f, 1f, 1.1f);
+            Pulse(root, RenderGet(under, CosmosAssets.DiscMesh, CosmosAssets.GlowMat), ray, 0.45f, 0.2f, 6f, 0.2f);
             DemisterSource.Clone(root.transform, new Vector3(0f, 1.5f, 0f));
             // The light hangs 0.4 below the cloud so it shines down into the shafts.
             Light skyLight = AddLight(cloud, new Vector3(0f, -0.4f, 0f), ray, 9f, 0.8f);
